@@ -214,6 +214,28 @@ namespace BagOfHolding
             return null;
         }
 
+        /// <summary>Once the game has taken the item out of a bag inside a pocket room, store it
+        /// into <paramref name="onto"/>, the room's bag, whose contents stand on the shelf. Where
+        /// that can't be done, the item stays where the game dropped it.</summary>
+        public void MoveToShelf(BeltBagItem bag, GrabbableObject item, BeltBagItem onto)
+        {
+            if (busy || item == null || onto == null)
+                return;
+            if (onto.objectsInBag.Count >= BagRetrieval.BagCapacity)
+                return;
+            StartCoroutine(Run(OntoShelf(bag, item, onto)));
+        }
+
+        private static IEnumerator OntoShelf(BeltBagItem bag, GrabbableObject item, BeltBagItem onto)
+        {
+            // The take-out goes through the server, so the item may still be in its bag for a
+            // moment.
+            float until = Time.realtimeSinceStartup + StepTimeout;
+            while (bag != null && bag.objectsInBag.Contains(item) && Time.realtimeSinceStartup < until)
+                yield return null;
+            yield return Store(onto, item);
+        }
+
         /// <summary>With an exchanged item held: give the pulled item back before the switch
         /// happens. Returns true to cancel the switch (the return runs instead and replays the
         /// switch afterwards) or while busy; false to let a normal switch through.</summary>

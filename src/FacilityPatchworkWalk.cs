@@ -768,7 +768,7 @@ internal sealed class FacilityPatchworkWalk : PatchworkBody
                 // The catch is decided locally and then sent to the leader. For 1.5 s the pending
                 // window blocks another catch and shields the Kill state from older leader state.
                 catchPendingUntil = Time.time + 1.5f;
-                PatchworkNet.Ask(this, PatchworkNet.Asks.Catch, local, 0f, default(Vector3));
+                PatchworkNet.Ask(this, PatchworkNet.Asks.Caught, local, 0f, default(Vector3));
             }
         }
     }

@@ -857,7 +857,7 @@ namespace BagOfHolding
                 this.transform.rotation = Quaternion.RotateTowards(this.transform.rotation, Quaternion.Euler(0f, this.heading, 0f), (this.mind == Mind.Stare ? StareSpin : 400f) * dt);
             }
             // Yaw isn't blended toward the host while it turns to face its prey locally.
-            this.Correct(dt, lerpYaw: !localPrey);
+            this.Correct(dt, turn: !localPrey);
 
             // The local player is caught on this client's own say-so, then the host is asked.
             if (this.mind == Mind.Chase && mine != null && this.Caught != null && !mine.isPlayerDead && mine.isPlayerControlled && Time.time >= this.grabAgainAt && Time.time >= this.catchPendingUntil)
@@ -871,7 +871,7 @@ namespace BagOfHolding
                     // local Kill.
                     this.catchPendingUntil = Time.time + 1.5f;
                     this.PlayVoice(1);
-                    PatchworkNet.Ask(this, PatchworkNet.Asks.CaughtOne, mine);
+                    PatchworkNet.Ask(this, PatchworkNet.Asks.Caught, mine);
                 }
             }
         }

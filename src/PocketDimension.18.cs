@@ -218,31 +218,31 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // These half sizes give a body 0.22 wide and 0.15 deep.
         float hw = 0.11f, hd = 0.075f;     // half width/depth
         // --- The body: a bottom and four panels, each lined
-        Lq("Bottom", new Vector3(0f, FridgeDoorGap, 0f), new Vector3(PocketDroneVolume, 0.008f, 0.15f), packCanvas, 0f, 0f, 0f, null, ref q);
-        Lq("BottomLining", new Vector3(0f, 0.009f, 0f), new Vector3(0.204f, 0.002f, 0.134f), packLining, 0f, 0f, 0f, null, ref q);
+        PanelPiece(q.g, q.layer, "Bottom", new Vector3(0f, FridgeDoorGap, 0f), new Vector3(PocketDroneVolume, 0.008f, 0.15f), packCanvas, 0f, 0f, 0f, null);
+        PanelPiece(q.g, q.layer, "BottomLining", new Vector3(0f, 0.009f, 0f), new Vector3(0.204f, 0.002f, 0.134f), packLining, 0f, 0f, 0f, null);
         foreach (float sz in new[] { -1f, 1f })
         {
-            Lq(sz > 0 ? "Front" : "Back", new Vector3(0f, 0.2f, sz * (hd - FridgeDoorGap)), new Vector3(PocketDroneVolume, 0.4f, 0.008f), packCanvas, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, sz > 0 ? "Front" : "Back", new Vector3(0f, 0.2f, sz * (hd - FridgeDoorGap)), new Vector3(PocketDroneVolume, 0.4f, 0.008f), packCanvas, 0f, 0f, 0f, null);
             // Linings sit 0.001 inside each 0.008 panel: front/back at ±(0.075-0.009)=±0.066,
             // sides at ±0.101. Their 0.204 and 0.134 widths reach ±0.102 and ±0.067, so each meets
             // its neighbours at the corners.
-            Lq("Lining", new Vector3(0f, 0.2f, sz * (hd - 0.008f - 0.001f)), new Vector3(0.204f, 0.392f, 0.002f), packLining, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "Lining", new Vector3(0f, 0.2f, sz * (hd - 0.008f - 0.001f)), new Vector3(0.204f, 0.392f, 0.002f), packLining, 0f, 0f, 0f, null);
         }
         foreach (float sx in new[] { -1f, 1f })
         {
-            Lq("Side", new Vector3(sx * (hw - FridgeDoorGap), 0.2f, 0f), new Vector3(0.008f, 0.4f, 0.15f), packCanvas, 0f, 0f, 0f, null, ref q);
-            Lq("Lining", new Vector3(sx * (hw - 0.008f - 0.001f), 0.2f, 0f), new Vector3(0.002f, 0.392f, 0.134f), packLining, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "Side", new Vector3(sx * (hw - FridgeDoorGap), 0.2f, 0f), new Vector3(0.008f, 0.4f, 0.15f), packCanvas, 0f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "Lining", new Vector3(sx * (hw - 0.008f - 0.001f), 0.2f, 0f), new Vector3(0.002f, 0.392f, 0.134f), packLining, 0f, 0f, 0f, null);
         }
         // welting along the two bottom edges
         foreach (float sx in new[] { -1f, 1f })
-            Lr("Corner", new Vector3(sx * (hw - RugThick), 0.014f, 0f), 0.016f, 0.15f, packCanvas, new Vector3(HomeArrivalYaw, 0f, 0f), ref q);
+            RodPiece(q.g, q.layer, "Corner", new Vector3(sx * (hw - RugThick), 0.014f, 0f), 0.016f, 0.15f, packCanvas, new Vector3(HomeArrivalYaw, 0f, 0f));
         // the base panel
-        Lq("Base", new Vector3(0f, 0.022f, 0f), new Vector3(0.226f, 0.04f, 0.156f), packWebbing, 0f, 0f, 0f, null, ref q);
+        PanelPiece(q.g, q.layer, "Base", new Vector3(0f, 0.022f, 0f), new Vector3(0.226f, 0.04f, 0.156f), packWebbing, 0f, 0f, 0f, null);
         // welting up the four corners, with a ball where each meets the rim
         foreach (float sx in new[] { -1f, 1f })
             foreach (float sz in new[] { -1f, 1f })
             {
-                Lr("Edge", new Vector3(sx * (hw - 0.0077f), 0.21f, sz * (hd - 0.0077f)), 0.014f, ShrinkSeconds, packCanvas, Vector3.zero, ref q);
+                RodPiece(q.g, q.layer, "Edge", new Vector3(sx * (hw - 0.0077f), 0.21f, sz * (hd - 0.0077f)), 0.014f, ShrinkSeconds, packCanvas, Vector3.zero);
                 // The ball is scaled to twice the 0.017 used for the rim pieces and sits at the
                 // rim's 0.396 height, closing the corner where two rims meet.
                 NoShadow(Round(q.g, "RimCorner", new Vector3(sx * (hw - 0.0068f), 0.396f, sz * (hd - 0.0068f)), Vector3.one * 0.017f * 2f, PrimitiveType.Sphere, packCanvas, q.layer));
@@ -250,35 +250,35 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // Each rim runs between corner ball centres: 2*(0.11-0.0068)=0.2064 across and
         // 2*(0.075-0.0068)=0.1364 deep.
         foreach (float sz in new[] { -1f, 1f })
-            Lr("Rim", new Vector3(0f, 0.396f, sz * (hd - 0.0068f)), 0.017f, 0.2064f, packCanvas, new Vector3(0f, 0f, HomeArrivalYaw), ref q);
+            RodPiece(q.g, q.layer, "Rim", new Vector3(0f, 0.396f, sz * (hd - 0.0068f)), 0.017f, 0.2064f, packCanvas, new Vector3(0f, 0f, HomeArrivalYaw));
         foreach (float sx in new[] { -1f, 1f })
-            Lr("Rim", new Vector3(sx * (hw - 0.0068f), 0.396f, 0f), 0.017f, 0.1364f, packCanvas, new Vector3(HomeArrivalYaw, 0f, 0f), ref q);
+            RodPiece(q.g, q.layer, "Rim", new Vector3(sx * (hw - 0.0068f), 0.396f, 0f), 0.017f, 0.1364f, packCanvas, new Vector3(HomeArrivalYaw, 0f, 0f));
         // the collar above the rim, leaning outward, lined
         foreach (float side in new[] { -1f, 1f })
         {
             // The front and back collars turn ±11° about X, and the side collars turn about Z with
             // the sign flipped. Each sign follows its side, so every panel leans outward.
-            Lq("Collar", new Vector3(0f, 0.429f, side * (hd + RugThick)), new Vector3(0.21f, 0.07f, 0.0056f), packCanvas, side * 11f, 0f, 0f, null, ref q);
-            Lq("CollarLining", new Vector3(0f, 0.429f, side * (hd + RugThick - 0.0048f)), new Vector3(0.2f, 0.06f, 0.002f), packLining, side * 11f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "Collar", new Vector3(0f, 0.429f, side * (hd + RugThick)), new Vector3(0.21f, 0.07f, 0.0056f), packCanvas, side * 11f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "CollarLining", new Vector3(0f, 0.429f, side * (hd + RugThick - 0.0048f)), new Vector3(0.2f, 0.06f, 0.002f), packLining, side * 11f, 0f, 0f, null);
         }
         foreach (float side in new[] { -1f, 1f })
         {
-            Lq("Collar", new Vector3(side * (hw + RugThick), 0.429f, 0f), new Vector3(0.0056f, 0.07f, 0.14f), packCanvas, 0f, 0f, -side * 11f, null, ref q);
+            PanelPiece(q.g, q.layer, "Collar", new Vector3(side * (hw + RugThick), 0.429f, 0f), new Vector3(0.0056f, 0.07f, 0.14f), packCanvas, 0f, 0f, -side * 11f, null);
             // The side lining is 0.01 shorter than its 0.14 collar so its ends stay hidden behind
             // it.
-            Lq("CollarLining", new Vector3(side * (hw + RugThick - 0.0048f), 0.429f, 0f), new Vector3(0.002f, 0.06f, 0.14f - 0.01f), packLining, 0f, 0f, -side * 11f, null, ref q);
+            PanelPiece(q.g, q.layer, "CollarLining", new Vector3(side * (hw + RugThick - 0.0048f), 0.429f, 0f), new Vector3(0.002f, 0.06f, 0.14f - 0.01f), packLining, 0f, 0f, -side * 11f, null);
         }
 
         // --- Drawcord round the collar, its two loose ends and the cord lock
         // on the front
         float cordD = FridgeDepth;
         foreach (float side in new[] { -1f, 1f })
-            Lr("Drawcord", new Vector3(0f, cordD, side * (hd + ButtonDimple)), 0.0035f, 0.25f, packWebbing, new Vector3(0f, 0f, HomeArrivalYaw), ref q);
+            RodPiece(q.g, q.layer, "Drawcord", new Vector3(0f, cordD, side * (hd + ButtonDimple)), 0.0035f, 0.25f, packWebbing, new Vector3(0f, 0f, HomeArrivalYaw));
         foreach (float side in new[] { -1f, 1f })
-            Lr("Drawcord", new Vector3(side * (hw + ButtonDimple), cordD, 0f), 0.0035f, 0.18f, packWebbing, new Vector3(HomeArrivalYaw, 0f, 0f), ref q);
-        Lr("CordEnd", new Vector3(0.02f, cordD - 0.04f, hd + 0.036f), FridgeDoorInset, TubSide, packWebbing, new Vector3(0f, 0f, 8f), ref q);
-        Lr("CordEnd", new Vector3(ButtonDimple, cordD - 0.035f, hd + 0.036f), FridgeDoorInset, 0.07f, packWebbing, new Vector3(0f, 0f, -6f), ref q);
-        Lq("CordLock", new Vector3(0.026f, cordD - ButtonPull, hd + 0.038f), new Vector3(0.016f, 0.022f, RugThick), packWebbing, 0f, 0f, 0f, null, ref q);
+            RodPiece(q.g, q.layer, "Drawcord", new Vector3(side * (hw + ButtonDimple), cordD, 0f), 0.0035f, 0.18f, packWebbing, new Vector3(HomeArrivalYaw, 0f, 0f));
+        RodPiece(q.g, q.layer, "CordEnd", new Vector3(0.02f, cordD - 0.04f, hd + 0.036f), FridgeDoorInset, TubSide, packWebbing, new Vector3(0f, 0f, 8f));
+        RodPiece(q.g, q.layer, "CordEnd", new Vector3(ButtonDimple, cordD - 0.035f, hd + 0.036f), FridgeDoorInset, 0.07f, packWebbing, new Vector3(0f, 0f, -6f));
+        PanelPiece(q.g, q.layer, "CordLock", new Vector3(0.026f, cordD - ButtonPull, hd + 0.038f), new Vector3(0.016f, 0.022f, RugThick), packWebbing, 0f, 0f, 0f, null);
 
         // --- The lid: a separate panel on a hinge along its back --------
         var lid = new GameObject("Lid") { layer = q.layer };
@@ -288,77 +288,77 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // line.
         lid.transform.localPosition = new Vector3(0f, 0.396f, -hd);
         lid.transform.localRotation = Quaternion.Euler(112f, 0f, 0f); // hangs down the back when opened
-        Lq("Lid", new Vector3(0f, 0.0175f, DialSpan), new Vector3(0.236f, 0.035f, 0.17f), packCanvas, 0f, 0f, 0f, lid, ref q);
+        PanelPiece(q.g, q.layer, "Lid", new Vector3(0f, 0.0175f, DialSpan), new Vector3(0.236f, 0.035f, 0.17f), packCanvas, 0f, 0f, 0f, lid);
         // The rolled fold: a welting cylinder along the lid's bottom edge
         GameObject fold2 = Round(lid, "LidEdge", new Vector3(0f, 0.0175f, 0.17f), new Vector3(0.035f, 0.118f, 0.035f), PrimitiveType.Cylinder, packCanvas, q.layer);
         fold2.transform.localRotation = Quaternion.Euler(0f, 0f, HomeArrivalYaw);
         NoShadow(fold2);
-        Lq("LidZip", new Vector3(0f, 0.036f, DialSpan), new Vector3(0.19f, 0.002f, SeamWidth), packWebbing, 0f, 0f, 0f, lid, ref q);
-        Lq("LidPull", new Vector3(TubSide, 0.037f, 0.097f), new Vector3(CordRadius, FridgeDoorInset, 0.02f), homeSteel, 0f, 0f, 0f, lid, ref q);
+        PanelPiece(q.g, q.layer, "LidZip", new Vector3(0f, 0.036f, DialSpan), new Vector3(0.19f, 0.002f, SeamWidth), packWebbing, 0f, 0f, 0f, lid);
+        PanelPiece(q.g, q.layer, "LidPull", new Vector3(TubSide, 0.037f, 0.097f), new Vector3(CordRadius, FridgeDoorInset, 0.02f), homeSteel, 0f, 0f, 0f, lid);
         // two straps at the lid's end
         foreach (float sx in new[] { -0.065f, ButtonPull })
         {
-            Lq("LidStrap", new Vector3(sx, 0.0175f, PocketDroneVolume), new Vector3(0.022f, FridgeDoorGap, 0.1f), packWebbing, 14f, 0f, 0f, lid, ref q);
-            Lq("LidBuckle", new Vector3(sx, 0.0055f, 0.27f), new Vector3(0.03f, 0.008f, 0.024f), packWebbing, 14f, 0f, 0f, lid, ref q);
+            PanelPiece(q.g, q.layer, "LidStrap", new Vector3(sx, 0.0175f, PocketDroneVolume), new Vector3(0.022f, FridgeDoorGap, 0.1f), packWebbing, 14f, 0f, 0f, lid);
+            PanelPiece(q.g, q.layer, "LidBuckle", new Vector3(sx, 0.0055f, 0.27f), new Vector3(0.03f, 0.008f, 0.024f), packWebbing, 14f, 0f, 0f, lid);
         }
         // --- Front pocket ------------------------------------------------
         float wall = hd + FridgeWall;
-        Lq("FrontPocket", new Vector3(0f, 0.1375f, hd + 0.0125f), new Vector3(0.19f, 0.205f, FridgeWall), packCanvas, 0f, 0f, 0f, null, ref q);
-        Lq("PocketFlap", new Vector3(0f, PocketDroneVolume, wall + FridgeDoorInset), new Vector3(0.194f, 0.06f, 0.008f), packCanvas, -6f, 0f, 0f, null, ref q);
-        Lq("FlapEdge", new Vector3(0f, 0.19f, wall + PipingRadius), new Vector3(0.192f, FridgeDoorGap, 0.008f), packWebbing, 0f, 0f, 0f, null, ref q);
+        PanelPiece(q.g, q.layer, "FrontPocket", new Vector3(0f, 0.1375f, hd + 0.0125f), new Vector3(0.19f, 0.205f, FridgeWall), packCanvas, 0f, 0f, 0f, null);
+        PanelPiece(q.g, q.layer, "PocketFlap", new Vector3(0f, PocketDroneVolume, wall + FridgeDoorInset), new Vector3(0.194f, 0.06f, 0.008f), packCanvas, -6f, 0f, 0f, null);
+        PanelPiece(q.g, q.layer, "FlapEdge", new Vector3(0f, 0.19f, wall + PipingRadius), new Vector3(0.192f, FridgeDoorGap, 0.008f), packWebbing, 0f, 0f, 0f, null);
         for (int r = 0; r < 3; r++) // webbing loops over the pocket
         {
             float y = ButtonPull + r * 0.045f;
             // The tacks below run t from 0 to 5 inclusive, six of them 0.0372 apart from -0.093 to
             // +0.093, the loop's two ends.
-            Lq("Webbing", new Vector3(0f, y, wall + 0.002f), new Vector3(0.186f, FlipFlopTop, FridgeDoorGap), packWebbing, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "Webbing", new Vector3(0f, y, wall + 0.002f), new Vector3(0.186f, FlipFlopTop, FridgeDoorGap), packWebbing, 0f, 0f, 0f, null);
             // bar tacks along each loop
             for (int t = 0; t <= 5; t++)
-                Lq("Tack", new Vector3(-0.093f + t * 0.186f / 5, y, wall + 0.0045f), new Vector3(FridgeDoorInset, 0.02f, 0.002f), packCanvas, 0f, 0f, 0f, null, ref q);
+                PanelPiece(q.g, q.layer, "Tack", new Vector3(-0.093f + t * 0.186f / 5, y, wall + 0.0045f), new Vector3(FridgeDoorInset, 0.02f, 0.002f), packCanvas, 0f, 0f, 0f, null);
         }
         // two buckled straps down the pocket
         foreach (float sx in new[] { -0.05f, 0.05f })
         {
-            Lq("FrontStrap", new Vector3(sx, 0.1675f, wall + CordRadius), new Vector3(0.02f, 0.225f, FridgeDoorGap), packWebbing, 0f, 0f, 0f, null, ref q);
-            Lq("FrontBuckle", new Vector3(sx, 0.165f, wall + 0.011f), new Vector3(0.03f, 0.03f, 0.008f), packWebbing, 0f, 0f, 0f, null, ref q);
-            Lq("BuckleBar", new Vector3(sx, 0.165f, wall + 0.0155f), new Vector3(0.024f, FridgeDoorGap, 0.002f), homeSteel, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "FrontStrap", new Vector3(sx, 0.1675f, wall + CordRadius), new Vector3(0.02f, 0.225f, FridgeDoorGap), packWebbing, 0f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "FrontBuckle", new Vector3(sx, 0.165f, wall + 0.011f), new Vector3(0.03f, 0.03f, 0.008f), packWebbing, 0f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "BuckleBar", new Vector3(sx, 0.165f, wall + 0.0155f), new Vector3(0.024f, FridgeDoorGap, 0.002f), homeSteel, 0f, 0f, 0f, null);
         }
         // two webbing straps across the body above the pocket
         foreach (float h in new[] { 0.285f, 0.33f })
         {
-            Lq("Webbing", new Vector3(0f, h, hd + FridgeDoorInset), new Vector3(0.17f, 0.016f, FridgeDoorGap), packWebbing, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "Webbing", new Vector3(0f, h, hd + FridgeDoorInset), new Vector3(0.17f, 0.016f, FridgeDoorGap), packWebbing, 0f, 0f, 0f, null);
         }
         // --- Side pockets, each with a strap and buckle, and a compression
         // strap above ------------------------------------------------------
         foreach (float sx in new[] { -1f, 1f })
         {
             float x = sx * (hw + 0.022f);
-            Lq("SidePocket", new Vector3(x, 0.11f, SeamWidth), new Vector3(MugOuter, 0.18f, 0.12f), packCanvas, 0f, 0f, 0f, null, ref q);
-            Lq("SideFlap", new Vector3(sx * (hw + 0.026f), 0.19f, SeamWidth), new Vector3(0.05f, 0.04f, 0.124f), packCanvas, 0f, 0f, -sx * 6f, null, ref q);
-            Lq("SideStrap", new Vector3(sx * (hw + 0.047f), 0.13f, SeamWidth), new Vector3(FridgeDoorGap, DroneVolume, FlipFlopTop), packWebbing, 0f, 0f, 0f, null, ref q);
-            Lq("SideBuckle", new Vector3(sx * (hw + 0.05f), DroneVolume, SeamWidth), new Vector3(PipingRadius, 0.026f, 0.026f), packWebbing, 0f, 0f, 0f, null, ref q);
-            Lq("Compression", new Vector3(sx * (hw + 0.002f), 0.3f, 0f), new Vector3(PipingRadius, 0.02f, 0.154f), packWebbing, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "SidePocket", new Vector3(x, 0.11f, SeamWidth), new Vector3(MugOuter, 0.18f, 0.12f), packCanvas, 0f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "SideFlap", new Vector3(sx * (hw + 0.026f), 0.19f, SeamWidth), new Vector3(0.05f, 0.04f, 0.124f), packCanvas, 0f, 0f, -sx * 6f, null);
+            PanelPiece(q.g, q.layer, "SideStrap", new Vector3(sx * (hw + 0.047f), 0.13f, SeamWidth), new Vector3(FridgeDoorGap, DroneVolume, FlipFlopTop), packWebbing, 0f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "SideBuckle", new Vector3(sx * (hw + 0.05f), DroneVolume, SeamWidth), new Vector3(PipingRadius, 0.026f, 0.026f), packWebbing, 0f, 0f, 0f, null);
+            PanelPiece(q.g, q.layer, "Compression", new Vector3(sx * (hw + 0.002f), 0.3f, 0f), new Vector3(PipingRadius, 0.02f, 0.154f), packWebbing, 0f, 0f, 0f, null);
             // hd*0.4 puts the buckle 0.03 forward of centre.
-            Lq("CompressionBuckle", new Vector3(sx * (hw + PipingRadius), 0.3f, hd * 0.4f), new Vector3(PipingRadius, 0.026f, 0.03f), packWebbing, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "CompressionBuckle", new Vector3(sx * (hw + PipingRadius), 0.3f, hd * 0.4f), new Vector3(PipingRadius, 0.026f, 0.03f), packWebbing, 0f, 0f, 0f, null);
         }
         // --- Handle: a webbing loop at the top of the back ---------------
-        Lr("Handle", new Vector3(0f, 0.39f, -hd - RugThick), PipingRadius, 0.06f, packWebbing, new Vector3(0f, 0f, HomeArrivalYaw), ref q);
+        RodPiece(q.g, q.layer, "Handle", new Vector3(0f, 0.39f, -hd - RugThick), PipingRadius, 0.06f, packWebbing, new Vector3(0f, 0f, HomeArrivalYaw));
         // --- Back: padded panel, shoulder straps and hip belt -------------
-        Lq("BackPad", new Vector3(0f, 0.22f, -hd - 0.008f), new Vector3(0.18f, 0.24f, 0.014f), packCanvas, 0f, 0f, 0f, null, ref q);
+        PanelPiece(q.g, q.layer, "BackPad", new Vector3(0f, 0.22f, -hd - 0.008f), new Vector3(0.18f, 0.24f, 0.014f), packCanvas, 0f, 0f, 0f, null);
         foreach (float side in new[] { -1f, 1f }) // padded shoulder straps
         {
             float x = side * 0.05f;
-            Lq("Shoulder", new Vector3(x, 0.248f, -hd - 0.03f), new Vector3(0.05f, 0.248f, 0.022f), packCanvas, -6f, 0f, side * 3f, null, ref q);
-            Lq("ShoulderEdge", new Vector3(x, 0.248f, -hd - 0.042f), new Vector3(0.054f, 0.248f, FridgeDoorGap), packWebbing, -6f, 0f, side * 3f, null, ref q);
-            Lq("ShoulderWebbing", new Vector3(x + side * ScreamChance, 0.08f, -hd - 0.04f), new Vector3(0.02f, 0.13f, FridgeDoorGap), packWebbing, 0f, 0f, side * 10f, null, ref q);
+            PanelPiece(q.g, q.layer, "Shoulder", new Vector3(x, 0.248f, -hd - 0.03f), new Vector3(0.05f, 0.248f, 0.022f), packCanvas, -6f, 0f, side * 3f, null);
+            PanelPiece(q.g, q.layer, "ShoulderEdge", new Vector3(x, 0.248f, -hd - 0.042f), new Vector3(0.054f, 0.248f, FridgeDoorGap), packWebbing, -6f, 0f, side * 3f, null);
+            PanelPiece(q.g, q.layer, "ShoulderWebbing", new Vector3(x + side * ScreamChance, 0.08f, -hd - 0.04f), new Vector3(0.02f, 0.13f, FridgeDoorGap), packWebbing, 0f, 0f, side * 10f, null);
             // the strap adjuster
-            Lq("Adjuster", new Vector3(x + side * 0.014f, SlotRadius, -hd - MugOuter), new Vector3(0.028f, 0.02f, 0.008f), packWebbing, 0f, 0f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "Adjuster", new Vector3(x + side * 0.014f, SlotRadius, -hd - MugOuter), new Vector3(0.028f, 0.02f, 0.008f), packWebbing, 0f, 0f, 0f, null);
             // The hip belt on this side: the padded band, then its webbing end
-            Lq("HipBelt", new Vector3(side * (hw - ScreamChance), RugThick, -hd - 0.05f), new Vector3(0.1f, 0.022f, 0.06f), packCanvas, 0f, -side * 25f, 0f, null, ref q);
-            Lq("HipBeltEdge", new Vector3(side * (hw + 0.02f), 0.013f, -hd - 0.07f), new Vector3(0.06f, 0.024f, 0.008f), packWebbing, 0f, -side * 25f, 0f, null, ref q);
+            PanelPiece(q.g, q.layer, "HipBelt", new Vector3(side * (hw - ScreamChance), RugThick, -hd - 0.05f), new Vector3(0.1f, 0.022f, 0.06f), packCanvas, 0f, -side * 25f, 0f, null);
+            PanelPiece(q.g, q.layer, "HipBeltEdge", new Vector3(side * (hw + 0.02f), 0.013f, -hd - 0.07f), new Vector3(0.06f, 0.024f, 0.008f), packWebbing, 0f, -side * 25f, 0f, null);
         }
         // The hip buckle on the right flank
-        Lq("HipBuckle", new Vector3(hw + TubSide, ScreamChance, -hd - 0.1f), new Vector3(0.036f, RugThick, 0.03f), packWebbing, 0f, 30f, 0f, null, ref q);
+        PanelPiece(q.g, q.layer, "HipBuckle", new Vector3(hw + TubSide, ScreamChance, -hd - 0.1f), new Vector3(0.036f, RugThick, 0.03f), packWebbing, 0f, 30f, 0f, null);
     }
 
     // --- The Glowstick (bedroom floor) ----------------------------------------

@@ -63,7 +63,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (beer == null)
         {
             if (fromHost) NoBeerForYou();
-            else SendTo(sender, RoomMessage.NoBeer);
+            else SendTo(sender, RoomMessage.NoBeer, 0UL);
             return;
         }
         // The count rises only after a successful spawn, so a failed spawn costs no beer.

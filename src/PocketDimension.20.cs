@@ -281,22 +281,22 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     private void Rug(GameObject g, float w, float d, Material mat, int layer)
     {
-        NoShadow(Block(g, "Rug", new Vector3(0f, PipingRadius, 0f), new Vector3(w, RugThick, d), mat, layer, adding: false));
+        NoShadow(Block(g, "Rug", new Vector3(0f, PipingRadius, 0f), new Vector3(w, RugThick, d), mat, layer, collide: false));
         // The border always takes the other rug colour. A homeRugA rug gets a homeRugB border, and
         // any other material, homeRugB included, gets homeRugA.
         NoShadow(Block(g, "Border", new Vector3(0f, FridgeDoorGap, 0f),
             new Vector3(w + TubSide, 0.008f, d + TubSide),
-            homeRugB == mat ? homeRugA : homeRugB, layer, adding: false));
+            homeRugB == mat ? homeRugA : homeRugB, layer, collide: false));
     }
 
     /// <summary>A two-seat sofa: base, back, plump cushions, arms, shallow feet.</summary>
     private void Sofa(GameObject g, float width, int layer)
     {
-        Block(g, "Base", new Vector3(0f, PocketDroneVolume, 0f), new Vector3(width, 0.36f, 0.85f), homeSofa, layer, adding: true);
-        Block(g, "Back", new Vector3(0f, 0.62f, -0.34f), new Vector3(width, 0.5f, 0.18f), homeSofa, layer, adding: true);
+        Block(g, "Base", new Vector3(0f, PocketDroneVolume, 0f), new Vector3(width, 0.36f, 0.85f), homeSofa, layer, collide: true);
+        Block(g, "Back", new Vector3(0f, 0.62f, -0.34f), new Vector3(width, 0.5f, 0.18f), homeSofa, layer, collide: true);
         foreach (float s in new[] { -1f, 1f })
         {
-            Block(g, "Arm", new Vector3(s * (width / 2f - CushionThick), 0.52f, 0f), new Vector3(0.18f, 0.30f, 0.85f), homeSofa, layer, adding: true);
+            Block(g, "Arm", new Vector3(s * (width / 2f - CushionThick), 0.52f, 0f), new Vector3(0.18f, 0.30f, 0.85f), homeSofa, layer, collide: true);
         }
         // Seat cushions (one per seat) and back cushions, each slightly puffed.
         int seats = width > 1.2f ? 2 : 1;
@@ -309,9 +309,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
             float x = -inner / 2f + gap * (i + 0.5f);
             // Each cushion is 0.02 narrower than its slot and each back cushion 0.04 narrower,
             // which leaves a visible seam between neighbours.
-            Block(g, "Cushion", new Vector3(x, FridgeDepth, 0.06f), new Vector3(gap - 0.02f, 0.12f, 0.64f), homeSofa, layer, adding: false);
+            Block(g, "Cushion", new Vector3(x, FridgeDepth, 0.06f), new Vector3(gap - 0.02f, 0.12f, 0.64f), homeSofa, layer, collide: false);
             // The back cushions are tipped 8° about X so they lean back into the sofa's back.
-            Block(g, "BackCushion", new Vector3(x, 0.68f, -0.20f), new Vector3(gap - 0.04f, ShrinkSeconds, 0.12f), homeSofa, layer, adding: false)
+            Block(g, "BackCushion", new Vector3(x, 0.68f, -0.20f), new Vector3(gap - 0.04f, ShrinkSeconds, 0.12f), homeSofa, layer, collide: false)
                 .transform.localRotation = Quaternion.Euler(-8f, 0f, 0f);
         }
         // Four shallow oak feet.
@@ -320,7 +320,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             foreach (float sz in new[] { -0.36f, 0.36f })
             {
                 NoShadow(Block(g, "Foot", new Vector3(sx * (width / 2f - 0.06f), 0.02f, sz),
-                    new Vector3(0.05f, 0.04f, 0.05f), homeOak, layer, adding: false));
+                    new Vector3(0.05f, 0.04f, 0.05f), homeOak, layer, collide: false));
             }
         }
     }
@@ -328,17 +328,17 @@ internal sealed partial class PocketDimension : MonoBehaviour
     /// <summary>The little coffee table with a lower shelf and a book to put on it.</summary>
     private void CoffeeTable(GameObject g, int layer)
     {
-        Block(g, "Top", new Vector3(0f, SmallChairWidth, 0f), new Vector3(1.1f, 0.04f, 0.6f), homeOak, layer, adding: true);
-        Block(g, "Shelf", new Vector3(0f, 0.12f, 0f), new Vector3(1.0f, 0.02f, 0.5f), homeOak, layer, adding: false);
+        Block(g, "Top", new Vector3(0f, SmallChairWidth, 0f), new Vector3(1.1f, 0.04f, 0.6f), homeOak, layer, collide: true);
+        Block(g, "Shelf", new Vector3(0f, 0.12f, 0f), new Vector3(1.0f, 0.02f, 0.5f), homeOak, layer, collide: false);
         foreach (float sx in new[] { -0.5f, 0.5f })
         {
             foreach (float sz in new[] { -0.25f, 0.25f })
             {
-                Block(g, "Leg", new Vector3(sx, 0.2f, sz), new Vector3(0.04f, 0.4f, 0.04f), homeOak, layer, adding: false);
+                Block(g, "Leg", new Vector3(sx, 0.2f, sz), new Vector3(0.04f, 0.4f, 0.04f), homeOak, layer, collide: false);
             }
         }
         // A book lying flat, and a mug beside it.
-        Block(g, "Book", new Vector3(-0.25f, 0.455f, 0.05f), new Vector3(PocketDroneVolume, 0.03f, 0.3f), homeToyB, layer, adding: false)
+        Block(g, "Book", new Vector3(-0.25f, 0.455f, 0.05f), new Vector3(PocketDroneVolume, 0.03f, 0.3f), homeToyB, layer, collide: false)
             .transform.localRotation = Quaternion.Euler(0f, 12f, 0f);
         Round(g, "Mug", new Vector3(0.3f, 0.485f, -0.1f), new Vector3(TubSide, 0.045f, TubSide), PrimitiveType.Cylinder, homePorcelain, layer);
     }
@@ -347,18 +347,18 @@ internal sealed partial class PocketDimension : MonoBehaviour
     /// itself, switched off. The screen faces +Z.</summary>
     private void TvStand(GameObject g, int layer)
     {
-        Block(g, "Stand", new Vector3(0f, 0.25f, 0f), new Vector3(1.5f, 0.50f, SmallChairWidth), homeOak, layer, adding: true);
+        Block(g, "Stand", new Vector3(0f, 0.25f, 0f), new Vector3(1.5f, 0.50f, SmallChairWidth), homeOak, layer, collide: true);
         foreach (float sx in new[] { -0.375f, 0.375f }) // two doors
         {
-            NoShadow(Block(g, "Door", new Vector3(sx, 0.25f, 0.212f), new Vector3(0.7f, SmallChairWidth, PipingRadius), homeTrim, layer, adding: false));
+            NoShadow(Block(g, "Door", new Vector3(sx, 0.25f, 0.212f), new Vector3(0.7f, SmallChairWidth, PipingRadius), homeTrim, layer, collide: false));
         }
         // The set stands on a foot and neck on top of the stand.
-        Block(g, "TvFoot", new Vector3(0f, 0.52f, 0f), new Vector3(0.36f, 0.04f, PocketDroneVolume), homeBlack, layer, adding: false);
-        Block(g, "TvNeck", new Vector3(0f, 0.60f, -0.02f), new Vector3(0.06f, 0.14f, 0.04f), homeBlack, layer, adding: false);
-        Block(g, "Tv", new Vector3(0f, 0.98f, 0f), new Vector3(1.24f, PocketDronePitch, 0.06f), homeBlack, layer, adding: true);
+        Block(g, "TvFoot", new Vector3(0f, 0.52f, 0f), new Vector3(0.36f, 0.04f, PocketDroneVolume), homeBlack, layer, collide: false);
+        Block(g, "TvNeck", new Vector3(0f, 0.60f, -0.02f), new Vector3(0.06f, 0.14f, 0.04f), homeBlack, layer, collide: false);
+        Block(g, "Tv", new Vector3(0f, 0.98f, 0f), new Vector3(1.24f, PocketDronePitch, 0.06f), homeBlack, layer, collide: true);
         // The set is 0.06 deep, so its front face is at 0.03. The screen sits at 0.031, just in
         // front of it, so the two faces don't fight for depth.
-        NoShadow(Block(g, "Screen", new Vector3(0f, 0.98f, 0.031f), new Vector3(1.18f, ChairSeatDepth, 0.002f), homeScreen, layer, adding: false));
+        NoShadow(Block(g, "Screen", new Vector3(0f, 0.98f, 0.031f), new Vector3(1.18f, ChairSeatDepth, 0.002f), homeScreen, layer, collide: false));
     }
 
     /// <summary>A side table by the couch: oak legs and body, a drawer front with a brass knob,
@@ -370,19 +370,19 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             foreach (float sz in new[] { -1f, 1f })
             {
-                // Only the front pair of legs (sz > 0) passes adding: true.
-                Block(g, "Leg", new Vector3(sx * 0.19999999f, 0.14f, sz * 0.175f), new Vector3(0.04f, 0.28f, 0.04f), homeOak, layer, adding: sz > 0f);
+                // Only the front pair of legs (sz > 0) passes collide: true.
+                Block(g, "Leg", new Vector3(sx * 0.19999999f, 0.14f, sz * 0.175f), new Vector3(0.04f, 0.28f, 0.04f), homeOak, layer, collide: sz > 0f);
             }
         }
-        Block(g, "Body", new Vector3(0f, 0.405f, 0f), new Vector3(0.45f, 0.25f, 0.40f), homeOak, layer, adding: true);
-        Block(g, "Top", new Vector3(0f, 0.5375f, SeamWidth), new Vector3(0.48f, FridgeWall, 0.43f), homeOak, layer, adding: true);
-        NoShadow(Block(g, "TopEdge", new Vector3(0f, 0.524f, PocketDroneVolume), new Vector3(0.48f, PipingRadius, PipingRadius), homeOakDark, layer, adding: false));
-        NoShadow(Block(g, "Gap", new Vector3(0f, 0.405f, 0.2005f), new Vector3(0.41f, 0.2f, 0.002f), homeBlack, layer, adding: false));
+        Block(g, "Body", new Vector3(0f, 0.405f, 0f), new Vector3(0.45f, 0.25f, 0.40f), homeOak, layer, collide: true);
+        Block(g, "Top", new Vector3(0f, 0.5375f, SeamWidth), new Vector3(0.48f, FridgeWall, 0.43f), homeOak, layer, collide: true);
+        NoShadow(Block(g, "TopEdge", new Vector3(0f, 0.524f, PocketDroneVolume), new Vector3(0.48f, PipingRadius, PipingRadius), homeOakDark, layer, collide: false));
+        NoShadow(Block(g, "Gap", new Vector3(0f, 0.405f, 0.2005f), new Vector3(0.41f, 0.2f, 0.002f), homeBlack, layer, collide: false));
         PanelFront(g, new Vector3(0f, 0.405f, 0.20f), 0.39999998f, 0.19f, panels: 1, topPanel: null, layer);
         BrassKnob(g, new Vector3(0f, 0.405f, 0.218f), layer);
-        Block(g, "Shelf", new Vector3(0f, TubSide, 0f), new Vector3(0.39999998f, 0.02f, 0.35f), homeOak, layer, adding: false);
-        NoShadow(Block(g, "Book", new Vector3(0.03f, 0.105f, ScreamChance), new Vector3(0.2f, 0.03f, 0.27f), homeToyB, layer, adding: false));
-        NoShadow(Block(g, "BookPages", new Vector3(0.03f, 0.105f, 0.0105f), new Vector3(0.19f, 0.024f, 0.262f), homeSheet, layer, adding: false));
+        Block(g, "Shelf", new Vector3(0f, TubSide, 0f), new Vector3(0.39999998f, 0.02f, 0.35f), homeOak, layer, collide: false);
+        NoShadow(Block(g, "Book", new Vector3(0.03f, 0.105f, ScreamChance), new Vector3(0.2f, 0.03f, 0.27f), homeToyB, layer, collide: false));
+        NoShadow(Block(g, "BookPages", new Vector3(0.03f, 0.105f, 0.0105f), new Vector3(0.19f, 0.024f, 0.262f), homeSheet, layer, collide: false));
         if (!lamp)
         {
             return;
@@ -397,7 +397,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // sits inside it.
         GameObject shade = Round(g, "LampShade", new Vector3(0f, 0.86f, 0f), new Vector3(0.28f, 0.5f * 0.2f, 0.28f), PrimitiveType.Cylinder, homeShade, layer);
         NoShadow(shade);
-        Light light = HomeLight(g, wickAt, 160f, 4f, layer, shadows: true);
+        Light light = HomeLight(g, wickAt, 160f, 4f, layer, lamp: true);
         // Registers the light with the shade's renderer and its off material so the lamp can be
         // switched with the others. Without a homeBuilding the light is still made but never
         // registered.
@@ -410,7 +410,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void PanelFront(GameObject g, Vector3 c, float w, float h, int panels, Material topPanel, int layer)
     {
         // A back plate behind the bead frame, so the front has depth.
-        NoShadow(Block(g, "Front", c + new Vector3(0f, 0f, 0.009f), new Vector3(w, h, FlipFlopTop), homeOak, layer, adding: false));
+        NoShadow(Block(g, "Front", c + new Vector3(0f, 0f, 0.009f), new Vector3(w, h, FlipFlopTop), homeOak, layer, collide: false));
         float inner = w - 0.07f;
         // Each panel is framed by 0.035 rails above, below and between. For example h = 0.19 with
         // one panel gives a slot of 0.19 − 0.07 = 0.12.
@@ -430,9 +430,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
             foreach (float s in new[] { -1f, 1f })
             {
                 NoShadow(Block(g, "Bead", at + new Vector3(0f, s * (slot / 2f + PipingRadius), FridgeDoorInset),
-                    new Vector3(inner + 0.024f, RugThick, PipingRadius), homeOakDark, layer, adding: false));
+                    new Vector3(inner + 0.024f, RugThick, PipingRadius), homeOakDark, layer, collide: false));
                 NoShadow(Block(g, "Bead", at + new Vector3(s * (inner / 2f + PipingRadius), 0f, FridgeDoorInset),
-                    new Vector3(RugThick, slot, PipingRadius), homeOakDark, layer, adding: false));
+                    new Vector3(RugThick, slot, PipingRadius), homeOakDark, layer, collide: false));
             }
 
             // Only the last panel becomes the mirror, and only when topPanel is given.
@@ -441,7 +441,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // frame shows round them.
             NoShadow(Block(g, last ? "Mirror" : "Panel", at + new Vector3(0f, 0f, 0.002f),
                 last ? new Vector3(inner, slot, FridgeDoorGap) : new Vector3(inner - 0.03f, slot - 0.03f, FridgeDoorGap),
-                last ? topPanel : homeOak, layer, adding: false));
+                last ? topPanel : homeOak, layer, collide: false));
         }
     }
 
@@ -475,8 +475,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
     /// <summary>A keyhole escutcheon: a brass plate with a dark slot and a round top.</summary>
     private void Keyhole(GameObject g, Vector3 at, int layer)
     {
-        NoShadow(Block(g, "Escutcheon", at + new Vector3(0f, 0f, 0.001f), new Vector3(0.024f, 0.04f, 0.002f), homeBrass, layer, adding: false));
-        NoShadow(Block(g, "Keyhole", at + new Vector3(0f, -0.004f, WebThread), new Vector3(SeamWidth, 0.016f, 0.001f), homeBlack, layer, adding: false));
+        NoShadow(Block(g, "Escutcheon", at + new Vector3(0f, 0f, 0.001f), new Vector3(0.024f, 0.04f, 0.002f), homeBrass, layer, collide: false));
+        NoShadow(Block(g, "Keyhole", at + new Vector3(0f, -0.004f, WebThread), new Vector3(SeamWidth, 0.016f, 0.001f), homeBlack, layer, collide: false));
         NoShadow(Round(g, "KeyholeTop", at + new Vector3(0f, PipingRadius, WebThread), new Vector3(0.009f, 0.009f, 0.001f), PrimitiveType.Sphere, homeBlack, layer));
     }
 
@@ -506,9 +506,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         foreach (float side in new[] { -1f, 1f })
         {
-            Block(g, "Side", new Vector3(side * (width / 2f - ScreamChance), tall / 2f, 0f), new Vector3(0.02f, tall, 0.32f), homeOak, layer, adding: true);
+            Block(g, "Side", new Vector3(side * (width / 2f - ScreamChance), tall / 2f, 0f), new Vector3(0.02f, tall, 0.32f), homeOak, layer, collide: true);
         }
-        Block(g, "Back", new Vector3(0f, tall / 2f, -0.155f), new Vector3(width, tall, ScreamChance), homeOak, layer, adding: false);
+        Block(g, "Back", new Vector3(0f, tall / 2f, -0.155f), new Vector3(width, tall, ScreamChance), homeOak, layer, collide: false);
         // At least two rows, so even a short case has a middle shelf.
         int shelves = Mathf.Max(2, Mathf.RoundToInt(tall / ShrinkSeconds));
         float rowTall = tall / shelves;
@@ -520,7 +520,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             float y = s * rowTall;
             // The clamp pulls the bottom and top boards inside the case instead of centring them
             // on its edges.
-            Block(g, "Shelf", new Vector3(0f, Mathf.Clamp(y, ScreamChance, tall - ScreamChance), 0f), new Vector3(width - 0.02f, 0.02f, 0.32f), homeOak, layer, adding: false);
+            Block(g, "Shelf", new Vector3(0f, Mathf.Clamp(y, ScreamChance, tall - ScreamChance), 0f), new Vector3(width - 0.02f, 0.02f, 0.32f), homeOak, layer, collide: false);
             if (s == shelves)
             {
                 break;
@@ -541,7 +541,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     continue;
                 }
                 NoShadow(Block(g, "Book", new Vector3(x + thick / 2f, y + ScreamChance + tall2 / 2f, 0.02f),
-                    new Vector3(thick, tall2, PocketDroneVolume), bookColours[rng.Next(bookColours.Length)], layer, adding: false));
+                    new Vector3(thick, tall2, PocketDroneVolume), bookColours[rng.Next(bookColours.Length)], layer, collide: false));
                 x += thick + FridgeDoorInset;
             }
         }
@@ -552,7 +552,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void Picture(GameObject root, Vector3 at, float yaw, float w, float h, int layer, bool landscape)
     {
         GameObject pic = Group(root, "Picture", at, yaw, layer);
-        NoShadow(Block(pic, "Frame", new Vector3(0f, 0f, RugThick), new Vector3(w + 0.07f, h + 0.07f, 0.024f), landscape ? homeOak : homeBlack, layer, adding: false));
+        NoShadow(Block(pic, "Frame", new Vector3(0f, 0f, RugThick), new Vector3(w + 0.07f, h + 0.07f, 0.024f), landscape ? homeOak : homeBlack, layer, collide: false));
         GameObject canvas = GameObject.CreatePrimitive(PrimitiveType.Quad);
         UnityEngine.Object.Destroy(canvas.GetComponent<Collider>());
         canvas.name = "Canvas";

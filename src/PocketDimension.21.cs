@@ -45,7 +45,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // Under the sink the cabinet is lower, with a front panel above it.
         Block(g, "BaseFront", new Vector3(Z, (counterH + baseH) / 2f, 0.6f), new Vector3(0.54f, baseH - counterH, 0.02f), homeCabinet, layer);
         // The kick plate along the foot of the cupboards.
-        NoShadow(Block(g, "Kick", new Vector3(0f, 0.05f, 0.59f), new Vector3(length, 0.1f, ScreamChance), homeBlack, layer, shadows: false));
+        NoShadow(Block(g, "Kick", new Vector3(0f, 0.05f, 0.59f), new Vector3(length, 0.1f, ScreamChance), homeBlack, layer, collide: false));
         float topY = 0.88f;
         float zBackEdge = 0f, zFrontEdge = 0.64f;
         // The worktop: two slabs either side of the sink and two strips behind and in front of it.
@@ -62,8 +62,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
             float x = x0 + step * (i + 0.5f);
             // The door is 2 cm narrower than its step, leaving a gap between doors. It stands 5 mm
             // proud of the cabinet front at 0.61.
-            NoShadow(Block(g, "Door", new Vector3(x, 0.5f, 0.615f), new Vector3(step - 0.02f, ChairSeatDepth, ScreamChance), homeCabinet, layer, shadows: false));
-            NoShadow(Block(g, "Handle", new Vector3(x + step / 2f - 0.07f, PocketDronePitch, 0.63f), new Vector3(0.015f, 0.12f, 0.015f), metal, layer, shadows: false));
+            NoShadow(Block(g, "Door", new Vector3(x, 0.5f, 0.615f), new Vector3(step - 0.02f, ChairSeatDepth, ScreamChance), homeCabinet, layer, collide: false));
+            NoShadow(Block(g, "Handle", new Vector3(x + step / 2f - 0.07f, PocketDronePitch, 0.63f), new Vector3(0.015f, 0.12f, 0.015f), metal, layer, collide: false));
         }
 
         // The sink: a stainless basin with a tap behind it.
@@ -74,7 +74,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         float hobX = 2.4f;
         // hobX is fixed at 2.4 and does not follow length. The 0.6-wide hob sits over the worktop
         // only while x1 reaches 2.7, a run of at least 5.4.
-        NoShadow(Block(g, "Hob", new Vector3(hobX, 0.903f, faceZ), new Vector3(0.6f, 0.006f, 0.55f), homeBlack, layer, shadows: false));
+        NoShadow(Block(g, "Hob", new Vector3(hobX, 0.903f, faceZ), new Vector3(0.6f, 0.006f, 0.55f), homeBlack, layer, collide: false));
         foreach (float dx in new[] { -0.14f, 0.14f })
         foreach (float dz in new[] { -0.13f, 0.13f })
         {
@@ -82,7 +82,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         // The oven below it, with its knobs.
-        NoShadow(Block(g, "Oven", new Vector3(hobX, 0.48f, 0.617f), new Vector3(CalendarTall, 0.6f, RugThick), homeBlack, layer, shadows: false));
+        NoShadow(Block(g, "Oven", new Vector3(hobX, 0.48f, 0.617f), new Vector3(CalendarTall, 0.6f, RugThick), homeBlack, layer, collide: false));
         for (int k = 0; k < 4; k++)
         {
             // The offsets -0.21, -0.07, 0.07 and 0.21 centre the four knobs on hobX.
@@ -101,8 +101,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
             for (int i = 0; i < n; i++)
             {
                 float x = a + (b - a) * (i + 0.5f) / n;
-                NoShadow(Block(g, "Door", new Vector3(x, 1.8f, 0.352f), new Vector3((b - a) / n - 0.02f, ChairSeatDepth, 0.006f), homeCabinet, layer, shadows: false));
-                NoShadow(Block(g, "Handle", new Vector3(x - (b - a) / n / 2f + 0.06f, 1.55f, 0.36f), new Vector3(0.015f, 0.1f, 0.015f), metal, layer, shadows: false));
+                NoShadow(Block(g, "Door", new Vector3(x, 1.8f, 0.352f), new Vector3((b - a) / n - 0.02f, ChairSeatDepth, 0.006f), homeCabinet, layer, collide: false));
+                NoShadow(Block(g, "Handle", new Vector3(x - (b - a) / n / 2f + 0.06f, 1.55f, 0.36f), new Vector3(0.015f, 0.1f, 0.015f), metal, layer, collide: false));
             }
         }
 
@@ -112,7 +112,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         FruitBowl(Group(g, "FruitBowl", new Vector3(-2.2f, 0.9f, 0.3f), 15f, layer), layer);
 
         // A tea towel hanging on the oven front.
-        NoShadow(Block(g, "TeaTowel", new Vector3(hobX, 0.72f, 0.632f), new Vector3(0.22f, 0.3f, 0.006f), homeTowel, layer, shadows: false));
+        NoShadow(Block(g, "TeaTowel", new Vector3(hobX, 0.72f, 0.632f), new Vector3(0.22f, 0.3f, 0.006f), homeTowel, layer, collide: false));
     }
 
     private void HomeFridge(GameObject g, int layer)
@@ -120,10 +120,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // The body, on the floor.
         Block(g, "Body", new Vector3(0f, 0.9f, 0f), new Vector3(0.75f, 1.8f, 0.68f), homePorcelain, layer);
         // Its two doors: a seam across the middle, a freezer up top and the fridge under it.
-        NoShadow(Block(g, "Line", new Vector3(0f, 1.18f, 0.342f), new Vector3(0.74f, 0.008f, FridgeDoorGap), homeCounter, layer, shadows: false));
+        NoShadow(Block(g, "Line", new Vector3(0f, 1.18f, 0.342f), new Vector3(0.74f, 0.008f, FridgeDoorGap), homeCounter, layer, collide: false));
         foreach (float handleY in new[] { 0.75f, 1.45f })
         {
-            NoShadow(Block(g, "Handle", new Vector3(-0.3f, handleY, 0.36f), new Vector3(FridgeWall, 0.32f, FridgeWall), metal, layer, shadows: false));
+            NoShadow(Block(g, "Handle", new Vector3(-0.3f, handleY, 0.36f), new Vector3(FridgeWall, 0.32f, FridgeWall), metal, layer, collide: false));
         }
         // A note held on by a magnet.
         GameObject note = Group(g, "Note", new Vector3(0.1f, 1.5f, 0.343f), 180f, layer);
@@ -131,8 +131,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // turned 180 degrees, the children's negative local z points away from the fridge, so the
         // magnet and the words sit in front of the paper.
         note.transform.localRotation = Quaternion.Euler(0f, 180f, -5f);
-        NoShadow(Block(note, "Paper", Vector3.zero, new Vector3(0.13f, 0.13f, 0.002f), homeNotePaper, layer, shadows: false));
-        NoShadow(Block(note, "Curl", new Vector3(0f, -0.058f, -0.002f), new Vector3(0.13f, 0.014f, 0.002f), homeNotePaper, layer, shadows: false));
+        NoShadow(Block(note, "Paper", Vector3.zero, new Vector3(0.13f, 0.13f, 0.002f), homeNotePaper, layer, collide: false));
+        NoShadow(Block(note, "Curl", new Vector3(0f, -0.058f, -0.002f), new Vector3(0.13f, 0.014f, 0.002f), homeNotePaper, layer, collide: false));
         NoShadow(Round(note, "Magnet", new Vector3(0.035f, 0.05f, -0.006f), new Vector3(0.028f, 0.028f, ScreamChance), PrimitiveType.Sphere, homeMagnet, layer));
         // The font is null when there is no local player or cursor tip.
         TMP_FontAsset hotFont = WheelController.LocalPlayer != null && WheelController.LocalPlayer.cursorTip != null ? WheelController.LocalPlayer.cursorTip.font : null;
@@ -151,7 +151,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         foreach (float lx in new[] { -0.72f, 0.72f })
         foreach (float lz in new[] { -0.38f, 0.38f })
         {
-            Block(g, "Leg", new Vector3(lx, 0.36f, lz), new Vector3(0.05f, 0.72f, 0.05f), homeOak, layer, shadows: false);
+            Block(g, "Leg", new Vector3(lx, 0.36f, lz), new Vector3(0.05f, 0.72f, 0.05f), homeOak, layer, collide: false);
         }
         // And the chairs around it, two on each long side, facing the table.
         foreach (float cz in new[] { -0.4f, 0.4f })
@@ -179,16 +179,16 @@ internal sealed partial class PocketDimension : MonoBehaviour
         float lipY = top.y + 0.003f;
         // Each lip is 3 cm wide and overlaps the wall by 5 mm. The side lips are 6 cm longer than
         // d to cover the corners.
-        NoShadow(Block(g, "SinkLip", new Vector3(top.x - w / 2f - 0.015f + 0.005f, lipY, top.z), new Vector3(0.03f, 0.006f, d + 0.06f), steel, layer, shadows: false));
-        NoShadow(Block(g, "SinkLip", new Vector3(top.x + w / 2f + 0.015f - 0.005f, lipY, top.z), new Vector3(0.03f, 0.006f, d + 0.06f), steel, layer, shadows: false));
-        NoShadow(Block(g, "SinkLip", new Vector3(top.x, lipY, top.z - d / 2f - 0.015f + 0.005f), new Vector3(w, 0.006f, 0.03f), steel, layer, shadows: false));
-        NoShadow(Block(g, "SinkLip", new Vector3(top.x, lipY, top.z + d / 2f + 0.015f - 0.005f), new Vector3(w, 0.006f, 0.03f), steel, layer, shadows: false));
+        NoShadow(Block(g, "SinkLip", new Vector3(top.x - w / 2f - 0.015f + 0.005f, lipY, top.z), new Vector3(0.03f, 0.006f, d + 0.06f), steel, layer, collide: false));
+        NoShadow(Block(g, "SinkLip", new Vector3(top.x + w / 2f + 0.015f - 0.005f, lipY, top.z), new Vector3(0.03f, 0.006f, d + 0.06f), steel, layer, collide: false));
+        NoShadow(Block(g, "SinkLip", new Vector3(top.x, lipY, top.z - d / 2f - 0.015f + 0.005f), new Vector3(w, 0.006f, 0.03f), steel, layer, collide: false));
+        NoShadow(Block(g, "SinkLip", new Vector3(top.x, lipY, top.z + d / 2f + 0.015f - 0.005f), new Vector3(w, 0.006f, 0.03f), steel, layer, collide: false));
         // The drain: a cross in the bowl's floor, and the plug on its chain.
         Vector3 drain = new Vector3(top.x, bottom + 0.012f + 0.001f, top.z - 0.03f);
         NoShadow(Round(g, "Drain", drain, new Vector3(0.075f, 0.002f, 0.075f), PrimitiveType.Cylinder, steel, layer));
         NoShadow(Round(g, "DrainHole", drain + Vector3.up * 0.0015f, new Vector3(0.05f, 0.002f, 0.05f), PrimitiveType.Cylinder, homeBlack, layer));
-        NoShadow(Block(g, "DrainBar", drain + Vector3.up * 0.003f, new Vector3(0.05f, 0.002f, 0.006f), steel, layer, shadows: false));
-        NoShadow(Block(g, "DrainBar", drain + Vector3.up * 0.003f, new Vector3(0.006f, 0.002f, 0.05f), steel, layer, shadows: false));
+        NoShadow(Block(g, "DrainBar", drain + Vector3.up * 0.003f, new Vector3(0.05f, 0.002f, 0.006f), steel, layer, collide: false));
+        NoShadow(Block(g, "DrainBar", drain + Vector3.up * 0.003f, new Vector3(0.006f, 0.002f, 0.05f), steel, layer, collide: false));
         Vector3 plugAt = new Vector3(top.x + w / 2f - 0.06f, bottom + 0.012f + 0.006f, top.z + d / 2f - 0.07f);
         NoShadow(Round(g, "Plug", plugAt, new Vector3(0.045f, 0.006f, 0.045f), PrimitiveType.Cylinder, homeBlack, layer));
         for (int i = 0; i < 7; i++)
@@ -259,10 +259,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
         R("KettleLidRim", new Vector3(0f, topY + 0.001f, 0f), new Vector3(0.132f, 0.002f, 0.132f), PrimitiveType.Cylinder, homeSteel);
         R("KettleKnob", new Vector3(0f, topY + 0.017f, 0.01f), new Vector3(0.035f, ScreamChance, 0.022f), PrimitiveType.Sphere, homeBlack);
         // A little window in the side, with the water behind it.
-        NoShadow(Block(g, "KettleWindow", new Vector3(0.078f, 0.1f, 0f), new Vector3(0.006f, 0.13f, 0.022f), homeKettleWater, layer, shadows: false));
+        NoShadow(Block(g, "KettleWindow", new Vector3(0.078f, 0.1f, 0f), new Vector3(0.006f, 0.13f, 0.022f), homeKettleWater, layer, collide: false));
         for (int i = 0; i < 4; i++)
         {
-            NoShadow(Block(g, "KettleMark", new Vector3(0.0815f, 0.055f + i * 0.03f, 0.009f), new Vector3(0.002f, 0.003f, 0.01f), homeBlack, layer, shadows: false));
+            NoShadow(Block(g, "KettleMark", new Vector3(0.0815f, 0.055f + i * 0.03f, 0.009f), new Vector3(0.002f, 0.003f, 0.01f), homeBlack, layer, collide: false));
         }
         // The spout, forward and up, with its own mouth.
         R("KettleSpout", new Vector3(0f, 0.17f, 0.075f), new Vector3(0.04f, 0.03f, 0.03f), PrimitiveType.Cylinder, m)

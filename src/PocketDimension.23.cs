@@ -453,10 +453,10 @@ sealed partial class PocketDimension : MonoBehaviour
         // A missing or dead player is given a point far below everything, so no space counts as
         // the one they're standing in.
         Vector3 standAt = me != null && !me.isPlayerDead ? me.transform.position : new Vector3(0f, -10000f, 0f);
-        mm(linings, liningLastUsed, LiningAt(standAt), l => l.Root);
-        mm(pockets, pocketLastUsed, PocketAt(standAt), p => p.Root);
-        mm(poolSpaces, poolsLastUsed, PoolsAt(standAt), p => p.Root);
-        mm(homes, homeLastUsed, HomeAt(standAt), h => h.Root);
+        DropOthers(linings, liningLastUsed, LiningAt(standAt), l => l.Root);
+        DropOthers(pockets, pocketLastUsed, PocketAt(standAt), p => p.Root);
+        DropOthers(poolSpaces, poolsLastUsed, PoolsAt(standAt), p => p.Root);
+        DropOthers(homes, homeLastUsed, HomeAt(standAt), h => h.Root);
     }
 
     /// <summary>Where the lining for a given pantry cell lies, well away from everything else.</summary>

@@ -449,7 +449,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		// the top.
 		foreach (float x in new[] { -0.63f, 0.63f })
 			foreach (float z in new[] { -0.33f, 0.33f })
-				Block(g, "Leg", new Vector3(x, 0.36f + 0.0025f, z), new Vector3(0.06f, 0.725f, 0.06f), wood, layer, solid: false);
+				Block(g, "Leg", new Vector3(x, 0.36f + 0.0025f, z), new Vector3(0.06f, 0.725f, 0.06f), wood, layer, collide: false);
 	}
 
 	/// <summary>
@@ -461,8 +461,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		Block(g, "Seat", new Vector3(0f, 0.45f, 0f), new Vector3(0.45f, 0.045f, 0.45f), mat, layer, solid);
 		foreach (float x in new[] { -0.20f, 0.20f })
 			foreach (float z in new[] { -0.20f, 0.20f })
-				Block(g, "Leg", new Vector3(x, 0.225f - 0.010f, z), new Vector3(0.035f, 0.43f, 0.035f), mat, layer, solid: false);
-		Block(g, "Back", new Vector3(0f, 0.74f, -0.205f), new Vector3(0.45f, 0.50f, 0.04f), mat, layer, solid: false);
+				Block(g, "Leg", new Vector3(x, 0.225f - 0.010f, z), new Vector3(0.035f, 0.43f, 0.035f), mat, layer, collide: false);
+		Block(g, "Back", new Vector3(0f, 0.74f, -0.205f), new Vector3(0.45f, 0.50f, 0.04f), mat, layer, collide: false);
 	}
 
 	/// <summary>
@@ -473,10 +473,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		Block(g, "Base", new Vector3(0f, 0.25f, 0f), new Vector3(1.9f, TubWaterY, 0.85f), cushion, layer);
 		Block(g, "Back", new Vector3(0f, TubFadeAt, -0.33f), new Vector3(1.9f, 0.50f, 0.2f), cushion, layer);
 		foreach (float x in new[] { -0.86f, 0.86f })
-			Block(g, "Arm", new Vector3(x, 0.55f, 0.04f), new Vector3(0.18f, 0.28f, 0.78f), cushion, layer, solid: false);
+			Block(g, "Arm", new Vector3(x, 0.55f, 0.04f), new Vector3(0.18f, 0.28f, 0.78f), cushion, layer, collide: false);
 		foreach (float x in new[] { -0.85f, 0.85f })
 			foreach (float z in new[] { -0.35f, 0.35f })
-				NoShadow(Block(g, "Foot", new Vector3(x, 0.04f, z), new Vector3(0.07f, TubSide, 0.07f), redPlastic, layer, solid: false));
+				NoShadow(Block(g, "Foot", new Vector3(x, 0.04f, z), new Vector3(0.07f, TubSide, 0.07f), redPlastic, layer, collide: false));
 	}
 
 	/// <summary>
@@ -487,7 +487,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		foreach (float x in new[] { -0.52f, 0.52f })
 			Block(g, "Side", new Vector3(x, 0.95f, 0), new Vector3(0.04f, 1.9f, SmallChairWidth), metal, layer);
 		foreach (float y in new[] { TubSide, 0.6f, 1.12f, StandTop })
-			Block(g, "Shelf", new Vector3(0, y, 0), new Vector3(1.04f, 0.03f, 0.4f), wood, layer, solid: false);
+			Block(g, "Shelf", new Vector3(0, y, 0), new Vector3(1.04f, 0.03f, 0.4f), wood, layer, collide: false);
 	}
 
 	/// <summary>
@@ -495,8 +495,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 	/// </summary>
 	private void FloorLamp(GameObject g, int layer)
 	{
-		NoShadow(Block(g, "Base", new Vector3(0, 0.015f, 0), new Vector3(0.3f, 0.03f, 0.3f), redPlastic, layer, solid: false));
-		NoShadow(Block(g, "Pole", new Vector3(0, 0.78f, 0), new Vector3(0.03f, 1.5f, 0.03f), metal, layer, solid: false));
+		NoShadow(Block(g, "Base", new Vector3(0, 0.015f, 0), new Vector3(0.3f, 0.03f, 0.3f), redPlastic, layer, collide: false));
+		NoShadow(Block(g, "Pole", new Vector3(0, 0.78f, 0), new Vector3(0.03f, 1.5f, 0.03f), metal, layer, collide: false));
 		Round(g, "Shade", new Vector3(0, 1.55f, 0), new Vector3(SmallChairWidth, 0.13f, SmallChairWidth), PrimitiveType.Cylinder, redPlastic, layer);
 	}
 
@@ -539,9 +539,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
 	private void Bed(GameObject g, int layer)
 	{
 		Block(g, "Frame", new Vector3(0, 0.15f, 0), new Vector3(1.05f, 0.30f, 2.05f), wood, layer);
-		Block(g, "Mattress", new Vector3(0, ShrinkSeconds, 0.02f), new Vector3(0.95f, DroneVolume, 1.9f), fabric, layer, solid: false);
+		Block(g, "Mattress", new Vector3(0, ShrinkSeconds, 0.02f), new Vector3(0.95f, DroneVolume, 1.9f), fabric, layer, collide: false);
 		Block(g, "Headboard", new Vector3(0, 0.6f, -1f), new Vector3(1.05f, 1f, 0.06f), wood, layer);
-		Block(g, "Pillow", new Vector3(0, 0.5f, -0.75f), new Vector3(0.6f, 0.10f, 0.30f), cutEdge, layer, solid: false);
+		Block(g, "Pillow", new Vector3(0, 0.5f, -0.75f), new Vector3(0.6f, 0.10f, 0.30f), cutEdge, layer, collide: false);
 	}
 
 	/// <summary>

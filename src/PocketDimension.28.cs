@@ -496,7 +496,7 @@ namespace BagOfHolding
             // This is cleared first so that a value left over from an earlier spawn is never
             // stored as this knife.
             lootSpawned = null;
-            if (SpawnLoot(item, root.transform.TransformPoint(new Vector3(-0.55f, 0.9f, 8.6f)), value, heavy: true)
+            if (SpawnLoot(item, root.transform.TransformPoint(new Vector3(-0.55f, 0.9f, 8.6f)), value, exact: true)
                 && lootSpawned != null)
             {
                 homeKnives[cell] = lootSpawned;
@@ -514,7 +514,7 @@ namespace BagOfHolding
             {
                 var at = root.transform.TransformPoint(localAt);
                 // If the first attempt fails, it is retried once with heavy set.
-                if (!SpawnLoot(item, at, 0, heavy: false)) SpawnLoot(item, at, 0, heavy: true);
+                if (!SpawnLoot(item, at, 0, exact: false)) SpawnLoot(item, at, 0, exact: true);
             }
         }
 

@@ -154,7 +154,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // The door's front face is at z 0.05; the seams at 0.052 sit just in front of it,
         // splitting the door into five planks.
         var door = Block(wall, "Door", new Vector3(0f, top / 2f, 0.02f),
-            new Vector3(w, top, 0.06f), cabinDoor, layer, solid: true);
+            new Vector3(w, top, 0.06f), cabinDoor, layer, collide: true);
         // Seams so the door reads as planks, not a slab
         for (var i = 0; i < 4; i++)
             NoShadow(Block(wall, "Seam", new Vector3(-w / 2f + w * (i + 1) / 5f, top / 2f, 0.052f),
@@ -208,9 +208,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var chair = new Chair { Root = g.transform, SeatTop = 0.5f, BackFront = -0.13f, StandOut = 1f, SitRight = 0.2f };
         // Only the base and back get colliders; the rest of the chair is decoration.
         chair.Colliders.Add(Block(g, "Base", new Vector3(0f, 0.24f, 0f),
-            new Vector3(0.96f, 0.36f, 0.82f), plush, layer, solid: true).GetComponent<Collider>());
+            new Vector3(0.96f, 0.36f, 0.82f), plush, layer, collide: true).GetComponent<Collider>());
         chair.Colliders.Add(Block(g, "Back", new Vector3(0f, 0.68f, -0.33f),
-            new Vector3(0.96f, 0.62f, 0.2f), plush, layer, solid: true).GetComponent<Collider>());
+            new Vector3(0.96f, 0.62f, 0.2f), plush, layer, collide: true).GetComponent<Collider>());
         // Rolled top of the backrest, like a winged armchair
         Round(g, "BackTop", new Vector3(0f, 0.99f, -0.33f),
                 new Vector3(0.2f, 0.48f, 0.2f), PrimitiveType.Cylinder, plush, layer)
@@ -296,7 +296,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     void BuildCabinOutside(GameObject root, int layer)
     {
         Block(root, "Field", new Vector3(0f, -0.22f, 0f),
-            new Vector3(64f, 0.3f, 64f), cabinNightSnow, layer, solid: true);
+            new Vector3(64f, 0.3f, 64f), cabinNightSnow, layer, collide: true);
         // The fixed seed makes the layout the same on every build. Drifts, trees and heights all
         // draw from this one sequence, so adding or removing a draw anywhere shifts everything
         // after it.
@@ -357,7 +357,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             (new Vector3(skyR, 9f, 0f), new Vector3(0.5f, 20f, skyR * 2f)),
             (new Vector3(-skyR, 9f, 0f), new Vector3(0.5f, 20f, skyR * 2f)),
             (new Vector3(0f, 19f, 0f), new Vector3(skyR * 2f, 0.5f, skyR * 2f)) })
-            NoShadow(Block(root, "Sky", at, size, cabinSky, layer, solid: false));
+            NoShadow(Block(root, "Sky", at, size, cabinSky, layer, collide: false));
         // The warm colour from CabinLight is overridden with a cold blue for the sky.
         foreach (var at in new[] { new Vector3(-9f, 7f, 7f), new Vector3(9f, 7f, 7f),
                      new Vector3(-9f, 7f, -7f), new Vector3(9f, 7f, -7f) })

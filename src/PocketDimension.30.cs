@@ -379,10 +379,6 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     // While the zipper is open the audio listener rides on the peek camera, so you
     // hear what is around the bag; closing the peek puts it back where it was.
-    private Transform earHome;
-    private bool earHadHome;
-    private Vector3 earHomePosition;
-    private Quaternion earHomeRotation;
 
     private void EarToPeek()
     {

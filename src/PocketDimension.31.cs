@@ -255,11 +255,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         // Only the host spawns the patchwork, and only when PatchworkAway does not report it for
         // this cell.
-        if (IsRoomHost && !PatchworkAway(Kind.Pocket, cell))
+        if (IsRoomHost && !PatchworkAway((int)Area.Pocket, cell))
         {
             _ = StartCoroutine(
                 SpawnPatchworkLater(
-                    Kind.Pocket,
+                    (int)Area.Pocket,
                     cell,
                     root,
                     pocket.GiantSpots,
@@ -375,7 +375,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     )
                 );
             }
-            _ = Merge(tape);
+            Merge(tape);
             return flap.transform;
         }
         parts.FlapLeft = Flap("FlapLeft", -gap / 2f, 1f);
@@ -522,7 +522,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 layer
             );
         }
-        _ = Merge(rags);
+        Merge(rags);
         var slide = Group(holder, "SlideTop", new Vector3(cx, 0f, far), 180f, layer);
         pocketSlideBuilt = SlideMouth(slide, 0.06f, layer, false);
     }
@@ -838,7 +838,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                         .transform.localRotation = Quaternion.Euler(62f * sx, 0f, 0f);
                 }
             }
-            _ = Merge(days);
+            Merge(days);
             if (pits.Count > 0)
             {
                 // The nearest pit is chosen by distance to its centre, not to its ragged rim.
@@ -879,7 +879,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 down.y = lip.y - 0.7f;
                 _ = rod(rope, "Rope", lip, down, 0.035f, pocketRope);
                 _ = rod(rope, "Rope", down, down + new Vector3(0f, -14f, 0f), 0.035f, pocketRope);
-                _ = Merge(rope);
+                Merge(rope);
             }
             // Only the first spot that succeeds gets a camp.
             return;

@@ -43,7 +43,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         // Opens locally first. The host relays to everyone, a client tells the host.
         OpenPoolZip(cell);
-        if (IsRoomHost) RelayEvent(RoomMessage.PoolZip, (ulong)cell);
+        if (IsRoomHost) RelayEvent(RoomMessage.PoolZip, (ulong)cell, ulong.MaxValue);
         else SendToHost(RoomMessage.PoolZip, (ulong)cell);
         return true;
     }
@@ -52,7 +52,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         // The range check keeps a bad cell from the network out of the set. Add returns false for
         // a cell already open, so a relayed echo of our own message doesn't replay the animation.
-        if (cell < 0 || cell >= Slots || !poolZip.Add(cell)) return;   // once is enough
+        if (cell < 0 || cell >= MaxRooms || !poolZip.Add(cell)) return;   // once is enough
 
         // The cell counts as open even when its pool parts don't exist; only the animation needs
         // them.
@@ -490,7 +490,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         return (uint)(h ^ (int)((uint)h >> 16)) / 4294967295f;
     }
 
-    private static string RoomsFullTip => $"All {Slots} pocket rooms are in use. Wait for someone to climb out of another bag.";
+    private static string RoomsFullTip => $"All {MaxRooms} pocket rooms are in use. Wait for someone to climb out of another bag.";
 
     // The slot a bag's copy room lives in. -1 means the host hasn't assigned one yet.
     private int SlotOf(BeltBagItem bag)
@@ -583,7 +583,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void ReleaseIdleRooms(NetworkManager net)
     {
         bool changed = false;
-        for (int s = 0; s < Slots; s++)
+        for (int s = 0; s < MaxRooms; s++)
         {
             if (!slotUsed[s]) continue;
 
@@ -634,7 +634,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             return existing;
         }
 
-        for (int s = 0; s < Slots; s++)
+        for (int s = 0; s < MaxRooms; s++)
         {
             if (slotUsed[s]) continue;
             slotUsed[s] = true;

@@ -20,7 +20,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // through the host.
         ThrowIfHeldNear(by.transform.position);
         ulong payload = by.playerClientId;
-        if (IsRoomHost) RelayEvent(RoomMessage.PatchworkStab, payload);
+        if (IsRoomHost) RelayEvent(RoomMessage.PatchworkStab, payload, ulong.MaxValue);
         else SendToHost(RoomMessage.PatchworkStab, payload);
     }
 
@@ -542,7 +542,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         PlayTape(cell, kind);
         // cell in the low byte, kind in the next one
         ulong payload = (uint)cell | ((ulong)(uint)kind << 8);
-        if (IsRoomHost) RelayEvent(RoomMessage.Tape, payload);
+        if (IsRoomHost) RelayEvent(RoomMessage.Tape, payload, ulong.MaxValue);
         else SendToHost(RoomMessage.Tape, payload);
         return true;
     }

@@ -67,9 +67,9 @@ namespace BagOfHolding
         private readonly Dictionary<int, bool> radioWasOn = new();
 
         /// <summary>
-        /// pointed stays null until the pointer's state has been set once.
+        /// Lit stays null until the dial's lit state has been set once.
         /// </summary>
-        private readonly Dictionary<int, (Renderer dial, Transform pointer, bool? pointed)> radioDials = new();
+        private readonly Dictionary<int, (Renderer Dial, Transform Needle, bool? Lit)> radioDials = new();
 
         /// <summary>
         /// Starts far in the past, so time comparisons against it treat power as switched on long
@@ -220,7 +220,7 @@ namespace BagOfHolding
         };
         private static readonly Vector3 RightWrist = new(0.047f, -0.04f, -0.05f);
         private static readonly Color RocketRed = new(0.6f, 0.13f, 0.1f);
-        private static readonly (string, string)[] Stations =
+        private static readonly (string File, string Name)[] Stations =
         {
             ("Lotuswaters.mp3", "Lotuswaters"),
             ("2004 Ur Mall.mp3", "2004 Ur Mall"),
@@ -357,7 +357,7 @@ namespace BagOfHolding
             return 1f - Mathf.Pow(Mathf.Abs(2f * t - 1f), 4f);
         }
 
-        private void AddCeilingLight(GameObject root, int layer, float x, float z, float lumen)
+        private void HomeLamp(GameObject root, float x, float z, float lumen, int layer)
         {
             HomeCeilingLight(root, new Vector3(x, 0f, z), lumen, layer);
         }
@@ -428,7 +428,7 @@ namespace BagOfHolding
             }
         }
 
-        private static GameObject PlaceGroup(GameObject root, int layer, string name, float x, float z, float yaw)
+        private static GameObject HomePiece(GameObject root, string name, float x, float z, float yaw, int layer)
         {
             return Group(root, name, new Vector3(x, 0f, z), yaw, layer);
         }
@@ -497,7 +497,7 @@ namespace BagOfHolding
             rt.anchoredPosition = new Vector2(0f, y);
             return rt;
         }
-        private float RandomBetween(System.Random rng, float a, float b)
+        private float Pr(System.Random rng, float a, float b)
         {
             // NextDouble is below 1, so the result is from a up to but not including b. If a > b
             // the range simply runs backwards.

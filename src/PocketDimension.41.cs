@@ -58,11 +58,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
   Round(match, "Head", new Vector3(1.75f, 0f, 0f), new Vector3(0.44f, 0.34f, 0.34f), PrimitiveType.Sphere, pocketButton, scope.layer);
  }
 
- internal static GameObject WithMeshCollider(GameObject go)
+ private float Range(float min, float max, ref SiteScope scope)
  {
-  // Needs a MeshFilter on the object; without one the GetComponent result is null and this throws.
-  go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh;
-  return go;
+  return min + (float)scope.rng.NextDouble() * (max - min);
  }
 
  private static Vector3 CornerAt(int k, ref SlabScope scope)
@@ -141,6 +139,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
  {
   // Uniform over the square [-half, half]². x draws before z.
   return new Vector2((Roll(ref scope) * 2f - 1f) * scope.half, (Roll(ref scope) * 2f - 1f) * scope.half);
+ }
+
+ private static bool RoomyFlat(out Vector3 at, out Vector3 up, ref ScatterScope scope)
+ {
+  Vector2 spot = RandomSpot(ref scope);
+  return FitsFlat(spot.x, spot.y, 1f, 1f, 0f, out at, out up, ref scope);
  }
 
  private static GameObject Placed(string name, Vector3 at, Vector3 up, float yaw, ref ScatterScope scope)
@@ -627,6 +631,90 @@ internal sealed partial class PocketDimension : MonoBehaviour
  {
   public Transform Root;
   public float SitRight;
+ }
+
+ private struct SiteScope
+ {
+  public GameObject root;
+  public int layer;
+  public System.Random rng;
+  public System.Func<float, float, float> ground;
+ }
+
+ private struct PrintScope
+ {
+  public GameObject print;
+ }
+
+ private struct MarkScope
+ {
+  public Vector3 at;
+  public Quaternion turn;
+  public Vector3 up;
+ }
+
+ private struct SlabScope
+ {
+  public float thick;
+ }
+
+ private struct ScatterScope
+ {
+  public System.Random rng;
+  public float half;
+  public System.Func<float, float, float, bool> nearPit;
+  public System.Func<float, float, float> ground;
+  public GameObject root;
+  public GameObject g;
+  public int mask;
+  public int layer;
+ }
+
+ private struct TubeScope
+ {
+  public List<Vector3> vertices;
+  public List<int>[] lists;
+  public float r;
+  public float cy;
+  public float way;
+  public float half;
+ }
+
+ private struct PoolScope
+ {
+  public GameObject root;
+  public int layer;
+  public System.Random rng;
+  public System.Random spots;
+  public List<Rect> taken;
+  public List<(Rect, float)> waters;
+  public Vector3 origin;
+  public float T;
+  public float t;
+  public float half;
+  public float D;
+  public float H;
+ }
+
+ private struct VoiceScope
+ {
+  public GameObject root;
+  public PlayerControllerB[] players;
+ }
+
+ private struct ck
+ {
+  public int k;
+ }
+
+ private struct cl
+ {
+  public int segments;
+ }
+
+ private struct dd
+ {
+  public Shader shader;
  }
 }
 }

@@ -790,6 +790,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			// triangle touching any sunk pit corner reports no ground.
 			return num12 > -49f;
 		}
+
+		internal float SurfaceY(float x, float z)
+		{
+			TryGround(x, z, out float height);
+			return height;
+		}
 	}
 
 	private sealed class PocketDressing
@@ -887,7 +893,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		{
 			// Half thickness on y for the same reason, since the 2-unit cylinder is scaled to the
 			// coin's full thickness.
-			PocketDimension.oa(PocketDimension.Round(root, "Coin", at, new Vector3(diameter, thick / 2f, diameter), PrimitiveType.Cylinder, mat, layer)).transform.localRotation = turn;
+			PocketDimension.WithMeshCollider(PocketDimension.Round(root, "Coin", at, new Vector3(diameter, thick / 2f, diameter), PrimitiveType.Cylinder, mat, layer)).transform.localRotation = turn;
 			foreach (float num in new float[2] { -1f, 1f })
 			{
 				PocketDimension.Round(faces, "Face", at + turn * new Vector3(0f, num * (thick / 2f + PocketDimension.FridgeDoorGap), 0f), new Vector3(diameter * 0.8f, PocketDimension.PipingRadius, diameter * 0.8f), PrimitiveType.Cylinder, owner.pocketTarnish, layer).transform.localRotation = turn;
@@ -990,27 +996,19 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		}
 	}
 
-	private sealed partial class HideScope
+	private sealed partial class PatchworkVisit
 	{
-		public Transform wall;
-
-		public Home home;
-
-		public int cell;
-
-		public PocketDimension owner;
-
-		internal Vector3 DoorPoint(float z)
+		internal Vector3 WallPoint(float z)
 		{
 			return wall.TransformPoint(new Vector3(home.DoorX, 0f, home.DoorZ + z));
 		}
 
-		internal bool InHome(Vector3 p)
+		internal bool InHere(Vector3 p)
 		{
 			return HomeAt(p) == cell;
 		}
 
-		internal bool IsHidingPlayer(PlayerControllerB p)
+		internal bool IsHidden(PlayerControllerB p)
 		{
 			// Only the local player can be reported as hiding here.
 			if ((Object)p == (Object)WheelController.LocalPlayer)
@@ -1028,7 +1026,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			return false;
 		}
 
-		internal bool IsHiding()
+		internal bool Louder()
 		{
 			// While going into hiding this reports true for every cell; after that, only the cell
 			// being hidden in counts.

@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace BagOfHolding {
     internal sealed partial class PocketDimension : MonoBehaviour {
-        private sealed partial class HomeScatter {
-            internal Vector3 RandomSpot() {
+        private sealed partial class PatchworkVisit {
+            internal Vector3 RoamSpot() {
                 // The offset reaches 1.43 times past the house footprint: x within ±13.73 (0.8 ×
                 // 12 × 1.43) and z within ±10.30 (0.8 × 9 × 1.43) around the cell's home centre.
                 return PocketDimension.HomeCenter(cell) + new Vector3(UnityEngine.Random.Range(-0.8f, 0.8f) * 12f * 1.43f, 0f, UnityEngine.Random.Range(-0.8f, 0.8f) * 9f * 1.43f);

@@ -51,13 +51,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // multiple of step, the last row misses the wall line.
         int n = Mathf.RoundToInt(2 * half / step);
         int across = n + 1;
+        var terrain = new Terrain { rng = rng, ox = ox, oz = oz, arrival = arrival, door = door, half = half, pits = pits, n = n };
         var gv = new Vector3[across * across];
         var uv = new Vector2[gv.Length];
         for (int j = 0; j <= n; j++)
             for (int i = 0; i <= n; i++)
             {
                 float px = -half + i * step, pz = -half + j * step;
-                float y = HeightAt(i, j);
+                float y = terrain.GridHeight(i, j);
                 gv[j * across + i] = new Vector3(px, y, pz);
                 // UVs are sheared by height so slopes stretch the texture less than plain x/z
                 // would.
@@ -136,12 +137,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             float x = Pr(rng, -half + 6f, half - 6f), z = Pr(rng, -half + 6f, half - 6f);
             Vector3 sz = new Vector3(Pr(rng, 3f, 6.5f), Pr(rng, 1.6f, 3.2f), Pr(rng, 3f, 6.5f));
-            if (ChasmClose(x, z, Mathf.Max(sz.x, sz.z) / 2f + 1.5f)) continue;
+            if (terrain.NearPit(x, z, Mathf.Max(sz.x, sz.z) / 2f + 1.5f)) continue;
             if (Vector2.Distance(new Vector2(x, z), arrival) < 9f || Vector2.Distance(new Vector2(x, z), door) < 8f) continue;
 
             // Each mound is sunk by 28% of its height so it rises out of the ground instead of
             // sitting on it.
-            var mound = Round(root, "Mound", new Vector3(x, SurfaceY(x, z) - sz.y * 0.28f, z), sz, PrimitiveType.Sphere, pocketDirt, layer);
+            var mound = Round(root, "Mound", new Vector3(x, terrain.SurfaceY(x, z) - sz.y * 0.28f, z), sz, PrimitiveType.Sphere, pocketDirt, layer);
             mound.transform.localRotation = Quaternion.Euler(0f, Pr(rng, 0f, 180f), 0f);
             // Only mounds get colliders here. Lumps and threads are visual only.
             mound.AddComponent<MeshCollider>().sharedMesh = mound.GetComponent<MeshFilter>().sharedMesh;
@@ -153,9 +154,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         for (int attempts = 0, placed = 0; attempts < 260 && placed < 120; attempts++)
         {
             float x = Pr(rng, -half + 1f, half - 1f), z = Pr(rng, -half + 1f, half - 1f);
-            if (ChasmClose(x, z, 1f)) continue;
+            if (terrain.NearPit(x, z, 1f)) continue;
             Vector3 sz = new Vector3(Pr(rng, 0.3f, 1.5f), Pr(rng, 0.15f, 0.55f), Pr(rng, 0.3f, 1.5f));
-            var lump = Round(lumps, "Lump", new Vector3(x, SurfaceY(x, z) - sz.y * 0.15f, z), sz, PrimitiveType.Sphere, pocketGrime, layer);
+            var lump = Round(lumps, "Lump", new Vector3(x, terrain.SurfaceY(x, z) - sz.y * 0.15f, z), sz, PrimitiveType.Sphere, pocketGrime, layer);
             lump.transform.localRotation = Quaternion.Euler(Pr(rng, -8f, 8f), Pr(rng, 0f, 180f), Pr(rng, -8f, 8f));
             placed++;
         }
@@ -169,7 +170,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             float x = Pr(rng, -half + 1f, half - 1f), z = Pr(rng, -half + 1f, half - 1f);
             float w = Pr(rng, 1f, 5.5f);
-            if (ChasmClose(x, z, 1.5f)) continue;
+            if (terrain.NearPit(x, z, 1.5f)) continue;
             Round(seams, "Thread", new Vector3(x, ceilH - w / 2f, z), new Vector3(FridgeWall, w / 2f, FridgeWall), PrimitiveType.Cylinder, pocketFray, layer);
         }
         PocketDimension.Merge(seams);
@@ -229,8 +230,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         for (int attempts = 0, placed = 0; attempts < 80 && placed < 6; attempts++)
         {
             float x = Pr(rng, -half + 3f, half - 3f), z = Pr(rng, -half + 3f, half - 3f);
-            if (ChasmClose(x, z, 2.5f) || Vector2.Distance(new Vector2(x, z), arrival) < 7f || Vector2.Distance(new Vector2(x, z), door) < 6f) continue;
-            if (!Empty(x, z, out float cy)) continue;
+            if (terrain.NearPit(x, z, 2.5f) || Vector2.Distance(new Vector2(x, z), arrival) < 7f || Vector2.Distance(new Vector2(x, z), door) < 6f) continue;
+            if (!terrain.TryGround(x, z, out float cy)) continue;
 
             var lantern = MakeLanternModel(root, layer, out var smr);
             lantern.name = "StrayLight";
@@ -258,11 +259,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         yield return null;
 
-        if (Empty(0.45f, -half + DoorTall, out float doorY))
+        if (terrain.TryGround(0.45f, -half + DoorTall, out float doorY))
             BuildPocketFloorTape(root, cell, new Vector3(0.45f, doorY, -half + DoorTall), layer);
         // Yielding the nested coroutines runs them to completion before the scan below.
-        yield return BuildPocketDetail(root, cell, layer, SurfaceY, ChasmClose, pits, arrival, door, doorX);
-        yield return BuildPocketMarks(root, cell, layer, SurfaceY, ChasmClose);
+        yield return BuildPocketDetail(root, cell, layer, terrain.SurfaceY, terrain.NearPit, pits, arrival, door, doorX);
+        yield return BuildPocketMarks(root, cell, layer, terrain.SurfaceY, terrain.NearPit);
 
         // Several standing spots, scanned in rings outward from the centre.
         UnityEngine.Physics.SyncTransforms();
@@ -276,7 +277,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             {
                 float ang = i * Mathf.PI * 2f / steps;
                 float lx = Mathf.Cos(ang) * ring * 2.5f, lz = Mathf.Sin(ang) * ring * 2.5f;
-                if (ChasmClose(lx, lz, 4f) || !Empty(lx, lz, out float ly)) continue;
+                if (terrain.NearPit(lx, lz, 4f) || !terrain.TryGround(lx, lz, out float ly)) continue;
                 Vector3 at2 = root.transform.TransformPoint(new Vector3(lx, ly, lz));
                 // Headroom check: a capsule of radius 1.5 from 2 to 7 above the spot, against the
                 // pocket layer only, ignoring triggers.

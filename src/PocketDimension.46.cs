@@ -32,21 +32,22 @@ sealed partial class PocketDimension : MonoBehaviour
         // The pocket materials are used by every group below, so they must exist before the first
         // item is built.
         EnsurePocketCoverMaterials();
+        var site = new SiteScope { root = root, layer = layer, rng = rng, ground = ground };
 
         // ---- thimbles -----------------------------------------------------
         for (int pile = 0; pile < 2; pile++)
         {
             if (place(HomeTall, 3.5f, out float x, out float z, 0f))
             {
-                GameObject thimble = PocketItem(root, "Thimble", x, z, 2.4f, ref rng, ground, layer);
+                GameObject thimble = Planted("Thimble", x, z, 2.4f, ref site);
 
-                PocketBox(thimble, 0f, 3.6f, 1.87f, DroneVolume,
-                          1.5300001f, pocketSilver, true, ref rng, ground, layer);
+                Staves(thimble, 0f, 3.6f, 1.87f, DroneVolume,
+                          1.5300001f, pocketSilver, true, ref site);
 
-                PocketBox(thimble, 1.5999999f, 0.4f, 1.97f, 0.12f,
-                          1.5300001f, pocketSilver, false, ref rng, ground, layer);
+                Staves(thimble, 1.5999999f, 0.4f, 1.97f, 0.12f,
+                          1.5300001f, pocketSilver, false, ref site);
 
-                Finish(Round(thimble, "Dome",
+                WithMeshCollider(Round(thimble, "Dome",
                            new Vector3(-1.8f, 1.5300001f, 0f), new Vector3(1.3f, 3.9f, 3.9f),
                            PrimitiveType.Sphere, pocketSilver, layer));
 
@@ -83,17 +84,18 @@ sealed partial class PocketDimension : MonoBehaviour
         {
             if (place(HomeTall, 3.5f, out float x, out float z, 0f))
             {
-                GameObject tower = PocketItem(root, "Banknote", x, z, 2.3f, ref rng, ground, layer);
+                GameObject tower = Planted("Banknote", x, z, 2.3f, ref site);
 
-                float leaf = Range(LiningTall, RugDepth, ref rng);
+                float leaf = Range(LiningTall, RugDepth, ref site);
                 float width = 4.6f;
-                float spread = Range(52f, 60f, ref rng) * Mathf.Deg2Rad;
+                float spread = Range(52f, 60f, ref site) * Mathf.Deg2Rad;
                 // The two notes lean to form a tent. For example, a leaf of 4 at a 60-degree
                 // spread gives a rise (depth) of about 3.46 and a run (drop) of 2.
                 float depth = leaf * Mathf.Sin(spread);
                 float drop = leaf * Mathf.Cos(spread);
 
                 GameObject print = Group(tower, "NotePrint", Vector3.zero, 0, layer);
+                var prints = new PrintScope { print = print };
                 foreach (float lean in new float[] { -1f, 1f })
                 {
                     // Each note is centred at half the rise and half the run on its own side. The
@@ -105,27 +107,28 @@ sealed partial class PocketDimension : MonoBehaviour
                     Block(tower, "Note", at, new Vector3(width, 0.05f, leaf), pocketNote, layer, true)
                         .transform.localRotation = turn;
                     Vector3 up = turn * Vector3.up;
+                    var mark = new MarkScope { at = at, turn = turn, up = up };
 
                     // a frame just inside the edge of each note
                     foreach (float front in new float[] { -1f, 1f })
                     {
-                        NoteBand(new Vector3(0f, 0f, front * (leaf / 2f - PocketDroneVolume)), new Vector3(width - 0.4f, ScreamChance, 0.06f),
-                                 PrimitiveType.Cube, ref rng, ref print, ref at, ref turn, ref up);
-                        NoteBand(new Vector3(front * (width / 2f - PocketDroneVolume), 0f, 0f), new Vector3(0.06f, ScreamChance, leaf - 0.4f),
-                                 PrimitiveType.Cube, ref rng, ref print, ref at, ref turn, ref up);
+                        PrintMark(new Vector3(0f, 0f, front * (leaf / 2f - PocketDroneVolume)), new Vector3(width - 0.4f, ScreamChance, 0.06f),
+                                 PrimitiveType.Cube, ref site, ref prints, ref mark);
+                        PrintMark(new Vector3(front * (width / 2f - PocketDroneVolume), 0f, 0f), new Vector3(0.06f, ScreamChance, leaf - 0.4f),
+                                 PrimitiveType.Cube, ref site, ref prints, ref mark);
                         // -front * lean moves each mark to the diagonally opposite corner,
                         // mirrored between the two notes.
-                        NoteBand(new Vector3(front * (width / 2f - 0.55f), 0f, -front * lean * (leaf / 2f - 0.55f)),
-                                 new Vector3(0.36f, ScreamChance, 0.28f), PrimitiveType.Cube, ref rng, ref print, ref at, ref turn, ref up);
+                        PrintMark(new Vector3(front * (width / 2f - 0.55f), 0f, -front * lean * (leaf / 2f - 0.55f)),
+                                 new Vector3(0.36f, ScreamChance, 0.28f), PrimitiveType.Cube, ref site, ref prints, ref mark);
                     }
 
-                    NoteBand(new Vector3(width * DroneVolume, 0f, 0f), new Vector3(1.1f, ScreamChance, 1.4f),
-                             PrimitiveType.Sphere, ref rng, ref print, ref at, ref turn, ref up);
+                    PrintMark(new Vector3(width * DroneVolume, 0f, 0f), new Vector3(1.1f, ScreamChance, 1.4f),
+                             PrimitiveType.Sphere, ref site, ref prints, ref mark);
 
                     for (int chip = 0; chip < 3; chip++)
-                        NoteBand(new Vector3(-width * 0.2f, 0f, (chip - 1) * 0.32f),
-                                 new Vector3(Range(0.8f, 1.3f, ref rng), ScreamChance, 0.1f), PrimitiveType.Cube,
-                                 ref rng, ref print, ref at, ref turn, ref up);
+                        PrintMark(new Vector3(-width * 0.2f, 0f, (chip - 1) * 0.32f),
+                                 new Vector3(Range(0.8f, 1.3f, ref site), ScreamChance, 0.1f), PrimitiveType.Cube,
+                                 ref site, ref prints, ref mark);
                 }
 
                 // Merges the print only after both notes have added their bands.
@@ -140,7 +143,7 @@ sealed partial class PocketDimension : MonoBehaviour
         {
             if (place(4.6f, 5f, out float x, out float z, 0f))
             {
-                GameObject group = PocketItem(root, "Matchbox", x, z, 4f, ref rng, ground, layer);
+                GameObject group = Planted("Matchbox", x, z, 4f, ref site);
 
                 Block(group, "Sleeve", new Vector3(0f, ClockHeight, 0f), new Vector3(4.8f, 0.1f, LiningTall), pocketCard, layer, true);
                 Block(group, "Sleeve", new Vector3(0f, 0.05f, 0f), new Vector3(4.8f, 0.1f, LiningTall), pocketCard, layer, true);
@@ -163,11 +166,11 @@ sealed partial class PocketDimension : MonoBehaviour
                                PrimitiveType.Cylinder, pocketButton, layer));
                 for (int line = 0; line < 3; line++)
                     Block(group, "LabelPrint", new Vector3(0.95f, 2.325f, (line - 1) * SmallChairWidth),
-                          new Vector3(Range(0.7f, 1.1f, ref rng), ScreamChance, 0.14f), pocketInk, layer, false);
+                          new Vector3(Range(0.7f, 1.1f, ref site), ScreamChance, 0.14f), pocketInk, layer, false);
 
                 // the drawer, pulled out beside the sleeve
-                GameObject drawer = Group(group, "Drawer", new Vector3(Range(-0.6f, 0.6f, ref rng), 0f, 3.75f),
-                                          Range(-20f, 20f, ref rng), layer);
+                GameObject drawer = Group(group, "Drawer", new Vector3(Range(-0.6f, 0.6f, ref site), 0f, 3.75f),
+                                          Range(-20f, 20f, ref site), layer);
                 float trayWidth = PatchworkSinkTime;
                 float trayLength = 3.1000001f;
                 float trayWall = 0.9f;
@@ -182,13 +185,13 @@ sealed partial class PocketDimension : MonoBehaviour
 
                 // matches in the drawer, and a few spilled on the floor
                 for (int match = 0; match < 4; match++)
-                    Match(drawer, new Vector3(Range(ChairBackZ, 0.3f, ref rng), 0.2f + match * 0.04f, Range(-1.2f, 1.2f, ref rng)),
-                          Range(-12f, 12f, ref rng), 0f, ref rng, ground, layer);
+                    Match(drawer, new Vector3(Range(ChairBackZ, 0.3f, ref site), 0.2f + match * 0.04f, Range(-1.2f, 1.2f, ref site)),
+                          Range(-12f, 12f, ref site), 0f, ref site);
                 // Spilled matches go to negative z, on the side of the sleeve away from the drawer
                 // at +3.75.
                 for (int spill = 0; spill < 4; spill++)
-                    Match(group, new Vector3(Range(-2.6f, 2.6f, ref rng), 0.12f, -(TubLength + Range(0.5f, 2.6f, ref rng))),
-                          Range(0f, DoorSpeed, ref rng), Range(-3f, 3f, ref rng), ref rng, ground, layer);
+                    Match(group, new Vector3(Range(-2.6f, 2.6f, ref site), 0.12f, -(TubLength + Range(0.5f, 2.6f, ref site))),
+                          Range(0f, DoorSpeed, ref site), Range(-3f, 3f, ref site), ref site);
             }
         }
 
@@ -202,7 +205,7 @@ sealed partial class PocketDimension : MonoBehaviour
         {
             if (place(2.4f, 3f, out float x, out float z, 0.3f))
             {
-                GameObject lump = PocketItem(root, "Tissue", x, z, 1.8f, ref rng, ground, layer);
+                GameObject lump = Planted("Tissue", x, z, 1.8f, ref site);
 
                 GameObject puffs = Group(lump, "TissueSoft", Vector3.zero, 0, layer);
                 // A plain object outside TissueSoft. Merge is only handed puffs, so the colliders
@@ -210,27 +213,27 @@ sealed partial class PocketDimension : MonoBehaviour
                 GameObject hull  = new GameObject("TissueSolid") { layer = layer };
                 hull.transform.SetParent(lump.transform, false);
 
-                float top = Range(2.4f, 3.1f, ref rng);
+                float top = Range(2.4f, 3.1f, ref site);
                 // Gives 4 to 6 puffs. The first is the base of size top, the last is a cap of 0.7
                 // × top near the axis at 0.78 × top, and the ones between are random.
                 int puffCount = 4 + rng.Next(3);
                 for (int q = 0; q < puffCount; q++)
                 {
-                    float span = q == 0 ? top : q == puffCount - 1 ? top * 0.7f : Range(1.3f, 2.2f, ref rng);
+                    float span = q == 0 ? top : q == puffCount - 1 ? top * 0.7f : Range(1.3f, 2.2f, ref site);
                     Vector3 at = q == 0 ? new Vector3(0f, span * 0.36f, 0f)
-                        : q == puffCount - 1 ? new Vector3(Range(-0.4f, 0.4f, ref rng),
+                        : q == puffCount - 1 ? new Vector3(Range(-0.4f, 0.4f, ref site),
                                                            top * 0.78f,
-                                                           Range(-0.4f, 0.4f, ref rng))
-                        : new Vector3(Range(-1.3f, 1.3f, ref rng),
+                                                           Range(-0.4f, 0.4f, ref site))
+                        : new Vector3(Range(-1.3f, 1.3f, ref site),
                                       span * 0.3f,
-                                      Range(-1.3f, 1.3f, ref rng));
+                                      Range(-1.3f, 1.3f, ref site));
                     Vector3 stretch = new Vector3(span,
-                                                  span * Range(PocketDronePitch, SmallChairBackTop, ref rng),
-                                                  span * Range(0.85f, 1.1f, ref rng));
+                                                  span * Range(PocketDronePitch, SmallChairBackTop, ref site),
+                                                  span * Range(0.85f, 1.1f, ref site));
                     Round(puffs, "Puff", at, stretch, PrimitiveType.Sphere, pocketTissue, layer)
-                        .transform.localRotation = Quaternion.Euler(Range(-15f, 15f, ref rng),
-                                                                    Range(0f, DoorSpeed, ref rng),
-                                                                    Range(-15f, 15f, ref rng));
+                        .transform.localRotation = Quaternion.Euler(Range(-15f, 15f, ref site),
+                                                                    Range(0f, DoorSpeed, ref site),
+                                                                    Range(-15f, 15f, ref site));
                     SphereCollider shape = hull.AddComponent<SphereCollider>();
                     shape.center = at;
                     // The base puff is centred at span × 0.36 with this radius, so its collider
@@ -241,16 +244,16 @@ sealed partial class PocketDimension : MonoBehaviour
                     for (int flap = 0; flap < 3; flap++)
                     {
                         // The y range of -0.1 to 1 tilts the flaps mostly upward.
-                        Vector3 sidewards = new Vector3(Range(-1f, 1f, ref rng),
-                                                        Range(-0.1f, 1f, ref rng),
-                                                        Range(-1f, 1f, ref rng)).normalized;
+                        Vector3 sidewards = new Vector3(Range(-1f, 1f, ref site),
+                                                        Range(-0.1f, 1f, ref site),
+                                                        Range(-1f, 1f, ref site)).normalized;
                         Round(puffs, "Flap", at + sidewards * span * 0.4f,
-                              new Vector3(span * Range(0.4f, TubFadeAt, ref rng), 0.03f,
-                                          span * Range(0.3f, 0.45f, ref rng)),
+                              new Vector3(span * Range(0.4f, TubFadeAt, ref site), 0.03f,
+                                          span * Range(0.3f, 0.45f, ref site)),
                               PrimitiveType.Cube, pocketTissue, layer)
                             .transform.localRotation = Quaternion.LookRotation(sidewards)
-                                * Quaternion.Euler(Range(KettleTip, 50f, ref rng), 0f,
-                                                   Range(-40f, CellSize, ref rng));
+                                * Quaternion.Euler(Range(KettleTip, 50f, ref site), 0f,
+                                                   Range(-40f, CellSize, ref site));
                     }
                 }
 
@@ -268,9 +271,9 @@ sealed partial class PocketDimension : MonoBehaviour
         {
             if (place(4.9f, 5f, out float x, out float z, 0f))
             {
-                GameObject pencil = PocketItem(root, "Pencil", x, z, 3.5f, ref rng, ground, layer);
+                GameObject pencil = Planted("Pencil", x, z, 3.5f, ref site);
 
-                float length = Range(5.5f, 7f, ref rng);
+                float length = Range(5.5f, 7f, ref site);
                 float fat    = 0.68f;
                 // half is the centre-to-flat distance of a hexagon with side fat: 0.68 × cos 30° ≈
                 // 0.589. wood = 0.529 lets the lowest flat sink 0.06 below the floor.
@@ -291,19 +294,19 @@ sealed partial class PocketDimension : MonoBehaviour
                     // ratio runs from 1/12 to 11/12, so the point's half-width shrinks from about
                     // 0.92 × half to 0.18 × half. The last two beads use pocketInk for the tip.
                     float ratio = (bead + 0.5f) / 6f;
-                    Rect(pencil, "Point", length / 2f + 0.27f * (bead + 0.5f), wood, 0.28f, half * (1f - ratio * 0.9f),
-                         bead < 4 ? pocketWood : pocketInk, ref rng);
+                    LyingCylinder(pencil, "Point", length / 2f + 0.27f * (bead + 0.5f), wood, 0.28f, half * (1f - ratio * 0.9f),
+                         bead < 4 ? pocketWood : pocketInk, ref site);
                 }
 
                 // the eraser: a metal ring at the blunt end, and a rubber
                 // tip pinched into it
-                Finish(Rect(pencil, "Ferrule", -length / 2f - 0.3f, wood, 0.6f, fat * 1.02f, pocketBrass, ref rng));
+                WithMeshCollider(LyingCylinder(pencil, "Ferrule", -length / 2f - 0.3f, wood, 0.6f, fat * 1.02f, pocketBrass, ref site));
                 // Ridges at ±0.15 inside the 0.6-wide ferrule, slightly fatter than it.
                 foreach (float inset in new float[] { -0.15f, 0.15f })
-                    Rect(pencil, "Ridge", -length / 2f - 0.3f + inset, wood, 0.06f, fat * 1.07f, pocketBrass, ref rng);
+                    LyingCylinder(pencil, "Ridge", -length / 2f - 0.3f + inset, wood, 0.06f, fat * 1.07f, pocketBrass, ref site);
                 // Centred 0.85 past the barrel end with a width of 0.5, so it starts at 0.6, where
                 // the ferrule ends. At 0.98 × fat it is narrower than the ferrule.
-                Finish(Rect(pencil, "Eraser", -length / 2f - 0.85f, wood, 0.5f, fat * 0.98f, pocketEraser, ref rng));
+                WithMeshCollider(LyingCylinder(pencil, "Eraser", -length / 2f - 0.85f, wood, 0.5f, fat * 0.98f, pocketEraser, ref site));
             }
         }
 

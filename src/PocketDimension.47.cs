@@ -19,37 +19,38 @@ internal sealed partial class PocketDimension : MonoBehaviour
         const float cushionFloor = 10f;
 
         var taken = new System.Collections.Generic.List<Vector3>();
+        var dressing = new PocketDressing { rng = rng, half = half, nearPit = nearPit, arrival = arrival, door = door, taken = taken, layer = layer, root = root, owner = this };
 
-        BuildPocketCamp(root, layer, rng, ground, nearPit, pits, taken, Seam);
+        BuildPocketCamp(root, layer, rng, ground, nearPit, pits, taken, dressing.Rod);
 
         // Each yield hands control back for a frame, so the build is spread over several frames
         // instead of one.
         yield return null;
-        var faces = Group(root, "CoinFaces", Vector3.zero, 0f, layer);
+        var faces = dressing.faces = Group(root, "CoinFaces", Vector3.zero, 0f, layer);
         for (var i = 0; i < 6; i++)
         {
-            var d = Big(GiantBig, 4.6f);
-            var dy = d * Big(0.07f, CushionThick);
+            var d = dressing.Range(GiantBig, 4.6f);
+            var dy = d * dressing.Range(0.07f, CushionThick);
             // When Spot finds no room the coin is skipped, so fewer than six may appear.
-            if (!Spot(d / 2f, 4f, out var cx, out var cz))
+            if (!dressing.TryPlace(d / 2f, 4f, out var cx, out var cz))
             {
                 continue;
             }
 
-            var rot = Quaternion.Euler(0f, Big(0f, DoorSpeed), 0f) * Quaternion.Euler(Big(6f, ThrowGravity), 0f, 0f);
-            Coin(new Vector3(cx, ground(cx, cz) + dy * 0.1f, cz), rot, d, dy, i % 3 == 0 ? pocketSilver : pocketCopper);
+            var rot = Quaternion.Euler(0f, dressing.Range(0f, DoorSpeed), 0f) * Quaternion.Euler(dressing.Range(6f, ThrowGravity), 0f, 0f);
+            dressing.Coin(new Vector3(cx, ground(cx, cz) + dy * 0.1f, cz), rot, d, dy, i % 3 == 0 ? pocketSilver : pocketCopper);
         }
 
-        if (Spot(2.4f, 5f, out var bx, out var bz))
+        if (dressing.TryPlace(2.4f, 5f, out var bx, out var bz))
         {
             var d = 4.2f;
             var tall = TubWaterY;
-            var rot = Quaternion.Euler(0f, Big(0f, DoorSpeed), 0f)
-                      * Quaternion.Euler(0f, 0f, HomeArrivalYaw - Big(6f, 12f));
-            Coin(new Vector3(bx, ground(bx, bz) + d / 2f - 0.45f, bz), rot, d, tall, pocketCopper);
+            var rot = Quaternion.Euler(0f, dressing.Range(0f, DoorSpeed), 0f)
+                      * Quaternion.Euler(0f, 0f, HomeArrivalYaw - dressing.Range(6f, 12f));
+            dressing.Coin(new Vector3(bx, ground(bx, bz) + d / 2f - 0.45f, bz), rot, d, tall, pocketCopper);
         }
 
-        if (Spot(2f, 5f, out var sx, out var sz))
+        if (dressing.TryPlace(2f, 5f, out var sx, out var sz))
         {
             var sg = ground(sx, sz);
             for (var k = 0; k < 3; k++)
@@ -59,10 +60,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 var dy = 0.26f;
                 // Layer k is centred at 0.26 × (k + 0.5) − 0.1 above ground. The top layer, k = 2,
                 // sits at 0.55.
-                var at = new Vector3(sx + Big(-0.25f, 0.25f), sg + dy * (k + 0.5f) - 0.1f, sz + Big(-0.25f, 0.25f));
-                var rot = Quaternion.Euler(0f, Big(0f, DoorSpeed), 0f)
-                          * Quaternion.Euler(k == 2 ? Big(5f, 9f) : Big(0f, 2f), 0f, 0f);
-                Coin(at, rot, sd, dy, k == 1 ? pocketSilver : pocketCopper);
+                var at = new Vector3(sx + dressing.Range(-0.25f, 0.25f), sg + dy * (k + 0.5f) - 0.1f, sz + dressing.Range(-0.25f, 0.25f));
+                var rot = Quaternion.Euler(0f, dressing.Range(0f, DoorSpeed), 0f)
+                          * Quaternion.Euler(k == 2 ? dressing.Range(5f, 9f) : dressing.Range(0f, 2f), 0f, 0f);
+                dressing.Coin(at, rot, sd, dy, k == 1 ? pocketSilver : pocketCopper);
             }
         }
 
@@ -70,11 +71,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         yield return null;
         // A key with five bits.
-        if (Spot(3.6f, 6f, out var kx, out var kz))
+        if (dressing.TryPlace(3.6f, 6f, out var kx, out var kz))
         {
-            var key = Group(root, "Key", new Vector3(kx, ground(kx, kz) + 0.12f, kz), Big(0f, DoorSpeed), layer);
-            key.transform.localRotation *= Quaternion.Euler(0f, 0f, Big(-4f, 4f));
-            Hollow(Round(key, "Bow", new Vector3(-2.2f, 0f, 0f),
+            var key = Group(root, "Key", new Vector3(kx, ground(kx, kz) + 0.12f, kz), dressing.Range(0f, DoorSpeed), layer);
+            key.transform.localRotation *= Quaternion.Euler(0f, 0f, dressing.Range(-4f, 4f));
+            WithMeshCollider(Round(key, "Bow", new Vector3(-2.2f, 0f, 0f),
                 new Vector3(2.4f, DroneVolume, 2.4f), PrimitiveType.Cylinder, pocketBrass, layer));
             NoShadow(Round(key, "Hole", new Vector3(-2.75f, SeamWidth, 0f),
                 new Vector3(0.6f, 0.6f * 0.27f, 0.6f), PrimitiveType.Cylinder, pocketScratch, layer));
@@ -90,13 +91,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         // A button with four holes, two crossed threads and a loose end.
-        if (Spot(1.6f, 5f, out var uffx, out var uffz))
+        if (dressing.TryPlace(1.6f, 5f, out var uffx, out var uffz))
         {
             var sideLen = GiantBig;
             var thick = 0.36f;
-            var tilt = Quaternion.Euler(0f, Big(0f, DoorSpeed), 0f) * Quaternion.Euler(Big(8f, 16f), 0f, 0f);
+            var slab = new SlabScope { thick = thick };
+            var tilt = Quaternion.Euler(0f, dressing.Range(0f, DoorSpeed), 0f) * Quaternion.Euler(dressing.Range(8f, 16f), 0f, 0f);
             var at = new Vector3(uffx, ground(uffx, uffz) + 0.04f, uffz);
-            Hollow(Round(root, "Button", at, new Vector3(sideLen, thick / 2f, sideLen),
+            WithMeshCollider(Round(root, "Button", at, new Vector3(sideLen, thick / 2f, sideLen),
                 PrimitiveType.Cylinder, pocketButton, layer)).transform.localRotation = tilt;
             var holes = Group(root, "ButtonBits", at, 0f, layer);
             holes.transform.localRotation = tilt;
@@ -111,24 +113,24 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
             var threads = Group(root, "ButtonThread", at, 0f, layer);
             threads.transform.localRotation = tilt;
-            Seam(threads, "Thread", Corner(0), Corner(2), 0.07f, pocketFray);
-            Seam(threads, "Thread", Corner(1), Corner(3), 0.07f, pocketFray);
+            dressing.Rod(threads, "Thread", CornerAt(0, ref slab), CornerAt(2, ref slab), 0.07f, pocketFray);
+            dressing.Rod(threads, "Thread", CornerAt(1, ref slab), CornerAt(3, ref slab), 0.07f, pocketFray);
             // and the loose end that stitches to nothing
-            Seam(threads, "Loose", Corner(0), Corner(0) + new Vector3(0.9f, 0.5f, 0.3f), 0.06f, pocketFray);
-            Seam(threads, "Loose", Corner(0) + new Vector3(0.9f, 0.5f, 0.3f),
-                Corner(0) + new Vector3(1.6f, -0.1f, 0.8f), 0.06f, pocketFray);
+            dressing.Rod(threads, "Loose", CornerAt(0, ref slab), CornerAt(0, ref slab) + new Vector3(0.9f, 0.5f, 0.3f), 0.06f, pocketFray);
+            dressing.Rod(threads, "Loose", CornerAt(0, ref slab) + new Vector3(0.9f, 0.5f, 0.3f),
+                CornerAt(0, ref slab) + new Vector3(1.6f, -0.1f, 0.8f), 0.06f, pocketFray);
         }
 
         yield return null;
         // A nested IEnumerator is run to the end by the coroutine before the lint step begins.
-        yield return BuildPocketCover(root, layer, rng, ground, Spot);
+        yield return BuildPocketCover(root, layer, rng, ground, dressing.TryPlace);
 
         // Lint clumps with fibres; the large ones get a collider.
         var lint = Group(root, "Lint", Vector3.zero, 0f, layer);
         for (var i = 0; i < 18; i++)
         {
-            var size = Big(0.7f, 2.4f);
-            if (!Spot(size * 0.9f, size * 0.6f + 0.3f, out var lxz, out var lzz, 0.6f))
+            var size = dressing.Range(0.7f, 2.4f);
+            if (!dressing.TryPlace(size * 0.9f, size * 0.6f + 0.3f, out var lxz, out var lzz, 0.6f))
             {
                 continue;
             }
@@ -137,20 +139,20 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var fluffCount = 2 + rng.Next(4);
             for (var k = 0; k < fluffCount; k++)
             {
-                var m = k == 0 ? size : size * Big(0.45f, 0.75f);
-                var at = new Vector3(lxz + Big(-0.5f, 0.5f) * size, lg + m * 0.28f, lzz + Big(-0.5f, 0.5f) * size);
-                Round(lint, "Fluff", at, new Vector3(m, m * Big(0.55f, 0.8f), m * Big(0.8f, 1.1f)),
+                var m = k == 0 ? size : size * dressing.Range(0.45f, 0.75f);
+                var at = new Vector3(lxz + dressing.Range(-0.5f, 0.5f) * size, lg + m * 0.28f, lzz + dressing.Range(-0.5f, 0.5f) * size);
+                Round(lint, "Fluff", at, new Vector3(m, m * dressing.Range(0.55f, 0.8f), m * dressing.Range(0.8f, 1.1f)),
                     PrimitiveType.Sphere, pocketLint, layer)
-                    .transform.localRotation = Quaternion.Euler(0f, Big(0f, 180f), 0f);
+                    .transform.localRotation = Quaternion.Euler(0f, dressing.Range(0f, 180f), 0f);
             }
 
             // The fibre count grows with the clump: size 0.7 gives 6 fibres and size 2.4 gives 22.
             for (var k = 0; k < Mathf.RoundToInt(size * 9f); k++)
             {
-                var dir = new Vector3(Big(-1f, 1f), Big(0.1f, 1f), Big(-1f, 1f)).normalized;
+                var dir = new Vector3(dressing.Range(-1f, 1f), dressing.Range(0.1f, 1f), dressing.Range(-1f, 1f)).normalized;
                 var from = new Vector3(lxz, lg + size * 0.25f, lzz) + dir * size * ShrinkSeconds;
-                Seam(lint, "Fibre", from, from + dir * Big(0.2f, 0.6f) + Vector3.up * Big(-0.1f, 0.15f),
-                    Big(0.015f, 0.03f), pocketLint);
+                dressing.Rod(lint, "Fibre", from, from + dir * dressing.Range(0.2f, 0.6f) + Vector3.up * dressing.Range(-0.1f, 0.15f),
+                    dressing.Range(0.015f, 0.03f), pocketLint);
             }
 
             // Only clumps larger than 1.4 get a collider, with radius 0.36 × size, so 2.0 gives
@@ -176,22 +178,24 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // The first receipt uses FridgeCornerSegments. The others get 4 to 6 folds, because
             // rng.Next(3) returns 0 to 2.
             var segments = k == 0 ? FridgeCornerSegments : 4 + rng.Next(3);
+            var wave = new ck { k = k };
+            var strand = new cl { segments = segments };
             const float fold = 0.9f;
-            var wide = Big(1.4f, 1.8f);
+            var wide = dressing.Range(1.4f, 1.8f);
             // The clearance is half the strip length. Five folds of 0.9 need 2.25, plus 1 more for
             // the outer radius.
-            if (!Spot(segments * fold / 2f, segments * fold / 2f + 1f, out var ox, out var oz))
+            if (!dressing.TryPlace(segments * fold / 2f, segments * fold / 2f + 1f, out var ox, out var oz))
             {
                 continue;
             }
 
-            var yaw = Big(0f, DoorSpeed);
+            var yaw = dressing.Range(0f, DoorSpeed);
             var dir = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             var start = new Vector3(ox, 0f, oz) - dir * (segments * fold / 2f);
-            var h = Layer(0);
+            var h = dressing.Jag(0, ref wave, ref strand);
             for (var i = 0; i < segments; i++)
             {
-                var lift = Layer(i + 1);
+                var lift = dressing.Jag(i + 1, ref wave, ref strand);
                 var from = start + dir * (i * fold);
                 var to = start + dir * ((i + 1) * fold);
                 from.y = ground(from.x, from.z) + h;
@@ -201,7 +205,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 fold2.transform.SetParent(root.transform, false);
                 fold2.transform.localPosition = (from + to) / 2f;
                 fold2.transform.localRotation = Quaternion.LookRotation(to - from, Vector3.up)
-                                                * Quaternion.Euler(0f, 0f, Big(-7f, 7f));
+                                                * Quaternion.Euler(0f, 0f, dressing.Range(-7f, 7f));
                 Block(fold2, "Sheet", Vector3.zero, new Vector3(wide, 0.02f, Vector3.Distance(from, to) + 0.04f),
                     pocketPaper, layer, false).transform.SetParent(receipt.transform, true);
                 for (var j = 0; j < 3; j++)
@@ -211,7 +215,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                         continue;
                     }
 
-                    var ln = wide * Big(0.3f, 0.75f);
+                    var ln = wide * dressing.Range(0.3f, 0.75f);
                     Round(fold2, "Print", new Vector3(-wide / 2f + 0.15f + ln / 2f, RugThick, ChairBackZ + j * 0.3f),
                         new Vector3(ln, FridgeDoorGap, 0.06f), PrimitiveType.Cube, pocketInk, layer)
                         .transform.SetParent(ink.transform, true);
@@ -237,17 +241,17 @@ internal sealed partial class PocketDimension : MonoBehaviour
         for (int c = 0, placed = 0; c < 220 && placed < 110; c++)
         {
             // A crumb is kept at least 1 unit inside each wall.
-            var x = Big(-half + 1f, half - 1f);
-            var z = Big(-half + 1f, half - 1f);
+            var x = dressing.Range(-half + 1f, half - 1f);
+            var z = dressing.Range(-half + 1f, half - 1f);
             if (nearPit(x, z, 0.6f) || Vector2.Distance(new Vector2(x, z), arrival) < PatchworkSinkTime)
             {
                 continue;
             }
 
-            var d = Big(TubSide, 0.45f);
+            var d = dressing.Range(TubSide, 0.45f);
             Round(crumbs, "Crumb", new Vector3(x, ground(x, z) + d * 0.2f, z),
-                    new Vector3(d, d * Big(0.5f, 0.9f), d * Big(0.6f, 1.2f)), PrimitiveType.Cube, pocketCrumb, layer)
-                .transform.localRotation = Quaternion.Euler(Big(0f, DoorSpeed), Big(0f, DoorSpeed), Big(0f, DoorSpeed));
+                    new Vector3(d, d * dressing.Range(0.5f, 0.9f), d * dressing.Range(0.6f, 1.2f)), PrimitiveType.Cube, pocketCrumb, layer)
+                .transform.localRotation = Quaternion.Euler(dressing.Range(0f, DoorSpeed), dressing.Range(0f, DoorSpeed), dressing.Range(0f, DoorSpeed));
             placed++;
         }
 
@@ -255,39 +259,39 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         yield return null;
         // Joints and patches along the walls.
-        var stitches = Group(root, "Stitches", Vector3.zero, 0f, layer);
-        var creases = Group(root, "Seams", Vector3.zero, 0f, layer);
-        var patches = Group(root, "Patches", Vector3.zero, 0f, layer);
+        var stitches = dressing.stitches = Group(root, "Stitches", Vector3.zero, 0f, layer);
+        var creases = dressing.creases = Group(root, "Seams", Vector3.zero, 0f, layer);
+        var patches = dressing.patches = Group(root, "Patches", Vector3.zero, 0f, layer);
         // -1 and +1 pick the two opposite walls: x = ±half for the side walls, then z = ±half for
         // the end walls.
         foreach (var dir in new[] { -1f, 1f })
         {
             for (var i = 0; i < 3; i++)
             {
-                var at = new Vector3(dir * half, 0f, Big(-half + 3f, half - 3f));
-                if (Settled(at))
+                var at = new Vector3(dir * half, 0f, dressing.Range(-half + 3f, half - 3f));
+                if (dressing.AwayFromCamp(at))
                 {
-                    Joint(at, new Vector3(-dir, 0f, 0f), 0f, cushionFloor);
+                    dressing.Crease(at, new Vector3(-dir, 0f, 0f), 0f, cushionFloor);
                 }
             }
 
             for (var i = 0; i < 2; i++)
             {
-                var h = Big(2f, 4f);
-                var w = Big(1.5f, 3f);
+                var h = dressing.Range(2f, 4f);
+                var w = dressing.Range(1.5f, 3f);
                 // The height range keeps the patch 0.6 above the floor and 0.8 under cushionFloor.
                 // With w = 3 the centre falls between 2.1 and 7.7.
-                var at = new Vector3(dir * half, Big(w / 2f + 0.6f, cushionFloor - w / 2f - 0.8f),
-                    Big(-half + 4f, half - 4f));
-                if (Settled(at))
+                var at = new Vector3(dir * half, dressing.Range(w / 2f + 0.6f, cushionFloor - w / 2f - 0.8f),
+                    dressing.Range(-half + 4f, half - 4f));
+                if (dressing.AwayFromCamp(at))
                 {
-                    Patch(at, new Vector3(-dir, 0f, 0f), h, w);
+                    dressing.Patch(at, new Vector3(-dir, 0f, 0f), h, w);
                 }
             }
 
             for (var i = 0; i < 2; i++)
             {
-                var x = Big(-half + 3f, half - 3f);
+                var x = dressing.Range(-half + 3f, half - 3f);
                 // keep off both openings
                 if (dir < 0f && Mathf.Abs(x) < 3f)
                 {
@@ -299,17 +303,17 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     continue;
                 }
 
-                Joint(new Vector3(x, 0f, dir * half), new Vector3(0f, 0f, -dir), 0f, cushionFloor);
+                dressing.Crease(new Vector3(x, 0f, dir * half), new Vector3(0f, 0f, -dir), 0f, cushionFloor);
             }
 
-            var h2 = Big(2f, 3.5f);
-            var w2 = Big(1.5f, 2.5f);
-            var x2 = Big(-half + 4f, half - 4f);
+            var h2 = dressing.Range(2f, 3.5f);
+            var w2 = dressing.Range(1.5f, 2.5f);
+            var x2 = dressing.Range(-half + 4f, half - 4f);
             // The patch's own half height h2 / 2 widens the gap kept around each opening.
             var wasOverTub = dir < 0f ? Mathf.Abs(x2) <= 3.5f + h2 / 2f : Mathf.Abs(x2 - doorX) <= 4f + h2 / 2f;
             if (!wasOverTub)
             {
-                Patch(new Vector3(x2, Big(w2 / 2f + 0.8f, cushionFloor - w2 / 2f - 1f), dir * half),
+                dressing.Patch(new Vector3(x2, dressing.Range(w2 / 2f + 0.8f, cushionFloor - w2 / 2f - 1f), dir * half),
                     new Vector3(0f, 0f, -dir), h2, w2);
             }
         }

@@ -22,6 +22,7 @@ namespace BagOfHolding
             GameObject g = Group(root, "Marks", Vector3.zero, 0f, layer);
             float half = 35.2f;                                              //the floor's half-extent
             int mask = 1 << layer;                                           //the pocket's own spatial plane — its wall ray is masked to it
+            ScatterScope scatter = new ScatterScope { rng = rng, half = half, nearPit = nearPit, ground = ground, root = root, g = g, mask = mask, layer = layer };
             Physics.SyncTransforms();                                        //the floor carries no collider until late; SyncTransforms puts its authored world transform out to
                                                                              //the collider, so this frame's ray tests the floor in its true place rather than its last one
 
@@ -32,15 +33,15 @@ namespace BagOfHolding
                 {
                     // A rejected spot still uses up its draws and is not retried, so PocketStains
                     // is an upper bound on the stain count.
-                    if (!RoomyFlat(rng, half, nearPit, out Vector3 o, out Vector3 n)) continue;
+                    if (!RoomyFlat(out Vector3 o, out Vector3 n, ref scatter)) continue;
                     Material m = floorStains[rng.Next(floorStains.Length)];
                     // The product of two uniform draws leans toward zero, so widths run from 0.5
                     // to 2.5 but cluster low; for example, 0.5 × 0.5 × 2 gives 1.0.
                     float sw = 0.5f + (float)rng.NextDouble() * (float)rng.NextDouble() * 2f;                  // irregular, and mostly small
                     // Height is 60–100% of the width.
                     float sh = sw * (0.6f + (float)rng.NextDouble() * 0.4f);                                     // not as round as a decal
-                    PlaceDecal(g, "Stain", o + n * 0.05f, FloorDecalFacing(n,
-                        (float)rng.NextDouble() * DoorSpeed), sw, sh, 0.15f, m, layer);
+                    PlaceDecal(g, "Stain", o + n * 0.05f, Lean(n,
+                        (float)rng.NextDouble() * DoorSpeed) * Quaternion.Euler(90f, 0f, 0f), sw, sh, 0.15f, m, layer);
                     // This pauses a frame every 20 spots, but a skipped spot also skips its pause.
                     if (i % 20 == 19) yield return null;
                 }
@@ -48,7 +49,7 @@ namespace BagOfHolding
 
             for (int i = 0; i < PocketScratches; i++)
             {
-                if (!RoomyFlat(rng, half, nearPit, out Vector3 o, out Vector3 n)) continue;
+                if (!RoomyFlat(out Vector3 o, out Vector3 n, ref scatter)) continue;
                 float len = 0.3f + (float)rng.NextDouble() * 1.1f;
                 float yaw = (float)rng.NextDouble() * 180f;
                 GameObject scratch = Group(g, "Scratches", o, yaw, layer);
@@ -57,12 +58,12 @@ namespace BagOfHolding
                 // Offsets are centred on the group: 3 coats sit at −1, 0 and +1 spacings. Each
                 // coat is raised 0.0003 so no two share a plane.
                 for (int k = 0; k < coats; k++)
-                    Part(scratch, "Scratch",
+                    Shape(scratch, "Scratch",
                         new Vector3((k - (coats - 1) / 2f) * (FridgeWall + (float)rng.NextDouble() * 0.03f),
                             RugThick + k * 0.0003f, (float)(rng.NextDouble() - 0.5) * len * 0.3f),
                         new Vector3(PipingRadius + (float)rng.NextDouble() * 0.008f, 0.0004f,
                             len * (0.5f + (float)rng.NextDouble() * 0.5f)), PrimitiveType.Cube,
-                        (float)rng.NextDouble() < 0.3f ? floorScuffDark : floorScuff, rng).transform.localRotation
+                        (float)rng.NextDouble() < 0.3f ? floorScuffDark : floorScuff, ref scatter).transform.localRotation
                         = Quaternion.Euler(0f, ((float)rng.NextDouble() - 0.5f) * 8f, 0f);
                 if (i % 20 == 19) yield return null;
             }
@@ -70,13 +71,13 @@ namespace BagOfHolding
             // Small holes in the lining, each with its frayed fibres.
             for (int i = 0; i < 40; i++)
             {
-                if (!RoomyFlat(rng, half, nearPit, out Vector3 o, out Vector3 n)) continue;
+                if (!RoomyFlat(out Vector3 o, out Vector3 n, ref scatter)) continue;
                 float w = 0.04f + (float)rng.NextDouble() * 0.12f;
                 float yaw = (float)rng.NextDouble() * DoorSpeed;
                 GameObject hole = Group(g, "SmallHole", o, yaw, layer);
-                Part(hole, "Hole", new Vector3(0, RugThick, 0),
+                Shape(hole, "Hole", new Vector3(0, RugThick, 0),
                     new Vector3(w * 2f, 0.0004f, w * 2f * (0.6f + (float)rng.NextDouble() * 0.4f)),
-                    PrimitiveType.Cylinder, liningHoleDark, rng);                   // flat in the floor
+                    PrimitiveType.Cylinder, liningHoleDark, ref scatter);                   // flat in the floor
                 // Each hole gets 4–8 fibres.
                 int fibres = 4 + rng.Next(5);
                 for (int k = 0; k < fibres; k++)
@@ -86,9 +87,9 @@ namespace BagOfHolding
                     Vector3 outward = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));   // this hole's own — the part runs along this, under the lining
                     // The fibre starts at 0.9 of the hole's radius and is pulled back by 0.3 of
                     // its length, so its root tucks under the lining's edge.
-                    Part(hole, "Fray", new Vector3(0, 0.015f, 0) + outward * (w * 0.9f) - outward * len * 0.3f,
+                    Shape(hole, "Fray", new Vector3(0, 0.015f, 0) + outward * (w * 0.9f) - outward * len * 0.3f,
                         new Vector3(0.02f + (float)rng.NextDouble() * 0.03f, PipingRadius, len), PrimitiveType.Cube,
-                        pocketGrime ?? cutEdge, rng).transform.localRotation
+                        pocketGrime ?? cutEdge, ref scatter).transform.localRotation
                         = Quaternion.LookRotation(-outward)
                           * Quaternion.Euler(-(float)rng.NextDouble() * 15f, ((float)rng.NextDouble() - 0.5f) * 30f, 0f);
                 }
@@ -100,10 +101,10 @@ namespace BagOfHolding
             {
                 for (int i = 0; i < 100; i++)
                 {
-                    if (!RoomyFlat(rng, half, nearPit, out Vector3 o, out Vector3 n)) continue;
+                    if (!RoomyFlat(out Vector3 o, out Vector3 n, ref scatter)) continue;
                     float sz = 0.6f + (float)rng.NextDouble() * 0.9f;
                     PlaceDecal(g, "Splash", o + n * 0.05f,
-                        FloorDecalFacing(n, (float)rng.NextDouble() * DoorSpeed), sz, sz, 0.15f,
+                        Lean(n, (float)rng.NextDouble() * DoorSpeed) * Quaternion.Euler(90f, 0f, 0f), sz, sz, 0.15f,
                         bloodFloor[rng.Next(bloodFloor.Length)], layer);
                     if (i % 20 == 19) yield return null;
                 }

@@ -22,6 +22,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		const int lobby = 6;
 
 		var taken = new List<Rect>();
+		var scope = new PoolScope { root = root, layer = layer, rng = rng, taken = taken, waters = waters, T = T, t = t, half = half, D = D, H = H };
 		var room = new int[N, N];
 		for (var x = 0; x < N; x++) {
 			for (var y = 0; y < N; y++) {
@@ -108,13 +109,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				// Cells of one pool are always joined, so a pool has no inner walls. Other closed
 				// sides open 30% of the time, which adds loops.
 				if (x < N - 1 && !eastWall[x, y]) {
-					if ((room[x, y] >= 0 && room[x, y] == room[x + 1, y]) || Roll(0.3)) {
+					if ((room[x, y] >= 0 && room[x, y] == room[x + 1, y]) || Chance(0.3, ref scope)) {
 						eastWall[x, y] = true;
 					}
 				}
 
 				if (y < N - 1 && !southWall[x, y]) {
-					if ((room[x, y] >= 0 && room[x, y] == room[x, y + 1]) || Roll(0.3)) {
+					if ((room[x, y] >= 0 && room[x, y] == room[x, y + 1]) || Chance(0.3, ref scope)) {
 						southWall[x, y] = true;
 					}
 				}
@@ -127,7 +128,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		var waterBase = new bool[N, N];
 		for (var x = 0; x < N; x++) {
 			for (var y = 0; y < N; y++) {
-				waterBase[x, y] = room[x, y] < 0 && !(x == lobby && y == 0) && Roll(0.22);
+				waterBase[x, y] = room[x, y] < 0 && !(x == lobby && y == 0) && Chance(0.22, ref scope);
 			}
 		}
 
@@ -135,10 +136,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		// Loot offsets use their own generator, so they never shift the rng sequence that drives
 		// the layout.
 		var spots = new System.Random(LayoutRandom(777 + cell));
+		scope.origin = origin;
+		scope.spots = spots;
 		for (var x = 0; x < N; x++) {
 			for (var y = 0; y < N; y++) {
 				if (room[x, y] < 0 && !(x == lobby && y == 0)) {
-					lootSpotsBuilding.Add(PoolTileCenter(x, y) + new Vector3(Sway(), 0f, Sway()));
+					lootSpotsBuilding.Add(PoolTileCenter(x, y) + new Vector3(Jitter(ref scope), 0f, Jitter(ref scope)));
 				}
 			}
 		}
@@ -164,7 +167,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				// A flooded tile drops its floor top to -0.2, and the water surface sits at -0.04.
 				Block(root, "Floor", c + Vector3.down * 0.35000002f, new Vector3(T, 0.3f, T), poolTile, layer, true);
 				NoShadow(Block(root, "Flood", c + Vector3.down * 0.05f, new Vector3(T, 0.02f, T), water, layer, false));
-				Pit(new Rect(c.x - T / 2, c.z - T / 2, T, T), -0.05f);
+				AddWater(new Rect(c.x - T / 2, c.z - T / 2, T, T), -0.05f, ref scope);
 			}
 		}
 
@@ -184,7 +187,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				if (!edge && eastWall[x, y]) {
 					// Half of the openings between two corridor tiles are left fully open, with no
 					// doorway and no posts.
-					if (room[x, y] < 0 && room[x + 1, y] < 0 && Roll(0.5)) {
+					if (room[x, y] < 0 && room[x + 1, y] < 0 && Chance(0.5, ref scope)) {
 						continue;
 					}
 
@@ -193,7 +196,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 					}
 
 					PoolDoorway(root, c, false, layer);
-					Checkpoint(c, new Vector2(3.6f, GiantBig));
+					Reserve(c, new Vector2(3.6f, GiantBig), ref scope);
 				} else {
 					PoolWallPiece(Group(root, "Wall", c, HomeArrivalYaw, layer), 0f, T, layer, true);
 				}
@@ -211,7 +214,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				var edge = y < 0 || y == N - 1;
 				var c = new Vector3((x + 0.5f) * T - half, 0f, (y + 1) * T - half);
 				if (!edge && southWall[x, y]) {
-					if (room[x, y] < 0 && room[x, y + 1] < 0 && Roll(0.5)) {
+					if (room[x, y] < 0 && room[x, y + 1] < 0 && Chance(0.5, ref scope)) {
 						continue;
 					}
 
@@ -220,11 +223,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
 					}
 
 					PoolDoorway(root, c, true, layer);
-					Checkpoint(c, new Vector2(GiantBig, 3.6f));
+					Reserve(c, new Vector2(GiantBig, 3.6f), ref scope);
 				} else if (y == N - 1 && x == zipCol) {
 					zipBuilt = PoolZipDoor(root, c, layer);
 					BuildSecretPool(root, c, cell, layer);
-					Checkpoint(c + Vector3.back * 1.2f, new Vector2(2.6f, 2.4f));
+					Reserve(c + Vector3.back * 1.2f, new Vector2(2.6f, 2.4f), ref scope);
 				} else {
 					PoolWallPiece(Group(root, "Wall", c, 0f, layer), 0f, T, layer, true);
 				}
@@ -249,11 +252,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			}
 		}
 
-		Checkpoint(PoolTileCenter(lobby, 0), new Vector2(T, T));
+		Reserve(PoolTileCenter(lobby, 0), new Vector2(T, T), ref scope);
 		yield return null;
 
 		foreach (var p in pools) {
-			Diving(p);
+			BuildPool(p, ref scope);
 			yield return null;
 		}
 
@@ -281,30 +284,30 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				var c = PoolTileCenter(x, y);
 				var lobbySpot = x == lobby && y == 0;
 				// Tiles already lit by a pool light are skipped. The lobby is always lit.
-				if (!lit[x, y] && (lobbySpot || Roll(0.6))) {
+				if (!lit[x, y] && (lobbySpot || Chance(0.6, ref scope))) {
 					PoolLight(root, c, layer);
 				}
 
 				// -0.2 is the top of a flooded floor, so props stand on it.
 				var bump = waterBase[x, y] ? -0.2f : 0f;
-				if (Roll(0.25)) {
-					NoShadow(Block(root, "Drain", c + new Vector3(Spread(-1f, 1f), bump + FridgeDoorGap, Spread(-1f, 1f)), new Vector3(0.3f, 0.008f, 0.3f), radioGrille, layer, false));
+				if (Chance(0.25, ref scope)) {
+					NoShadow(Block(root, "Drain", c + new Vector3(Range(-1f, 1f, ref scope), bump + FridgeDoorGap, Range(-1f, 1f, ref scope)), new Vector3(0.3f, 0.008f, 0.3f), radioGrille, layer, false));
 				}
 
 				// The lobby never gets clutter. Other tiles get it 45% of the time.
-				if (lobbySpot || !Roll(0.45)) {
+				if (lobbySpot || !Chance(0.45, ref scope)) {
 					continue;
 				}
 
 				var scatters = 0;
 				while (scatters < 4) {
-					var g = Group(root, "Left", c + new Vector3(Spread(-1.2f, 1.2f), bump, Spread(-1.2f, 1.2f)), rng.Next(4) * HomeArrivalYaw + Spread(-15f, 15f), layer);
+					var g = Group(root, "Left", c + new Vector3(Range(-1.2f, 1.2f, ref scope), bump, Range(-1.2f, 1.2f, ref scope)), rng.Next(4) * HomeArrivalYaw + Range(-15f, 15f, ref scope), layer);
 					switch (rng.Next(7))
 					{
 						case 0:
 							Lounger(g, layer);
-							if (Roll(0.4)) {
-								Towels(Group(g, "Towels", new Vector3(0f, 0.39f, 0.55f), Spread(-20f, 20f), layer), rng, layer);
+							if (Chance(0.4, ref scope)) {
+								Towels(Group(g, "Towels", new Vector3(0f, 0.39f, 0.55f), Range(-20f, 20f, ref scope), layer), rng, layer);
 							}
 
 							break;
@@ -312,7 +315,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 						{
 							var chairs = 2 + rng.Next(4);
 							for (var i = 0; i < chairs; i++) {
-								LiningChair(Group(g, "Chair", new Vector3(0f, i * CushionThick, 0f), Spread(-4f, 4f), layer), redPlastic, layer, i == 0);
+								LiningChair(Group(g, "Chair", new Vector3(0f, i * CushionThick, 0f), Range(-4f, 4f, ref scope), layer), redPlastic, layer, i == 0);
 							}
 
 							break;
@@ -334,13 +337,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
 							// The bound draws again on each pass but still gives one or two
 							// chairs, because index 1 passes only when that draw is 1.
 							for (var i = 0; i < 1 + rng.Next(2); i++) {
-								LiningChair(Group(g, "Chair", Quaternion.Euler(0f, i * 150f + Spread(-20f, 20f), 0f) * new Vector3(0f, 0f, 0.7f), i * 150f + 180f + Spread(-25f, 25f), layer), redPlastic, layer, true);
+								LiningChair(Group(g, "Chair", Quaternion.Euler(0f, i * 150f + Range(-20f, 20f, ref scope), 0f) * new Vector3(0f, 0f, 0.7f), i * 150f + 180f + Range(-25f, 25f, ref scope), layer), redPlastic, layer, true);
 							}
 
 							break;
 					}
 
-					if (StopScatter(g, 0.1f)) {
+					if (Claim(g, 0.1f, ref scope)) {
 						break;
 					}
 

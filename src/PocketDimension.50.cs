@@ -360,7 +360,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 if (!opened && t >= 0.4f)
                 {
                     opened = true;
-                    PlayAt(model.transform.position, OpenClip, 0.8f);
+                    PlayAt(model.transform.position, OpenClip, 0.8f, 1f);
                     OpenCan(model);
                 }
                 if (!drinking && t >= Knot(3))

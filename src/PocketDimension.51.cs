@@ -31,13 +31,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 }
             }
             PlayerControllerB[] players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;
+            VoiceScope voice = new VoiceScope { root = root, players = players };
             List<Vector3> away = new List<Vector3>();
             // farthest starts at -1, so the first spot always becomes the fallback, even when
             // every distance is 0.
             Vector3 fallback = spots[0];
             float farthest = -1f;
             foreach (Vector3 spot in spots) {
-                float nearest = KeeperDistance(spot, root, players);
+                float nearest = NearestPlayer(spot, ref voice);
                 // Any spot at least 30 m from the nearest player can be picked at random. If none
                 // qualifies, the spot farthest from everyone is used instead.
                 if (nearest >= 30f) {
@@ -49,7 +50,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 }
             }
             Vector3 point = away.Count > 0 ? away[UnityEngine.Random.Range(0, away.Count)] : fallback;
-            Plugin.Log.LogInfo($"Patchwork's come in, {KeeperDistance(point, root, players):0} m from anyone.");
+            Plugin.Log.LogInfo($"Patchwork's come in, {NearestPlayer(point, ref voice):0} m from anyone.");
             spawn(point);
         }
 
@@ -422,6 +423,22 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 ShowHomeMessage("The presence fades...", PassedColour, mothers, 3.2f, 2.4f);
             }
             LetTheDarkPass(home);
+        }
+
+        private float DarkStartsAt(int cell)
+        {
+            return SleepAt(cell) - SleepDelay();
+        }
+
+        private static float DarkLasts()
+        {
+            return HuntAtLeast;
+        }
+
+        private static float EaseOut(float x)
+        {
+            x = Mathf.Clamp01(x);
+            return 1f - (1f - x) * (1f - x);
         }
 }
 }

@@ -41,6 +41,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
         Unshrink = 3,
     }
 
+    private static class CrawlWay
+    {
+        public const int LinerOut = 1;
+        public const int Back = 2;
+        public const int Deeper = 3;
+        public const int Shallower = 4;
+    }
+
     private struct Pit
     {
         public Vector2 Centre;

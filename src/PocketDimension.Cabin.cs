@@ -578,122 +578,120 @@ internal sealed partial class PocketDimension
             return;
         }
 
-        // This single recolourable value is passed by ref to every call below.
+        // This single recolourable value gives its shader to every call below.
         dd recolourable;
         recolourable.shader = fabric.shader;
-        cabinLog = kc("BagCabinLog",
+        cabinLog = SolidMaterial(recolourable.shader, "BagCabinLog",
             Color.white,
-            0.12f, MakeLogTexture(),
-            ref recolourable);
+            0.12f, MakeLogTexture());
         cabinLogDark =
-            kc("BagCabinLogDark", new Color(PocketDimension.FridgeSignWidth,
+            SolidMaterial(recolourable.shader, "BagCabinLogDark", new Color(PocketDimension.FridgeSignWidth,
                 0.15f,
-                PocketDimension.CushionThick), 0.25f, null, ref recolourable);
-        cabinFloor = kc("BagCabinFloor",
+                PocketDimension.CushionThick), 0.25f, null);
+        cabinFloor = SolidMaterial(recolourable.shader, "BagCabinFloor",
             Color.white,
-            0.3f, MakePlankTexture(), ref recolourable);
-        cabinStone = kc("BagCabinStone",
+            0.3f, MakePlankTexture());
+        cabinStone = SolidMaterial(recolourable.shader, "BagCabinStone",
             Color.white,
-            0.1f, MakeStoneTexture(), ref recolourable);
-        cabinSoot = kc("BagCabinSoot",
+            0.1f, MakeStoneTexture());
+        cabinSoot = SolidMaterial(recolourable.shader, "BagCabinSoot",
             new Color(0.035f,
                 0.03f,
                 0.028f),
-            0.05f, null, ref recolourable);
-        cabinRug = kc("BagCabinRug",
+            0.05f, null);
+        cabinRug = SolidMaterial(recolourable.shader, "BagCabinRug",
             new Color(0.5f, 0.12f,
                 0.1f),
-            0.04f, null, ref recolourable);
-        cabinRugInner = kc("BagCabinRugInner",
+            0.04f, null);
+        cabinRugInner = SolidMaterial(recolourable.shader, "BagCabinRugInner",
             new Color(0.78f,
                 0.62f,
                 0.32f),
-            0.04f, null, ref recolourable);
-        cabinPlush = kc("BagCabinPlush", new Color(PocketDimension.SmallChairWidth,
+            0.04f, null);
+        cabinPlush = SolidMaterial(recolourable.shader, "BagCabinPlush", new Color(PocketDimension.SmallChairWidth,
                 PocketDimension.CushionThick,
                 PocketDimension.TubSide),
-            0.18f, null, ref recolourable);
-        cabinPlushDark = kc("BagCabinPlushDark",
+            0.18f, null);
+        cabinPlushDark = SolidMaterial(recolourable.shader, "BagCabinPlushDark",
             new Color(0.25f,
                 0.05f,
                 0.05f),
-            0.2f, null, ref recolourable);
-        cabinMug = kc("BagCabinMug",
+            0.2f, null);
+        cabinMug = SolidMaterial(recolourable.shader, "BagCabinMug",
             new Color(0.82f, 0.8f,
                 0.74f),
-            0.6f, null, ref recolourable);
-        cabinBark = kc("BagCabinBark", new Color(0.3f,
+            0.6f, null);
+        cabinBark = SolidMaterial(recolourable.shader, "BagCabinBark", new Color(0.3f,
                 0.2f,
                 0.13f),
-            0.05f, null, ref recolourable);
-        cabinBoot = kc("BagCabinBoot", new Color(0.18f,
+            0.05f, null);
+        cabinBoot = SolidMaterial(recolourable.shader, "BagCabinBoot", new Color(0.18f,
                 0.12f,
                 PocketDimension.TubSide),
-            0.3f, null, ref recolourable);
-        cabinCoat = kc("BagCabinCoat", new Color(PocketDimension.DroneVolume,
+            0.3f, null);
+        cabinCoat = SolidMaterial(recolourable.shader, "BagCabinCoat", new Color(PocketDimension.DroneVolume,
                 0.25f,
                 0.2f),
-            PocketDimension.TubSide, null, ref recolourable);
-        cabinSnow = kc("BagCabinSnow",
+            PocketDimension.TubSide, null);
+        cabinSnow = SolidMaterial(recolourable.shader, "BagCabinSnow",
             new Color(0.86f,
                 0.9f,
                 0.97f),
-            0.35f, null, ref recolourable);
-        cabinNightSnow = kc("BagCabinNightSnow",
+            0.35f, null);
+        cabinNightSnow = SolidMaterial(recolourable.shader, "BagCabinNightSnow",
             new Color(0.36f,
                 0.4f,
                 0.5f),
-            0.2f, null, ref recolourable);
-        cabinFrost = kc("BagCabinFrost", new Color(PocketDimension.SmallChairBackTop,
+            0.2f, null);
+        cabinFrost = SolidMaterial(recolourable.shader, "BagCabinFrost", new Color(PocketDimension.SmallChairBackTop,
                 0.95f,
                 1f),
-            0.5f, null, ref recolourable);
-        cabinDoor = kc("BagCabinDoor", new Color(0.36f,
+            0.5f, null);
+        cabinDoor = SolidMaterial(recolourable.shader, "BagCabinDoor", new Color(0.36f,
                 PocketDimension.PocketDroneVolume,
                 0.12f),
-            0.2f, null, ref recolourable);
-        cabinThrow = kc("BagCabinThrow", new Color(0.2f,
+            0.2f, null);
+        cabinThrow = SolidMaterial(recolourable.shader, "BagCabinThrow", new Color(0.2f,
                 0.32f,
                 0.5f),
-            0.05f, null, ref recolourable);
-        cabinPine = kc("BagCabinPine",
+            0.05f, null);
+        cabinPine = SolidMaterial(recolourable.shader, "BagCabinPine",
             new Color(0.06f,
                 0.15f,
                 0.1f),
-            0.05f, null, ref recolourable);
-        cabinCandle = kc("BagCabinCandle",
+            0.05f, null);
+        cabinCandle = SolidMaterial(recolourable.shader, "BagCabinCandle",
             new Color(0.93f,
                 0.89f,
                 0.78f),
-            0.3f, null, ref recolourable);
-        cabinCharred = kd("BagCabinCharred", new Color(0.07f,
+            0.3f, null);
+        cabinCharred = GlowMaterial(recolourable.shader, "BagCabinCharred", new Color(0.07f,
                 0.05f,
                 0.04f),
             new Color(0.9f, 0.25f,
-                0.05f) * 0.6f, ref recolourable);
-        cabinEmber = kd("BagCabinEmber", new Color(0.6f,
+                0.05f) * 0.6f);
+        cabinEmber = GlowMaterial(recolourable.shader, "BagCabinEmber", new Color(0.6f,
                 0.2f,
                 0.05f),
             new Color(1f, PocketDimension.ShrinkSeconds,
-                PocketDimension.TubSide) * 14f, ref recolourable);
-        cabinFlameOuter = kd("BagCabinFlameOuter",
+                PocketDimension.TubSide) * 14f);
+        cabinFlameOuter = GlowMaterial(recolourable.shader, "BagCabinFlameOuter",
             new Color(1f, PocketDimension.SmallChairWidth,
                 PocketDimension.TubSide),
             new Color(1f, PocketDimension.ShrinkSeconds,
-                0.06f) * 20f, ref recolourable);
-        cabinFlameCore = kd("BagCabinFlameCore", new Color(1f, 0.85f, 0.5f),
-            new Color(1f, 0.78f, 0.35f) * 30f, ref recolourable);
-        cabinSky = kd("BagCabinSky", new Color(0.02f,
+                0.06f) * 20f);
+        cabinFlameCore = GlowMaterial(recolourable.shader, "BagCabinFlameCore", new Color(1f, 0.85f, 0.5f),
+            new Color(1f, 0.78f, 0.35f) * 30f);
+        cabinSky = GlowMaterial(recolourable.shader, "BagCabinSky", new Color(0.02f,
                 PocketDimension.FridgeWall,
                 0.04f),
             new Color(0.05f,
                 0.07f,
-                0.12f) * 0.3f,
-            ref recolourable);
+                0.12f) * 0.3f);
         var picture = MakeCabinPicture();
-        cabinPicture = kc("BagCabinPicture",
+        cabinPicture = SolidMaterial(recolourable.shader, "BagCabinPicture",
             Color.white,
-            0.2f, picture, ref recolourable);
+            0.2f, picture);
         var unlit = Shader.Find("HDRP/Unlit");
         if (unlit != null)
         {

@@ -252,24 +252,6 @@ namespace BagOfHolding
         //
         // Stepping into the water makes a wade or a splash, set by how deep it is and how far the player dropped.
 
-        struct Wader
-        {
-            /// <summary>
-            /// Position at the last update.
-            /// </summary>
-            public Vector3 Last;
-            /// <summary>
-            /// Depth below the surface, -1 when dry.
-            /// </summary>
-            public float Depth;
-            public bool InWater;
-        }
-
-        /// <summary>
-        /// Keyed by the player's instance ID.
-        /// </summary>
-        readonly Dictionary<int, Wader> waders = new();
-
         void UpdateWading()
         {
             PlayerControllerB[] players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;

@@ -69,7 +69,7 @@ internal sealed partial class PocketDimension
         GeneratorSave.Set(on);
         // Bit 0 is on and bit 1 is live; plugged in live sends 3, loaded from a save sends 1, off
         // sends 0.
-        RelayEvent(RoomMessage.Power, (on ? 1UL : 0UL) | (live ? 2UL : 0UL));
+        RelayEvent(RoomMessage.PowerState, (on ? 1UL : 0UL) | (live ? 2UL : 0UL), ulong.MaxValue);
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ internal sealed partial class PocketDimension
         Plugin.Log.LogInfo("The mini apparatus is out of place; putting it back on the sleeping bag.");
 
         // Relayed while still spawned, so guests can find it by its network id.
-        RelayEvent(RoomMessage.ApparatusGone, apparatus.NetworkObjectId);
+        RelayEvent(RoomMessage.ApparatusGone, apparatus.NetworkObjectId, ulong.MaxValue);
         MiniApparatusItem.TakeBack(apparatus);
         StartCoroutine(DespawnApparatusSoon(apparatus));
         // A touch of respite, so the grab has settled before we look again.

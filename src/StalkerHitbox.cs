@@ -22,6 +22,8 @@ namespace BagOfHolding
                 Walk.Provoked(playerWhoHit);
                 // Only the knife-holder's own client deals the damage, so it's dealt once.
                 if (playerWhoHit == WheelController.LocalPlayer) PocketDimension.Instance?.PatchworkHurt(Walk, 1);
+                // A stab also makes him drop whoever he carries; the stabber's client passes it on.
+                if (playerWhoHit == WheelController.LocalPlayer) PocketDimension.Instance?.PatchworkStabbed(playerWhoHit);
                 return false;
             }
             Walk.Struck(playerWhoHit, false);

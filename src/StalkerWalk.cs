@@ -771,7 +771,7 @@ internal sealed class StalkerWalk : PatchworkBody
 				// for.
 				catchPendingUntil = Time.time + 1.5f;
 				PlayVoice(1);
-				PatchworkNet.Ask(this, PatchworkNet.Asks.Catch, local);
+				PatchworkNet.Ask(this, PatchworkNet.Asks.Caught, local);
 			}
 		}
 	}
@@ -781,7 +781,7 @@ internal sealed class StalkerWalk : PatchworkBody
 		// A repeated catch of the same player is ignored. A catch while busy is released straight
 		// away.
 		if (mind == Mind.Kill && prey == who) return;
-		if (mind is Mind.Kill or Mind.Enter or Mind.Leave) { PatchworkNet.Free(this, who); return; }
+		if (mind is Mind.Kill or Mind.Enter or Mind.Leave) { PatchworkNet.Free(this, who, null, 0f); return; }
 		Become(Mind.Kill, who);
 		Voice(1, sender);
 	}
