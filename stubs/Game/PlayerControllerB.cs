@@ -1,0 +1,781 @@
+// Stand-in for the game: the player controller (GameNetcodeStuff.PlayerControllerB). Its input
+// actions, a short interact ray, four item slots and the utility slot, grabbing, switching,
+// discarding, carry weight, damage, death and teleporting, in their plainest form.
+using System.Collections;
+using System.Runtime.CompilerServices;
+using Dissonance;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Animations.Rigging;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        // How far the interact ray reaches from the camera.
+        public const float GrabDistance = 3f;
+
+        // currentItemSlot's value for the utility slot.
+        private const int UtilitySlot = 50;
+
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public GrabbableObject ItemOnlySlot;
+        public int currentItemSlot;
+        public GrabbableObject currentlyHeldObjectServer;
+        public bool isHoldingObject;
+        public bool twoHanded;
+        public float carryWeight = 1f;
+        public float grabObjectAnimationTime = 0.4f;
+        public bool isGrabbingObjectAnimation;
+        public bool activatingItem;
+        public InteractTrigger hoveringOverTrigger;
+
+        public int health = 100;
+        public bool criticallyInjured;
+        public bool isPlayerDead;
+        public bool isPlayerControlled = true;
+        public GameObject deadBody;
+        public bool takingFallDamage;
+        public float fallValue;
+        public float fallValueUncapped;
+        public float sinkingValue;
+        public float sprintMeter = 1f;
+        public float drunkness;
+        public float drunknessInertia;
+        public float insanityLevel;
+        public float fearLevel;
+
+        public bool isCrouching;
+        public bool isClimbingLadder;
+        public bool inSpecialInteractAnimation;
+        public bool inSpecialMenu;
+        public bool inTerminalMenu;
+        public bool isTypingChat;
+        public bool jetpackControls;
+        public bool disablingJetpackControls;
+        public bool disableLookInput;
+        public bool disableMoveInput;
+        public bool clampLooking;
+        public float horizontalClamp;
+        public float minVerticalClamp;
+        public float maxVerticalClamp;
+        public EnemyAI inAnimationWithEnemy;
+
+        public bool isInsideFactory;
+        public bool isInElevator = true;
+        public bool isInHangarShipRoom = true;
+
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public ulong playerSteamId;
+        public string playerUsername = "Player";
+
+        public Transform thisPlayerBody;
+        public PlayerControllerB spectatedPlayerScript;
+        public Camera gameplayCamera;
+        public CharacterController thisController;
+        public Animator playerBodyAnimator;
+        public Transform playerGlobalHead;
+        public ChainIKConstraint rightArmProceduralRig;
+        public Image cursorIcon;
+        public TextMeshProUGUI cursorTip;
+        public AudioSource currentVoiceChatAudioSource;
+        public VoicePlayerState voicePlayerState;
+        public QuickMenuManager quickMenuManager;
+
+        // Reached by the plug-in through reflection, as in the game.
+        private Coroutine grabObjectCoroutine;
+        private GrabbableObject currentlyGrabbingObject;
+        private bool grabInvalidated;
+        private bool throwingObject;
+        private float timeSinceSwitchingSlots = 1f;
+
+        private GrabbableObject hoveringOverItem;
+        private Vector3 lastStep;
+        private bool subscribed;
+
+        // The player this process plays.
+        private bool IsLocalPlayer =>
+            GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
+
+        // What a player has that the scene didn't give it: an eye 1.6 m up, an animator, a cursor
+        // icon and tip, and the quick menu.
+        public void Awake()
+        {
+            if (thisPlayerBody == null)
+            {
+                thisPlayerBody = transform;
+            }
+            if (gameplayCamera == null)
+            {
+                var eye = new GameObject("PlayerCamera");
+                eye.transform.SetParent(transform, false);
+                eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+                gameplayCamera = eye.AddComponent<Camera>();
+            }
+            if (playerGlobalHead == null)
+            {
+                playerGlobalHead = gameplayCamera.transform;
+            }
+            if (playerBodyAnimator == null)
+            {
+                playerBodyAnimator = gameObject.AddComponent<Animator>();
+            }
+            if (cursorIcon == null)
+            {
+                cursorIcon = Part("CursorIcon").AddComponent<Image>();
+            }
+            if (cursorTip == null)
+            {
+                cursorTip = Part("CursorTip").AddComponent<TextMeshProUGUI>();
+            }
+            if (quickMenuManager == null)
+            {
+                quickMenuManager = Object.FindObjectOfType<QuickMenuManager>() ?? Part("QuickMenu").AddComponent<QuickMenuManager>();
+            }
+        }
+
+        private GameObject Part(string name)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(transform, false);
+            return part;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start()
+        {
+            lastStep = transform.position;
+            if (!subscribed && IngamePlayerSettings.Instance != null && IngamePlayerSettings.Instance.playerInput != null)
+            {
+                Listen(true);
+            }
+        }
+
+        public override void OnDestroy()
+        {
+            if (subscribed && IngamePlayerSettings.Instance != null && IngamePlayerSettings.Instance.playerInput != null)
+            {
+                Listen(false);
+            }
+            base.OnDestroy();
+        }
+
+        // The game's input actions call these handlers.
+        private void Listen(bool on)
+        {
+            InputActionAsset actions = IngamePlayerSettings.Instance.playerInput.actions;
+            Hook(actions.FindAction("Interact"), Interact_performed, on);
+            Hook(actions.FindAction("Discard"), Discard_performed, on);
+            Hook(actions.FindAction("ActivateItem"), ActivateItem_performed, on);
+            Hook(actions.FindAction("ItemSecondaryUse"), ItemSecondaryUse_performed, on);
+            Hook(actions.FindAction("ItemTertiaryUse"), ItemTertiaryUse_performed, on);
+            Hook(actions.FindAction("SwitchItem"), ScrollMouse_performed, on);
+            Hook(actions.FindAction("UseUtilitySlot"), UseUtilitySlot_performed, on);
+            if (on)
+            {
+                actions.FindAction("ActivateItem").canceled += ActivateItem_performed;
+            }
+            else
+            {
+                actions.FindAction("ActivateItem").canceled -= ActivateItem_performed;
+            }
+            subscribed = on;
+        }
+
+        private static void Hook(InputAction action, System.Action<InputAction.CallbackContext> handler, bool on)
+        {
+            if (on)
+            {
+                action.performed += handler;
+            }
+            else
+            {
+                action.performed -= handler;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Update()
+        {
+            timeSinceSwitchingSlots += Time.deltaTime;
+            Vector3 moved = transform.position - lastStep;
+            moved.y = 0f;
+            if (moved.magnitude >= 1.5f)
+            {
+                lastStep = transform.position;
+                PlayFootstepSound();
+            }
+            if (IsLocalPlayer && !isPlayerDead)
+            {
+                SetHoverTipAndCurrentInteractTrigger();
+            }
+        }
+
+        // A short ray from the camera: the nearest InteractTrigger it meets is hovered, and the
+        // nearest item lying in reach is the one Interact grabs.
+        private void SetHoverTipAndCurrentInteractTrigger()
+        {
+            InteractTrigger trigger = null;
+            GrabbableObject item = null;
+            if (gameplayCamera != null && !isGrabbingObjectAnimation && !inSpecialInteractAnimation)
+            {
+                Transform eye = gameplayCamera.transform;
+                float nearestTrigger = float.MaxValue, nearestItem = float.MaxValue;
+                foreach (RaycastHit hit in Physics.RaycastAll(eye.position, eye.forward, GrabDistance, ~(1 << 3), QueryTriggerInteraction.Collide))
+                {
+                    if (hit.collider == null || hit.collider.transform.IsChildOf(transform))
+                    {
+                        continue;
+                    }
+                    InteractTrigger t = hit.collider.GetComponent<InteractTrigger>();
+                    GrabbableObject g = hit.collider.isTrigger ? null : hit.collider.GetComponentInParent<GrabbableObject>();
+                    if (t != null && t.interactable && hit.distance < nearestTrigger)
+                    {
+                        nearestTrigger = hit.distance;
+                        trigger = t;
+                    }
+                    if (g != null && g.grabbable && !g.isHeld && hit.distance < nearestItem)
+                    {
+                        nearestItem = hit.distance;
+                        item = g;
+                    }
+                }
+            }
+            if (trigger == hoveringOverTrigger && item == hoveringOverItem)
+            {
+                return;
+            }
+            hoveringOverTrigger = trigger;
+            hoveringOverItem = item;
+            if (cursorTip != null)
+            {
+                cursorTip.text = item != null && item.itemProperties != null ? "Grab " + item.itemProperties.itemName + " : [E]"
+                    : trigger != null ? trigger.hoverTip : "";
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Interact_performed(InputAction.CallbackContext context)
+        {
+            if (!context.performed || !IsLocalPlayer || isPlayerDead || !isPlayerControlled || inTerminalMenu)
+            {
+                return;
+            }
+            if (hoveringOverItem != null)
+            {
+                BeginGrabObject(hoveringOverItem);
+            }
+            else if (hoveringOverTrigger != null)
+            {
+                hoveringOverTrigger.Interact(transform);
+            }
+        }
+
+        // The game's pickup: the item goes into the first empty slot once the grab animation is over.
+        public void BeginGrabObject(GrabbableObject item)
+        {
+            if (item == null || !item.grabbable || item.isHeld || isGrabbingObjectAnimation || throwingObject
+                || (twoHanded && currentlyHeldObjectServer != null) || FirstEmptyItemSlot(item) == -1)
+            {
+                return;
+            }
+            currentlyGrabbingObject = item;
+            grabInvalidated = false;
+            item.InteractItem();
+            isGrabbingObjectAnimation = true;
+            twoHanded = item.itemProperties != null && item.itemProperties.twoHanded;
+            if (item.itemProperties != null)
+            {
+                carryWeight = Mathf.Clamp(carryWeight + Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f), 1f, 10f);
+                grabObjectAnimationTime = item.itemProperties.grabAnimationTime > 0f ? item.itemProperties.grabAnimationTime : 0.4f;
+            }
+            if (item.NetworkObject != null)
+            {
+                GrabObjectServerRpc(item.NetworkObject);
+            }
+            if (grabObjectCoroutine != null)
+            {
+                StopCoroutine(grabObjectCoroutine);
+            }
+            grabObjectCoroutine = StartCoroutine(GrabObject());
+        }
+
+        private IEnumerator GrabObject()
+        {
+            yield return new WaitForSeconds(grabObjectAnimationTime);
+            GrabbableObject item = currentlyGrabbingObject;
+            int slot = grabInvalidated || item == null ? -1 : FirstEmptyItemSlot(item);
+            if (slot == -1)
+            {
+                isGrabbingObjectAnimation = false;
+                currentlyGrabbingObject = null;
+                yield break;
+            }
+            SwitchToItemSlot(slot, item);
+            item.parentObject = transform;
+            item.playerHeldBy = this;
+            item.isHeld = true;
+            item.isPocketed = false;
+            item.hasHitGround = false;
+            item.GrabItem();
+            isGrabbingObjectAnimation = false;
+            currentlyGrabbingObject = null;
+            SetSpecialGrabAnimationBool(false, item);
+        }
+
+        [ServerRpc]
+        private void GrabObjectServerRpc(NetworkObjectReference grabbedObject)
+        {
+            if (!grabbedObject.TryGet(out NetworkObject net))
+            {
+                grabInvalidated = true;
+                return;
+            }
+            GrabbableObject item = net.GetComponentInChildren<GrabbableObject>();
+            if (item == null || (item.isHeld && item.playerHeldBy != this))
+            {
+                grabInvalidated = true;
+                return;
+            }
+            item.playerHeldBy = this;
+            item.isHeld = true;
+        }
+
+        private void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null)
+        {
+            if (playerBodyAnimator != null)
+            {
+                playerBodyAnimator.SetBool("Grab", setTrue);
+            }
+        }
+
+        private int FirstEmptyItemSlot(GrabbableObject item = null)
+        {
+            if (currentItemSlot >= 0 && currentItemSlot < ItemSlots.Length && ItemSlots[currentItemSlot] == null)
+            {
+                return currentItemSlot;
+            }
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                if (ItemSlots[i] == null)
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
+        private int NextItemSlot(bool forward)
+        {
+            if (currentItemSlot == UtilitySlot)
+            {
+                return forward ? 0 : ItemSlots.Length - 1;
+            }
+            return ((forward ? currentItemSlot + 1 : currentItemSlot - 1) + ItemSlots.Length) % ItemSlots.Length;
+        }
+
+        private void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            GrabbableObject before = currentlyHeldObjectServer;
+            currentItemSlot = slot;
+            if (fillSlotWithItem != null)
+            {
+                if (slot == UtilitySlot)
+                {
+                    ItemOnlySlot = fillSlotWithItem;
+                }
+                else
+                {
+                    ItemSlots[slot] = fillSlotWithItem;
+                }
+            }
+            GrabbableObject now = slot == UtilitySlot ? ItemOnlySlot
+                : slot >= 0 && slot < ItemSlots.Length ? ItemSlots[slot] : null;
+            if (before != null && before != now)
+            {
+                before.isPocketed = true;
+                before.PocketItem();
+            }
+            currentlyHeldObjectServer = now;
+            isHoldingObject = now != null;
+            twoHanded = now != null && now.itemProperties != null && now.itemProperties.twoHanded;
+            if (now != null)
+            {
+                now.isPocketed = false;
+                now.EquipItem();
+            }
+            timeSinceSwitchingSlots = 0f;
+            UpdateControlTips();
+        }
+
+        // The HUD shows the held item's tips.
+        private void UpdateControlTips()
+        {
+            if (!IsLocalPlayer || HUDManager.Instance == null)
+            {
+                return;
+            }
+            Item held = currentlyHeldObjectServer != null ? currentlyHeldObjectServer.itemProperties : null;
+            if (held != null)
+            {
+                HUDManager.Instance.ChangeControlTipMultiple(held.toolTips, true, held);
+            }
+            else
+            {
+                HUDManager.Instance.ClearControlTips();
+            }
+        }
+
+        [ServerRpc]
+        private void SwitchToSlotServerRpc(int slot)
+        {
+        }
+
+        [ServerRpc]
+        private void SwitchItemSlotsServerRpc(bool forward)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ScrollMouse_performed(InputAction.CallbackContext context)
+        {
+            if (!IsLocalPlayer || isPlayerDead || inTerminalMenu || twoHanded || isGrabbingObjectAnimation
+                || throwingObject || timeSinceSwitchingSlots < 0.3f)
+            {
+                return;
+            }
+            float scroll = context.ReadValue<float>();
+            if (scroll == 0f)
+            {
+                return;
+            }
+            bool forward = scroll > 0f;
+            SwitchToItemSlot(NextItemSlot(forward));
+            SwitchItemSlotsServerRpc(forward);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UseUtilitySlot_performed(InputAction.CallbackContext context)
+        {
+            if (!context.performed || !IsLocalPlayer || isPlayerDead || twoHanded || isGrabbingObjectAnimation)
+            {
+                return;
+            }
+            int target = currentItemSlot == UtilitySlot ? System.Math.Max(0, FirstEmptyItemSlot()) : UtilitySlot;
+            SwitchToItemSlot(target);
+            SwitchToSlotServerRpc(target);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Discard_performed(InputAction.CallbackContext context)
+        {
+            if (!context.performed || !IsLocalPlayer || isPlayerDead || !isHoldingObject || currentlyHeldObjectServer == null
+                || isGrabbingObjectAnimation || throwingObject)
+            {
+                return;
+            }
+            DiscardHeldObject();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanUseItem()
+        {
+            return isPlayerControlled && !isPlayerDead && currentlyHeldObjectServer != null && !isGrabbingObjectAnimation
+                && !inTerminalMenu && !isTypingChat && !inSpecialInteractAnimation && !throwingObject;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ActivateItem_performed(InputAction.CallbackContext context)
+        {
+            if (!IsLocalPlayer || !CanUseItem())
+            {
+                return;
+            }
+            currentlyHeldObjectServer.UseItemOnClient(context.performed);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ItemSecondaryUse_performed(InputAction.CallbackContext context)
+        {
+            if (context.performed && IsLocalPlayer && CanUseItem())
+            {
+                currentlyHeldObjectServer.ItemInteractLeftRight(false);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ItemTertiaryUse_performed(InputAction.CallbackContext context)
+        {
+            if (context.performed && IsLocalPlayer && CanUseItem())
+            {
+                currentlyHeldObjectServer.ItemInteractLeftRight(true);
+            }
+        }
+
+        // Lets go of the held item; it falls to the floor below the player.
+        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
+        {
+            GrabbableObject item = currentlyHeldObjectServer;
+            if (item == null)
+            {
+                return;
+            }
+            throwingObject = true;
+            Vector3 at = placeObject ? placePosition : item.GetItemFloorPosition(transform.position + transform.forward * 0.5f + Vector3.up * 0.5f);
+            ClearSlotOf(item);
+            LetGo(item);
+            Transform parent = parentObjectTo != null ? parentObjectTo.transform
+                : StartOfRound.Instance != null ? (isInElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer) : null;
+            item.transform.SetParent(parent, true);
+            item.transform.position = at;
+            item.startFallingPosition = item.targetFloorPosition = item.transform.localPosition;
+            item.isInElevator = isInElevator;
+            item.isInShipRoom = isInHangarShipRoom;
+            item.isInFactory = isInsideFactory;
+            item.DiscardItem();
+            item.OnHitGround();
+            throwingObject = false;
+        }
+
+        // Takes the item out of whichever slot holds it, with its weight.
+        private void ClearSlotOf(GrabbableObject item)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                if (ItemSlots[i] == item)
+                {
+                    ItemSlots[i] = null;
+                }
+            }
+            if (ItemOnlySlot == item)
+            {
+                ItemOnlySlot = null;
+            }
+            if (currentlyHeldObjectServer == item)
+            {
+                currentlyHeldObjectServer = null;
+                isHoldingObject = false;
+                twoHanded = false;
+                UpdateControlTips();
+            }
+            if (item.itemProperties != null)
+            {
+                carryWeight = Mathf.Clamp(carryWeight - Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f), 1f, 10f);
+            }
+        }
+
+        private static void LetGo(GrabbableObject item)
+        {
+            item.parentObject = null;
+            item.playerHeldBy = null;
+            item.isHeld = false;
+            item.isPocketed = false;
+            item.EnableItemMeshes(true);
+        }
+
+        public void DespawnHeldObject()
+        {
+            DestroyItemInSlot(currentItemSlot);
+        }
+
+        public void DestroyItemInSlot(int itemSlot)
+        {
+            GrabbableObject item = itemSlot == UtilitySlot ? ItemOnlySlot
+                : itemSlot >= 0 && itemSlot < ItemSlots.Length ? ItemSlots[itemSlot] : null;
+            if (item != null)
+            {
+                ClearSlotOf(item);
+                LetGo(item);
+                Object.Destroy(item.gameObject);
+            }
+        }
+
+        public void DestroyItemInSlotAndSync(int itemSlot)
+        {
+            DestroyItemInSlot(itemSlot);
+        }
+
+        // Every item the player carries falls where the player stands.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                if (ItemSlots[i] != null)
+                {
+                    DropItem(ItemSlots[i]);
+                }
+            }
+            if (ItemOnlySlot != null)
+            {
+                DropItem(ItemOnlySlot);
+            }
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+            twoHanded = false;
+            carryWeight = 1f;
+        }
+
+        private void DropItem(GrabbableObject item)
+        {
+            ClearSlotOf(item);
+            LetGo(item);
+            Transform parent = StartOfRound.Instance != null
+                ? (isInElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer) : null;
+            item.transform.SetParent(parent, true);
+            item.transform.position = item.GetItemFloorPosition(transform.position + Vector3.up * 0.5f);
+            item.DiscardItem();
+        }
+
+        public void SetAllItemsInElevator(bool inShipRoom, bool inElevator)
+        {
+            foreach (GrabbableObject item in ItemSlots)
+            {
+                if (item != null)
+                {
+                    item.isInShipRoom = inShipRoom;
+                    item.isInElevator = inElevator;
+                }
+            }
+            if (ItemOnlySlot != null)
+            {
+                ItemOnlySlot.isInShipRoom = inShipRoom;
+                ItemOnlySlot.isInElevator = inElevator;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlayFootstepSound()
+        {
+        }
+
+        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
+        {
+            transform.position = pos;
+            if (withRotation)
+            {
+                transform.rotation = Quaternion.Euler(0f, rot, 0f);
+            }
+            lastStep = pos;
+        }
+
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        {
+            if (isPlayerDead || !isPlayerControlled)
+            {
+                return;
+            }
+            health = Mathf.Clamp(health - damageNumber, 0, 100);
+            if (health <= 0)
+            {
+                KillPlayer(force, true, causeOfDeath, deathAnimation);
+                return;
+            }
+            if (health < 10)
+            {
+                MakeCriticallyInjured(true);
+            }
+            if (HUDManager.Instance != null && IsLocalPlayer)
+            {
+                HUDManager.Instance.UpdateHealthUI(health, true);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItems = false)
+        {
+            if (isPlayerDead)
+            {
+                return;
+            }
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            DropAllHeldItems();
+            if (spawnBody)
+            {
+                SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
+            }
+        }
+
+        // The body: a plain object where the player died, moved by positionOffset.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0, Transform overridePosition = null, Vector3 positionOffset = default)
+        {
+            if (deadPlayerController.deadBody != null)
+            {
+                Object.Destroy(deadPlayerController.deadBody);
+            }
+            var body = new GameObject("Body of " + deadPlayerController.playerUsername);
+            Transform at = overridePosition != null ? overridePosition : deadPlayerController.thisPlayerBody != null ? deadPlayerController.thisPlayerBody : deadPlayerController.transform;
+            body.transform.position = at.position + positionOffset;
+            deadPlayerController.deadBody = body;
+        }
+
+        // Back to life: full health, nothing carried.
+        public void Revive()
+        {
+            if (deadBody != null)
+            {
+                Object.Destroy(deadBody);
+                deadBody = null;
+            }
+            isPlayerDead = false;
+            isPlayerControlled = true;
+            health = 100;
+            criticallyInjured = false;
+            carryWeight = 1f;
+            inAnimationWithEnemy = null;
+        }
+
+        public void MakeCriticallyInjured(bool enable)
+        {
+            criticallyInjured = enable;
+        }
+
+        public void Crouch(bool crouch)
+        {
+            isCrouching = crouch;
+        }
+
+        public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
+        {
+            if (!onlyGoUp || targetFearLevel > fearLevel)
+            {
+                fearLevel = targetFearLevel;
+            }
+        }
+
+        public void IncreaseFearLevelOverTime(float amountMultiplier = 1f, float cap = 1f)
+        {
+            fearLevel = Mathf.Min(cap, fearLevel + Time.deltaTime * amountMultiplier);
+        }
+
+        public void UpdateSpecialAnimationValue(bool specialAnimation, short yVal = 0, float timed = 0f, bool climbingLadder = false)
+        {
+            inSpecialInteractAnimation = specialAnimation;
+            isClimbingLadder = climbingLadder;
+        }
+
+        // Whether the point is within the camera's view cone and range, with nothing solid between.
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
+        {
+            Transform eye = gameplayCamera != null ? gameplayCamera.transform : transform;
+            float distance = Vector3.Distance(eye.position, pos);
+            if (distance >= range)
+            {
+                return false;
+            }
+            if (Vector3.Angle(eye.forward, pos - eye.position) > width && (proximityAwareness < 0f || distance > proximityAwareness))
+            {
+                return false;
+            }
+            int mask = layerMask == -1 ? (1 << 0) | (1 << 8) | (1 << 11) : layerMask;
+            return !Physics.Linecast(eye.position, pos, mask, QueryTriggerInteraction.Ignore);
+        }
+    }
+}

@@ -1,0 +1,63 @@
+// Stand-in for BepInEx.Logging: ManualLogSource writes each line to the console and keeps it in
+// Logger.Lines (and raises Logger.LineLogged), so a run can show the plug-in's log.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+
+    public static class Logger
+    {
+        private static readonly object Gate = new object();
+
+        /// <summary>Every line logged by any source, in order, as the console shows it.</summary>
+        public static List<string> Lines { get; } = new List<string>();
+
+        /// <summary>Raised with each line logged (the source, the level and the text).</summary>
+        public static event Action<ManualLogSource, LogLevel, string> LineLogged;
+
+        /// <summary>Levels written to the console; the loader leaves Debug out by default.</summary>
+        public static LogLevel ConsoleLevels { get; set; } = LogLevel.All & ~LogLevel.Debug;
+
+        internal static ManualLogSource LoaderLog { get; } = new ManualLogSource("BepInEx");
+
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+
+        internal static void Write(ManualLogSource source, LogLevel level, object data)
+        {
+            string line = $"[{level,-7}:{source.SourceName,10}] {data}";
+            lock (Gate)
+            {
+                Lines.Add(line);
+                if ((ConsoleLevels & level) != 0)
+                    Console.WriteLine(line);
+            }
+            LineLogged?.Invoke(source, level, data?.ToString());
+        }
+    }
+
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data) => Logger.Write(this, level, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}
