@@ -119,6 +119,12 @@ namespace UnityEngine
             return all.Count > 0 ? all[0] : null;
         }
 
+        public static Object FindObjectOfType(Type type)
+        {
+            var all = FindAll<Object>(type, false);
+            return all.Count > 0 ? all[0] : null;
+        }
+
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(typeof(T), false).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(typeof(T), includeInactive).ToArray();
 

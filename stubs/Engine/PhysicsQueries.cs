@@ -189,8 +189,7 @@ namespace UnityEngine
             out float from, out float to)
         {
             Vector3 centre = (shape.a + shape.b) * 0.5f, o = (a + b) * 0.5f;
-            float reach = (shape.b - shape.a).magnitude * 0.5f + shape.r + shape.half.magnitude
-                + (b - a).magnitude * 0.5f + radius + 1e-3f;
+            float reach = shape.Reach + (b - a).magnitude * 0.5f + radius + 1e-3f;
             float along = Vector3.Dot(centre - o, dir);
             float aside = (centre - o).sqrMagnitude - along * along;
             from = to = 0f;

@@ -236,9 +236,7 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color)
         {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels = (Color[])pixels.Clone();
-            pixels[y * width + x] = color;
+            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
         }
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
@@ -255,15 +253,13 @@ namespace UnityEngine
         {
             RenderTexture from = RenderTexture.active;
             if (from == null || from.pixels == null) return;
-            Color[] copy = (Color[])pixels.Clone();
             for (int j = 0; j < (int)source.height; j++)
                 for (int i = 0; i < (int)source.width; i++)
                 {
                     int sx = (int)source.x + i, sy = (int)source.y + j, dx = destX + i, dy = destY + j;
                     if (sx < from.width && sy < from.height && dx < width && dy < height)
-                        copy[dy * width + dx] = from.pixels[sy * from.width + sx];
+                        pixels[dy * width + dx] = from.pixels[sy * from.width + sx];
                 }
-            pixels = copy;
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)

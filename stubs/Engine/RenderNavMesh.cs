@@ -49,21 +49,18 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshData : Object
     {
-        public NavMeshData()
-        {
-        }
+        internal int agentTypeID;
+        internal Bounds sourceBounds;
+        internal NavMeshBuildSettings settings;
+        internal List<NavMeshBuildSource> sources = new List<NavMeshBuildSource>();
 
         public NavMeshData(int agentTypeID)
         {
             this.agentTypeID = agentTypeID;
         }
 
-        internal int agentTypeID;
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        internal Bounds sourceBounds;
-        internal NavMeshBuildSettings settings;
-        internal List<NavMeshBuildSource> sources = new List<NavMeshBuildSource>();
     }
 
     public struct NavMeshDataInstance
@@ -106,7 +103,7 @@ namespace UnityEngine.AI
 
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings
         {
-            agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f
+            agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.4f
         };
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)

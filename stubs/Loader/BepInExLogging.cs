@@ -1,7 +1,6 @@
-// Stand-in for BepInEx.Logging: ManualLogSource writes each line to the console and keeps it in
-// Logger.Lines (and raises Logger.LineLogged), so a run can show the plug-in's log.
+// Stand-in for BepInEx.Logging: ManualLogSource writes each line to the console and raises
+// Logger.LineLogged with it, so a run can show the plug-in's log.
 using System;
-using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
@@ -22,9 +21,6 @@ namespace BepInEx.Logging
     {
         private static readonly object Gate = new object();
 
-        /// <summary>Every line logged by any source, in order, as the console shows it.</summary>
-        public static List<string> Lines { get; } = new List<string>();
-
         /// <summary>Raised with each line logged (the source, the level and the text).</summary>
         public static event Action<ManualLogSource, LogLevel, string> LineLogged;
 
@@ -40,7 +36,6 @@ namespace BepInEx.Logging
             string line = $"[{level,-7}:{source.SourceName,10}] {data}";
             lock (Gate)
             {
-                Lines.Add(line);
                 if ((ConsoleLevels & level) != 0)
                     Console.WriteLine(line);
             }

@@ -84,8 +84,6 @@ namespace LethalConfig.ConfigItems
         public BaseOptions Options { get; }
         public string Section => BaseConfigEntry.Definition.Section;
         public string Name => BaseConfigEntry.Definition.Key;
-        public string Description => BaseConfigEntry.Description.Description;
-        public bool RequiresRestart => Options.RequiresRestart;
 
         /// <summary>What the menu would show: the callback's answer, or true without one.</summary>
         public CanModifyResult CanModify() =>

@@ -76,7 +76,6 @@ namespace Unity.Netcode
             buffer = new NetBuffer { Data = new byte[size], MaxCapacity = Math.Max(size, maxSize) };
         }
 
-        public int Position => buffer.Position;
         public int Length => buffer.Position;
 
         public void Dispose() => buffer = null;
@@ -158,15 +157,12 @@ namespace Unity.Netcode
         {
         }
 
-        public int Position => buffer.Position;
         public int Length => buffer.Length;
 
         public void Dispose() => buffer = null;
 
         /// <summary>True when that many bytes are left to read.</summary>
         public bool TryBeginRead(int bytes) => buffer.Position + bytes <= buffer.Length;
-
-        public byte[] ToArray() => (byte[])buffer.Data.Clone();
 
         private void Left(int bytes)
         {
