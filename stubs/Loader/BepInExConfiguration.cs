@@ -63,8 +63,8 @@ namespace BepInEx.Configuration
             MaxValue = maxValue;
         }
 
-        public virtual T MinValue { get; }
-        public virtual T MaxValue { get; }
+        public T MinValue { get; }
+        public T MaxValue { get; }
 
         public override object Clamp(object value)
         {

@@ -13,19 +13,13 @@ namespace BepInEx.Logging
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Debug = 32
     }
 
     public static class Logger
     {
-        private static readonly object Gate = new object();
-
         /// <summary>Raised with each line logged (the source, the level and the text).</summary>
         public static event Action<ManualLogSource, LogLevel, string> LineLogged;
-
-        /// <summary>Levels written to the console; the loader leaves Debug out by default.</summary>
-        public static LogLevel ConsoleLevels { get; set; } = LogLevel.All & ~LogLevel.Debug;
 
         internal static ManualLogSource LoaderLog { get; } = new ManualLogSource("BepInEx");
 
@@ -33,12 +27,9 @@ namespace BepInEx.Logging
 
         internal static void Write(ManualLogSource source, LogLevel level, object data)
         {
-            string line = $"[{level,-7}:{source.SourceName,10}] {data}";
-            lock (Gate)
-            {
-                if ((ConsoleLevels & level) != 0)
-                    Console.WriteLine(line);
-            }
+            // The loader's console leaves Debug lines out by default.
+            if (level != LogLevel.Debug)
+                Console.WriteLine($"[{level,-7}:{source.SourceName,10}] {data}");
             LineLogged?.Invoke(source, level, data?.ToString());
         }
     }

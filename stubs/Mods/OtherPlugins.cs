@@ -26,10 +26,10 @@ namespace Stubs
         public const string LethalConfigGuid = "ainavt.lc.lethalconfig";
 
         /// <summary>How far (metres) ImprovedBeltBag's check lets an item be from the bag.</summary>
-        public static float ImprovedBeltBagRange { get; set; } = 5f;
+        private const float ImprovedBeltBagRange = 5f;
 
         /// <summary>The share of an item's extra weight Back Muscles takes off (0 to 1).</summary>
-        public static float BackMusclesReduction { get; set; } = 0.5f;
+        private const float BackMusclesReduction = 0.5f;
 
         private static MethodInfo enforceOnServer;
         private static MethodInfo decreasePossibleWeight;
