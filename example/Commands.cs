@@ -4,9 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
+using LethalConfig;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -19,7 +22,7 @@ namespace BagOfHolding.Example
             "Commands: wait SECONDS | press KEY | release KEY | tap KEY | hold KEY SECONDS (keys: c, e, r, tab, 1 ...; " +
             "mouse buttons: left, right, middle) | click [BUTTON] | scroll N | point DX DY | look X Y Z | look NAME | " +
             "go X Y Z | go NAME | give ITEM | drop | switch SLOT | put ITEM | land [MOON] | leave | next day | save | fired | " +
-            "spawn ENEMY | status | items | help";
+            "spawn ENEMY | storm | terminal WORDS | set SETTING VALUE | menu | status | items | help";
 
         /// <summary>Runs one command line and returns what it prints; a command it can't do says why.</summary>
         public string Run(string line)
@@ -110,10 +113,18 @@ namespace BagOfHolding.Example
                         return "Fired: the save starts over.";
                     case "spawn":
                         return SpawnEnemy(rest);
+                    case "storm":
+                        return Storm();
+                    case "terminal":
+                        return TypeAtTerminal(rest);
                     case "status":
                         return Status();
                     case "items":
                         return "Items: " + string.Join(", ", Items.Keys);
+                    case "set":
+                        return Set(words);
+                    case "menu":
+                        return Menu();
                     case "help":
                         return Help;
                     default:
@@ -275,9 +286,31 @@ namespace BagOfHolding.Example
                 return "The ship is in orbit.";
             Round.ShipLeave();
             Step(1f);
+            var storm = UnityEngine.Object.FindObjectOfType<StormyWeather>();
+            if (storm != null)
+                UnityEngine.Object.Destroy(storm.gameObject);
             Round.EndOfGame();
             Frame();
             return $"The ship left; the day is over: day {Round.gameStats.daysSpent + 1}.";
+        }
+
+        // The day's weather turns stormy, as the game turns on its StormyWeather on a stormy moon.
+        private string Storm()
+        {
+            if (Round.inShipPhase)
+                return "Storms come on a moon: land first.";
+            if (UnityEngine.Object.FindObjectOfType<StormyWeather>() == null)
+                new GameObject("StormyWeather").AddComponent<StormyWeather>();
+            Frame();
+            return $"A storm rolls in over {Round.currentLevel.PlanetName}.";
+        }
+
+        // A line typed at the ship's terminal: the page it leads to.
+        private string TypeAtTerminal(string sentence)
+        {
+            var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            var page = terminal != null ? terminal.ParsePlayerSentence(sentence) : null;
+            return page != null ? page.displayText : $"The terminal has nothing for \"{sentence}\".";
         }
 
         // An enemy from the moon's list, spawned by the game's round manager at a vent.
@@ -298,6 +331,32 @@ namespace BagOfHolding.Example
             return enemy != null ? $"Spawned {entry.enemyType.enemyName} at {Format(enemy.transform.position)}." : $"The {name} did not spawn.";
         }
 
+        // A setting changed as in the settings menu (a name such as "BagWeight" or "Chair heal rate", then
+        // the value); refused where LethalConfig's menu locks it.
+        private string Set(string[] words)
+        {
+            string name = string.Join(" ", words.Skip(1).Take(words.Length - 2));
+            var entry = typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Select(f => f.GetValue(null))
+                .OfType<ConfigEntryBase>().FirstOrDefault(e => e.Definition.Key.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (words.Length < 3 || entry == null)
+                return $"No setting called \"{name}\".";
+            var menu = LethalConfigManager.Items.FirstOrDefault(i => i.BaseConfigEntry == entry);
+            if (menu != null && !menu.CanModify())
+                return $"{entry.Definition.Key} is locked: {menu.CanModify().Reason}";
+            entry.SetSerializedValue(words[words.Length - 1]);
+            Frame();
+            return $"{entry.Definition.Key} = {entry.GetSerializedValue()}";
+        }
+
+        // LethalConfig's menu as the player sees it: each entry, its value and why it is locked.
+        private static string Menu()
+        {
+            if (LethalConfigManager.Items.Count == 0)
+                return "No settings menu (LethalConfig isn't loaded).";
+            return string.Join(Environment.NewLine, LethalConfigManager.Items.Select(i =>
+                $"{i.Section} / {i.Name} = {i.BaseConfigEntry.GetSerializedValue()}{(i.CanModify() ? "" : " (locked: " + i.CanModify().Reason + ")")}"));
+        }
+
         private int tipsSeen;
 
         /// <summary>What the player would see and what the game holds; tips and log lines since the last status.</summary>
@@ -314,6 +373,9 @@ namespace BagOfHolding.Example
             text.AppendLine($"Carry weight: {p.carryWeight:0.00} ({Mathf.RoundToInt(Mathf.Clamp(p.carryWeight - 1f, 0f, 100f) * 105f)} lb); health: {p.health}{(p.isPlayerDead ? " (dead)" : "")}");
             text.AppendLine($"Cursor tip: {(p.cursorTip != null ? p.cursorTip.text.Replace("\n", " / ") : "")}");
             text.AppendLine("Wheel: " + Wheel());
+            var weather = UnityEngine.Object.FindObjectOfType<StormyWeather>();
+            if (weather != null)
+                text.AppendLine("Storm: lightning aims at " + (weather.targetingMetalObject != null ? Name(weather.targetingMetalObject) : "nothing"));
             var hud = HUDManager.Instance;
             if (hud != null)
             {

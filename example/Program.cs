@@ -1,5 +1,5 @@
-// The example's entry: `dotnet run --project example [-- --host PORT | --join PORT] [--with NAME,...]`.
-// Starts a session, then runs the commands read from standard input, one a line, until it ends.
+// The example's entry: `dotnet run --project example [-- --host PORT | --join PORT] [--with NAME,...] [--vanilla]`
+// (--vanilla: a player without the plug-in). Starts a session, then runs the commands read from standard input, one a line, until it ends.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -26,12 +26,15 @@ namespace BagOfHolding.Example
                         options.RealTime = true;
                         i++;
                         break;
+                    case "--vanilla":
+                        options.Vanilla = true;
+                        break;
                     case "--with" when value != null:
                         options.With = value.Split(',').Select(n => n.Trim()).ToArray();
                         i++;
                         break;
                     default:
-                        Console.Error.WriteLine("Usage: Example [--host PORT | --join PORT] [--with lethalconfig,improvedbeltbag,backmuscles]");
+                        Console.Error.WriteLine("Usage: Example [--host PORT | --join PORT] [--with lethalconfig,improvedbeltbag,backmuscles] [--vanilla]");
                         return 2;
                 }
             }

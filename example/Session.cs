@@ -43,6 +43,9 @@ namespace BagOfHolding.Example
 
         /// <summary>Frames paced to the clock, so two processes keep time together.</summary>
         public bool RealTime;
+
+        /// <summary>A player without the plug-in: the loader doesn't load it.</summary>
+        public bool Vanilla;
     }
 
     public sealed partial class Session : IDisposable
@@ -100,7 +103,8 @@ namespace BagOfHolding.Example
                 Stubs.OtherPlugins.Load(name);
             var loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
-            Plugin = loader.AddComponent<Plugin>();
+            if (!options.Vanilla)
+                Plugin = loader.AddComponent<Plugin>();
 
             // The game's part: the network, then the game's own start-up in the game's order.
             Network = NetworkManager.Create();
@@ -161,7 +165,7 @@ namespace BagOfHolding.Example
             Round.localPlayerController = Player;
             gameNetwork.localPlayerController = Player;
             Round.activeCamera = Player.gameplayCamera;
-            Round.audioListener = Player.gameplayCamera.GetComponent<AudioListener>();
+            Round.audioListener = Player.gameplayCamera.GetComponentInChildren<AudioListener>();
             roundObject.SetActive(true);  // StartOfRound.Awake
             new GameObject("Terminal").AddComponent<Terminal>();
             new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -264,7 +268,7 @@ namespace BagOfHolding.Example
             if (id == Network.LocalClientId)
             {
                 eye.tag = "MainCamera";
-                eye.AddComponent<AudioListener>();
+                new GameObject("AudioListener", typeof(AudioListener)).transform.SetParent(eye.transform, false);
             }
             player.thisPlayerBody = body.transform;
             player.thisController = body.AddComponent<CharacterController>();
@@ -300,12 +304,20 @@ namespace BagOfHolding.Example
             yield return MakeItem<TetraChemicalItem>("TZP-Inhalant", 1f, battery: true);
             yield return MakeItem<StunGrenadeItem>("Stun grenade", 1.05f, metal: true);
             yield return MakeItem<Shovel>("Shovel", 1.18f, metal: true);
+            yield return MakeItem<PatcherTool>("Zap gun", 1.1f, battery: true, metal: true);
             yield return MakeItem<KnifeItem>("Kitchen knife", 1f, scrap: true, metal: true);
             yield return MakeItem<ShotgunItem>("Shotgun", 1.16f, scrap: true, metal: true);
             yield return MakeItem<GunAmmo>("Ammo", 1f, scrap: true, metal: true);
             yield return MakeItem<PhysicsProp>("Coffee mug", 1.05f, scrap: true);
             yield return MakeItem<PhysicsProp>("Rubber Ducky", 1f, scrap: true);
             yield return MakeItem<PhysicsProp>("Large axle", 1.16f, scrap: true, metal: true, twoHanded: true);
+            // The ship's sticky note: the plug-in makes its own note from its prefab and paper texture.
+            var note = MakeItem<PhysicsProp>("Sticky note", 1f);
+            note.spawnPrefab.name = "StickyNoteItem";
+            var paper = new Texture2D(64, 32, TextureFormat.RGBA32, false);
+            paper.SetPixels(Enumerable.Repeat(new Color(0.95f, 0.9f, 0.55f), 64 * 32).ToArray());
+            note.spawnPrefab.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { mainTexture = paper };
+            yield return note;
         }
 
         private static Item MakeItem<T>(string name, float weight, bool scrap = false, bool battery = false,
@@ -321,6 +333,7 @@ namespace BagOfHolding.Example
             item.minValue = scrap ? 20 : 0;
             item.maxValue = scrap ? 80 : 0;
             item.toolTips = new string[0];
+            item.dropSFX = AudioClip.Create(name + " drop", 22050, 1, 44100, false);  // half a second
             var prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
             prefab.SetActive(false);
             prefab.name = name.Replace(" ", "");

@@ -103,6 +103,8 @@ namespace UnityEngine
             }
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
+            // As in Unity, a particle system comes with its renderer.
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer));
             if (c is MonoBehaviour b && activeInHierarchy) b.SetActiveState(true);
             return c;
         }

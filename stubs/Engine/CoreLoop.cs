@@ -120,6 +120,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
+            UnityEngine.InputSystem.InputSystem.Reset();
         }
 
         static MonoBehaviour[] Live()

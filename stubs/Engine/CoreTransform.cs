@@ -9,9 +9,52 @@ namespace UnityEngine
         internal Transform m_Parent;
         internal readonly List<Transform> children = new List<Transform>();
 
-        public Vector3 localPosition { get; set; } = Vector3.zero;
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        Vector3 m_LocalPosition = Vector3.zero;
+        Quaternion m_LocalRotation = Quaternion.identity;
+        Vector3 m_LocalScale = Vector3.one;
+
+        // The world matrix and rotation are kept from when they were last worked out, and worked out
+        // again only once this transform's local values, its parent or its parent's world matrix
+        // changed (each working out bumps m_Version, which the children compare with their own copy).
+        bool m_Stale = true;
+        int m_Version;
+        Transform m_CachedParent;
+        int m_CachedParentVersion;
+        Matrix4x4 m_World;
+        Quaternion m_WorldRotation;
+        int m_InverseVersion = -1;
+        Matrix4x4 m_WorldInverse;
+
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set { m_LocalPosition = value; m_Stale = true; }
+        }
+
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set { m_LocalRotation = value; m_Stale = true; }
+        }
+
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set { m_LocalScale = value; m_Stale = true; }
+        }
+
+        void Refresh()
+        {
+            if (m_Parent is not null) m_Parent.Refresh();
+            if (!m_Stale && ReferenceEquals(m_CachedParent, m_Parent) && (m_Parent is null || m_CachedParentVersion == m_Parent.m_Version)) return;
+            Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+            m_World = m_Parent is null ? local : m_Parent.m_World * local;
+            m_WorldRotation = m_Parent is null ? m_LocalRotation : m_Parent.m_WorldRotation * m_LocalRotation;
+            m_CachedParent = m_Parent;
+            m_CachedParentVersion = m_Parent is null ? 0 : m_Parent.m_Version;
+            m_Stale = false;
+            m_Version++;
+        }
 
         public Transform parent
         {
@@ -32,7 +75,11 @@ namespace UnityEngine
 
         public Quaternion rotation
         {
-            get => m_Parent is null ? localRotation : m_Parent.rotation * localRotation;
+            get
+            {
+                Refresh();
+                return m_WorldRotation;
+            }
             set => localRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
@@ -72,12 +119,24 @@ namespace UnityEngine
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(localPosition, localRotation, localScale);
-                return m_Parent is null ? local : m_Parent.localToWorldMatrix * local;
+                Refresh();
+                return m_World;
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Refresh();
+                if (m_InverseVersion != m_Version)
+                {
+                    m_WorldInverse = m_World.inverse;
+                    m_InverseVersion = m_Version;
+                }
+                return m_WorldInverse;
+            }
+        }
 
         public void SetParent(Transform p) => SetParent(p, true);
 

@@ -77,7 +77,7 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+            Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
@@ -111,9 +111,14 @@ namespace UnityEngine
         private static List<Collider> Overlap(Vector3 a, Vector3 b, float radius, int layerMask, QueryTriggerInteraction rule)
         {
             List<Collider> found = new List<Collider>();
+            Vector3 ab = b - a;
             foreach (Collider c in Candidates(layerMask, rule))
             {
                 PhysicsShape shape = c.Shape();
+                // A shape whose whole reach is farther than the radius is passed over unsearched.
+                Vector3 centre = (shape.a + shape.b) * 0.5f;
+                float t = ab.sqrMagnitude < 1e-12f ? 0f : Mathf.Clamp01(Vector3.Dot(centre - a, ab) / ab.sqrMagnitude);
+                if ((a + ab * t - centre).magnitude > shape.Reach + radius) continue;
                 if (shape.Distance(Nearest(shape, a, b)) <= radius) found.Add(c);
             }
             return found;
@@ -131,8 +136,10 @@ namespace UnityEngine
 
         // Sweeps the capsule a-b of the given radius (a ray when radius is 0 and a = b) along
         // direction. A collider already touched at the start is not reported, as in Unity.
+        // SphereCastAll also returns what the sphere overlaps at the start: distance 0, point zero,
+        // normal against the sweep.
         private static List<RaycastHit> Cast(Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance,
-            int layerMask, QueryTriggerInteraction rule)
+            int layerMask, QueryTriggerInteraction rule, bool overlaps = false)
         {
             List<RaycastHit> hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f) return hits;
@@ -142,7 +149,11 @@ namespace UnityEngine
                 PhysicsShape shape = c.Shape();
                 if (!Window(shape, a, b, radius, dir, maxDistance, out float from, out float to)) continue;
                 Func<float, float> gap = t => shape.Distance(Nearest(shape, a + dir * t, b + dir * t)) - radius;
-                if (gap(0f) <= Touch) continue;
+                if (gap(0f) <= Touch)
+                {
+                    if (overlaps) hits.Add(new RaycastHit { collider = c, point = Vector3.zero, normal = -dir, distance = 0f });
+                    continue;
+                }
                 float lo = from, hi = to;
                 for (int i = 0; i < 60; i++)
                 {

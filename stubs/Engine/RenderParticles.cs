@@ -31,7 +31,7 @@ namespace UnityEngine
         Billboard = 0
     }
 
-    // Unity adds a ParticleSystemRenderer beside it; GameObject.AddComponent is to do the same here.
+    // Unity adds a ParticleSystemRenderer beside it; GameObject.AddComponent does the same here.
     public class ParticleSystem : Component
     {
         public struct MinMaxCurve

@@ -110,7 +110,7 @@ public class BeltBagItem : GrabbableObject
     {
         objectsInBag.Add(gObject);
         gObject.transform.SetParent(transform, true);
-        gObject.transform.localPosition = Vector3.zero;
+        gObject.transform.localPosition = gObject.startFallingPosition = gObject.targetFloorPosition = Vector3.zero;
         gObject.EnablePhysics(false);
         gObject.EnableItemMeshes(false);
         gObject.isInFactory = isInFactory;
@@ -145,7 +145,7 @@ public class BeltBagItem : GrabbableObject
         item.EnablePhysics(true);
         item.EnableItemMeshes(true);
         item.transform.position = item.GetItemFloorPosition(transform.position + Vector3.up * 0.5f);
-        item.targetFloorPosition = item.transform.localPosition;
+        item.startFallingPosition = item.targetFloorPosition = item.transform.localPosition;
         if (item is BeltBagItem inner)
         {
             inner.insideAnotherBeltBag = null;

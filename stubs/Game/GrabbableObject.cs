@@ -1,5 +1,6 @@
 // Stand-in for the game: an item that can be picked up (GrabbableObject, its Battery, PhysicsProp).
-// A held item follows its holder; a dropped one lies where it was put and plays its drop sound.
+// A held item follows its holder; a dropped one falls to its floor target, lies there and plays
+// its drop sound.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -38,8 +39,23 @@ public class GrabbableObject : NetworkBehaviour
         startFallingPosition = targetFloorPosition = transform.localPosition;
     }
 
+    // A loose item falls from where it started to its floor target (both in its parent's space)
+    // over half a second, and rests there.
     public virtual void Update()
     {
+        if (isHeld || isHeldByEnemy || parentObject != null)
+        {
+            return;
+        }
+        if (fallTime < 1f)
+        {
+            fallTime = Mathf.Min(1f, fallTime + Time.deltaTime * 2f);
+            if (fallTime >= 1f && !hasHitGround)
+            {
+                OnHitGround();
+            }
+        }
+        transform.localPosition = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
     }
 
     // A held item stays at its holder's hand.

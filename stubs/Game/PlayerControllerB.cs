@@ -1,6 +1,6 @@
 // Stand-in for the game: the player controller (GameNetcodeStuff.PlayerControllerB). Its input
 // actions, a short interact ray, four item slots and the utility slot, grabbing, switching,
-// discarding, carry weight, damage, death and teleporting, in their plainest form.
+// discarding, carry weight, the sprint meter, damage, death and teleporting, in their plainest form.
 using System.Collections;
 using System.Runtime.CompilerServices;
 using Dissonance;
@@ -212,6 +212,9 @@ namespace GameNetcodeStuff
             if (IsLocalPlayer && !isPlayerDead)
             {
                 SetHoverTipAndCurrentInteractTrigger();
+                // Sprinting (Shift held) drains the meter in 10 s; at rest it comes back in 20 s.
+                bool sprinting = IngamePlayerSettings.Instance != null && IngamePlayerSettings.Instance.playerInput.actions.FindAction("Sprint").IsPressed();
+                sprintMeter = Mathf.Clamp01(sprintMeter + Time.deltaTime * (sprinting ? -0.1f : 0.05f));
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the game: the player's settings, holding the input actions, and the quick menu
 // (IngamePlayerSettings, QuickMenuManager). The actions and their keys: Interact E, Discard G,
 // ActivateItem the left mouse button, ItemSecondaryUse Q, ItemTertiaryUse F, SwitchItem the
-// scroll wheel, UseUtilitySlot Tab.
+// scroll wheel, UseUtilitySlot Tab, Sprint left Shift.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -29,6 +29,7 @@ public class IngamePlayerSettings : MonoBehaviour
             movement.AddAction("ItemTertiaryUse", InputActionType.Button, "<Keyboard>/f");
             movement.AddAction("SwitchItem", InputActionType.Value, "<Mouse>/scroll/y");
             movement.AddAction("UseUtilitySlot", InputActionType.Button, "<Keyboard>/tab");
+            movement.AddAction("Sprint", InputActionType.Button, "<Keyboard>/leftShift");
             actions.Enable();
             playerInput.actions = actions;
         }

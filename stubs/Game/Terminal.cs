@@ -15,7 +15,13 @@ public class Terminal : NetworkBehaviour
     {
         if (terminalNodes == null)
         {
+            // The game's words start with its "info" verb, which the bestiary's nouns go with.
             terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+            TerminalKeyword info = ScriptableObject.CreateInstance<TerminalKeyword>();
+            info.word = "info";
+            info.isVerb = true;
+            info.compatibleNouns = new CompatibleNoun[0];
+            terminalNodes.allKeywords = new[] { info };
         }
     }
 

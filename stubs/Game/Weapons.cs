@@ -1,5 +1,6 @@
 // Stand-in for the game: weapons and tools (KnifeItem, Shovel, ShotgunItem, GunAmmo,
-// StunGrenadeItem, FlashlightItem, TetraChemicalItem). A swing hits what is in front of the holder.
+// StunGrenadeItem, FlashlightItem, TetraChemicalItem, PatcherTool). A swing hits what is in front
+// of the holder; the zap gun (PatcherTool) shocks it.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -104,6 +105,36 @@ public class FlashlightItem : GrabbableObject
 
 public class TetraChemicalItem : GrabbableObject
 {
+}
+
+// The zap gun: held down, it shocks the nearest shockable thing in front of its holder until let go.
+public class PatcherTool : GrabbableObject
+{
+    private IShockableWithGun shocking;
+
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        if (shocking != null)
+        {
+            shocking.StopShockingWithGun();
+            shocking = null;
+        }
+        if (!buttonDown || playerHeldBy == null || playerHeldBy.gameplayCamera == null)
+        {
+            return;
+        }
+        Transform eye = playerHeldBy.gameplayCamera.transform;
+        foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.SphereCastAll(eye.position, 0.5f, eye.forward, 10f, ~(1 << 3), QueryTriggerInteraction.Collide), h => h.distance))
+        {
+            IShockableWithGun target = hit.collider.GetComponent<IShockableWithGun>();
+            if (target != null && target.CanBeShocked())
+            {
+                shocking = target;
+                target.ShockWithGun(playerHeldBy);
+                return;
+            }
+        }
+    }
 }
 
 // A melee swing: everything hittable within reach in front of the holder's camera is hit once.
