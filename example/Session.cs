@@ -334,12 +334,16 @@ namespace BagOfHolding.Example
             item.maxValue = scrap ? 80 : 0;
             item.toolTips = new string[0];
             item.dropSFX = AudioClip.Create(name + " drop", 22050, 1, 44100, false);  // half a second
+            // Kept as the game keeps an asset: active itself under an inactive holder, so that it
+            // never runs and its copies (the game's or the plug-in's) come out active.
+            var holder = new GameObject(name + " prefab");
+            holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
             var prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            prefab.SetActive(false);
+            prefab.transform.SetParent(holder.transform, false);
             prefab.name = name.Replace(" ", "");
             prefab.layer = 6;
             prefab.transform.localScale = Vector3.one * 0.3f;
-            UnityEngine.Object.DontDestroyOnLoad(prefab);
             prefab.AddComponent<NetworkObject>();
             prefab.AddComponent<AudioSource>();
             var grabbable = prefab.AddComponent<T>();

@@ -332,6 +332,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 if (player != null) {
                     player.disableMoveInput = moveBefore;
                     player.disableLookInput = lookBefore;
+                    if (cell >= 0) {
+                        Move(player, SpawnPoint(cell), 180f, true, MoveKind.Snap);
+                    }
                 }
             }, 5f, true, 0f, true);
             // If the fade did not start, input is restored here, because its callback will never

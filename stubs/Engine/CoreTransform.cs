@@ -28,19 +28,19 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => m_LocalPosition;
-            set { m_LocalPosition = value; m_Stale = true; }
+            set { m_LocalPosition = value; m_Stale = true; PhysicsGrid.Moved(this); }
         }
 
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set { m_LocalRotation = value; m_Stale = true; }
+            set { m_LocalRotation = value; m_Stale = true; PhysicsGrid.Moved(this); }
         }
 
         public Vector3 localScale
         {
             get => m_LocalScale;
-            set { m_LocalScale = value; m_Stale = true; }
+            set { m_LocalScale = value; m_Stale = true; PhysicsGrid.Moved(this); }
         }
 
         void Refresh()
@@ -153,6 +153,7 @@ namespace UnityEngine
             m_Parent?.children.Remove(this);
             m_Parent = p;
             m_Parent?.children.Add(this);
+            PhysicsGrid.Moved(this);
             if (worldPositionStays)
             {
                 position = pos;

@@ -96,13 +96,26 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(position, position, radius, layerMask, queryTriggerInteraction).ToArray();
 
-        // The colliders a query may touch.
-        private static List<Collider> Candidates(int layerMask, QueryTriggerInteraction rule)
+        private static int swept = -1;
+
+        // The colliders a query reaching into the box min-max may touch.
+        private static List<Collider> Candidates(int layerMask, QueryTriggerInteraction rule, Vector3 min, Vector3 max)
         {
-            Collider.All.RemoveAll(c => c == null);
+            // Destroyed colliders are swept out once a frame (Usable passes over them meanwhile).
+            if (swept != Time.frameCount)
+            {
+                swept = Time.frameCount;
+                Collider.All.RemoveAll(c =>
+                {
+                    if (c != null) return false;
+                    PhysicsGrid.Drop(c);
+                    return true;
+                });
+            }
             bool triggers = rule != QueryTriggerInteraction.Ignore;
             List<Collider> found = new List<Collider>();
-            foreach (Collider c in Collider.All)
+            Vector3 margin = Vector3.one * 0.01f;
+            foreach (Collider c in PhysicsGrid.Near(min - margin, max + margin) ?? Collider.All)
                 if (c.Usable && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
                     found.Add(c);
             return found;
@@ -112,7 +125,7 @@ namespace UnityEngine
         {
             List<Collider> found = new List<Collider>();
             Vector3 ab = b - a;
-            foreach (Collider c in Candidates(layerMask, rule))
+            foreach (Collider c in Candidates(layerMask, rule, Vector3.Min(a, b) - Vector3.one * radius, Vector3.Max(a, b) + Vector3.one * radius))
             {
                 PhysicsShape shape = c.Shape();
                 // A shape whose whole reach is farther than the radius is passed over unsearched.
@@ -144,7 +157,10 @@ namespace UnityEngine
             List<RaycastHit> hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f) return hits;
             Vector3 dir = direction.normalized;
-            foreach (Collider c in Candidates(layerMask, rule))
+            Vector3 reach = dir * maxDistance;
+            Vector3 min = Vector3.Min(Vector3.Min(a, b), Vector3.Min(a, b) + reach) - Vector3.one * radius;
+            Vector3 max = Vector3.Max(Vector3.Max(a, b), Vector3.Max(a, b) + reach) + Vector3.one * radius;
+            foreach (Collider c in Candidates(layerMask, rule, min, max))
             {
                 PhysicsShape shape = c.Shape();
                 if (!Window(shape, a, b, radius, dir, maxDistance, out float from, out float to)) continue;

@@ -1,5 +1,5 @@
 // Stand-in for the game: the heads-up display (HUDManager, ScreenShakeType). It keeps what it would
-// show: the tips displayed and the control tips for the held item.
+// show: the tips displayed, the control tips for the held item and the camera shakes.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
@@ -13,6 +13,8 @@ public class HUDManager : NetworkBehaviour
     // "header: body" of each tip shown, oldest first.
     public List<string> tips = new List<string>();
     public string[] controlTips = new string[0];
+    // Each camera shake, oldest first.
+    public List<ScreenShakeType> shakes = new List<ScreenShakeType>();
     public float holdFillAmount;
     public Image holdInteractionFillAmount;
     public CanvasGroup holdInteractionCanvasGroup;
@@ -51,6 +53,7 @@ public class HUDManager : NetworkBehaviour
 
     public void ShakeCamera(ScreenShakeType shakeType)
     {
+        shakes.Add(shakeType);
     }
 
     public void UpdateHealthUI(int health, bool hurtPlayer = true)

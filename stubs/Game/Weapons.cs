@@ -95,6 +95,10 @@ public class FlashlightItem : GrabbableObject
 
     public override void ItemActivate(bool used, bool buttonDown = true)
     {
+        if (!buttonDown)
+        {
+            return;
+        }
         isBeingUsed = !isBeingUsed;
         if (flashlightBulb != null)
         {
