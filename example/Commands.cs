@@ -373,6 +373,8 @@ namespace BagOfHolding.Example
             text.AppendLine($"Carry weight: {p.carryWeight:0.00} ({Mathf.RoundToInt(Mathf.Clamp(p.carryWeight - 1f, 0f, 100f) * 105f)} lb); health: {p.health}{(p.isPlayerDead ? " (dead)" : "")}");
             text.AppendLine($"Cursor tip: {(p.cursorTip != null ? p.cursorTip.text.Replace("\n", " / ") : "")}");
             text.AppendLine("Wheel: " + Wheel());
+            text.AppendLine("Enemies: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<EnemyAI>()
+                .Select(e => $"{(e.enemyType != null ? e.enemyType.enemyName : e.name)} at {Format(e.transform.position)}{(e.isEnemyDead ? " (dead)" : "")}")));
             var weather = UnityEngine.Object.FindObjectOfType<StormyWeather>();
             if (weather != null)
                 text.AppendLine("Storm: lightning aims at " + (weather.targetingMetalObject != null ? Name(weather.targetingMetalObject) : "nothing"));

@@ -1,5 +1,6 @@
 // The example's entry: `dotnet run --project example [-- --host PORT | --join PORT] [--with NAME,...] [--vanilla]`
-// (--vanilla: a player without the plug-in). Starts a session, then runs the commands read from standard input, one a line, until it ends.
+// (--vanilla: a player without the plug-in). Starts a session, then runs the commands read from
+// standard input, one a line, until it ends.
 using System;
 using System.Globalization;
 using System.Linq;
