@@ -67,6 +67,8 @@ namespace UnityEngine
                             found.Add(c);
                         }
                     }
+            // In the order of Collider.All (creation), as a full search would meet them.
+            found.Sort((p, q) => p.GetInstanceID().CompareTo(q.GetInstanceID()));
             return found;
         }
 
