@@ -333,7 +333,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     player.disableMoveInput = moveBefore;
                     player.disableLookInput = lookBefore;
                     if (cell >= 0) {
-                        Move(player, SpawnPoint(cell), 180f, true, MoveKind.Snap);
+                        Move(player, SpawnPoint(cell), SpawnFacing, true, MoveKind.Snap);
                     }
                 }
             }, 5f, true, 0f, true);
