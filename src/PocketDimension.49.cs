@@ -228,6 +228,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
 					zipBuilt = PoolZipDoor(root, c, layer);
 					BuildSecretPool(root, c, cell, layer);
 					Reserve(c + Vector3.back * 1.2f, new Vector2(2.6f, 2.4f), ref scope);
+				} else if (y < 0 && x == lobby) {
+					hole = CrawlHole(root, c, SpawnFacing, T, 0f, 1.4f, t, poolTile, layer);
+					BrokenTiles(root, c, layer);
+					PoolWallPiece(Group(root, "Wall", c, SpawnFacing, layer), 0f, T, layer, false);
 				} else {
 					PoolWallPiece(Group(root, "Wall", c, 0f, layer), 0f, T, layer, true);
 				}
