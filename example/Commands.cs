@@ -19,9 +19,9 @@ namespace BagOfHolding.Example
     public sealed partial class Session
     {
         public const string Help =
-            "Commands: wait SECONDS | press KEY | release KEY | tap KEY | hold KEY SECONDS (keys: c, e, r, tab, 1 ...; " +
+            "Commands: wait SECONDS | press KEY | release KEY | tap KEY | hold KEY SECONDS (keys: c, e, r, f, ctrl, tab, 1 ...; " +
             "mouse buttons: left, right, middle) | click [BUTTON] | scroll N | point DX DY | look X Y Z | look NAME | " +
-            "go X Y Z | go NAME | give ITEM | drop | switch SLOT | put ITEM | land [MOON] | leave | next day | save | fired | " +
+            "go X Y Z | go NAME | give ITEM | drop | switch SLOT | put ITEM | take ROW | land [MOON] | leave | next day | save | fired | " +
             "spawn ENEMY | storm | terminal WORDS | set SETTING VALUE | menu | status | items | help";
 
         /// <summary>Runs one command line and returns what it prints; a command it can't do says why.</summary>
@@ -94,6 +94,8 @@ namespace BagOfHolding.Example
                         return "";
                     case "put":
                         return Put(rest.EndsWith(" in the bag") ? rest.Substring(0, rest.Length - 11) : rest);
+                    case "take":
+                        return TakeOut((int)Number(words, 1) - 1);
                     case "land":
                         return Land(rest);
                     case "leave":
@@ -216,10 +218,17 @@ namespace BagOfHolding.Example
                 way.y = 0f;
                 to = found.transform.position - (way.magnitude > 0.01f ? way.normalized : Vector3.forward) * 1.2f;
             }
+            // Going into the facility (below -80, short of the bag rooms) or back out of it passes its
+            // entrance, which sets the player's flag as the game's entrance does.
+            bool wasInFacility = InFacility(Player.transform.position);
             Player.TeleportPlayer(to);
+            if (InFacility(to) != wasInFacility)
+                Player.isInsideFactory = !wasInFacility;
             Frame();
             return "";
         }
+
+        private static bool InFacility(Vector3 at) => at.y < -80f && at.x < 1500f;
 
         // A named object: the player's bag ("bag"), a player, an item or any object by its name.
         private GameObject Find(string name)
@@ -262,6 +271,19 @@ namespace BagOfHolding.Example
             Bag.TryAddObjectToBag(made);
             Frame();
             return Bag.objectsInBag.Contains(made) ? "" : $"The bag did not take the {item.itemName}.";
+        }
+
+        // A row of the bag's open screen (F with the bag in hand) taken out, as clicking it there does.
+        private string TakeOut(int row)
+        {
+            var screen = UnityEngine.Object.FindObjectOfType<BeltBagInventoryUI>();
+            if (screen == null || screen.currentBeltBag == null)
+                return "The bag's screen is shut: tap f with the bag in hand.";
+            if (row < 0 || row >= screen.currentBeltBag.objectsInBag.Count)
+                return $"The bag has {screen.currentBeltBag.objectsInBag.Count} rows.";
+            screen.RemoveItemFromUI(row);
+            Frame();
+            return "";
         }
 
         private string Land(string name)
@@ -370,6 +392,9 @@ namespace BagOfHolding.Example
             text.AppendLine("Slots: " + string.Join(" | ", p.ItemSlots.Select((s, i) => $"{i + 1}: {Name(s)}")));
             foreach (var bag in p.ItemSlots.OfType<BeltBagItem>())
                 text.AppendLine($"Bag {bag.NetworkObjectId}: {(bag.objectsInBag.Count == 0 ? "empty" : string.Join(", ", bag.objectsInBag.Select(Name)))}");
+            var screen = UnityEngine.Object.FindObjectOfType<BeltBagInventoryUI>();
+            if (screen != null && screen.currentBeltBag != null)
+                text.AppendLine($"Bag screen: bag {screen.currentBeltBag.NetworkObjectId}: " + string.Join(", ", screen.currentBeltBag.objectsInBag.Select((o, i) => $"{i + 1} {Name(o)}")));
             text.AppendLine($"Carry weight: {p.carryWeight:0.00} ({Mathf.RoundToInt(Mathf.Clamp(p.carryWeight - 1f, 0f, 100f) * 105f)} lb); health: {p.health}{(p.isPlayerDead ? " (dead)" : "")}");
             text.AppendLine($"Cursor tip: {(p.cursorTip != null ? p.cursorTip.text.Replace("\n", " / ") : "")}");
             text.AppendLine("Wheel: " + Wheel());

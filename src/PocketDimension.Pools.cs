@@ -292,11 +292,11 @@ namespace BagOfHolding
                 {
                     // A first sighting only records. There is no sound for someone who turns up
                     // already in the water.
-                    waders[sid] = new PocketDimension.Wader { Last = at, InWater = depth >= 0f };
+                    waders[sid] = new PocketDimension.Wader { Last = at, InWater = depth > -1f };
                     continue;
                 }
 
-                bool wet = depth >= 0f;
+                bool wet = depth > -1f; // set at all: in the water or within the allowance above it
                 float moved = Vector2.Distance(new Vector2(at.x, at.z), new Vector2(state.Last.x, state.Last.z));
                 float jump = state.Last.y - at.y; // falling in from above
                 state.Last = at;

@@ -46,8 +46,10 @@ namespace UnityEngine
         private const int DefaultRaycastLayers = ~(1 << 2);
         private const int AllLayers = -1;
 
-        // Distances this small count as touching (float rounding leaves inside points a hair away).
+        // Distances this small count as touching (float rounding leaves inside points a hair away);
+        // far from the origin the allowance grows with the coordinates, whose rounding grows too.
         private const float Touch = 1e-5f;
+        private const float TouchPerUnit = 5e-7f;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
@@ -165,7 +167,8 @@ namespace UnityEngine
                 PhysicsShape shape = c.Shape();
                 if (!Window(shape, a, b, radius, dir, maxDistance, out float from, out float to)) continue;
                 Func<float, float> gap = t => shape.Distance(Nearest(shape, a + dir * t, b + dir * t)) - radius;
-                if (gap(0f) <= Touch)
+                float touch = Touch + TouchPerUnit * Mathf.Max(Largest(a), Largest(shape.a));
+                if (gap(0f) <= touch)
                 {
                     if (overlaps) hits.Add(new RaycastHit { collider = c, point = Vector3.zero, normal = -dir, distance = 0f });
                     continue;
@@ -178,13 +181,13 @@ namespace UnityEngine
                     else lo = m1;
                 }
                 float nearest = (lo + hi) * 0.5f;
-                if (gap(nearest) > Touch) continue;
+                if (gap(nearest) > touch) continue;
                 lo = 0f;
                 hi = nearest;
                 for (int i = 0; i < 60; i++)
                 {
                     float mid = (lo + hi) * 0.5f;
-                    if (gap(mid) <= Touch) hi = mid;
+                    if (gap(mid) <= touch) hi = mid;
                     else lo = mid;
                 }
                 Vector3 centre = Nearest(shape, a + dir * hi, b + dir * hi);
@@ -196,6 +199,8 @@ namespace UnityEngine
             }
             return hits;
         }
+
+        private static float Largest(Vector3 v) => Mathf.Max(Mathf.Abs(v.x), Mathf.Max(Mathf.Abs(v.y), Mathf.Abs(v.z)));
 
         // The point of the segment a-b nearest to the shape.
         private static Vector3 Nearest(PhysicsShape shape, Vector3 a, Vector3 b)

@@ -1,6 +1,7 @@
 // Stand-in for the game: the belt bag item and its inventory screen (BeltBagItem,
 // BeltBagInventoryUI). Items put in the bag go into objectsInBag, hidden at the bag; taken out,
-// they drop at the bag.
+// they drop at the bag. The holder's other use (ItemTertiaryUse, F) opens the bag's screen on the
+// HUD, and again shuts it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -46,11 +47,17 @@ public class BeltBagItem : GrabbableObject
         }
     }
 
-    // Puts the item under the holder's crosshair in the bag; scrap is refused.
+    // Puts the item under the holder's crosshair in the bag; scrap is refused. The other side
+    // opens the bag's screen.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void ItemInteractLeftRight(bool right)
     {
-        if (right || playerHeldBy == null || playerHeldBy.gameplayCamera == null || tryingAddToBag)
+        if (right)
+        {
+            OpenOrShutInventory();
+            return;
+        }
+        if (playerHeldBy == null || playerHeldBy.gameplayCamera == null || tryingAddToBag)
         {
             return;
         }
@@ -122,6 +129,29 @@ public class BeltBagItem : GrabbableObject
         }
     }
 
+    // The HUD's one screen of a bag's rows: it shows this bag, or shuts when it already does.
+    private void OpenOrShutInventory()
+    {
+        if (playerHeldBy == null || HUDManager.Instance == null)
+        {
+            return;
+        }
+        BeltBagInventoryUI screen = HUDManager.Instance.GetComponentInChildren<BeltBagInventoryUI>(true);
+        if (screen == null)
+        {
+            screen = new GameObject("BeltBagInventory").AddComponent<BeltBagInventoryUI>();
+            screen.transform.SetParent(HUDManager.Instance.transform, false);
+        }
+        bool open = !screen.gameObject.activeSelf || screen.currentBeltBag != this;
+        if (screen.currentBeltBag != null)
+        {
+            screen.currentBeltBag.currentPlayerChecking = null;
+        }
+        screen.currentBeltBag = open ? this : null;
+        currentPlayerChecking = open ? playerHeldBy : null;
+        screen.gameObject.SetActive(open);
+    }
+
     public void GrabItemInBag()
     {
     }
@@ -158,6 +188,21 @@ public class BeltBagInventoryUI : MonoBehaviour
     public BeltBagItem currentBeltBag;
     public int grabbingItemSlot = -1;
     public Image[] inventorySlotIcons;
+
+    // The screen shuts once its bag has left the hands of the player checking it.
+    public void Update()
+    {
+        if (currentBeltBag == null || currentBeltBag.currentPlayerChecking == null
+            || currentBeltBag.playerHeldBy != currentBeltBag.currentPlayerChecking)
+        {
+            if (currentBeltBag != null)
+            {
+                currentBeltBag.currentPlayerChecking = null;
+            }
+            currentBeltBag = null;
+            gameObject.SetActive(false);
+        }
+    }
 
     // Taking the item in a row out of the bag.
     [MethodImpl(MethodImplOptions.NoInlining)]

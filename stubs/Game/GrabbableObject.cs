@@ -73,7 +73,8 @@ public class GrabbableObject : NetworkBehaviour
         {
             return;
         }
-        ItemActivate(true, buttonDown);
+        // An item that switches on and off is passed the state a press switches it to.
+        ItemActivate(itemProperties != null && itemProperties.holdButtonUse ? buttonDown : buttonDown != isBeingUsed, buttonDown);
     }
 
     public virtual void ItemActivate(bool used, bool buttonDown = true)

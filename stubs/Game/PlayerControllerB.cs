@@ -175,6 +175,7 @@ namespace GameNetcodeStuff
             Hook(actions.FindAction("ItemTertiaryUse"), ItemTertiaryUse_performed, on);
             Hook(actions.FindAction("SwitchItem"), ScrollMouse_performed, on);
             Hook(actions.FindAction("UseUtilitySlot"), UseUtilitySlot_performed, on);
+            Hook(actions.FindAction("Crouch"), Crouch_performed, on);
             if (on)
             {
                 actions.FindAction("ActivateItem").canceled += ActivateItem_performed;
@@ -219,7 +220,8 @@ namespace GameNetcodeStuff
         }
 
         // A short ray from the camera: the nearest InteractTrigger it meets is hovered, and the
-        // nearest item lying in reach is the one Interact grabs.
+        // nearest item lying in reach is the one Interact grabs. The cursor tip is set from them
+        // every frame.
         private void SetHoverTipAndCurrentInteractTrigger()
         {
             InteractTrigger trigger = null;
@@ -247,10 +249,6 @@ namespace GameNetcodeStuff
                         item = g;
                     }
                 }
-            }
-            if (trigger == hoveringOverTrigger && item == hoveringOverItem)
-            {
-                return;
             }
             hoveringOverTrigger = trigger;
             hoveringOverItem = item;
@@ -743,6 +741,16 @@ namespace GameNetcodeStuff
         public void Crouch(bool crouch)
         {
             isCrouching = crouch;
+        }
+
+        // Each press of the Crouch key toggles the stance.
+        private void Crouch_performed(InputAction.CallbackContext context)
+        {
+            if (context.performed && IsLocalPlayer && !isPlayerDead && isPlayerControlled && !inSpecialInteractAnimation
+                && !inTerminalMenu && !isTypingChat)
+            {
+                Crouch(!isCrouching);
+            }
         }
 
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)

@@ -1,7 +1,7 @@
 // Stand-in for the game: the player's settings, holding the input actions, and the quick menu
 // (IngamePlayerSettings, QuickMenuManager). The actions and their keys: Interact E, Discard G,
 // ActivateItem the left mouse button, ItemSecondaryUse Q, ItemTertiaryUse F, SwitchItem the
-// scroll wheel, UseUtilitySlot Tab, Sprint left Shift.
+// scroll wheel, UseUtilitySlot Tab, Sprint left Shift, Crouch left Ctrl.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -30,6 +30,7 @@ public class IngamePlayerSettings : MonoBehaviour
             movement.AddAction("SwitchItem", InputActionType.Value, "<Mouse>/scroll/y");
             movement.AddAction("UseUtilitySlot", InputActionType.Button, "<Keyboard>/tab");
             movement.AddAction("Sprint", InputActionType.Button, "<Keyboard>/leftShift");
+            movement.AddAction("Crouch", InputActionType.Button, "<Keyboard>/leftCtrl");
             actions.Enable();
             playerInput.actions = actions;
         }

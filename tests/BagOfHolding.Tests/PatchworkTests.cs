@@ -128,18 +128,20 @@ namespace BagOfHolding.Tests
         }
 
         // Job 47: the giant in the pocket sees a player walking 35 m ahead of it only by their
-        // light. (Whether crouching hides a lit player came out differently from run to run, so
-        // the stance is left out.)
+        // light, and crouching (Ctrl) shortens that.
         [Theory]
-        [InlineData(false, false)]
-        [InlineData(true, true)]
-        public void InThePocketTheGiantSeesByLight(bool light, bool seen)
+        [InlineData(false, false, false)]
+        [InlineData(true, false, true)]
+        [InlineData(true, true, false)]
+        public void InThePocketTheGiantSeesByLightAndStance(bool light, bool crouch, bool seen)
         {
             var session = InZone(4);
             // Out of the light of the lantern left where players arrive.
             Run("go 2000 1420.1 2380", "give Flashlight");
             if (light)
                 Run("click");
+            if (crouch)
+                Run("tap ctrl");
             Component walk = null;
             for (int i = 0; i < 100 && walk == null; i++, session.Step(0.1f))
                 walk = (Component)Object.FindObjectOfType(PluginType("GiantPatchworkWalk"));

@@ -277,6 +277,7 @@ namespace BagOfHolding.Tests
             Run("tap e", "wait 2");
             Assert.False(Pocket.Property("Seated").GetValue<bool>());
             Assert.False(session.Player.inSpecialInteractAnimation);
+            Assert.DoesNotContain("Stand up", session.Player.cursorTip.text);
             Assert.InRange(session.Player.health, 64, 66);
         }
 

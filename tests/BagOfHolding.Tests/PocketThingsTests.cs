@@ -142,10 +142,7 @@ namespace BagOfHolding.Tests
             var other = (BeltBagItem)session.Player.ItemSlots.Single(i => i is BeltBagItem);
             var light = session.Spawn(session.Items["Flashlight"], other.transform.position);
             other.TryAddObjectToBag(light);
-            var screen = new GameObject("BeltBagInventory").AddComponent<BeltBagInventoryUI>();
-            screen.currentBeltBag = other;
-            screen.RemoveItemFromUI(0);
-            Run("wait 2");
+            Run($"switch {System.Array.IndexOf(session.Player.ItemSlots, other) + 1}", "tap f", "take 1", "wait 2");
             Assert.Empty(other.objectsInBag);
             Assert.Same(light, session.Bag.objectsInBag.Single());
             Assert.InRange(light.transform.position.x, 1997.4f, 1998f);

@@ -66,7 +66,8 @@ namespace BagOfHolding.Tests
             var pools = ((IDictionary)Traverse.Create(Pocket).Field("poolSpaces").GetValue())[0];
             var (water, surface) = Traverse.Create(pools).Field("Water").GetValue<List<(Rect, float)>>().Last(w => w.Item1.width > 10f);
             var edge = new Vector3(water.xMin - 0.5f, 1500.1f, water.center.y);
-            var wet = new Vector3(water.xMin + 1f, surface - 0.5f, water.center.y);
+            // A step just above the surface counts as wet.
+            var wet = new Vector3(water.xMin + 1f, surface + 0.01f, water.center.y);
             GoLook(edge, edge + Vector3.right * 5f);
             Run("wait 0.2");
             GoLook(wet, wet + Vector3.right * 5f);

@@ -112,7 +112,7 @@ namespace BagOfHolding.Tests
         }
 
         // Job 41: the host puts out an SFF lantern for each player in the pocket; it is lit in hand and on the hip,
-        // and a click puts it out.
+        // a click puts it out and another lights it again.
         [Fact]
         public void LanternIsLitInHandAndOnTheHip()
         {
@@ -134,6 +134,8 @@ namespace BagOfHolding.Tests
             Assert.InRange(lantern.transform.position.y - session.Player.transform.position.y, 0.5f, 1f);
             Run("switch 1", "click", "wait 0.5");
             Assert.False(glow.enabled);
+            Run("click", "wait 0.5");
+            Assert.True(glow.enabled);
         }
 
         // Job 42: each debug button takes you straight to its zone.
@@ -147,6 +149,7 @@ namespace BagOfHolding.Tests
             Assert.Equal("[Debug] Go to the fabric home : [E]", session.Player.cursorTip.text);
             Run("tap e", "wait 3");
             Assert.Equal(0, At("Home", session.Player.transform.position));
+            Assert.DoesNotContain("[Debug]", session.Player.cursorTip.text);
             Assert.Contains("[Info] Arrived somewhere new: Fabric home.", session.TakeLog());
         }
 
@@ -202,9 +205,7 @@ namespace BagOfHolding.Tests
         public void JesterIgnoresPlayersInsideABag()
         {
             var session = Start();
-            Run("land");
-            session.Player.isInsideFactory = true;
-            Run("spawn Jester", "wait 0.5");
+            Run("land", "go 0 -100 0", "spawn Jester", "wait 0.5");
             var jester = UnityEngine.Object.FindObjectOfType<JesterAI>();
             Assert.Equal(session.Player, jester.targetPlayer);
 
