@@ -89,7 +89,9 @@ namespace BagOfHolding.Example
                         int slot = (int)Number(words, 1) - 1;
                         if (slot < 0 || slot >= Player.ItemSlots.Length)
                             return $"There are slots 1 to {Player.ItemSlots.Length}.";
+                        // As the game's slot keys do: switch here, then tell the others through the host.
                         AccessTools.Method(typeof(PlayerControllerB), "SwitchToItemSlot").Invoke(Player, new object[] { slot, null });
+                        AccessTools.Method(typeof(PlayerControllerB), "SwitchToSlotServerRpc").Invoke(Player, new object[] { slot });
                         Frame();
                         return "";
                     case "put":
@@ -269,6 +271,7 @@ namespace BagOfHolding.Example
                 return "The player has no belt bag.";
             var made = Spawn(item, Bag.transform.position);
             Bag.TryAddObjectToBag(made);
+            Until(() => !Bag.tryingAddToBag, 5f);
             Frame();
             return Bag.objectsInBag.Contains(made) ? "" : $"The bag did not take the {item.itemName}.";
         }
@@ -412,7 +415,8 @@ namespace BagOfHolding.Example
             }
             text.AppendLine("Network: " + (Network.IsHost ? (Network.Port == 0 ? "host with no socket" : $"host on port {Network.Port}") : $"client {Network.LocalClientId} of port {Network.Port}")
                 + "; players: " + string.Join(", ", Round.allPlayerScripts.Where(o => o.isPlayerControlled)
-                    .Select(o => $"{o.playerUsername}{(o == p ? " (you)" : "")} at {Format(o.transform.position)}")));
+                    .Select(o => $"{o.playerUsername}{(o == p ? " (you)" : "")} at {Format(o.transform.position)}{(o.isCrouching ? " crouching" : "")}"
+                        + (o.currentlyHeldObjectServer != null ? " holding " + Name(o.currentlyHeldObjectServer) : ""))));
             var log = TakeLog();
             text.Append("Log:" + (log.Count == 0 ? " (nothing new)" : Environment.NewLine + string.Join(Environment.NewLine, log.Select(l => "  " + l))));
             return text.ToString();

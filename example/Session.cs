@@ -64,6 +64,8 @@ namespace BagOfHolding.Example
         private readonly SessionOptions options;
         private readonly List<string> pluginLog = new List<string>();
         private readonly List<GameObject> players = new List<GameObject>();
+        private const string SpawnRequest = "Example.Spawn", SpawnAnswer = "Example.Spawned";
+        private ulong spawnedForMe;
         private DateTime clock;
         private QuickMenuManager quickMenu;
         private static Dictionary<FieldInfo, object> cleanStatics;
@@ -106,8 +108,16 @@ namespace BagOfHolding.Example
             if (!options.Vanilla)
                 Plugin = loader.AddComponent<Plugin>();
 
-            // The game's part: the network, then the game's own start-up in the game's order.
+            // The game's part: the network, with the items' prefabs listed on it, then the game's own
+            // start-up in the game's order.
             Network = NetworkManager.Create();
+            var items = ScriptableObject.CreateInstance<AllItemsList>();
+            foreach (var item in MakeItems())
+            {
+                items.itemsList.Add(item);
+                Items[item.itemName] = item;
+                Network.AddNetworkPrefab(item.spawnPrefab);
+            }
             bool started = options.JoinPort is int join ? Network.StartClient(join)
                 : options.Offline ? Network.StartHost() : Network.StartHost(options.HostPort);
             if (!started)
@@ -119,6 +129,8 @@ namespace BagOfHolding.Example
                     throw new InvalidOperationException("The host never welcomed this client.");
                 EngineLoop.Step(FrameTime);
             }
+            Network.CustomMessagingManager.RegisterNamedMessageHandler(SpawnRequest, SpawnAsked);
+            Network.CustomMessagingManager.RegisterNamedMessageHandler(SpawnAnswer, (sender, reader) => reader.ReadValueSafe(out spawnedForMe));
 
             new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
             var gameNetwork = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
@@ -126,12 +138,6 @@ namespace BagOfHolding.Example
             gameNetwork.currentSaveFileName = options.SaveFile;
             Frame();  // GameNetworkManager.Start, in the menu before the ship's scene.
 
-            var items = ScriptableObject.CreateInstance<AllItemsList>();
-            foreach (var item in MakeItems())
-            {
-                items.itemsList.Add(item);
-                Items[item.itemName] = item;
-            }
             Moons = MakeMoons();
             var ship = new GameObject("HangarShip");
             var floor = new GameObject("ShipFloor", typeof(BoxCollider));
@@ -173,9 +179,29 @@ namespace BagOfHolding.Example
             MakeHud();
             Frame();  // their Start, then the first Update
 
-            Bag = (BeltBagItem)Spawn(Items["Belt bag"], Player.transform.position);
-            Wear(Player, Bag);
+            if (Network.IsServer)
+                Wear(Player, Spawn(Items["Belt bag"], Player.transform.position));
+            else
+            {
+                // A client gets its belt bag, and what everyone carries, from the host.
+                Round.SyncAlreadyHeldObjectsServerRpc((int)Network.LocalClientId);
+                Until(() => Player.ItemSlots.OfType<BeltBagItem>().Any(), 10f);
+            }
+            Bag = Player.ItemSlots.OfType<BeltBagItem>().FirstOrDefault();
             Frame();
+        }
+
+        /// <summary>Runs frames until done or the seconds have passed on the clock; whether it was done.</summary>
+        public bool Until(Func<bool> done, float seconds)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); !done(); Frame())
+            {
+                if (DateTime.UtcNow > until)
+                    return false;
+                if (!options.RealTime)
+                    Thread.Sleep(1);
+            }
+            return true;
         }
 
         /// <summary>Runs one frame: received messages, then the engine's frame at 60 a second.</summary>
@@ -221,8 +247,8 @@ namespace BagOfHolding.Example
                     pluginLog.Add($"[{level}] {text}");
         }
 
-        // Each connected client gets its player, who comes into the game with a belt bag; one who
-        // leaves drops what they carried, as the game does.
+        // Each connected client gets its player, who comes into the game with a belt bag from the
+        // host; one who leaves drops what they carried, as the game does.
         private void JoinPlayers()
         {
             if (Round == null || Network == null || !Network.IsListening)
@@ -241,7 +267,8 @@ namespace BagOfHolding.Example
                 if (player == null || player.isPlayerControlled || player == Player)
                     continue;
                 player.isPlayerControlled = true;
-                Wear(player, Spawn(Items["Belt bag"], player.transform.position));
+                if (Network.IsServer)
+                    Wear(player, Spawn(Items["Belt bag"], player.transform.position));
             }
         }
 
@@ -391,9 +418,24 @@ namespace BagOfHolding.Example
                 return level;
             }).ToArray();
 
-        /// <summary>Makes an item where the game would spawn it: a copy of its prefab, spawned on the network.</summary>
+        /// <summary>
+        /// Makes an item where the game would spawn it: a copy of its prefab, spawned on the network.
+        /// A client asks the host, which spawns it for everyone, and waits for its copy.
+        /// </summary>
         public GrabbableObject Spawn(Item item, Vector3 at)
         {
+            if (!Network.IsServer)
+            {
+                spawnedForMe = 0;
+                var ask = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
+                ask.WriteValueSafe(Round.allItemsList.itemsList.IndexOf(item));
+                ask.WriteValueSafe(at);
+                Network.CustomMessagingManager.SendNamedMessage(SpawnRequest, NetworkManager.ServerClientId, ask);
+                NetworkObject made = null;
+                if (!Until(() => spawnedForMe != 0 && Network.SpawnManager.SpawnedObjects.TryGetValue(spawnedForMe, out made), 10f))
+                    throw new InvalidOperationException($"The host never made the {item.itemName}.");
+                return made.GetComponent<GrabbableObject>();
+            }
             var copy = UnityEngine.Object.Instantiate(item.spawnPrefab, at, Quaternion.identity);
             copy.name = item.spawnPrefab.name;
             copy.transform.SetParent(Player != null && Player.isInElevator ? Round.elevatorTransform : Round.propsContainer, true);
@@ -407,31 +449,24 @@ namespace BagOfHolding.Example
             return grabbable;
         }
 
+        // A client's request for an item: the host spawns it and tells that client its id.
+        private void SpawnAsked(ulong sender, FastBufferReader reader)
+        {
+            reader.ReadValueSafe(out int index);
+            reader.ReadValueSafe(out Vector3 at);
+            var made = Spawn(Round.allItemsList.itemsList[index], at);
+            var answer = new FastBufferWriter(8, Unity.Collections.Allocator.Temp);
+            answer.WriteValueSafe(made.NetworkObjectId);
+            Network.CustomMessagingManager.SendNamedMessage(SpawnAnswer, sender, answer);
+        }
+
         /// <summary>Puts an item on a player as a loaded save does: in a free slot other than the hand's, pocketed.</summary>
         public void Wear(PlayerControllerB player, GrabbableObject item)
         {
             int slot = Enumerable.Range(0, player.ItemSlots.Length)
                 .Where(i => player.ItemSlots[i] == null).OrderBy(i => i == player.currentItemSlot).DefaultIfEmpty(-1).First();
-            if (slot < 0)
-                return;
-            player.ItemSlots[slot] = item;
-            bool inHand = slot == player.currentItemSlot;
-            if (inHand)
-            {
-                player.currentlyHeldObjectServer = item;
-                player.isHoldingObject = true;
-            }
-            item.parentObject = player.transform;
-            item.playerHeldBy = player;
-            item.isHeld = true;
-            item.isPocketed = !inHand;
-            item.hasHitGround = false;
-            item.GrabItem();
-            if (inHand)
-                item.EquipItem();
-            else
-                item.PocketItem();
-            player.carryWeight = Mathf.Clamp(player.carryWeight + Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f), 1f, 10f);
+            if (slot >= 0)
+                player.SyncHeldObjectClientRpc(item.NetworkObject, slot);
         }
 
         public void Dispose()

@@ -1,7 +1,7 @@
 // Stand-in for the game: the belt bag item and its inventory screen (BeltBagItem,
 // BeltBagInventoryUI). Items put in the bag go into objectsInBag, hidden at the bag; taken out,
 // they drop at the bag. The holder's other use (ItemTertiaryUse, F) opens the bag's screen on the
-// HUD, and again shuts it.
+// HUD, and again shuts it. Putting in and taking out go through the host to every process.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -94,19 +94,27 @@ public class BeltBagItem : GrabbableObject
         }
         tryingAddToBag = true;
         TryAddObjectToBagServerRpc(gObject.NetworkObject, playerHeldBy != null ? (int)playerHeldBy.playerClientId : 0);
-        tryingAddToBag = false;
     }
 
-    // Run locally, as the host would: the item goes in unless someone has it in hand.
+    // The host: the item goes in unless someone has it in hand; everyone hears whether it did.
     [ServerRpc(RequireOwnership = false)]
     public void TryAddObjectToBagServerRpc(NetworkObjectReference netObjectRef, int playerWhoAdded)
     {
-        if (!netObjectRef.TryGet(out NetworkObject net))
+        if (GameRpc.ToServer(this, nameof(TryAddObjectToBagServerRpc), netObjectRef, playerWhoAdded))
         {
             return;
         }
-        GrabbableObject item = net.GetComponentInChildren<GrabbableObject>();
-        if (item != null && !item.isHeld && !objectsInBag.Contains(item))
+        GrabbableObject item = netObjectRef.TryGet(out NetworkObject net) ? net.GetComponentInChildren<GrabbableObject>() : null;
+        TryAddObjectToBagClientRpc(netObjectRef, playerWhoAdded, item != null && !item.isHeld && !objectsInBag.Contains(item));
+    }
+
+    [ClientRpc]
+    public void TryAddObjectToBagClientRpc(NetworkObjectReference netObjectRef, int playerWhoAdded, bool added)
+    {
+        GameRpc.ToClients(this, nameof(TryAddObjectToBagClientRpc), netObjectRef, playerWhoAdded, added);
+        tryingAddToBag = false;
+        GrabbableObject item = netObjectRef.TryGet(out NetworkObject net) ? net.GetComponentInChildren<GrabbableObject>() : null;
+        if (added && item != null && !objectsInBag.Contains(item))
         {
             PutObjectInBagLocalClient(item);
         }
@@ -156,8 +164,37 @@ public class BeltBagItem : GrabbableObject
     {
     }
 
-    // Takes the item out: it drops to the floor at the bag.
+    // Takes the item out: it drops to the floor at the bag, here and, through the host, everywhere.
     public void RemoveObjectFromBag(int slot)
+    {
+        GrabbableObject item = slot >= 0 && slot < objectsInBag.Count ? objectsInBag[slot] : null;
+        TakeOut(slot);
+        if (item != null && item.NetworkObject != null && item.NetworkObject.IsSpawned)
+        {
+            RemoveFromBagServerRpc(item.NetworkObject);
+        }
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    private void RemoveFromBagServerRpc(NetworkObjectReference netObjectRef)
+    {
+        if (!GameRpc.ToServer(this, nameof(RemoveFromBagServerRpc), netObjectRef))
+        {
+            RemoveFromBagClientRpc(netObjectRef);
+        }
+    }
+
+    [ClientRpc]
+    private void RemoveFromBagClientRpc(NetworkObjectReference netObjectRef)
+    {
+        GameRpc.ToClients(this, nameof(RemoveFromBagClientRpc), netObjectRef);
+        if (netObjectRef.TryGet(out NetworkObject net))
+        {
+            TakeOut(objectsInBag.IndexOf(net.GetComponentInChildren<GrabbableObject>()));
+        }
+    }
+
+    private void TakeOut(int slot)
     {
         if (slot < 0 || slot >= objectsInBag.Count)
         {

@@ -1,6 +1,8 @@
 // Stand-in for the game: the player controller (GameNetcodeStuff.PlayerControllerB). Its input
 // actions, a short interact ray, four item slots and the utility slot, grabbing, switching,
 // discarding, carry weight, the sprint meter, damage, death and teleporting, in their plainest form.
+// Through the host, the other processes get this player's position, facing and crouch (a few times
+// a second, and at once on a teleport), grabs, switches and discards (GameRpc.cs).
 using System.Collections;
 using System.Runtime.CompilerServices;
 using Dissonance;
@@ -17,6 +19,9 @@ namespace GameNetcodeStuff
     {
         // How far the interact ray reaches from the camera.
         public const float GrabDistance = 3f;
+
+        // Seconds between the position updates sent to the other players.
+        private const float PositionInterval = 0.2f;
 
         // currentItemSlot's value for the utility slot.
         private const int UtilitySlot = 50;
@@ -96,6 +101,7 @@ namespace GameNetcodeStuff
         private GrabbableObject hoveringOverItem;
         private Vector3 lastStep;
         private bool subscribed;
+        private float sincePositionSent;
 
         // The player this process plays.
         private bool IsLocalPlayer =>
@@ -209,6 +215,10 @@ namespace GameNetcodeStuff
             {
                 lastStep = transform.position;
                 PlayFootstepSound();
+            }
+            if (IsLocalPlayer && (sincePositionSent += Time.deltaTime) >= PositionInterval)
+            {
+                SendPosition();
             }
             if (IsLocalPlayer && !isPlayerDead)
             {
@@ -328,22 +338,81 @@ namespace GameNetcodeStuff
             SetSpecialGrabAnimationBool(false, item);
         }
 
+        // The host lets the grab through unless someone else holds the item, and tells everyone.
         [ServerRpc]
         private void GrabObjectServerRpc(NetworkObjectReference grabbedObject)
         {
-            if (!grabbedObject.TryGet(out NetworkObject net))
+            if (GameRpc.ToServer(this, nameof(GrabObjectServerRpc), grabbedObject))
             {
-                grabInvalidated = true;
                 return;
             }
-            GrabbableObject item = net.GetComponentInChildren<GrabbableObject>();
-            if (item == null || (item.isHeld && item.playerHeldBy != this))
+            GrabbableObject item = grabbedObject.TryGet(out NetworkObject net) ? net.GetComponentInChildren<GrabbableObject>() : null;
+            bool valid = item != null && !(item.isHeld && item.playerHeldBy != this);
+            if (valid)
             {
-                grabInvalidated = true;
+                item.playerHeldBy = this;
+                item.isHeld = true;
+            }
+            GrabObjectClientRpc(valid, grabbedObject);
+        }
+
+        // The grabber learns whether its grab stands; the others see the item go into this
+        // player's hand.
+        [ClientRpc]
+        private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+        {
+            GameRpc.ToClients(this, nameof(GrabObjectClientRpc), grabValidated, grabbedObject);
+            if (IsOwner)
+            {
+                grabInvalidated |= !grabValidated;
                 return;
             }
+            GrabbableObject item = grabbedObject.TryGet(out NetworkObject net) ? net.GetComponentInChildren<GrabbableObject>() : null;
+            if (!grabValidated || item == null || FirstEmptyItemSlot(item) == -1)
+            {
+                return;
+            }
+            SwitchToItemSlot(FirstEmptyItemSlot(item), item);
+            item.parentObject = transform;
             item.playerHeldBy = this;
             item.isHeld = true;
+            item.isPocketed = false;
+            item.hasHitGround = false;
+        }
+
+        // An item put on the player as a loaded save or a joining player's gear has it: in a slot,
+        // in hand when that slot is the current one, else pocketed. The host sends it to everyone.
+        [ClientRpc]
+        public void SyncHeldObjectClientRpc(NetworkObjectReference heldObject, int slot)
+        {
+            GameRpc.ToClients(this, nameof(SyncHeldObjectClientRpc), heldObject, slot);
+            GrabbableObject item = heldObject.TryGet(out NetworkObject net) ? net.GetComponentInChildren<GrabbableObject>() : null;
+            if (item == null || slot < 0 || slot >= ItemSlots.Length || ItemSlots[slot] == item)
+            {
+                return;
+            }
+            ItemSlots[slot] = item;
+            bool inHand = slot == currentItemSlot;
+            if (inHand)
+            {
+                currentlyHeldObjectServer = item;
+                isHoldingObject = true;
+            }
+            item.parentObject = transform;
+            item.playerHeldBy = this;
+            item.isHeld = true;
+            item.isPocketed = !inHand;
+            item.hasHitGround = false;
+            item.GrabItem();
+            if (inHand)
+            {
+                item.EquipItem();
+            }
+            else
+            {
+                item.PocketItem();
+            }
+            carryWeight = Mathf.Clamp(carryWeight + Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f), 1f, 10f);
         }
 
         private void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null)
@@ -434,11 +503,39 @@ namespace GameNetcodeStuff
         [ServerRpc]
         private void SwitchToSlotServerRpc(int slot)
         {
+            if (!GameRpc.ToServer(this, nameof(SwitchToSlotServerRpc), slot))
+            {
+                SwitchToSlotClientRpc(slot);
+            }
+        }
+
+        [ClientRpc]
+        private void SwitchToSlotClientRpc(int slot)
+        {
+            GameRpc.ToClients(this, nameof(SwitchToSlotClientRpc), slot);
+            if (!IsOwner)
+            {
+                SwitchToItemSlot(slot);
+            }
         }
 
         [ServerRpc]
         private void SwitchItemSlotsServerRpc(bool forward)
         {
+            if (!GameRpc.ToServer(this, nameof(SwitchItemSlotsServerRpc), forward))
+            {
+                SwitchItemSlotsClientRpc(forward);
+            }
+        }
+
+        [ClientRpc]
+        private void SwitchItemSlotsClientRpc(bool forward)
+        {
+            GameRpc.ToClients(this, nameof(SwitchItemSlotsClientRpc), forward);
+            if (!IsOwner)
+            {
+                SwitchToItemSlot(NextItemSlot(forward));
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -527,19 +624,50 @@ namespace GameNetcodeStuff
             }
             throwingObject = true;
             Vector3 at = placeObject ? placePosition : item.GetItemFloorPosition(transform.position + transform.forward * 0.5f + Vector3.up * 0.5f);
+            ulong parentId = parentObjectTo != null ? parentObjectTo.NetworkObjectId : 0;
+            SetObjectAsNoLongerHeld(item, parentId, at, isInElevator, isInHangarShipRoom, isInsideFactory);
+            if (item.NetworkObject != null && item.NetworkObject.IsSpawned)
+            {
+                ThrowObjectServerRpc(item.NetworkObject, parentId, at, isInElevator, isInHangarShipRoom, isInsideFactory);
+            }
+            throwingObject = false;
+        }
+
+        // The item leaves this player's hand and lands at the point, under the network object
+        // with that id (0: the ship or the props).
+        private void SetObjectAsNoLongerHeld(GrabbableObject item, ulong parentId, Vector3 at, bool inElevator, bool inShipRoom, bool inFactory)
+        {
             ClearSlotOf(item);
             LetGo(item);
-            Transform parent = parentObjectTo != null ? parentObjectTo.transform
-                : StartOfRound.Instance != null ? (isInElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer) : null;
+            Transform parent = parentId != 0 && NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(parentId, out NetworkObject to) ? to.transform
+                : StartOfRound.Instance != null ? (inElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer) : null;
             item.transform.SetParent(parent, true);
             item.transform.position = at;
             item.startFallingPosition = item.targetFloorPosition = item.transform.localPosition;
-            item.isInElevator = isInElevator;
-            item.isInShipRoom = isInHangarShipRoom;
-            item.isInFactory = isInsideFactory;
+            item.isInElevator = inElevator;
+            item.isInShipRoom = inShipRoom;
+            item.isInFactory = inFactory;
             item.DiscardItem();
             item.OnHitGround();
-            throwingObject = false;
+        }
+
+        [ServerRpc]
+        private void ThrowObjectServerRpc(NetworkObjectReference thrownObject, ulong parentId, Vector3 at, bool inElevator, bool inShipRoom, bool inFactory)
+        {
+            if (!GameRpc.ToServer(this, nameof(ThrowObjectServerRpc), thrownObject, parentId, at, inElevator, inShipRoom, inFactory))
+            {
+                ThrowObjectClientRpc(thrownObject, parentId, at, inElevator, inShipRoom, inFactory);
+            }
+        }
+
+        [ClientRpc]
+        private void ThrowObjectClientRpc(NetworkObjectReference thrownObject, ulong parentId, Vector3 at, bool inElevator, bool inShipRoom, bool inFactory)
+        {
+            GameRpc.ToClients(this, nameof(ThrowObjectClientRpc), thrownObject, parentId, at, inElevator, inShipRoom, inFactory);
+            if (!IsOwner && thrownObject.TryGet(out NetworkObject net) && net.GetComponentInChildren<GrabbableObject>() is GrabbableObject item)
+            {
+                SetObjectAsNoLongerHeld(item, parentId, at, inElevator, inShipRoom, inFactory);
+            }
         }
 
         // Takes the item out of whichever slot holds it, with its weight.
@@ -662,6 +790,37 @@ namespace GameNetcodeStuff
                 transform.rotation = Quaternion.Euler(0f, rot, 0f);
             }
             lastStep = pos;
+            if (IsLocalPlayer)
+            {
+                SendPosition();
+            }
+        }
+
+        private void SendPosition()
+        {
+            sincePositionSent = 0f;
+            UpdatePlayerPositionServerRpc(transform.position, transform.eulerAngles.y, isCrouching);
+        }
+
+        [ServerRpc]
+        private void UpdatePlayerPositionServerRpc(Vector3 position, float yaw, bool crouching)
+        {
+            if (!GameRpc.ToServer(this, nameof(UpdatePlayerPositionServerRpc), position, yaw, crouching))
+            {
+                UpdatePlayerPositionClientRpc(position, yaw, crouching);
+            }
+        }
+
+        // The others place this player as the update says, as it arrives.
+        [ClientRpc]
+        private void UpdatePlayerPositionClientRpc(Vector3 position, float yaw, bool crouching)
+        {
+            GameRpc.ToClients(this, nameof(UpdatePlayerPositionClientRpc), position, yaw, crouching);
+            if (!IsOwner)
+            {
+                transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
+                isCrouching = crouching;
+            }
         }
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)

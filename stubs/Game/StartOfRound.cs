@@ -1,9 +1,11 @@
 // Stand-in for the game: the round and the ship (StartOfRound, EndOfGameStats). The ship lands
 // (StartGame), leaves (ShipLeave, then EndOfGame: a day has passed, the game is saved, the dead are
 // revived), and the crew can be fired (FirePlayersAfterDeadline). Also the ship's security camera
-// (ManualCameraRenderer, CameraView).
+// (ManualCameraRenderer, CameraView). A client that joins asks the host for what everyone carries
+// and what the bags hold (SyncAlreadyHeldObjectsServerRpc).
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
+using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -32,6 +34,39 @@ public class StartOfRound : NetworkBehaviour
     public void Awake()
     {
         Instance = this;
+        GameRpc.Listen();
+    }
+
+    // The host sends every player's slots, the slot in hand and every bag's contents to the clients;
+    // what a client already has stays as it is.
+    [ServerRpc(RequireOwnership = false)]
+    public void SyncAlreadyHeldObjectsServerRpc(int joiningClientId)
+    {
+        if (GameRpc.ToServer(this, nameof(SyncAlreadyHeldObjectsServerRpc), joiningClientId))
+        {
+            return;
+        }
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            for (int slot = 0; slot < player.ItemSlots.Length; slot++)
+            {
+                if (player.ItemSlots[slot] != null && player.ItemSlots[slot].NetworkObject.IsSpawned)
+                {
+                    player.SyncHeldObjectClientRpc(player.ItemSlots[slot].NetworkObject, slot);
+                }
+            }
+            Traverse.Create(player).Method("SwitchToSlotClientRpc", player.currentItemSlot).GetValue();
+        }
+        foreach (BeltBagItem bag in FindObjectsOfType<BeltBagItem>())
+        {
+            foreach (GrabbableObject item in bag.objectsInBag)
+            {
+                if (item != null && item.NetworkObject.IsSpawned)
+                {
+                    bag.TryAddObjectToBagClientRpc(item.NetworkObject, -1, true);
+                }
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

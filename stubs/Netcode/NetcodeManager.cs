@@ -233,8 +233,13 @@ namespace Unity.Netcode
 
         public void AddNetworkPrefab(GameObject prefab)
         {
-            if (prefab == null || prefab.GetComponent<NetworkObject>() == null)
+            var networkObject = prefab != null ? prefab.GetComponent<NetworkObject>() : null;
+            if (networkObject == null)
                 throw new Exception("The prefab has no NetworkObject.");
+            // A prefab that no one gave a hash gets one from its name, the same on every peer, as
+            // the editor gives each prefab its own.
+            if (networkObject.GlobalObjectIdHash == 0)
+                networkObject.GlobalObjectIdHash = prefab.name.Aggregate(2166136261u, (hash, c) => (hash ^ c) * 16777619u);
             NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for Netcode for GameObjects' NetworkObject, NetworkBehaviour, NetworkObjectReference
-// and the RPC attributes (the game's RPCs run locally), plus Unity.Netcode.Components'
+// and the RPC attributes (the game's stand-in carries its RPCs itself: stubs/Game/GameRpc.cs), plus Unity.Netcode.Components'
 // NetworkTransform. Spawn gives an object the next id and lists it in SpawnManager.SpawnedObjects;
 // a host also announces spawns of registered prefabs to its clients, which make them too.
 using System;
