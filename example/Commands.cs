@@ -382,7 +382,7 @@ namespace BagOfHolding.Example
                 $"{i.Section} / {i.Name} = {i.BaseConfigEntry.GetSerializedValue()}{(i.CanModify() ? "" : " (locked: " + i.CanModify().Reason + ")")}"));
         }
 
-        private int tipsSeen;
+        private int tipsSeen, shakesSeen;
 
         /// <summary>What the player would see and what the game holds; tips and log lines since the last status.</summary>
         public string Status()
@@ -412,11 +412,17 @@ namespace BagOfHolding.Example
                 text.AppendLine("Control tips: " + string.Join(" | ", hud.controlTips.Where(t => !string.IsNullOrEmpty(t))));
                 text.AppendLine("Tips shown: " + string.Join(" | ", hud.tips.Skip(Math.Min(tipsSeen, hud.tips.Count))));
                 tipsSeen = hud.tips.Count;
+                text.AppendLine("Camera shakes: " + string.Join(", ", hud.shakes.Skip(Math.Min(shakesSeen, hud.shakes.Count))));
+                shakesSeen = hud.shakes.Count;
             }
             text.AppendLine("Network: " + (Network.IsHost ? (Network.Port == 0 ? "host with no socket" : $"host on port {Network.Port}") : $"client {Network.LocalClientId} of port {Network.Port}")
                 + "; players: " + string.Join(", ", Round.allPlayerScripts.Where(o => o.isPlayerControlled)
                     .Select(o => $"{o.playerUsername}{(o == p ? " (you)" : "")} at {Format(o.transform.position)}{(o.isCrouching ? " crouching" : "")}"
                         + (o.currentlyHeldObjectServer != null ? " holding " + Name(o.currentlyHeldObjectServer) : ""))));
+            // The sounds started within earshot (25 m of the ears) since the last status.
+            var ears = Round.audioListener != null ? Round.audioListener.transform.position : p.transform.position;
+            text.AppendLine("Heard: " + string.Join(", ", AudioSource.Started.Where(s => Vector3.Distance(s.At, ears) < 25f).Select(s => s.Clip).Distinct()));
+            AudioSource.Started.Clear();
             var log = TakeLog();
             text.Append("Log:" + (log.Count == 0 ? " (nothing new)" : Environment.NewLine + string.Join(Environment.NewLine, log.Select(l => "  " + l))));
             return text.ToString();

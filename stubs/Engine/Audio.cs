@@ -1,7 +1,9 @@
 // Stand-in for the Unity engine: sound (AudioClip, AudioSource, AudioListener, filters, reverb
 // zones, UnityEngine.Audio's mixer groups). Nothing is heard: a clip keeps its samples or only its
 // length, and a playing source counts as playing until its clip's length has passed, by Time.
+// The clips started lately, and where, are kept (AudioSource.Started).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -74,6 +76,9 @@ namespace UnityEngine
         private float startedAt, pausedAt, oneShotsUntil;
         private bool paused;
         private AnimationCurve rolloffCurve = new AnimationCurve();
+
+        /// <summary>The clips started lately and where, oldest first (at most 256): what a listener could hear.</summary>
+        public static readonly List<(string Clip, Vector3 At)> Started = new List<(string Clip, Vector3 At)>();
 
         public AudioClip clip { get; set; }
 
@@ -161,6 +166,14 @@ namespace UnityEngine
             playing = clip;
             paused = false;
             startedAt = Time.time - offset;
+            Heard(clip);
+        }
+
+        private void Heard(AudioClip started)
+        {
+            if (started == null) return;
+            Started.Add((started.name, transform.position));
+            if (Started.Count > 256) Started.RemoveAt(0);
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -170,6 +183,7 @@ namespace UnityEngine
             if (clip == null) return;
             float until = Time.time + clip.length / Mathf.Max(Mathf.Abs(pitch), 0.0001f);
             if (until > oneShotsUntil) oneShotsUntil = until;
+            Heard(clip);
         }
 
         public void Stop()

@@ -242,7 +242,7 @@ namespace BagOfHolding.Tests
         }
 
         // Job 52: a client (a second example process) sees the host's Patchwork come out of the
-        // vent and move as the host's does.
+        // vent and move as the host's does; it chases and catches the client in the facility.
         [Fact]
         public void AClientSeesTheHostsPatchwork()
         {
@@ -274,25 +274,55 @@ namespace BagOfHolding.Tests
             Assert.True(host.Round.allPlayerScripts[1].isPlayerControlled, "The client never joined.");
             client.StandardInput.WriteLine("land");
             client.StandardInput.WriteLine("go 3 -100 0");
-            client.StandardInput.WriteLine("wait 6");
+            client.StandardInput.WriteLine("wait 12");
             client.StandardInput.WriteLine("status");
             client.StandardInput.Close();
             host.Step(1f);
             Assert.Contains("Spawned Patchwork-facility", host.Run("spawn Patchwork-facility"));
-            host.Step(4f);
+            // The host goes back up to the ship: the client in the facility is the one it goes after.
+            host.Run("go 0 0 -2");
             var walk = Walk();
-            Assert.NotEqual("Wander", Mind(walk));
-            for (int i = 0; i < 600 && !client.HasExited; i++)
+            var path = new System.Collections.Generic.List<Vector3>();
+            for (int i = 0; i < 1800 && !client.HasExited; i++)
+            {
                 host.Frame();
+                path.Add(walk.transform.position);
+            }
             Assert.True(client.WaitForExit(10000));
-            Vector3 there = walk.transform.position;
             string output = said.Result;
             Assert.Contains("Patchwork-facility has come out of a vent.", output);
+            Assert.Contains("Caught by Patchwork.", output);
             var seen = System.Text.RegularExpressions.Regex.Match(output, @"Enemies: Patchwork-facility at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
             Assert.True(seen.Success, output);
             var at = new Vector3(float.Parse(seen.Groups[1].Value, CultureInfo.InvariantCulture),
                 float.Parse(seen.Groups[2].Value, CultureInfo.InvariantCulture), float.Parse(seen.Groups[3].Value, CultureInfo.InvariantCulture));
-            Assert.True(Vector3.Distance(at, there) < 1f, $"The client saw it at {at}, the host at {there}.");
+            // Within a metre of where the host had it at some moment of the run (holding the client,
+            // it steps back on the client's side).
+            Assert.True(path.Min(p => Vector3.Distance(at, p)) < 1f, $"The client saw it at {at}, where the host never had it.");
+        }
+
+        // Job 50: another player (a second example process) strikes the Patchwork holding this
+        // player with a shovel, and this player is freed.
+        [Fact]
+        public void AnotherPlayersShovelFreesTheHeldPlayer()
+        {
+            var host = StartHosting();
+            using var client = new Client(host, Path.Combine(Folder, "client"));
+            var other = host.Round.allPlayerScripts[1];
+            Assert.True(host.Until(() => other.isPlayerControlled, 60f));
+            Run("set Patchwork in facilities true", "land", "go 0 -100 0");
+            client.Send("land", "give Shovel", "go 0 -100 -30");
+            Assert.True(host.Until(() => other.currentlyHeldObjectServer is Shovel && other.transform.position.y < -80f, 30f));
+            Assert.Contains("Spawned Patchwork-facility", Run("spawn Patchwork-facility"));
+            var log = new System.Collections.Generic.List<string>();
+            bool Logged(string line)
+            {
+                log.AddRange(host.TakeLog());
+                return log.Any(l => l.Contains(line));
+            }
+            Assert.True(host.Until(() => Logged("Caught by Patchwork."), 20f));
+            client.Send("go Hitbox", "look Hitbox", "click", "wait 2");
+            Assert.True(host.Until(() => Logged("Saved from Patchwork."), 20f));
         }
 
         // Job 50: in the lining, two close shotgun shots kill it: it drops its eye, and stays away

@@ -201,21 +201,28 @@ namespace BagOfHolding.Tests
             Assert.Equal(550f, noise.GetComponent<AudioLowPassFilter>().cutoffFrequency);
         }
 
-        // Job 29: the bag knocked off something: the room's bulb swings, the camera shakes and a thump
-        // plays.
+        // Job 29: another player (a second example process) picks up the bag this player is in,
+        // carries it off and drops it: the room's bulb swings, the camera shakes and a thump plays.
         [Fact]
-        public void AKnockedBagSwingsTheBulbAndThumps()
+        public void ABagCarriedOffByAnotherPlayerSwingsTheBulbAndThumps()
         {
-            var session = Inside();
-            var bag = session.Bag;
-            bag.startFallingPosition = bag.targetFloorPosition + new Vector3(1.5f, 1f, 0f);
-            bag.fallTime = 0f;
-            bag.hasHitGround = false;
-            Run("wait 0.3");
-            Assert.NotNull(GameObject.Find("BagThump"));
-            Assert.NotEmpty(HUDManager.Instance.shakes);
+            var host = StartHosting();
+            using var client = new Client(host, Path.Combine(Folder, "client"));
+            Assert.True(host.Until(() => host.Round.allPlayerScripts[1].isPlayerControlled, 60f));
+            Run("switch 1", "drop", "look bag", "tap c", "wait 2");
+            Assert.Equal(0, (int)AccessTools.Method(PluginType("PocketDimension"), "CellAt").Invoke(null, new object[] { host.Player.transform.position }));
             var bulb = Traverse.Create(Pocket).Field("bulbPivots").GetValue<IDictionary>()[0] as Transform;
-            Assert.True(Quaternion.Angle(bulb.localRotation, Quaternion.identity) > 1f);
+            int shakes = HUDManager.Instance.shakes.Count;
+            float swung = 0f;
+            client.Send("wait 1", "look Belt bag", "tap e", "wait 1", "go 1.5 0 0", "go 3 0 0", "go 4.5 0 0", "drop", "wait 2");
+            Assert.True(host.Until(() =>
+            {
+                swung = Mathf.Max(swung, Quaternion.Angle(bulb.localRotation, Quaternion.identity));
+                return GameObject.Find("BagThump") != null;
+            }, 30f));
+            Assert.True(host.Bag.transform.position.x > 3.5f);
+            Assert.True(HUDManager.Instance.shakes.Count > shakes);
+            Assert.True(swung > 1f, $"swung {swung}");
         }
 
         // Job 30: scrap dropped (G) in the room is thrown out by the bag; anything else goes in it.

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using BagOfHolding.Example;
 using Xunit;
@@ -29,6 +31,64 @@ namespace BagOfHolding.Tests
                 With = with ?? new string[0],
             });
             return session;
+        }
+
+        // A host on a free loopback port, paced to the clock, for a second player to join.
+        protected Session StartHosting()
+        {
+            Directory.CreateDirectory(Folder);
+            return session = Session.Start(new SessionOptions { Folder = Folder, SaveFile = Path.Combine(Folder, "save"), RealTime = true });
+        }
+
+        // The second player: the example in a process of its own, joined to the host, taking commands.
+        // It runs frames only while it has commands: it gets a quarter second of them each quarter second.
+        protected sealed class Client : IDisposable
+        {
+            private readonly Process process;
+            private readonly System.Threading.Timer feed;
+            private bool closed;
+
+            public Client(Session host, string folder)
+            {
+                var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                {
+                    WorkingDirectory = Directory.CreateDirectory(folder).FullName,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    UseShellExecute = false,
+                };
+                foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--join", host.Network.Port.ToString(CultureInfo.InvariantCulture) })
+                    start.ArgumentList.Add(arg);
+                process = Process.Start(start);
+                process.OutputDataReceived += (sender, line) => { };
+                process.BeginOutputReadLine();
+                feed = new System.Threading.Timer(_ => Send("wait 0.25"), null, 0, 250);
+            }
+
+            public void Send(params string[] lines)
+            {
+                lock (process)
+                {
+                    if (closed)
+                        return;
+                    foreach (var line in lines)
+                        process.StandardInput.WriteLine(line);
+                    process.StandardInput.Flush();
+                }
+            }
+
+            public void Dispose()
+            {
+                feed.Dispose();
+                lock (process)
+                {
+                    closed = true;
+                    process.StandardInput.Close();
+                }
+                if (!process.WaitForExit(10000))
+                    process.Kill();
+                process.Dispose();
+            }
         }
 
         // Runs command lines as a player would type them and returns what they printed.
