@@ -146,11 +146,11 @@ namespace BagOfHolding.Tests
             for (int i = 0; i < 100 && walk == null; i++, session.Step(0.1f))
                 walk = (Component)Object.FindObjectOfType(PluginType("GiantPatchworkWalk"));
             Assert.NotNull(walk);
-            Vector3 at = walk.transform.position + walk.transform.forward * 35f, aside = walk.transform.right;
             for (int i = 0; i < 180; i++)
             {
-                // Walking across its view, 1.5 m a second.
-                session.Player.TeleportPlayer(new Vector3(at.x, session.Player.transform.position.y, at.z) + aside * (i * 0.025f));
+                // Walking across its view 35 m ahead of it, wherever it turns, 1.5 m a second.
+                Vector3 at = walk.transform.position + walk.transform.forward * 35f + walk.transform.right * (i * 0.025f);
+                session.Player.TeleportPlayer(new Vector3(at.x, session.Player.transform.position.y, at.z));
                 session.Frame();
             }
             Assert.Equal(seen, Mind(walk) != "Wander");
