@@ -326,12 +326,7 @@ namespace GameNetcodeStuff
                 currentlyGrabbingObject = null;
                 yield break;
             }
-            SwitchToItemSlot(slot, item);
-            item.parentObject = transform;
-            item.playerHeldBy = this;
-            item.isHeld = true;
-            item.isPocketed = false;
-            item.hasHitGround = false;
+            TakeInHand(slot, item);
             item.GrabItem();
             isGrabbingObjectAnimation = false;
             currentlyGrabbingObject = null;
@@ -368,11 +363,17 @@ namespace GameNetcodeStuff
                 return;
             }
             GrabbableObject item = grabbedObject.TryGet(out NetworkObject net) ? net.GetComponentInChildren<GrabbableObject>() : null;
-            if (!grabValidated || item == null || FirstEmptyItemSlot(item) == -1)
+            int slot = grabValidated && item != null ? FirstEmptyItemSlot(item) : -1;
+            if (slot != -1)
             {
-                return;
+                TakeInHand(slot, item);
             }
-            SwitchToItemSlot(FirstEmptyItemSlot(item), item);
+        }
+
+        // The grabbed item goes into the slot, in this player's hand.
+        private void TakeInHand(int slot, GrabbableObject item)
+        {
+            SwitchToItemSlot(slot, item);
             item.parentObject = transform;
             item.playerHeldBy = this;
             item.isHeld = true;
@@ -510,7 +511,7 @@ namespace GameNetcodeStuff
         }
 
         [ClientRpc]
-        private void SwitchToSlotClientRpc(int slot)
+        internal void SwitchToSlotClientRpc(int slot)
         {
             GameRpc.ToClients(this, nameof(SwitchToSlotClientRpc), slot);
             if (!IsOwner)

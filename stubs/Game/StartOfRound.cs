@@ -5,7 +5,6 @@
 // and what the bags hold (SyncAlreadyHeldObjectsServerRpc).
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
-using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -55,7 +54,7 @@ public class StartOfRound : NetworkBehaviour
                     player.SyncHeldObjectClientRpc(player.ItemSlots[slot].NetworkObject, slot);
                 }
             }
-            Traverse.Create(player).Method("SwitchToSlotClientRpc", player.currentItemSlot).GetValue();
+            player.SwitchToSlotClientRpc(player.currentItemSlot);
         }
         foreach (BeltBagItem bag in FindObjectsOfType<BeltBagItem>())
         {

@@ -307,7 +307,8 @@ namespace BagOfHolding.Tests
         public void AnotherPlayersShovelFreesTheHeldPlayer()
         {
             var host = StartHosting();
-            using var client = new Client(host, Path.Combine(Folder, "client"));
+            using var client = new Peer(Path.Combine(Folder, "client"), "--join", host.Network.Port.ToString(CultureInfo.InvariantCulture));
+            client.KeepRunning();
             var other = host.Round.allPlayerScripts[1];
             Assert.True(host.Until(() => other.isPlayerControlled, 60f));
             Run("set Patchwork in facilities true", "land", "go 0 -100 0");

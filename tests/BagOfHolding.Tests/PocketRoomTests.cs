@@ -207,16 +207,16 @@ namespace BagOfHolding.Tests
             try
             {
                 var other = host.Round.allPlayerScripts[1];
-                Assert.True(Until(host, () => other.isPlayerControlled, 60f));
+                Assert.True(host.Until(() => other.isPlayerControlled, 60f));
                 Vector3 outside = other.transform.position;
                 var theirs = other.ItemSlots.OfType<BeltBagItem>().Single();
                 host.Run(Point("look", outside + Vector3.up));
                 Assert.Contains("Climb into Player #1's bag : [C]", host.Player.cursorTip.text);
                 host.Run("tap c");
-                Assert.True(Until(host, () => Inside, 5f));
+                Assert.True(host.Until(() => Inside, 5f));
                 Assert.Same(theirs, Pocket.Field("visit").Field("Bag").GetValue());
                 host.Run("hold c 2.2");
-                Assert.True(Until(host, () => !Inside, 5f));
+                Assert.True(host.Until(() => !Inside, 5f));
                 Assert.True(Vector3.Distance(outside - other.transform.forward * 0.6f, host.Player.transform.position) < 0.01f);
 
                 client.StandardInput.WriteLine("wait 2");
@@ -225,17 +225,17 @@ namespace BagOfHolding.Tests
                 client.StandardInput.WriteLine("wait 3");
                 client.StandardInput.Flush();
                 float smallest = 1f;
-                Assert.True(Until(host, () =>
+                Assert.True(host.Until(() =>
                 {
                     smallest = Mathf.Min(smallest, other.transform.localScale.x);
                     return CellOf(other.transform.position) >= 0 && other.transform.localScale == Vector3.one;
-                }));
+                }, 20f));
                 Assert.True(smallest < 0.5f, $"smallest {smallest}");
 
                 client.StandardInput.WriteLine("hold c 2.2");
                 client.StandardInput.WriteLine("wait 3");
                 client.StandardInput.Flush();
-                Assert.True(Until(host, () => CellOf(other.transform.position) < 0 && other.transform.localScale == Vector3.one));
+                Assert.True(host.Until(() => CellOf(other.transform.position) < 0 && other.transform.localScale == Vector3.one, 20f));
                 Assert.True(Vector3.Distance(outside, other.transform.position) < 1f);
             }
             finally
@@ -245,18 +245,6 @@ namespace BagOfHolding.Tests
                     client.Kill();
                 host.Dispose();
             }
-        }
-
-        // Runs the host's frames until the condition holds, for at most that many seconds.
-        private static bool Until(Session host, Func<bool> condition, float seconds = 20f)
-        {
-            for (int frame = 0; frame < seconds * 60; frame++)
-            {
-                if (condition())
-                    return true;
-                host.Frame();
-            }
-            return condition();
         }
 
         // Job 21: sitting in the chair heals at the host's ChairHealRate; Interact stands up.

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BagOfHolding.Example;
@@ -207,7 +208,8 @@ namespace BagOfHolding.Tests
         public void ABagCarriedOffByAnotherPlayerSwingsTheBulbAndThumps()
         {
             var host = StartHosting();
-            using var client = new Client(host, Path.Combine(Folder, "client"));
+            using var client = new Peer(Path.Combine(Folder, "client"), "--join", host.Network.Port.ToString(CultureInfo.InvariantCulture));
+            client.KeepRunning();
             Assert.True(host.Until(() => host.Round.allPlayerScripts[1].isPlayerControlled, 60f));
             Run("switch 1", "drop", "look bag", "tap c", "wait 2");
             Assert.Equal(0, (int)AccessTools.Method(PluginType("PocketDimension"), "CellAt").Invoke(null, new object[] { host.Player.transform.position }));

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using BagOfHolding.Example;
 using Xunit;
 
@@ -40,52 +43,104 @@ namespace BagOfHolding.Tests
             return session = Session.Start(new SessionOptions { Folder = Folder, SaveFile = Path.Combine(Folder, "save"), RealTime = true });
         }
 
-        // The second player: the example in a process of its own, joined to the host, taking commands.
-        // It runs frames only while it has commands: it gets a quarter second of them each quarter second.
-        protected sealed class Client : IDisposable
+        // The other player: the example in a child process, its output collected as it comes.
+        protected sealed class Peer : IDisposable
         {
             private readonly Process process;
-            private readonly System.Threading.Timer feed;
+            private readonly List<string> lines = new List<string>();
+            private Timer feed;
             private bool closed;
 
-            public Client(Session host, string folder)
+            public int Port { get; private set; }
+
+            public Peer(string folder, params string[] args)
             {
+                Directory.CreateDirectory(folder);
                 var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
                 {
-                    WorkingDirectory = Directory.CreateDirectory(folder).FullName,
+                    WorkingDirectory = folder,
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
+                    RedirectStandardError = true,
                     UseShellExecute = false,
                 };
-                foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--join", host.Network.Port.ToString(CultureInfo.InvariantCulture) })
+                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+                foreach (string arg in args.Where(a => a != null))
                     start.ArgumentList.Add(arg);
                 process = Process.Start(start);
-                process.OutputDataReceived += (sender, line) => { };
+                process.OutputDataReceived += (_, e) => Collect(e.Data);
+                process.ErrorDataReceived += (_, e) => Collect(e.Data);
                 process.BeginOutputReadLine();
-                feed = new System.Threading.Timer(_ => Send("wait 0.25"), null, 0, 250);
+                process.BeginErrorReadLine();
+            }
+
+            // A host on a free port, kept running.
+            public static Peer Host(string folder, params string[] args)
+            {
+                var peer = new Peer(folder, new[] { "--host", "0" }.Concat(args).ToArray());
+                string hosting = peer.WaitFor("Hosting on 127.0.0.1:");
+                peer.Port = int.Parse(hosting.Substring(hosting.LastIndexOf(':') + 1).TrimEnd('.'), CultureInfo.InvariantCulture);
+                peer.KeepRunning();
+                return peer;
+            }
+
+            // The example runs frames only while it has commands: it gets a quarter second of them
+            // each quarter second (it keeps to the clock).
+            public void KeepRunning() => feed = new Timer(_ => Send("wait 0.25"), null, 0, 250);
+
+            private void Collect(string line)
+            {
+                if (line != null)
+                    lock (lines)
+                        lines.Add(line);
+            }
+
+            public string WaitFor(string text)
+            {
+                for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; Thread.Sleep(10))
+                {
+                    lock (lines)
+                    {
+                        string found = lines.FirstOrDefault(l => l.Contains(text));
+                        if (found != null)
+                            return found;
+                    }
+                    if (process.HasExited)
+                        break;
+                }
+                lock (lines)
+                    throw new TimeoutException($"The other player never printed \"{text}\":\n" + string.Join("\n", lines));
             }
 
             public void Send(params string[] lines)
             {
                 lock (process)
                 {
-                    if (closed)
-                        return;
-                    foreach (var line in lines)
-                        process.StandardInput.WriteLine(line);
-                    process.StandardInput.Flush();
+                    try
+                    {
+                        if (!closed && !process.HasExited)
+                        {
+                            foreach (string line in lines)
+                                process.StandardInput.WriteLine(line);
+                            process.StandardInput.Flush();
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // It has just ended: its output tells why.
+                    }
                 }
             }
 
             public void Dispose()
             {
-                feed.Dispose();
+                feed?.Dispose();
                 lock (process)
                 {
                     closed = true;
                     process.StandardInput.Close();
                 }
-                if (!process.WaitForExit(10000))
+                if (!process.WaitForExit(5000))
                     process.Kill();
                 process.Dispose();
             }

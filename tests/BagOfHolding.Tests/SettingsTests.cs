@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -233,108 +232,6 @@ namespace BagOfHolding.Tests
             public int BagPounds => Traverse.Create(value).Field("BagPounds").GetValue<int>();
             public bool AllowWeapons => Traverse.Create(value).Field("AllowWeapons").GetValue<bool>();
             public bool PocketDimension => Traverse.Create(value).Field("PocketDimension").GetValue<bool>();
-        }
-
-        // The other player: the example in a child process, its output collected as it comes.
-        private sealed class Peer : IDisposable
-        {
-            private readonly Process process;
-            private readonly List<string> lines = new List<string>();
-            private Timer feed;
-            private bool closed;
-
-            public int Port { get; private set; }
-
-            public Peer(string folder, params string[] args)
-            {
-                Directory.CreateDirectory(folder);
-                var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-                {
-                    WorkingDirectory = folder,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                };
-                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-                foreach (string arg in args.Where(a => a != null))
-                    start.ArgumentList.Add(arg);
-                process = Process.Start(start);
-                process.OutputDataReceived += (_, e) => Collect(e.Data);
-                process.ErrorDataReceived += (_, e) => Collect(e.Data);
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
-
-            // A host on a free port, kept running.
-            public static Peer Host(string folder, params string[] args)
-            {
-                var peer = new Peer(folder, new[] { "--host", "0" }.Concat(args).ToArray());
-                string hosting = peer.WaitFor("Hosting on 127.0.0.1:");
-                peer.Port = int.Parse(hosting.Substring(hosting.LastIndexOf(':') + 1).TrimEnd('.'), CultureInfo.InvariantCulture);
-                peer.KeepRunning();
-                return peer;
-            }
-
-            // The example runs frames only while it has commands: it gets a quarter second of them
-            // each quarter second (it keeps to the clock).
-            public void KeepRunning() => feed = new Timer(_ => Send("wait 0.25"), null, 0, 250);
-
-            private void Collect(string line)
-            {
-                if (line != null)
-                    lock (lines)
-                        lines.Add(line);
-            }
-
-            public string WaitFor(string text)
-            {
-                for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; Thread.Sleep(10))
-                {
-                    lock (lines)
-                    {
-                        string found = lines.FirstOrDefault(l => l.Contains(text));
-                        if (found != null)
-                            return found;
-                    }
-                    if (process.HasExited)
-                        break;
-                }
-                lock (lines)
-                    throw new TimeoutException($"The other player never printed \"{text}\":\n" + string.Join("\n", lines));
-            }
-
-            public void Send(string line)
-            {
-                lock (process)
-                {
-                    try
-                    {
-                        if (!closed && !process.HasExited)
-                        {
-                            process.StandardInput.WriteLine(line);
-                            process.StandardInput.Flush();
-                        }
-                    }
-                    catch (IOException)
-                    {
-                        // It has just ended: its output tells why.
-                    }
-                }
-            }
-
-            public void Dispose()
-            {
-                feed?.Dispose();
-                lock (process)
-                {
-                    closed = true;
-                    process.StandardInput.Close();
-                }
-                if (!process.WaitForExit(5000))
-                    process.Kill();
-                process.Dispose();
-            }
         }
     }
 }
