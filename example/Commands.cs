@@ -391,10 +391,11 @@ namespace BagOfHolding.Example
             var p = Player;
             text.AppendLine($"Position: {Format(p.transform.position)} facing {p.transform.eulerAngles.y:0} deg; zone: {Zone()}");
             text.AppendLine($"Round: {(Round.inShipPhase ? "in orbit" : "landed on " + Round.currentLevel.PlanetName)}, day {Round.gameStats.daysSpent + 1}");
-            text.AppendLine($"Held: {Name(p.currentlyHeldObjectServer)} (slot {p.currentItemSlot + 1})");
+            var held = p.currentlyHeldObjectServer;
+            text.AppendLine($"Held: {Name(held)}{(held != null && held.itemProperties.isScrap ? $" (value {held.scrapValue})" : "")} (slot {p.currentItemSlot + 1})");
             text.AppendLine("Slots: " + string.Join(" | ", p.ItemSlots.Select((s, i) => $"{i + 1}: {Name(s)}")));
             foreach (var bag in p.ItemSlots.OfType<BeltBagItem>())
-                text.AppendLine($"Bag {bag.NetworkObjectId}: {(bag.objectsInBag.Count == 0 ? "empty" : string.Join(", ", bag.objectsInBag.Select(Name)))}");
+                text.AppendLine($"Bag {bag.NetworkObjectId}: {(bag.objectsInBag.Count == 0 ? "empty" : string.Join(", ", bag.objectsInBag.Select(o => Name(o) + (o.insertedBattery != null ? $" {o.insertedBattery.charge:0%}" : ""))))}");
             var screen = UnityEngine.Object.FindObjectOfType<BeltBagInventoryUI>();
             if (screen != null && screen.currentBeltBag != null)
                 text.AppendLine($"Bag screen: bag {screen.currentBeltBag.NetworkObjectId}: " + string.Join(", ", screen.currentBeltBag.objectsInBag.Select((o, i) => $"{i + 1} {Name(o)}")));
@@ -416,8 +417,9 @@ namespace BagOfHolding.Example
                 shakesSeen = hud.shakes.Count;
             }
             text.AppendLine("Network: " + (Network.IsHost ? (Network.Port == 0 ? "host with no socket" : $"host on port {Network.Port}") : $"client {Network.LocalClientId} of port {Network.Port}")
-                + "; players: " + string.Join(", ", Round.allPlayerScripts.Where(o => o.isPlayerControlled)
+                + "; players: " + string.Join(", ", Round.allPlayerScripts.Where(o => o.isPlayerControlled || o.isPlayerDead)
                     .Select(o => $"{o.playerUsername}{(o == p ? " (you)" : "")} at {Format(o.transform.position)}{(o.isCrouching ? " crouching" : "")}"
+                        + (o.isPlayerDead ? " dead, " + (o.deadBody != null ? "body at " + Format(o.deadBody.transform.position) : "no body") : "")
                         + (o.currentlyHeldObjectServer != null ? " holding " + Name(o.currentlyHeldObjectServer) : ""))));
             // The sounds started within earshot (25 m of the ears) since the last status.
             var ears = Round.audioListener != null ? Round.audioListener.transform.position : p.transform.position;

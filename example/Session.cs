@@ -443,9 +443,11 @@ namespace BagOfHolding.Example
             var grabbable = copy.GetComponent<GrabbableObject>();
             if (item.requiresBattery)
                 grabbable.insertedBattery = new Battery(false, 1f);
+            var net = copy.GetComponent<NetworkObject>();
+            net.Spawn();
+            // As the game's round does: the value goes to every player's copy.
             if (item.isScrap)
-                grabbable.SetScrapValue(UnityEngine.Random.Range(item.minValue, item.maxValue));
-            copy.GetComponent<NetworkObject>().Spawn();
+                RoundManager.Instance.SyncScrapValuesClientRpc(new NetworkObjectReference[] { net }, new[] { UnityEngine.Random.Range(item.minValue, item.maxValue) });
             return grabbable;
         }
 

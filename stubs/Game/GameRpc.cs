@@ -1,8 +1,8 @@
 // Stand-in for what Netcode's code generation does for the game's RPCs: a ServerRpc called off the
-// server is sent to the host and run there, on the same round, player (by client id) or network
-// object (by id); a ClientRpc run on the host is sent to every client and run there too. The calls
-// travel as one named message over the stand-in network. Arguments: int, bool, float, ulong,
-// Vector3 and NetworkObjectReference.
+// server is sent to the host and run there, on the same round (StartOfRound or RoundManager), player
+// (by client id) or network object (by id); a ClientRpc run on the host is sent to every client and
+// run there too. The calls travel as one named message over the stand-in network. Arguments: int,
+// bool, float, ulong, Vector3, NetworkObjectReference, and arrays of int and NetworkObjectReference.
 using System;
 using System.IO;
 using System.Linq;
@@ -62,7 +62,7 @@ internal static class GameRpc
         var body = new MemoryStream();
         using (var w = new BinaryWriter(body))
         {
-            if (target is StartOfRound)
+            if (target is StartOfRound || target is RoundManager)
             {
                 w.Write(RoundTarget);
                 w.Write(0UL);
@@ -89,6 +89,8 @@ internal static class GameRpc
                     case ulong u: w.Write('u'); w.Write(u); break;
                     case Vector3 v: w.Write('v'); w.Write(v.x); w.Write(v.y); w.Write(v.z); break;
                     case NetworkObjectReference r: w.Write('r'); w.Write(r.NetworkObjectId); break;
+                    case int[] ints: w.Write('I'); w.Write(ints.Length); Array.ForEach(ints, w.Write); break;
+                    case NetworkObjectReference[] refs: w.Write('R'); w.Write(refs.Length); Array.ForEach(refs, one => w.Write(one.NetworkObjectId)); break;
                     default: throw new ArgumentException("An RPC can't carry " + arg);
                 }
             }
@@ -116,12 +118,14 @@ internal static class GameRpc
                 case 'f': args[i] = r.ReadSingle(); break;
                 case 'u': args[i] = r.ReadUInt64(); break;
                 case 'v': args[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); break;
-                default: args[i] = new NetworkObjectReference { NetworkObjectId = r.ReadUInt64() }; break;
+                case 'r': args[i] = new NetworkObjectReference { NetworkObjectId = r.ReadUInt64() }; break;
+                case 'I': args[i] = Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadInt32()).ToArray(); break;
+                default: args[i] = Enumerable.Range(0, r.ReadInt32()).Select(_ => new NetworkObjectReference { NetworkObjectId = r.ReadUInt64() }).ToArray(); break;
             }
         }
         StartOfRound round = StartOfRound.Instance;
         NetworkManager network = NetworkManager.Singleton;
-        Component[] targets = kind == RoundTarget ? new Component[] { round }
+        Component[] targets = kind == RoundTarget ? new Component[] { round, RoundManager.Instance }
             : kind == PlayerTarget ? new Component[] { round != null && id < (ulong)round.allPlayerScripts.Length ? round.allPlayerScripts[id] : null }
             : network != null && network.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject found) && found != null
                 ? found.GetComponents<NetworkBehaviour>() : new Component[0];

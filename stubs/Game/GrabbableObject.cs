@@ -176,6 +176,7 @@ public class GrabbableObject : NetworkBehaviour
     [ClientRpc]
     public void SyncBatteryClientRpc(int charge)
     {
+        GameRpc.ToClients(this, nameof(SyncBatteryClientRpc), charge);
         if (insertedBattery == null)
         {
             insertedBattery = new Battery(false, 1f);

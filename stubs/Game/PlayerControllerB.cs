@@ -2,7 +2,8 @@
 // actions, a short interact ray, four item slots and the utility slot, grabbing, switching,
 // discarding, carry weight, the sprint meter, damage, death and teleporting, in their plainest form.
 // Through the host, the other processes get this player's position, facing and crouch (a few times
-// a second, and at once on a teleport), grabs, switches and discards (GameRpc.cs).
+// a second, and at once on a teleport), grabs (the grabber owns the item), switches, discards,
+// despawned held items and its death (GameRpc.cs).
 using System.Collections;
 using System.Runtime.CompilerServices;
 using Dissonance;
@@ -357,6 +358,10 @@ namespace GameNetcodeStuff
         private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
         {
             GameRpc.ToClients(this, nameof(GrabObjectClientRpc), grabValidated, grabbedObject);
+            if (grabValidated && grabbedObject.TryGet(out NetworkObject grabbed))
+            {
+                grabbed.ChangeOwnership(actualClientId);
+            }
             if (IsOwner)
             {
                 grabInvalidated |= !grabValidated;
@@ -393,6 +398,7 @@ namespace GameNetcodeStuff
                 return;
             }
             ItemSlots[slot] = item;
+            net.ChangeOwnership(actualClientId);
             bool inHand = slot == currentItemSlot;
             if (inHand)
             {
@@ -707,9 +713,35 @@ namespace GameNetcodeStuff
             item.EnableItemMeshes(true);
         }
 
+        // The held item is gone on every process: the host tells the others to take it away too.
         public void DespawnHeldObject()
         {
+            if (currentlyHeldObjectServer != null && currentlyHeldObjectServer.NetworkObject != null && currentlyHeldObjectServer.NetworkObject.IsSpawned)
+            {
+                DespawnHeldObjectServerRpc(currentlyHeldObjectServer.NetworkObject);
+            }
             DestroyItemInSlot(currentItemSlot);
+        }
+
+        [ServerRpc]
+        private void DespawnHeldObjectServerRpc(NetworkObjectReference heldObject)
+        {
+            if (!GameRpc.ToServer(this, nameof(DespawnHeldObjectServerRpc), heldObject))
+            {
+                DespawnHeldObjectClientRpc(heldObject);
+            }
+        }
+
+        [ClientRpc]
+        private void DespawnHeldObjectClientRpc(NetworkObjectReference heldObject)
+        {
+            GameRpc.ToClients(this, nameof(DespawnHeldObjectClientRpc), heldObject);
+            if (!IsOwner && heldObject.TryGet(out NetworkObject net) && net.GetComponentInChildren<GrabbableObject>() is GrabbableObject item)
+            {
+                ClearSlotOf(item);
+                LetGo(item);
+                Object.Destroy(item.gameObject);
+            }
         }
 
         public void DestroyItemInSlot(int itemSlot)
@@ -758,6 +790,7 @@ namespace GameNetcodeStuff
                 ? (isInElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer) : null;
             item.transform.SetParent(parent, true);
             item.transform.position = item.GetItemFloorPosition(transform.position + Vector3.up * 0.5f);
+            item.startFallingPosition = item.targetFloorPosition = item.transform.localPosition;
             item.DiscardItem();
         }
 
@@ -860,6 +893,39 @@ namespace GameNetcodeStuff
             if (spawnBody)
             {
                 SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
+            }
+            if (IsOwner)
+            {
+                KillPlayerServerRpc(bodyVelocity, spawnBody, (int)causeOfDeath, deathAnimation, positionOffset);
+            }
+        }
+
+        [ServerRpc]
+        private void KillPlayerServerRpc(Vector3 bodyVelocity, bool spawnBody, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
+            if (!GameRpc.ToServer(this, nameof(KillPlayerServerRpc), bodyVelocity, spawnBody, causeOfDeath, deathAnimation, positionOffset))
+            {
+                KillPlayerClientRpc(bodyVelocity, spawnBody, causeOfDeath, deathAnimation, positionOffset);
+            }
+        }
+
+        // The others see this player die: what it carries falls, and its body lies where it died,
+        // moved by the same offset.
+        [ClientRpc]
+        private void KillPlayerClientRpc(Vector3 bodyVelocity, bool spawnBody, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
+            GameRpc.ToClients(this, nameof(KillPlayerClientRpc), bodyVelocity, spawnBody, causeOfDeath, deathAnimation, positionOffset);
+            if (IsOwner || isPlayerDead)
+            {
+                return;
+            }
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            DropAllHeldItems();
+            if (spawnBody)
+            {
+                SpawnDeadBody((int)playerClientId, bodyVelocity, causeOfDeath, this, deathAnimation, null, positionOffset);
             }
         }
 

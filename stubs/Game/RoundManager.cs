@@ -90,6 +90,7 @@ public class RoundManager : NetworkBehaviour
     [ClientRpc]
     public void SyncScrapValuesClientRpc(NetworkObjectReference[] spawnedScrap, int[] allScrapValue)
     {
+        GameRpc.ToClients(this, nameof(SyncScrapValuesClientRpc), spawnedScrap, allScrapValue);
         for (int i = 0; i < spawnedScrap.Length && i < allScrapValue.Length; i++)
         {
             if (spawnedScrap[i].TryGet(out NetworkObject net))
