@@ -146,7 +146,8 @@ namespace BagOfHolding.Tests
             for (int i = 0; i < 100 && walk == null; i++, session.Step(0.1f))
                 walk = (Component)Object.FindObjectOfType(PluginType("GiantPatchworkWalk"));
             Assert.NotNull(walk);
-            for (int i = 0; i < 180; i++)
+            // Up to 8 s: a look round turns its sight away for a while.
+            for (int i = 0; i < 480 && Mind(walk) == "Wander"; i++)
             {
                 // Walking across its view 35 m ahead of it, wherever it turns, 1.5 m a second.
                 Vector3 at = walk.transform.position + walk.transform.forward * 35f + walk.transform.right * (i * 0.025f);
