@@ -736,18 +736,20 @@ namespace GameNetcodeStuff
         private void DespawnHeldObjectClientRpc(NetworkObjectReference heldObject)
         {
             GameRpc.ToClients(this, nameof(DespawnHeldObjectClientRpc), heldObject);
-            if (!IsOwner && heldObject.TryGet(out NetworkObject net) && net.GetComponentInChildren<GrabbableObject>() is GrabbableObject item)
+            if (!IsOwner && heldObject.TryGet(out NetworkObject net))
             {
-                ClearSlotOf(item);
-                LetGo(item);
-                Object.Destroy(item.gameObject);
+                DestroyItem(net.GetComponentInChildren<GrabbableObject>());
             }
         }
 
         public void DestroyItemInSlot(int itemSlot)
         {
-            GrabbableObject item = itemSlot == UtilitySlot ? ItemOnlySlot
-                : itemSlot >= 0 && itemSlot < ItemSlots.Length ? ItemSlots[itemSlot] : null;
+            DestroyItem(itemSlot == UtilitySlot ? ItemOnlySlot
+                : itemSlot >= 0 && itemSlot < ItemSlots.Length ? ItemSlots[itemSlot] : null);
+        }
+
+        private void DestroyItem(GrabbableObject item)
+        {
             if (item != null)
             {
                 ClearSlotOf(item);
@@ -886,14 +888,7 @@ namespace GameNetcodeStuff
             {
                 return;
             }
-            isPlayerDead = true;
-            isPlayerControlled = false;
-            health = 0;
-            DropAllHeldItems();
-            if (spawnBody)
-            {
-                SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
-            }
+            Die(bodyVelocity, spawnBody, (int)causeOfDeath, deathAnimation, positionOffset);
             if (IsOwner)
             {
                 KillPlayerServerRpc(bodyVelocity, spawnBody, (int)causeOfDeath, deathAnimation, positionOffset);
@@ -915,10 +910,15 @@ namespace GameNetcodeStuff
         private void KillPlayerClientRpc(Vector3 bodyVelocity, bool spawnBody, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
         {
             GameRpc.ToClients(this, nameof(KillPlayerClientRpc), bodyVelocity, spawnBody, causeOfDeath, deathAnimation, positionOffset);
-            if (IsOwner || isPlayerDead)
+            if (!IsOwner && !isPlayerDead)
             {
-                return;
+                Die(bodyVelocity, spawnBody, causeOfDeath, deathAnimation, positionOffset);
             }
+        }
+
+        // Dead, with what it carried dropped and, if asked, its body.
+        private void Die(Vector3 bodyVelocity, bool spawnBody, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
