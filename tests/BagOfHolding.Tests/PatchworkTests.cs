@@ -146,12 +146,16 @@ namespace BagOfHolding.Tests
             for (int i = 0; i < 100 && walk == null; i++, session.Step(0.1f))
                 walk = (Component)Object.FindObjectOfType(PluginType("GiantPatchworkWalk"));
             Assert.NotNull(walk);
-            // Up to 8 s: a look round turns its sight away for a while.
+            // It is held at the pocket's north side facing south, so that its wandering neither takes
+            // the player out of the pocket nor into the lantern's light. Up to 8 s: a look round
+            // turns its sight away for a while.
+            Vector3 stand = new Vector3(2000f, walk.transform.position.y, 2425f);
             for (int i = 0; i < 480 && Mind(walk) == "Wander"; i++)
             {
-                // Walking across its view 35 m ahead of it, wherever it turns, 1.5 m a second.
-                Vector3 at = walk.transform.position + walk.transform.forward * 35f + walk.transform.right * (i * 0.025f);
-                session.Player.TeleportPlayer(new Vector3(at.x, session.Player.transform.position.y, at.z));
+                walk.transform.position = stand;
+                walk.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+                // Walking across its view 35 m ahead of it, 1.5 m a second.
+                session.Player.TeleportPlayer(new Vector3(1994f + i * 0.025f, session.Player.transform.position.y, 2390f));
                 session.Frame();
             }
             Assert.Equal(seen, Mind(walk) != "Wander");
