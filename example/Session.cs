@@ -248,7 +248,7 @@ namespace BagOfHolding.Example
         }
 
         // Each connected client gets its player, who comes into the game with a belt bag from the
-        // host; one who leaves drops what they carried, as the game does.
+        // host (a dead one is no newcomer); one who leaves drops what they carried, as the game does.
         private void JoinPlayers()
         {
             if (Round == null || Network == null || !Network.IsListening)
@@ -264,7 +264,7 @@ namespace BagOfHolding.Example
                 if (id >= (ulong)Round.allPlayerScripts.Length)
                     continue;
                 var player = Round.allPlayerScripts[id];
-                if (player == null || player.isPlayerControlled || player == Player)
+                if (player == null || player.isPlayerControlled || player.isPlayerDead || player == Player)
                     continue;
                 player.isPlayerControlled = true;
                 if (Network.IsServer)
@@ -326,12 +326,12 @@ namespace BagOfHolding.Example
         private static IEnumerable<Item> MakeItems()
         {
             yield return MakeItem<BeltBagItem>("Belt bag", 1.16f);
-            yield return MakeItem<FlashlightItem>("Flashlight", 1.05f, battery: true, metal: true);
-            yield return MakeItem<FlashlightItem>("Pro-flashlight", 1.05f, battery: true, metal: true);
-            yield return MakeItem<TetraChemicalItem>("TZP-Inhalant", 1f, battery: true);
+            yield return MakeItem<FlashlightItem>("Flashlight", 1.05f, battery: 60f, metal: true);
+            yield return MakeItem<FlashlightItem>("Pro-flashlight", 1.05f, battery: 120f, metal: true);
+            yield return MakeItem<TetraChemicalItem>("TZP-Inhalant", 1f, battery: 30f);
             yield return MakeItem<StunGrenadeItem>("Stun grenade", 1.05f, metal: true);
             yield return MakeItem<Shovel>("Shovel", 1.18f, metal: true);
-            yield return MakeItem<PatcherTool>("Zap gun", 1.1f, battery: true, metal: true);
+            yield return MakeItem<PatcherTool>("Zap gun", 1.1f, battery: 30f, metal: true);
             yield return MakeItem<KnifeItem>("Kitchen knife", 1f, scrap: true, metal: true);
             yield return MakeItem<ShotgunItem>("Shotgun", 1.16f, scrap: true, metal: true);
             yield return MakeItem<GunAmmo>("Ammo", 1f, scrap: true, metal: true);
@@ -347,14 +347,15 @@ namespace BagOfHolding.Example
             yield return note;
         }
 
-        private static Item MakeItem<T>(string name, float weight, bool scrap = false, bool battery = false,
+        private static Item MakeItem<T>(string name, float weight, bool scrap = false, float battery = 0f,
             bool metal = false, bool twoHanded = false) where T : GrabbableObject
         {
             var item = ScriptableObject.CreateInstance<Item>();
             item.name = item.itemName = name;
             item.weight = weight;
             item.isScrap = scrap;
-            item.requiresBattery = battery;
+            item.requiresBattery = battery > 0f;
+            item.batteryUsage = battery;  // seconds a full battery lasts while on
             item.isConductiveMetal = metal;
             item.twoHanded = item.twoHandedAnimation = twoHanded;
             item.minValue = scrap ? 20 : 0;

@@ -1,6 +1,6 @@
 // Stand-in for the game: an item that can be picked up (GrabbableObject, its Battery, PhysicsProp).
 // A held item follows its holder; a dropped one falls to its floor target, lies there and plays
-// its drop sound.
+// its drop sound. A battery item that is on runs its battery down.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -43,6 +43,18 @@ public class GrabbableObject : NetworkBehaviour
     // over half a second, and rests there.
     public virtual void Update()
     {
+        // A battery item that is on uses up its battery over batteryUsage seconds, on its owner's
+        // process, and goes off when it is empty.
+        if (isBeingUsed && IsOwner && itemProperties != null && itemProperties.requiresBattery && insertedBattery != null && !insertedBattery.empty)
+        {
+            insertedBattery.charge = Mathf.Max(0f, insertedBattery.charge - Time.deltaTime / itemProperties.batteryUsage);
+            if (insertedBattery.charge <= 0f)
+            {
+                insertedBattery.empty = true;
+                UseUpBatteries();
+                SyncBatteryServerRpc(0);
+            }
+        }
         if (isHeld || isHeldByEnemy || parentObject != null)
         {
             return;
@@ -74,7 +86,18 @@ public class GrabbableObject : NetworkBehaviour
             return;
         }
         // An item that switches on and off is passed the state a press switches it to.
+        bool wasOn = isBeingUsed;
         ItemActivate(itemProperties != null && itemProperties.holdButtonUse ? buttonDown : buttonDown != isBeingUsed, buttonDown);
+        // Switched off: the charge it used goes to the host and every other process.
+        if (wasOn && !isBeingUsed && itemProperties != null && itemProperties.requiresBattery)
+        {
+            SyncBatteryServerRpc(Mathf.RoundToInt(insertedBattery.charge * 100f));
+        }
+    }
+
+    public virtual void UseUpBatteries()
+    {
+        isBeingUsed = false;
     }
 
     public virtual void ItemActivate(bool used, bool buttonDown = true)
@@ -170,6 +193,15 @@ public class GrabbableObject : NetworkBehaviour
         {
             node.subText = "Value: $" + setValueTo;
             node.scrapValue = setValueTo;
+        }
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    public void SyncBatteryServerRpc(int charge)
+    {
+        if (!GameRpc.ToServer(this, nameof(SyncBatteryServerRpc), charge))
+        {
+            SyncBatteryClientRpc(charge);
         }
     }
 

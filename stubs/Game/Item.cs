@@ -18,6 +18,7 @@ public class Item : ScriptableObject
     public bool twoHandedAnimation;
     public bool disallowUtilitySlot;
     public bool requiresBattery;
+    public float batteryUsage;
     public bool isConductiveMetal;
     public bool holdButtonUse;
     public bool syncUseFunction;

@@ -105,6 +105,15 @@ public class FlashlightItem : GrabbableObject
             flashlightBulb.enabled = isBeingUsed;
         }
     }
+
+    public override void UseUpBatteries()
+    {
+        base.UseUpBatteries();
+        if (flashlightBulb != null)
+        {
+            flashlightBulb.enabled = false;
+        }
+    }
 }
 
 public class TetraChemicalItem : GrabbableObject
