@@ -436,15 +436,15 @@ namespace BagOfHolding
                     float flakes = Fbm(u, v, 4, 11);                  // where the paint comes off
                     float grime = Fbm(u, v, 3, 29);                   // coarse, wide staining
                     float speck = TileNoise(u, v, 48, 5);             // fine grain
-                    var c = Color.Lerp(paint, paintSeam, Mathf.SmoothStep(0.35f, 0.75f, grime) * 0.8f);
+                    var c = Color.Lerp(paint, paintSeam, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.75f, grime)) * 0.8f);
                     float threshold = chrome ? ChairSeatDepth : 0.6f;
                     // The peel edge is 0.05 wide around threshold, roughened by the fine grain so
                     // the edges come out ragged.
-                    float peeled = Mathf.SmoothStep(threshold - 0.02f, threshold + 0.03f, flakes + (speck - 0.5f) * 0.12f);
-                    var bare = Color.Lerp(rust, ink, Mathf.SmoothStep(threshold + 0.03f, threshold + 0.15f, flakes));
+                    float peeled = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(threshold - 0.02f, threshold + 0.03f, flakes + (speck - 0.5f) * 0.12f));
+                    var bare = Color.Lerp(rust, ink, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(threshold + 0.03f, threshold + 0.15f, flakes)));
                     c = Color.Lerp(c, bare, peeled);
                     // A faint rusty fringe on the paint just before it gives way.
-                    float fringe = Mathf.SmoothStep(threshold - 0.12f, threshold - ScreamChance, flakes) * (1f - peeled);
+                    float fringe = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(threshold - 0.12f, threshold - ScreamChance, flakes)) * (1f - peeled);
                     c = Color.Lerp(c, rust * 0.9f + paintSeam * 0.1f, fringe * 0.35f);
                     // Specks above 0.83 darken toward ink, by up to 80% at 1.
                     if (speck > 0.83f) c = Color.Lerp(c, ink, (speck - 0.83f) / 0.17f * 0.8f);
