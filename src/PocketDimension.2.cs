@@ -405,11 +405,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (NoProgression || fading) return;
         FadeThrough(() =>
         {
-            EnsureCabin(0);
+            EnsureCabin(cell);
             // Stamped at once so that upkeep doesn't expire the cabin before the arriving player
             // is counted in it.
-            cabinLastUsed[0] = Time.unscaledTime;
-            Move(player, CabinArrival(0), 180f, true, MoveKind.Snap);
+            cabinLastUsed[cell] = Time.unscaledTime;
+            Move(player, CabinArrival(cell), 180f, true, MoveKind.Snap);
         }, 0.35f);
     }
 
