@@ -84,12 +84,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			{
 				// The lining is built synchronously inside the fade, so its floor exists before
 				// the player is snapped onto it.
-				EnsureLining(0);
+				EnsureLining(cell);
 				// Stamp it now so UpdateLinings doesn't drop it as stale before the player's
 				// position is seen there.
-				liningLastUsed[0] = Time.unscaledTime;
-				Move(player, LiningArrival(0), 0f, true, MoveKind.Snap);
-				Rustle(LiningArrival(0));
+				liningLastUsed[cell] = Time.unscaledTime;
+				Move(player, LiningArrival(cell), 0f, true, MoveKind.Snap);
+				Rustle(LiningArrival(cell));
 			});
 		}
 		else
