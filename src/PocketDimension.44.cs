@@ -273,7 +273,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 // side, shifted up to 0.8 sideways.
                 Vector3 pos = LiningTileCenter(x, z) + new Vector3(Range(-0.8f, 0.8f), 0f, -2f);
                 var front = new Rect(pos.x - 0.6f, pos.z, 1.2f, t / 2f + 0.7f);
-                if (!taken.Exists(r => r.Overlaps(front)))
+                // The check skips the closed joint's own wall and tests only the room side in front of it.
+                var clear = new Rect(front.x, pos.z + t, front.width, front.yMax - (pos.z + t));
+                if (!taken.Exists(r => r.Overlaps(clear)))
                 {
                     FakeDoor(root, pos, layer);
                     taken.Add(front);

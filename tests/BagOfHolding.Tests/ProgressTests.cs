@@ -81,7 +81,7 @@ namespace BagOfHolding.Tests
         [Theory]
         [InlineData(3, "Home", "Kitchen knife")]
         [InlineData(2, "Pools", "Rubber Ducky")]
-        [InlineData(1, "Lining", "Shovel")]
+        [InlineData(1, "Lining", "Zap gun")]
         public void HostLeavesLootInTheZones(int button, string zone, string item)
         {
             Start(beforeStart: folder => ES3.Save("BagOfHolding_ZoneLayout", 12345, Path.Combine(folder, "save")));
