@@ -351,11 +351,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 var (r, h) = s[k];
                 for (int j = 0; j < W; j++)
                 {
-                    float a = Mathf.PI * j / W;
+                    float a = 2f * Mathf.PI * j / W;
                     verts.Add(new Vector3(r * Mathf.Sin(a), h, r * Mathf.Cos(a)));
                 }
             }
-            int last = W * (s.Count - 1);
+            int last = W;
+            for (int k = 0; k + 1 < s.Count; k++, start += W)
             for (int j = 0; j < W; j++)
             {
                 int c = j == W - 1 ? 0 : j + 1;
