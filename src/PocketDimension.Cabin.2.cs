@@ -167,7 +167,7 @@ namespace BagOfHolding
                     // Near the top half reaches zero, and the guard avoids dividing by it.
                     float side = half <= 0f ? 0f : Mathf.Clamp01(1f - Mathf.Abs(u) / half);
                     // Fades in over the bottom 12% and out from 55% of the height.
-                    float alpha = Mathf.SmoothStep(0f, 1f, side) * Mathf.SmoothStep(0f, 0.12f, v) * (1f - Mathf.SmoothStep(0.55f, 1f, v));
+                    float alpha = Mathf.SmoothStep(0f, 1f, side) * Mathf.SmoothStep(0f, 1f, v / 0.12f) * (1f - Mathf.SmoothStep(0f, 1f, (v - 0.55f) / 0.45f));
                     Color color = Color.Lerp(new Color(1f, 0.92f, 0.6f), new Color(1f, 0.45f, 0.08f), Mathf.Clamp01(v * 1.6f + (1f - side) * 0.5f));
                     color = Color.Lerp(color, new Color(0.7f, 0.12f, 0.02f), Mathf.Clamp01((v - 0.5f) * 2f));
                     px[y * W + x] = new Color(color.r, color.g, color.b, alpha);
