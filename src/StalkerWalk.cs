@@ -515,7 +515,7 @@ internal sealed class StalkerWalk : PatchworkBody
 					Quaternion.Euler(0, heading, 0), 300f * dt);
 				if (mindTime >= ThrowRecover)
 				{
-					if (prey == null || prey.isPlayerDead || !prey.isPlayerControlled)
+					if (leaving || prey == null || prey.isPlayerDead || !prey.isPlayerControlled)
 					{
 						Become(leaving ? Mind.Leave : Mind.Pause);
 						return;
