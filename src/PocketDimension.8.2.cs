@@ -79,17 +79,17 @@ namespace BagOfHolding
                     float fadeField = Fbm(u, v, 3, 29);
                     float speckle = TileNoise(u, v, 48, 5);
 
-                    Color color = Color.Lerp(paint, faded, Mathf.SmoothStep(0.35f, 0.75f, fadeField) * 0.8f);
+                    Color color = Color.Lerp(paint, faded, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.75f, fadeField)) * 0.8f);
                     float threshold = chrome ? ChairSeatDepth : 0.6f;
-                    float rustAmount = Mathf.SmoothStep(threshold - 0.02f, threshold + 0.03f,
-                        rustField + (speckle - 0.5f) * BubblesVolume);
+                    float rustAmount = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(threshold - 0.02f, threshold + 0.03f,
+                        rustField + (speckle - 0.5f) * BubblesVolume));
                     Color rustColor = Color.Lerp(rust, darkRust,
-                        Mathf.SmoothStep(threshold + 0.03f, threshold + 0.15f, rustField));
+                        Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(threshold + 0.03f, threshold + 0.15f, rustField)));
                     color = Color.Lerp(color, rustColor, rustAmount);
 
                     // The stain only appears where rustAmount is low, so it tints the paint around
                     // rust patches without adding to the rust itself. It covers at most 35%.
-                    float stain = Mathf.SmoothStep(threshold - BubblesVolume, threshold - ScreamChance, rustField) * (1f - rustAmount);
+                    float stain = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(threshold - BubblesVolume, threshold - ScreamChance, rustField)) * (1f - rustAmount);
                     color = Color.Lerp(color, rust * 0.9f + faded * 0.1f, stain * 0.35f);
                     // Only the top 17% of speckle values darken. At speckle 1 the blend toward
                     // darkRust reaches 0.8.
