@@ -531,7 +531,7 @@ internal sealed class FacilityPatchworkWalk : PatchworkBody
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.Euler(0f, heading, 0f), 300f * dt);
                 if (mindTime >= ThrowRecover)
                 {
-                    if (prey == null || prey.isPlayerDead || !prey.isPlayerControlled)
+                    if (leaving || prey == null || prey.isPlayerDead || !prey.isPlayerControlled)
                     {
                         Become(leaving ? Mind.Leave : Mind.Pause, null);
                         return;

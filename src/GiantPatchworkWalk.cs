@@ -676,7 +676,7 @@ namespace BagOfHolding
                     transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.Euler(0f, heading, 0f), 300f * dt);
                     if (mindTime >= ThrowRecover)
                     {
-                        if (prey == null || prey.isPlayerDead || !prey.isPlayerControlled) Become(leaving ? Mind.Leave : Mind.Pause, null);
+                        if (leaving || prey == null || prey.isPlayerDead || !prey.isPlayerControlled) Become(leaving ? Mind.Leave : Mind.Pause, null);
                         else Become(Mind.Chase, prey);
                     }
                     break;
