@@ -19,8 +19,30 @@ namespace BagOfHolding.Tests
         private static void Set<T>(string setting, T value) =>
             Traverse.Create(typeof(Plugin)).Field(setting).GetValue<ConfigEntry<T>>().Value = value;
 
-        // Into the bag's room (cell 0, centred at 2000, 1500, 2000) with a kitchen knife in hand.
-        private void InWithKnife() => Run("switch 1", "hold c 2.5", "wait 1", "give Kitchen knife");
+        // Into the bag's room, cell 0, centred at 2000, 1500, 2000, or cell 1, 40 m on along x, where a
+        // second bag took cell 0 first.
+        private void IntoRoom(int cell)
+        {
+            if (cell == 1)
+                Run("give Belt bag", "hold c 2.5", "wait 1", "hold c 2.2", "wait 2");
+            Run("switch 1", "hold c 2.5", "wait 1");
+        }
+
+        // Into the bag's room with a kitchen knife in hand.
+        private void InWithKnife(int cell = 0)
+        {
+            IntoRoom(cell);
+            Run("give Kitchen knife");
+        }
+
+        // Commands at a point of cell 0's room, moved to the same point of the given cell's room.
+        private static string[] InCell(int cell, string[] commands) => commands.Select(command =>
+        {
+            var words = command.Split(' ');
+            if (words[0] == "go" || words[0] == "look")
+                words[1] = (float.Parse(words[1], CultureInfo.InvariantCulture) + 40f * cell).ToString(CultureInfo.InvariantCulture);
+            return string.Join(" ", words);
+        }).ToArray();
 
         // Swings at the room's right wall where the secret door goes, one second apart.
         private static readonly string[] AtSecretWall = { "go 2001.5 1500 1999.05", "look 2002.5 1501 1999.05" };
@@ -34,13 +56,13 @@ namespace BagOfHolding.Tests
         // Through the secret room's tunnel to the door at its end.
         private static readonly string[] ThroughTunnelDoor = { "go 2029 1500 1999.05", "look 2030.09 1501 1999.05", "tap e", "wait 3" };
 
-        private void CutBoth()
+        private void CutBoth(int cell = 0)
         {
-            InWithKnife();
-            Run(AtSecretWall);
+            InWithKnife(cell);
+            Run(InCell(cell, AtSecretWall));
             Run(Swings(3, 1f));
             Run("wait 0.5");
-            Run(AtTunnelWall);
+            Run(InCell(cell, AtTunnelWall));
             Run(Swings(3, 1f));
         }
 
@@ -94,15 +116,17 @@ namespace BagOfHolding.Tests
             Assert.False(Open("tunnelOpen"));
         }
 
-        // Job 33: the tunnel door leads into the lining, with its title card.
-        [Fact]
-        public void TunnelDoorLeadsIntoTheLiningWithItsTitleCard()
+        // Job 33: the tunnel door leads into the lining behind the room it stands in, with its title card.
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void TunnelDoorLeadsIntoTheLiningWithItsTitleCard(int cell)
         {
             var session = Start();
-            CutBoth();
+            CutBoth(cell);
             session.TakeLog();
-            Run(ThroughTunnelDoor);
-            Assert.True(Traverse.Create(PluginType("PocketDimension")).Method("LiningAt", session.Player.transform.position).GetValue<int>() >= 0);
+            Run(InCell(cell, ThroughTunnelDoor));
+            Assert.Equal(cell, Traverse.Create(PluginType("PocketDimension")).Method("LiningAt", session.Player.transform.position).GetValue<int>());
             var log = session.TakeLog();
             Assert.Contains(log, l => l.Contains("Arrived somewhere new: The lining."));
         }
@@ -133,28 +157,31 @@ namespace BagOfHolding.Tests
             Assert.True(session.Player.isPlayerDead);
         }
 
-        // Job 38: StartWithSnowGlobe puts the globe on the room's stand; holding Interact at it goes into its
-        // cabin, where the kettle makes tea that speeds stamina up.
-        [Fact]
-        public void StartingSnowGlobeLeadsIntoItsCabinWhereTeaGivesTheStaminaBuff()
+        // Job 38: StartWithSnowGlobe puts the globe on the room's stand; holding Interact at it goes into the
+        // cabin behind that room, where the kettle makes tea that speeds stamina up.
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void StartingSnowGlobeLeadsIntoItsCabinWhereTeaGivesTheStaminaBuff(int cell)
         {
             var session = Start(beforeStart: folder =>
             {
                 Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
                 File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "fenvalio.betterbeltbag.cfg"), "[5. Zones]\nStart with snow globe = true\n");
             });
-            Run("switch 1", "hold c 2.5", "wait 1");
+            IntoRoom(cell);
             Assert.True(Pocket.Field("globeOnStand").GetValue<bool>());
-            var globe = Pocket.Field("standGlobeColliders").GetValue<System.Collections.Generic.HashSet<Collider>>().Single().bounds.center;
-            var stand = new Vector3(globe.x, 1500f, globe.z) + (new Vector3(2000f, 1500f, 2000f) - new Vector3(globe.x, 1500f, globe.z)).normalized * 1.2f;
+            var room = new Vector3(2000f + 40f * cell, 1500f, 2000f);
+            var globe = Pocket.Field("standGlobeColliders").GetValue<System.Collections.Generic.HashSet<Collider>>().Select(c => c.bounds.center).Single(c => Vector3.Distance(c, room) < 20f);
+            var stand = new Vector3(globe.x, 1500f, globe.z) + (room - new Vector3(globe.x, 1500f, globe.z)).normalized * 1.2f;
             Run(string.Format(CultureInfo.InvariantCulture, "go {0} {1} {2}", stand.x, stand.y, stand.z),
                 string.Format(CultureInfo.InvariantCulture, "look {0} {1} {2}", globe.x, globe.y, globe.z));
             Assert.Contains("Look inside", session.Player.cursorTip.text);
             Run("hold e 1.5", "wait 3");
-            Assert.True(Traverse.Create(PluginType("PocketDimension")).Method("CabinAt", session.Player.transform.position).GetValue<int>() >= 0);
+            Assert.Equal(cell, Traverse.Create(PluginType("PocketDimension")).Method("CabinAt", session.Player.transform.position).GetValue<int>());
 
             // The kettle makes a cup of tea: its first sip starts the stamina buff.
-            var kettle = Traverse.Create(Pocket.Field("cabins").GetValue<System.Collections.IDictionary>()[0]).Field("Kettle").GetValue<Collider>().bounds.center;
+            var kettle = Traverse.Create(Pocket.Field("cabins").GetValue<System.Collections.IDictionary>()[cell]).Field("Kettle").GetValue<Collider>().bounds.center;
             var player = session.Player.transform.position;
             var front = new Vector3(kettle.x, player.y, kettle.z) + (new Vector3(player.x, 0f, player.z) - new Vector3(kettle.x, 0f, kettle.z)).normalized * 1f;
             Run(string.Format(CultureInfo.InvariantCulture, "go {0} {1} {2}", front.x, front.y, front.z),
