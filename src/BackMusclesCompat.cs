@@ -97,20 +97,20 @@ namespace BagOfHolding
                 if (player == null)
                     return;
 
-                float bag = 0f;
+                float addBack = 0f;
                 // Only the part of the weight above 1 is added. A weight of 1.25 adds 0.25 before
                 // the reduction, kept within 0 to 10.
                 if (player.ItemOnlySlot != null && player.ItemOnlySlot.itemProperties != null)
-                    bag += Mathf.Clamp(
+                    addBack += Mathf.Clamp(
                         Reduce(player.ItemOnlySlot.itemProperties.weight - 1f), 0f, 10f);
-                bag += BagWeights.Applied(player);
+                addBack += BagWeights.Applied(player);
                 // With nothing to add back, the recount is left as it is and no weight event is
                 // sent.
-                if (bag <= 0f)
+                if (addBack <= 0f)
                     return; // nothing to add back
 
                 // The same 1 to 10 clamp that Grab applies when it adds an item.
-                player.carryWeight = Mathf.Clamp(player.carryWeight + bag, 1f, 10f);
+                player.carryWeight = Mathf.Clamp(player.carryWeight + addBack, 1f, 10f);
                 if (StartOfRound.Instance != null)
                     StartOfRound.Instance.SendChangedWeightEvent();
             }

@@ -137,7 +137,7 @@ namespace BagOfHolding
                 return "Put away the other item first.";
             if (held == null)
                 return "No free inventory slot.";
-            if (held == (GrabbableObject)bag)
+            if (held == bag)
                 return "Inventory full. Switch off the bag first.";
             // allowScrap is true here, so held scrap may be stashed by a swap even though
             // StoreInto and PutBack refuse it.
@@ -381,7 +381,7 @@ namespace BagOfHolding
         {
             yield return new WaitForEndOfFrame();
             player.DiscardHeldObject(false, null, default, true);
-            float until = Time.realtimeSinceStartup + 3f;
+            float until = Time.realtimeSinceStartup + StepTimeout;
             while (GameAccess.ThrowingObject.Invoke(player) && Time.realtimeSinceStartup < until)
                 yield return null;
         }
@@ -456,8 +456,8 @@ namespace BagOfHolding
             {
                 // A UtilitySlot intent switches to slot 50. If slot 50 is already current, it goes
                 // to the first empty slot, or slot 0 when there is none.
-                int target = 50;
-                if (player.currentItemSlot == 50)
+                int target = GameAccess.UtilitySlot;
+                if (player.currentItemSlot == GameAccess.UtilitySlot)
                 {
                     target = GameAccess.FirstEmptyItemSlot.Invoke(player, null);
                     if (target == -1)

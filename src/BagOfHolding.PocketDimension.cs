@@ -48,7 +48,7 @@ internal sealed partial class PocketDimension
                 // Ease-in: halfway through the time is only a quarter of the way, e.g. scale 1 →
                 // 0.765 and a quarter of the distance.
                 var k = u * u;
-                SetSize(player, full, Mathf.Lerp(1f, 0.06f, k));
+                SetSize(player, full, Mathf.Lerp(1f, ShrunkTo, k));
                 // toward() is read every frame, so the pull follows a target that moves.
                 player.transform.position = Vector3.Lerp(start, toward(), k);
                 // Zeroed every frame so the drop while being pulled never builds up fall damage.
@@ -59,7 +59,7 @@ internal sealed partial class PocketDimension
                 t += Time.deltaTime;
             }
             // The loop stops before u reaches 1, so snap to the exact doll size.
-            if (ok && player != null) SetSize(player, full, 0.06f);
+            if (ok && player != null) SetSize(player, full, ShrunkTo);
         }
         finally
         {
@@ -134,15 +134,15 @@ internal sealed partial class PocketDimension
     private IEnumerator Grow(PlayerControllerB player)
     {
         var full = FullSize(player);
-        for (var t = 0f; t < 0.3f && player != null; t += Time.deltaTime)
+        for (var t = 0f; t < GrowSeconds && player != null; t += Time.deltaTime)
         {
             // Quickly out to a bit more than full size, then settle back the last bit.
-            var u = t / 0.3f;
+            var u = t / GrowSeconds;
             // Ease-out cubic: fast at first, slowing at the end.
             var k = 1f - (1f - u) * (1f - u) * (1f - u);
             // Overshoots slightly and returns to exactly 1 at u = 1. E.g. at u = 0.8, k = 0.992,
             // and 0.992·1.06 − 0.06·0.64 ≈ 1.013, giving factor ≈ 1.012.
-            SetSize(player, full, Mathf.LerpUnclamped(0.06f, 1f, k * 1.06f - 0.06f * u * u));
+            SetSize(player, full, Mathf.LerpUnclamped(ShrunkTo, 1f, k * 1.06f - 0.06f * u * u));
             yield return null;
         }
         // The loop ends short of u = 1, so set full size exactly.
@@ -161,11 +161,11 @@ internal sealed partial class PocketDimension
         {
             var u = t / ShrinkSeconds;
             // Same ease-in curve as Pull, but the player stays where they are.
-            SetSize(player, full, Mathf.Lerp(1f, 0.06f, u * u));
+            SetSize(player, full, Mathf.Lerp(1f, ShrunkTo, u * u));
             yield return null;
         }
         if (player == null) yield break;
-        SetSize(player, full, 0.06f); // at their doll size now
+        SetSize(player, full, ShrunkTo); // at their doll size now
         // Keep them that size for a bit, then grow them back where they are.
         yield return new WaitForSeconds(1.5f);
         // Removes this coroutine's own entry first, so the StopResize inside StartResize doesn't
@@ -297,9 +297,9 @@ internal sealed partial class PocketDimension
             // Indices wrap modulo the lattice size, so the noise tiles seamlessly with Repeat
             // wrapping. E.g. x = 255 with n = 4 reads lattice cells 3 and 0.
             float At(int c, int r) => v[((r % n) * n) + (c % n)];
-            // The 256 matches the texture size; the two must change together.
-            var u = x * n / 256f;
-            var w = y * n / 256f;
+            // Divided by the texture size, so the lattice spans the whole texture.
+            var u = x * n / size;
+            var w = y * n / size;
             int i = (int)u, j = (int)w;
             var fx = u - i; var fy = w - j;
             // Smoothstep, 3f² − 2f³, hides the seams between lattice cells.

@@ -337,13 +337,13 @@ internal sealed class BeerItem : GrabbableObject
         {
             if (mine)
             {
-                PocketDimension beers = PocketDimension.Instance;
+                PocketDimension pocket = PocketDimension.Instance;
                 drinker.playerBodyAnimator.SetBool(DrinkAnimation, true);
 
                 bool finished = false;
                 // DrinkInView reports completion through the callback, since a coroutine can't
                 // return a value.
-                yield return beers.StartCoroutine(beers.DrinkInView(
+                yield return pocket.StartCoroutine(pocket.DrinkInView(
                     drinker, this, () => StillHeldBy(drinker), f => finished = f));
 
                 drinker.playerBodyAnimator.SetBool(DrinkAnimation, false);

@@ -179,8 +179,8 @@ namespace BagOfHolding;
             hit.size = new Vector3(0.16f, LanternItem.Height, 0.16f);
 
             gameObject.AddComponent<AudioSource>();
-            var props = gameObject.AddComponent<LanternItem>();
-            props.grabbable = true;
+            var lantern = gameObject.AddComponent<LanternItem>();
+            lantern.grabbable = true;
 
             // On failure the holder is destroyed and Prefab stays null, so a later call tries
             // again and MakeProperties skips.

@@ -360,8 +360,8 @@ internal sealed class FacilityPatchworkWalk : PatchworkBody
                 // With no player within FarOff (25 m), step and hold times are divided by 1.5 and
                 // turning is 1.5 times faster. For example, a step takes 0.21 / 1.5 = 0.14 s and
                 // turning runs at 450°/s.
-                float slow = farFromEveryone ? 1.5f : 1f;
-                Pace(0.21f / slow, 0.25f / slow, 0.65f / slow, 17f, 300f * slow);
+                float hurry = farFromEveryone ? 1.5f : 1f;
+                Pace(0.21f / hurry, 0.25f / hurry, 0.65f / hurry, 17f, 300f * hurry);
                 ChestWanted = 0f;
                 GrinWanted = 0f;
                 reachTo = 0f;
@@ -1666,7 +1666,7 @@ internal sealed class FacilityPatchworkWalk : PatchworkBody
 
     private static bool FloorAt(Vector3 at, out Vector3 floor)
     {
-        bool found = NavMesh.SamplePosition(at, out NavMeshHit hit, 1f, NavMesh.AllAreas);
+        bool found = NavMesh.SamplePosition(at, out NavMeshHit hit, FloorReach, NavMesh.AllAreas);
         floor = found ? hit.position : at;
         return found;
     }

@@ -309,7 +309,7 @@ namespace BagOfHolding
                 for (int i = 0; i < player.ItemSlots.Length; i++)
                     if (player.ItemSlots[i] == item) LetGo(player, i, item);
 
-                if (player.ItemOnlySlot == item) LetGo(player, 50, item);
+                if (player.ItemOnlySlot == item) LetGo(player, GameAccess.UtilitySlot, item);
             }
         }
 
