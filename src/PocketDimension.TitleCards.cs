@@ -94,9 +94,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 renderer.sharedMaterial = fading;
             }
         }
-        for (float time = 0; time < 4f && home.Root != null; time += Time.deltaTime)
+        for (float time = 0; time < DoorwayFadeWhite && home.Root != null; time += Time.deltaTime)
         {
-            float eased = Mathf.SmoothStep(0, 1, time / 4f);
+            float eased = Mathf.SmoothStep(0, 1, time / DoorwayFadeWhite);
             Fade(eased);
             home.Glare?.SetLevel(eased);
             yield return null;
@@ -293,7 +293,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // Big by the frame, but the hand offset scales with it so the
         // can's edge keeps clearing the lens.
         const float scale = 2f;
-        const float halfHeight = 0.0615f * scale;
+        const float halfHeight = BeerHalfHeight * scale;
         Vector3 localPose = camera.InverseTransformPoint(
             beer.transform.position + beer.transform.up * halfHeight);
         var model = MakeBeerModel(player.gameplayCamera.gameObject, RoomLayer);

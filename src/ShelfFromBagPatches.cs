@@ -33,17 +33,17 @@ namespace BagOfHolding
             if (bag.tryingAddToBag) return true;
             var item = bag.objectsInBag[slot];
             if (item == null) return true;
-            var carriedIn = PocketDimension.BagYoureIn(local);
-            var why = carriedIn == null ? "There's nowhere to put that here."
-                : carriedIn == bag ? "That's already on the shelf."
-                : BagRetrieval.CannotStore(item, false) ?? (carriedIn.objectsInBag.Count >= 15 ? "The shelf is full." : null);
+            var shelfBag = PocketDimension.BagYoureIn(local);
+            var why = shelfBag == null ? "There's nowhere to put that here."
+                : shelfBag == bag ? "That's already on the shelf."
+                : BagRetrieval.CannotStore(item, false) ?? (shelfBag.objectsInBag.Count >= 15 ? "The shelf is full." : null);
             if (why != null)
             {
                 Refuse(__instance, slot, why);
                 // Returning false skips the game's taking out, so the item stays in the bag.
                 return false;
             }
-            moving = (bag, item, carriedIn);
+            moving = (bag, item, shelfBag);
             return true;
         }
 

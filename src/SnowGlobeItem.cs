@@ -34,12 +34,12 @@ namespace BagOfHolding
             Object.DontDestroyOnLoad(holder);
             var globe = new GameObject("BagOfHoldingSnowGlobe");
             globe.transform.SetParent(holder.transform, false);
-            var props = LayerMask.NameToLayer("Props");
-            globe.layer = props >= 0 ? props : 6;
+            var propsLayer = LayerMask.NameToLayer("Props");
+            globe.layer = propsLayer >= 0 ? propsLayer : 6;
             globe.tag = "PhysicsProp";
-            var id = globe.AddComponent<NetworkObject>();
+            var networkObject = globe.AddComponent<NetworkObject>();
             // The fixed hash gives every client the same prefab id.
-            AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash").SetValue(id, PrefabHash);
+            AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash").SetValue(networkObject, PrefabHash);
             var col = globe.AddComponent<BoxCollider>();
             // The collider runs from the base to Height, centred on the item's root.
             col.center = new Vector3(0f, Height / 2f, 0f);

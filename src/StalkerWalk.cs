@@ -161,7 +161,7 @@ internal sealed class StalkerWalk : PatchworkBody
 	protected override void ThrownHere(PlayerControllerB who)
 	{
 		if (mind != Mind.Kill || Dying) return;
-		grabAgainAt = Time.time + 2f;
+		grabAgainAt = Time.time + ThrowGrabDelay;
 		Voice(0, ulong.MaxValue);
 		Become(Mind.Recover, who);
 	}
@@ -729,10 +729,10 @@ internal sealed class StalkerWalk : PatchworkBody
 			var who = PatchworkNet.Player(s.Prey);
 			// A grab this copy already holds on the local player is not overwritten,
 			// unless the lead says the same.
-			var theirs = mind == Mind.Kill && prey != null && prey == local
-			             && (PocketDimension.HeldHereBy == this || Time.time < catchPendingUntil);
-			var yourStory = next == Mind.Kill && who == local;
-			if (!theirs || yourStory)
+			var holdingMe = mind == Mind.Kill && prey != null && prey == local
+			                && (PocketDimension.HeldHereBy == this || Time.time < catchPendingUntil);
+			var leadAgrees = next == Mind.Kill && who == local;
+			if (!holdingMe || leadAgrees)
 			{
 				// When the mind is unchanged only the prey is taken. Become would otherwise reset
 				// screamed, the survey and the path progress.
@@ -806,7 +806,7 @@ internal sealed class StalkerWalk : PatchworkBody
 		if (sightTimer > 0) return;
 		sightTimer = 0.2f;
 		var at = Joints["Spine2"].position;
-		if (Vector3.Distance(local.transform.position, at) > 25f) return;
+		if (Vector3.Distance(local.transform.position, at) > FarOff) return;
 		bool seen;
 		// If the sight test throws, nothing is counted this check.
 		try { seen = local.HasLineOfSightToPosition(at); } catch { return; }
@@ -852,12 +852,12 @@ internal sealed class StalkerWalk : PatchworkBody
 		}
 		if (!Stalks || mind is Mind.Kill or Mind.Enter or Mind.Leave) return;
 		// A shot stuns for 3 s, any other hit for 1.5 s.
-		float s = shot ? 3f : 1.5f;
-		if (mind == Mind.Stunned) { stunLeft = Mathf.Max(stunLeft, s); stunShot |= shot; if (by != null) prey = by; return; }
+		float seconds = shot ? StunShot : StunHit;
+		if (mind == Mind.Stunned) { stunLeft = Mathf.Max(stunLeft, seconds); stunShot |= shot; if (by != null) prey = by; return; }
 		chasedBefore = mind == Mind.Chase ? mindTime : 0f;
 		var who = by != null ? by : prey;
 		Become(Mind.Stunned, who);
-		stunLeft = s; stunShot = shot;
+		stunLeft = seconds; stunShot = shot;
 	}
 
 	protected override void ProvokedHere(PlayerControllerB by)
@@ -1225,8 +1225,8 @@ internal sealed class StalkerWalk : PatchworkBody
 		if (searched == null) searched = new bool[Maze.Size, Maze.Size];
 		searched[here.x, here.y] = true;
 		// Stepping off the route counts as arriving and picks a new search.
-		bool done = routeTiles.Count > 0 && !routeTiles.Contains(here);
-		if (routeTiles.Count == 0 || here == goal || done || Stuck(dt)) SearchFrom(here);
+		bool offRoute = routeTiles.Count > 0 && !routeTiles.Contains(here);
+		if (routeTiles.Count == 0 || here == goal || offRoute || Stuck(dt)) SearchFrom(here);
 		heading = Follow();
 	}
 
@@ -1553,16 +1553,16 @@ internal sealed class StalkerWalk : PatchworkBody
 		{
 			float k = Ease(windPose);
 			float pant = Mathf.Sin(t * 8.5f) * k;
-			foreach (var (uh, lh, ank) in new[] { (HipL, KneeL, AnkleL), (HipR, KneeR, AnkleR) })
+			foreach (var (hip, knee, ankle) in new[] { (HipL, KneeL, AnkleL), (HipR, KneeR, AnkleR) })
 			{
 				// Wind and crouch multiply onto the walking pose, so every joint they touch must
 				// already have been reset by Bend earlier this frame. Without that reset the turn
 				// would grow every frame.
-				uh.localRotation *= Quaternion.Euler(-12f * k, 0, 0);
+				hip.localRotation *= Quaternion.Euler(-12f * k, 0, 0);
 				// The knee bends twice as far as the hip and ankle lean, so the thigh and foot
 				// angles cancel and the foot stays flat.
-				lh.localRotation *= Quaternion.Euler(24f * k, 0, 0);
-				ank.localRotation = ank.localRotation * Quaternion.Euler(-12f * k, 0, 0);
+				knee.localRotation *= Quaternion.Euler(24f * k, 0, 0);
+				ankle.localRotation = ankle.localRotation * Quaternion.Euler(-12f * k, 0, 0);
 			}
 			// The drop matches the 12° lean: 1.44 * (1 - cos 12°) = 0.031 m.
 			Hips.localPosition += Vector3.down * Leg * (1f - Mathf.Cos(12f * Mathf.Deg2Rad)) * k;
@@ -1577,11 +1577,11 @@ internal sealed class StalkerWalk : PatchworkBody
 		if (crouch > .001f)
 		{
 			float k = Ease(crouch);
-			foreach (var (uh, lh, ank) in new[] { (HipL, KneeL, AnkleL), (HipR, KneeR, AnkleR) })
+			foreach (var (hip, knee, ankle) in new[] { (HipL, KneeL, AnkleL), (HipR, KneeR, AnkleR) })
 			{
-				uh.localRotation *= Quaternion.Euler(-45f * k, 0, 0);
-				lh.localRotation *= Quaternion.Euler(90f * k, 0, 0);
-				ank.localRotation = ank.localRotation * Quaternion.Euler(-45f * k, 0, 0);
+				hip.localRotation *= Quaternion.Euler(-45f * k, 0, 0);
+				knee.localRotation *= Quaternion.Euler(90f * k, 0, 0);
+				ankle.localRotation = ankle.localRotation * Quaternion.Euler(-45f * k, 0, 0);
 			}
 			// The drop matches the 45° lean: 1.44 * (1 - cos 45°) = 0.42 m.
 			Hips.localPosition += Vector3.down * Leg * (1f - Mathf.Cos(45f * Mathf.Deg2Rad)) * k;
