@@ -96,10 +96,10 @@ namespace BagOfHolding
         {
             // Crouching and standing still each count once. Crouched and still in the dark, a
             // player is seen only within 3 m; crouched, moving and lit, within 30 m.
-            int round = (player.isCrouching ? 1 : 0) + (Still(player) ? 1 : 0);
+            int quietness = (player.isCrouching ? 1 : 0) + (Still(player) ? 1 : 0);
             bool lit = Lit(player);
-            return round == 0 ? (lit ? SeeRange : SeeDarkRange)
-                 : round == 1 ? (lit ? SeeQuietRange : SeeDarkQuietRange)
+            return quietness == 0 ? (lit ? SeeRange : SeeDarkRange)
+                 : quietness == 1 ? (lit ? SeeQuietRange : SeeDarkQuietRange)
                  : (lit ? SeeQuietestRange : SeeDarkQuietestRange);
         }
         private const float WalkHeard = 50f, RunHeard = 75f;
@@ -154,7 +154,7 @@ namespace BagOfHolding
             // No new grab for 2 s after a throw. The 1 s recover below faces the thrower, then
             // chases them again if they still stand.
             this.grabAgainAt = Time.time + ThrowGrabDelay;
-            this.Voice(0);
+            this.Voice(Shriek);
             this.Become(Mind.Recover, who);
         }
         public override void Rest()
@@ -618,7 +618,7 @@ namespace BagOfHolding
                     {
                         this.screamed = true;
                         this.ChestWanted = 1f;
-                        this.Voice(0);
+                        this.Voice(Shriek);
                     }
                     if (this.mindTime > 1.4f) this.Become(Mind.Chase, this.prey);
                     break;
@@ -640,20 +640,20 @@ namespace BagOfHolding
                     // Stops short of it rather than walking into it.
                     this.wantsToStep = along.magnitude > 0.9f;
                     // Only the local player is caught here; others are caught on their own clients.
-                    var reader = WheelController.LocalPlayer;
-                    if (reader != null && this.Caught != null && !reader.isPlayerDead && reader.isPlayerControlled && Time.time >= this.grabAgainAt)
+                    var localPlayer = WheelController.LocalPlayer;
+                    if (localPlayer != null && this.Caught != null && !localPlayer.isPlayerDead && localPlayer.isPlayerControlled && Time.time >= this.grabAgainAt)
                     {
-                        var gap = reader.transform.position - base.transform.position;
+                        var gap = localPlayer.transform.position - base.transform.position;
                         // Vertical gap under 1.5 × Bigness, horizontal gap within GrabRange (plus
                         // ReachInFurther when reaching in), and a clear line or a reach-in. Caught
                         // is called last, so the && only invokes it once the geometry already
                         // passes.
-                        if (Mathf.Abs(gap.y) < 1.5f * this.Bigness && new Vector2(gap.x, gap.z).magnitude <= this.GrabRange + (this.ReachesIn(reader) ? ReachInFurther : 0f)
-                            && (this.Reachable(reader) || this.ReachesIn(reader))
-                            && this.Caught((PatchworkBody)this, reader))
+                        if (Mathf.Abs(gap.y) < 1.5f * this.Bigness && new Vector2(gap.x, gap.z).magnitude <= this.GrabRange + (this.ReachesIn(localPlayer) ? ReachInFurther : 0f)
+                            && (this.Reachable(localPlayer) || this.ReachesIn(localPlayer))
+                            && this.Caught(this, localPlayer))
                         {
-                            this.Become(Mind.Kill, reader);
-                            this.Voice(1);
+                            this.Become(Mind.Kill, localPlayer);
+                            this.Voice(Gape);
                             break;
                         }
                     }
@@ -694,7 +694,7 @@ namespace BagOfHolding
                     {
                         // Back to the chase where it left off; a fresh one starts with a scream.
                         float back = this.chasedBefore;
-                        if (back <= 0f) this.Voice(0);
+                        if (back <= 0f) this.Voice(Shriek);
                         this.Become(Mind.Chase, at);
                         // This must come after Become, because Become zeroes mindTime.
                         this.mindTime = back;
@@ -746,15 +746,15 @@ namespace BagOfHolding
                         this.Become(Mind.Wander);
                         break;
                     }
-                    var word = path[this.pathAt];
-                    var along = word - this.transform.position;
+                    var waypoint = path[this.pathAt];
+                    var along = waypoint - this.transform.position;
                     along.y = 0f;
                     // A path point counts as reached within 0.45 m.
                     if (along.magnitude < 0.45f) { this.pathAt++; break; }
                     // Only the first leg of leaving, from wherever it stood, is routed on the
                     // navmesh. Later legs go straight, and walls don't stop them (see
                     // ThroughTheDoor).
-                    this.heading = this.mind == Mind.Leave && this.pathAt == 0 && this.UseNavMesh ? this.NavTowards(word, dt, 0.8f) : this.YawTo(word);
+                    this.heading = this.mind == Mind.Leave && this.pathAt == 0 && this.UseNavMesh ? this.NavTowards(waypoint, dt, 0.8f) : this.YawTo(waypoint);
                     this.wantsToStep = true;
                     // Gone regardless once it has been leaving for too long.
                     if (this.mind == Mind.Leave && this.mindTime > 25f) { this.OnLeft?.Invoke(); UnityEngine.Object.Destroy(base.gameObject); break; }
@@ -766,13 +766,13 @@ namespace BagOfHolding
                     this.ChestWanted = 0f; this.GrinWanted = 0f;
                     if (this.leaving) { this.Become(Mind.Leave); break; }
                     // The extra 0.3 s is the jolt upright before it looks all round.
-                    if (this.mindTime >= WindedFor + 0.3f)
+                    if (this.mindTime >= WindedFor + JoltFor)
                     {
                         // A look all the way round before it gives up.
                         var spot = this.Spot(true);
                         if (spot != null)
                         {
-                            this.Voice(0);
+                            this.Voice(Shriek);
                             this.Become(Mind.Chase, spot);
                             this.ChestWanted = 1f;
                         }
@@ -864,13 +864,13 @@ namespace BagOfHolding
             {
                 var gap = mine.transform.position - base.transform.position;
                 if (Mathf.Abs(gap.y) < 1.5f * this.Bigness && new Vector2(gap.x, gap.z).magnitude <= this.GrabRange + 0.3f * this.Bigness + (this.ReachesIn(mine) ? ReachInFurther : 0f)
-                    && (this.Reachable(mine) || this.ReachesIn(mine)) && this.Caught((PatchworkBody)this, mine))
+                    && (this.Reachable(mine) || this.ReachesIn(mine)) && this.Caught(this, mine))
                 {
                     this.Become(Mind.Kill, mine);
                     // This holds for 1.5 s, the window the snapshot check above uses to keep the
                     // local Kill.
                     this.catchPendingUntil = Time.time + 1.5f;
-                    this.PlayVoice(1);
+                    this.PlayVoice(Gape);
                     PatchworkNet.Ask(this, PatchworkNet.Asks.Caught, mine);
                 }
             }
@@ -884,35 +884,35 @@ namespace BagOfHolding
             if (this.mind == Mind.Kill && this.prey == who) return;
             // Already holding someone else, or going through a door: the catch is refused.
             if (this.mind == Mind.Kill || this.mind == Mind.Enter || this.mind == Mind.Leave) PatchworkNet.Free(this, who, null, 0f);
-            else { this.Become(Mind.Kill, who); this.Voice(1, sender); }
+            else { this.Become(Mind.Kill, who); this.Voice(Gape, sender); }
         }
         protected override void PlayVoice(int kind)
         {
             // Kind 1 prefers the maw sound, played doubled, and falls back to the scream.
-            var maw = kind == 1 ? this.Maw?.Invoke() : null;
+            var maw = kind == Gape ? this.Maw?.Invoke() : null;
             if (maw != null) { this.PlayBigger(maw); return; }
             var scream = this.Scream?.Invoke();
             if (scream != null && this.screamSource != null) this.screamSource.PlayOneShot(scream, ScreamVolume);
         }
         private void Fear(float dt)
         {
-            var reader = WheelController.LocalPlayer;
+            var localPlayer = WheelController.LocalPlayer;
             // Only the local player's fear is touched. Sight is checked every 0.2 s, within 25 m,
             // against the "Spine2" joint, which must exist.
-            if (reader == null || reader.isPlayerDead || !reader.isPlayerControlled) return;
+            if (localPlayer == null || localPlayer.isPlayerDead || !localPlayer.isPlayerControlled) return;
             this.sightTimer -= dt;
             this.unseenFor += dt;
             if (this.sightTimer > 0f) return;
             this.sightTimer = 0.2f;
             var at = this.Joints["Spine2"].position;
-            if (Vector3.Distance(reader.transform.position, at) > 25f) return;
+            if (Vector3.Distance(localPlayer.transform.position, at) > 25f) return;
             bool seen;
-            try { seen = reader.HasLineOfSightToPosition(at, 45f, 25); }
+            try { seen = localPlayer.HasLineOfSightToPosition(at, 45f, 25); }
             catch { return; }
             if (!seen) return;
             // Seen again after more than 6 s unseen, fear jumps. Otherwise it rises gradually.
-            if (this.unseenFor > 6f) reader.JumpToFearLevel(ScreamVolume);
-            else reader.IncreaseFearLevelOverTime(0.4f);
+            if (this.unseenFor > 6f) localPlayer.JumpToFearLevel(ScreamVolume);
+            else localPlayer.IncreaseFearLevelOverTime(0.4f);
             this.unseenFor = 0f;
         }
         protected override void StunForHere(PlayerControllerB by, float seconds)
@@ -950,8 +950,7 @@ namespace BagOfHolding
             // Once shot, stunShot stays set through later blows, so the chest-holding pose wins.
             if (this.mind == Mind.Stunned) { this.stunLeft = System.Math.Max(this.stunLeft, seconds); this.stunShot |= shot; if (by != null) this.prey = by; return; }
             this.chasedBefore = this.mind == Mind.Chase ? this.mindTime : 0f;
-            var at = by != null ? by : this.prey;
-            this.Become(Mind.Stunned, at);
+            this.Become(Mind.Stunned, by != null ? by : this.prey);
             this.stunLeft = seconds; this.stunShot = shot;
         }
         protected override void ProvokedHere(PlayerControllerB by)
@@ -1139,7 +1138,7 @@ namespace BagOfHolding
         {
             var next = this.Spot(true);
             // The player just lost is skipped even if still in sight.
-            if (next != null && next != lost && !this.Hidden(next) && !this.Gone(next)) { this.Voice(0); this.Become(Mind.Chase, next); this.ChestWanted = 1f; }
+            if (next != null && next != lost && !this.Hidden(next) && !this.Gone(next)) { this.Voice(Shriek); this.Become(Mind.Chase, next); this.ChestWanted = 1f; }
             else this.Become(Mind.Pause);
         }
         private void Become(Mind next, PlayerControllerB? who = null)
@@ -1147,8 +1146,8 @@ namespace BagOfHolding
             // Once, on the way into being winded.
             if (next == Mind.Winded && this.mind != Mind.Winded)
             {
-                var coiled = this.Breathing?.Invoke();
-                if (coiled != null && this.screamSource != null) this.screamSource.PlayOneShot(coiled);
+                var breath = this.Breathing?.Invoke();
+                if (breath != null && this.screamSource != null) this.screamSource.PlayOneShot(breath);
             }
             if (next == Mind.Enter || next == Mind.Leave) this.pathAt = 0;   // first leg of the (new) path
             this.roaming = false;
@@ -1724,10 +1723,10 @@ namespace BagOfHolding
             }
 
             // Winded: hunched over, then jolting upright when it's done.
-            bool sent = this.mind == Mind.Winded && this.mindTime < WindedFor;
+            bool hunching = this.mind == Mind.Winded && this.mindTime < WindedFor;
             // Hunching rises at 1.8 per second while winded, then falls back in 0.3 s, the same
             // span as the jolt. The jolt is half a sine, peaking halfway through JoltFor.
-            this.windPose = Mathf.MoveTowards(this.windPose, sent ? 1f : 0f, dt * (sent ? 1.8f : 1f / 0.3f));
+            this.windPose = Mathf.MoveTowards(this.windPose, hunching ? 1f : 0f, dt * (hunching ? 1.8f : 1f / 0.3f));
             this.joltPose = this.mind == Mind.Winded && this.mindTime >= WindedFor
                           ? Mathf.Sin(Mathf.Clamp01((this.mindTime - WindedFor) / JoltFor) * Mathf.PI)
                           : Mathf.MoveTowards(this.joltPose, 0f, dt * 6f);

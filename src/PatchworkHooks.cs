@@ -325,14 +325,14 @@ internal abstract class PatchworkBody : MonoBehaviour
             stillness[player] = (pos, now, false);
             return false;
         }
-        float away = now - state.stoppedAt;
+        float elapsed = now - state.stoppedAt;
         // Within 0.4 s of the last sample the previous verdict stands, so one frame's jitter
         // cannot flip it.
-        if (away < StillFor)
+        if (elapsed < StillFor)
             return state.still;
         // Still means moving under 0.35 units per second across the window. Example: over 0.5 s,
         // less than 0.175 units.
-        bool still = Vector3.Distance(pos, state.pos) < StillSpeed * away;
+        bool still = Vector3.Distance(pos, state.pos) < StillSpeed * elapsed;
         stillness[player] = (pos, now, still);
         return still;
     }

@@ -310,8 +310,8 @@ internal static class PatchworkNet
                     break;
 
                 case Kind.Voice:
-                    reader.ReadValueSafe(out byte who);
-                    if (body != null && !body.Dying) body.HeardVoice(who);
+                    reader.ReadValueSafe(out byte voice);
+                    if (body != null && !body.Dying) body.HeardVoice(voice);
                     break;
 
                 case Kind.Gone:

@@ -117,16 +117,16 @@ internal static class PatchworkStunPatches
         foreach (var walk in PatchworkBody.All.ToArray())
         {
             if (walk == null || walk.Dying) continue;
-            var lamp = walk.ChestPoint;
+            var chest = walk.ChestPoint;
             // The feet point is lifted by Bigness so the ray doesn't start at the floor.
             var feet = walk.transform.position + Vector3.up * walk.Bigness;
-            var point = Vector3.Distance(explosionPosition, lamp) <
-                        Vector3.Distance(explosionPosition, feet) ? lamp : feet;
+            var point = Vector3.Distance(explosionPosition, chest) <
+                        Vector3.Distance(explosionPosition, feet) ? chest : feet;
             // Reach grows with the square root of size. For example, Bigness 4 gives 24 units.
             if (Vector3.Distance(explosionPosition, point) > GrenadeReach * Mathf.Sqrt(walk.Bigness)) continue;
             if (Physics.Linecast(explosionPosition, point, 2305,
                 QueryTriggerInteraction.Ignore) &&
-                Physics.Linecast(explosionPosition, lamp, 2305,
+                Physics.Linecast(explosionPosition, chest, 2305,
                 QueryTriggerInteraction.Ignore)) continue;
             // A flash has no player behind the stun.
             walk.StunFor(null, GrenadeStun);

@@ -167,21 +167,21 @@ sealed partial class PocketDimension : MonoBehaviour
         float hx = inLength / 2f, hz = inWide / 2f;
         float R(float a, float b) => a + (float)rng.NextDouble() * (b - a);
         // The clear space round the duck grows with the puff: a 0.1 puff stays 0.125 away.
-        bool ByDuck(float x, float z, float y) =>
-            new Vector2(x - duck.x, z - duck.z).magnitude < 0.075f + y * 0.5f;
+        bool ByDuck(float x, float z, float size) =>
+            new Vector2(x - duck.x, z - duck.z).magnitude < 0.075f + size * 0.5f;
         // A clear patch of water, where the top layer of suds is thinned out.
         List<Vector2> patches = new() { new(R(-hx * .6f, -hx * .2f), R(-hz * .5f, hz * .5f)) };
         // True when the point is at least TubSide from every patch centre.
         bool Dry(float x, float z) => patches.All(p => new Vector2(x - p.x, z - p.y).magnitude >= TubSide);
         // Froth: flattened puffs of about the same size, kept inside the tub and off the duck.
-        void Puff(float x, float z, float at, float lift) {
+        void Puff(float x, float z, float size, float lift) {
             // Puffs stay inside the walls by 0.4 of their size; the duck check comes after, on the
             // clamped spot.
-            x = Mathf.Clamp(x, -hx + at * 0.4f, hx - at * 0.4f);
-            z = Mathf.Clamp(z, -hz + at * 0.4f, hz - at * 0.4f);
-            if (ByDuck(x, z, at)) return;
+            x = Mathf.Clamp(x, -hx + size * 0.4f, hx - size * 0.4f);
+            z = Mathf.Clamp(z, -hz + size * 0.4f, hz - size * 0.4f);
+            if (ByDuck(x, z, size)) return;
             GameObject bubble = Round(suds, "Sud",
-                new Vector3(x, TubWaterY + lift + at * 0.1f, z), new Vector3(at * R(0.85f, 1.2f), at * R(0.35f, 0.6f), at * R(0.85f, 1.2f)),
+                new Vector3(x, TubWaterY + lift + size * 0.1f, z), new Vector3(size * R(0.85f, 1.2f), size * R(0.35f, 0.6f), size * R(0.85f, 1.2f)),
                 PrimitiveType.Sphere, bathSuds, layer);
             bubble.transform.localRotation = Quaternion.Euler(0f, R(0f, 360f), 0f);
         }
@@ -293,14 +293,14 @@ sealed partial class PocketDimension : MonoBehaviour
         GameObject light = new("BulbLight") { layer = layer };
         light.transform.SetParent(ball.transform, false);
         light.transform.localPosition = Vector3.zero;
-        Light sun = light.AddComponent<Light>();
-        sun.type = LightType.Point; sun.color = new Color(1f, 0.93f, 0.82f); sun.range = 8f; sun.shadows = LightShadows.Soft;
+        Light bulbLight = light.AddComponent<Light>();
+        bulbLight.type = LightType.Point; bulbLight.color = new Color(1f, 0.93f, 0.82f); bulbLight.range = 8f; bulbLight.shadows = LightShadows.Soft;
         UnityEngine.Rendering.HighDefinition.HDAdditionalLightData hd = light.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
         hd.SetIntensity(450f, UnityEngine.Rendering.HighDefinition.LightUnit.Lumen); hd.range = 8f; hd.shapeRadius = BulbRadius;
         hd.shadowNearPlane = 0.02f;
         // If shadows can't be set, the bulb still lights, only without them.
         try { hd.EnableShadows(true); hd.SetShadowResolution(512); } catch (Exception e) { Plugin.Log.LogDebug($"Couldn't turn on the bulb's shadows: {e.Message}"); }
-        RegisterLamp(cell, sun, new[] { ball.GetComponent<MeshRenderer>(), neck.GetComponent<MeshRenderer>() });
+        RegisterLamp(cell, bulbLight, new[] { ball.GetComponent<MeshRenderer>(), neck.GetComponent<MeshRenderer>() });
     }
     static void NoShadow(GameObject go) { Renderer r = go.GetComponent<Renderer>(); if (r != null) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; }
 
@@ -308,15 +308,15 @@ sealed partial class PocketDimension : MonoBehaviour
         if (cord != null && bulbGlass != null) return;
         Shader s = fabric.shader;
         cord = NewMaterial(s, "BagRoomLampCord", null, new Color(0.10f, 0.10f, 0.10f), 0.3f);
-        Color im = new(1f, 0.88f, 0.62f);
-        bulbGlass = NewMaterial(s, "BagRoomBulb", null, im, 0.9f);
+        Color bulbColour = new(1f, 0.88f, 0.62f);
+        bulbGlass = NewMaterial(s, "BagRoomBulb", null, bulbColour, 0.9f);
         // Covers both emission property names, whichever the shader has; the HDRP one is validated
         // so its keywords follow the new colour.
         if (bulbGlass.HasProperty("_EmissiveColor")) {
-            bulbGlass.SetColor("_EmissiveColor", im * 60f);
+            bulbGlass.SetColor("_EmissiveColor", bulbColour * 60f);
             try { UnityEngine.Rendering.HighDefinition.HDMaterial.ValidateMaterial(bulbGlass); } catch (Exception e) { Plugin.Log.LogDebug($"Couldn't validate the bulb material: {e.Message}"); }
         }
-        if (bulbGlass.HasProperty("_EmissionColor")) { bulbGlass.EnableKeyword("_EMISSION"); bulbGlass.SetColor("_EmissionColor", im * 3f); }
+        if (bulbGlass.HasProperty("_EmissionColor")) { bulbGlass.EnableKeyword("_EMISSION"); bulbGlass.SetColor("_EmissionColor", bulbColour * 3f); }
     }
     void EnsureLanternMaterials() {
         // All three lantern materials are made together, so one check is enough.

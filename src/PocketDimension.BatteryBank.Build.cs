@@ -417,9 +417,9 @@ namespace BagOfHolding
             // That places each one 0.012 in from the edges of the 0.24 by 0.19 plate.
             foreach (float sx in new[] { panelX - 0.108f, panelX + 0.108f })
             {
-                foreach (float sz in new[] { boxHeight * 0.55f - 0.083f, boxHeight * 0.55f + 0.083f })
+                foreach (float sy in new[] { boxHeight * 0.55f - 0.083f, boxHeight * 0.55f + 0.083f })
                 {
-                    Disc(body, "Screw", new Vector3(sx, sz, frontZ + 0.005f), 0.009f, 0.002f, this.metal, layer);
+                    Disc(body, "Screw", new Vector3(sx, sy, frontZ + 0.005f), 0.009f, 0.002f, this.metal, layer);
                 }
             }
 
@@ -621,7 +621,7 @@ namespace BagOfHolding
             // One bank per cell. A second build in the same cell replaces the stored entry.
             this.banks[cell] = bank;
         }
-        private void BuildPullStart(GameObject bank, float w, float h, int layer)
+        private void BuildPullStart(GameObject body, float w, float h, int layer)
         {
             // The recoil starter on the left end, with the rope and handle hanging below it.
             GameObject start = new GameObject("PullStart") { layer = layer };
@@ -636,7 +636,7 @@ namespace BagOfHolding
                 return part;
             }
 
-            start.transform.SetParent(bank.transform, false);
+            start.transform.SetParent(body.transform, false);
             start.transform.localPosition = new Vector3(-w / 2f - RugThick, h * 0.55f, -0.02f);
 
             Out("Recoil", 0f, 0.03f, 0.13f, this.bankTrim, Vector3.zero);
