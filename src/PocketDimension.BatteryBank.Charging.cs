@@ -521,12 +521,12 @@ internal sealed partial class PocketDimension: MonoBehaviour
             }
             // How many LEDs show on. Four while the power is live, and chasing up the row while the switch is on and
             // something plugged in still wants the power.
-            int lit = live ? 4 : 0;
+            int lit = live ? BankLeds : 0;
             if (live && charging && AnythingCharging(entry.Key))
             {
                 // This steps 0, 1, 2, 3, 4 lit, one step every 0.45 s, so the whole run repeats
                 // every 2.25 s and includes a moment with none lit.
-                lit = Mathf.FloorToInt(Time.time / 0.45f) % 5;
+                lit = Mathf.FloorToInt(Time.time / LedStepSeconds) % 5;
             }
             for (int i = 0; i < bank.Leds.Length; i++)
             {
@@ -566,9 +566,9 @@ internal sealed partial class PocketDimension: MonoBehaviour
             layer = layer
         };
         clock.transform.SetParent(room.transform, false);
-        clock.transform.localPosition = new(1.4f, ClockHeight, -2.5f);
+        clock.transform.localPosition = new(ClockX, ClockHeight, -2.5f);
         Disc(clock, "Rim", RugThick, 0.285f, clockRim, layer);
-        Disc(clock, "Face", 0.03f, 0.26f, clockFace, layer);
+        Disc(clock, "Face", 0.03f, ClockRadius, clockFace, layer);
         for (int i = 0; i < 12; i++)
         {
             bool hour = i % 3 == 0;
@@ -581,12 +581,12 @@ internal sealed partial class PocketDimension: MonoBehaviour
         }
         // Face depths rise from markers to hour hand (0.038), minute hand (0.043) and cap (0.048),
         // so each lies in front of the last.
-        Transform hour2 = Hand(clock, "HourHand", 0.13f, FlipFlopTop, 0.038f, layer);
+        Transform hourHand = Hand(clock, "HourHand", 0.13f, FlipFlopTop, 0.038f, layer);
         Transform minute = Hand(clock, "MinuteHand", 0.2f, 0.011f, 0.043f, layer);
         Block(clock, "Cap", new(0f, 0f, 0.048f), new(0.026f, 0.026f, 0.008f), clockRim, layer, false);
         clocks[cell] = new()
         {
-            Hour = hour2, Minute = minute
+            Hour = hourHand, Minute = minute
         };
         SetClockHands(clocks[cell], ClockMinutes());
     }
@@ -684,9 +684,9 @@ internal sealed partial class PocketDimension: MonoBehaviour
             float Back() => onZ ? -2.05f : 0.15f;
             Vector3 origin = new(wall, 3.6f, Back());
             Vector3 along = onX ? Vector3.left : Vector3.right;
-            Vector3 up = onZ ? Vector3.forward : Vector3.back;
+            Vector3 alongZ = onZ ? Vector3.forward : Vector3.back;
             // The fixed seeds, 101 and 138, give the same two webs every time.
-            cobwebMeshes[index] ??= MakeCobweb(along, up, 101 + index * 37);   // one mesh per corner, made once
+            cobwebMeshes[index] ??= MakeCobweb(along, alongZ, 101 + index * 37);   // one mesh per corner, made once
             Mesh mesh = cobwebMeshes[index];
             GameObject web = new("Cobweb")
             {
@@ -694,7 +694,7 @@ internal sealed partial class PocketDimension: MonoBehaviour
             };
             web.transform.SetParent(secret.transform, false);
             // The web is set in by FridgeDoorGap from each wall and down from the corner.
-            web.transform.localPosition = origin + (along + up + Vector3.down) * FridgeDoorGap;
+            web.transform.localPosition = origin + (along + alongZ + Vector3.down) * FridgeDoorGap;
             web.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer renderer = web.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = cobweb;

@@ -39,7 +39,7 @@ namespace BagOfHolding
 
             // --- the curtains: two windows in the front wall, one in each side wall ---
 
-            int bed = CabinAt(root.transform.position);
+            int cell = CabinAt(root.transform.position);
             (Vector3 pos, float yaw)[] windowWalls = new (Vector3 pos, float yaw)[]
             {
                 (new Vector3(-1.9f, 0f, 2.5f), 180f), (new Vector3(1.9f, 0f, 2.5f), 180f),
@@ -49,7 +49,7 @@ namespace BagOfHolding
             {
                 // The order of windowWalls matters: indices 0 and 1 are the front windows and get
                 // width 0.9, the side windows get 1.1, and i is also handed on to CabinCurtains.
-                CabinCurtain cur = CabinCurtains(Group(root, "Curtains", windowWalls[i].pos, windowWalls[i].yaw, layer), i, i < 2 ? 0.9f : 1.1f, bed, layer);
+                CabinCurtain cur = CabinCurtains(Group(root, "Curtains", windowWalls[i].pos, windowWalls[i].yaw, layer), i, i < 2 ? 0.9f : 1.1f, cell, layer);
                 // The curtains are always built, but they are registered for later use only while
                 // cabinBuilding is set.
                 if (cabinBuilding != null) cabinBuilding.Curtains.Add(cur);
@@ -64,9 +64,9 @@ namespace BagOfHolding
             //     a candle inside whose light is moved by CandleFlicker ---
             UnityEngine.GameObject lantern = Group(root, "Lantern", new UnityEngine.Vector3(0f, 2.42f, ChairBackZ), 0f, layer);
 
-            void Iron(string name, Vector3 id, Vector3 size)
+            void Iron(string name, Vector3 at, Vector3 size)
             {
-                NoShadow(Block(lantern, name, id, size, cabinIron, layer, false));
+                NoShadow(Block(lantern, name, at, size, cabinIron, layer, false));
             }
 
             // Nine links 0.033 apart. The last link's centre is at -0.018 - 8 * 0.033 = -0.282, so

@@ -74,13 +74,13 @@ namespace BagOfHolding
             }
 
             // The coals, and the three logs on them.
-            float logTop = mantelZ - 0.225f + 0.02f;
-            NoShadow(Round(root, "Embers", new Vector3(0, 0.105f, logTop), new Vector3(0.62f, ScreamChance, 0.3f), PrimitiveType.Sphere, cabinEmber, layer));
-            GameObject log1 = Round(root, "FireLog", new Vector3(-0.02f, 0.15f, logTop + 0.06f), new Vector3(0.12f, 0.3f, 0.12f), PrimitiveType.Cylinder, cabinCharred, layer);
+            float logZ = mantelZ - 0.225f + 0.02f;
+            NoShadow(Round(root, "Embers", new Vector3(0, 0.105f, logZ), new Vector3(0.62f, ScreamChance, 0.3f), PrimitiveType.Sphere, cabinEmber, layer));
+            GameObject log1 = Round(root, "FireLog", new Vector3(-0.02f, 0.15f, logZ + 0.06f), new Vector3(0.12f, 0.3f, 0.12f), PrimitiveType.Cylinder, cabinCharred, layer);
             log1.transform.localRotation = Quaternion.Euler(0, 8, HomeArrivalYaw);
-            GameObject log2 = Round(root, "FireLog", new Vector3(0.03f, 0.15f, logTop - 0.07f), new Vector3(0.11f, 0.28f, 0.11f), PrimitiveType.Cylinder, cabinCharred, layer);
+            GameObject log2 = Round(root, "FireLog", new Vector3(0.03f, 0.15f, logZ - 0.07f), new Vector3(0.11f, 0.28f, 0.11f), PrimitiveType.Cylinder, cabinCharred, layer);
             log2.transform.localRotation = Quaternion.Euler(0, -12, HomeArrivalYaw);
-            GameObject log3 = Round(root, "FireLog", new Vector3(0, 0.25f, logTop), new Vector3(0.1f, 0.26f, 0.1f), PrimitiveType.Cylinder, cabinCharred, layer);
+            GameObject log3 = Round(root, "FireLog", new Vector3(0, 0.25f, logZ), new Vector3(0.1f, 0.26f, 0.1f), PrimitiveType.Cylinder, cabinCharred, layer);
             log3.transform.localRotation = Quaternion.Euler(0, 30, HomeArrivalYaw);
             foreach (GameObject s in new GameObject[] { log1, log2, log3 })
             {
@@ -99,7 +99,7 @@ namespace BagOfHolding
             // The flame itself.
             GameObject fire = new GameObject("Fire") { layer = layer };
             fire.transform.SetParent(root.transform, false);
-            fire.transform.localPosition = new Vector3(0, 0.12f, logTop);
+            fire.transform.localPosition = new Vector3(0, 0.12f, logZ);
             CabinFire cookingFire = fire.AddComponent<CabinFire>();
 
             // The fixed seed gives the same fire layout every build. Each Rand() call shifts every
@@ -319,7 +319,7 @@ namespace BagOfHolding
             NoShadow(Block(g, "Rod", new Vector3(0, 1.88f, DroneVolume), new Vector3(windowW + 0.5f, 0.02f, 0.02f), cabinIron, layer, false));
             foreach (float side in new float[] { -1, 1 })
             {
-                NoShadow(Block(g, "RodBracket", new Vector3(side * (half + 0.2f), 1.88f, TubSide), new Vector3(0.015f, 0.015f, DroneVolume), cabinIron, layer, false));
+                NoShadow(Block(g, "RodBracket", new Vector3(side * outer, 1.88f, TubSide), new Vector3(0.015f, 0.015f, DroneVolume), cabinIron, layer, false));
                 NoShadow(Round(g, "Finial", new Vector3(side * (half + 0.26f), 1.88f, DroneVolume), Vector3.one * 0.04f, PrimitiveType.Sphere, cabinIron, layer));
             }
 

@@ -47,13 +47,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // and steps out of the way.
             if (cabin.CounterMug != null) cabin.CounterMug.SetActive(false);
             mug = MakeTeaMug(camera.gameObject, RoomLayer, cabinRug);
-            mug.transform.localScale = Vector3.one * 1.9f;
+            mug.transform.localScale = Vector3.one * TeaMugScale;
             var tea = mug.transform.Find("Tea");
 
             kettle = new GameObject("TeaKettle") { layer = RoomLayer };
             kettle.transform.SetParent(camera, false);
             MakeCabinKettle(kettle, RoomLayer);
-            kettle.transform.localScale = Vector3.one * 1.4f;
+            kettle.transform.localScale = Vector3.one * TeaKettleScale;
             foreach (var r in kettle.GetComponentsInChildren<MeshRenderer>()) r.receiveShadows = false;
             kettle.SetActive(false);
 
@@ -71,7 +71,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // The pour lasts whatever the clip leaves after the other steps (0.3 + 0.3 + 0.35 s),
             // kept between 1 and 4 s. A 3 s clip gives 3 - 0.95 = 2.05 s; with no file clip it is
             // 1.8 s, the length of the synthesized pour.
-            float pour = teaFileClip != null ? Mathf.Clamp(teaFileClip.length - 0.3f - 0.3f - 0.35f, 1f, 4f) : 1.8f;
+            float pour = teaFileClip != null ? Mathf.Clamp(teaFileClip.length - 0.3f - 0.3f - 0.35f, 1f, 4f) : TeaPour;
             // The timeline is the mug rising (0.45 s), the kettle coming up (0.35 s), tipping (0.3
             // s), pouring, untipping (0.3 s) and leaving (0.35 s). With a 1.8 s pour, tipAt = 0.8,
             // pourAt = 1.1, untipAt = 2.9, outAt = 3.2 and drinkAt = 3.55.
@@ -87,7 +87,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // The kettle is placed so that its spout tip, scaled by 1.4 like the kettle and turned
             // by the pour tilt, lands above the mug.
             Vector3 kettlePour = mugHome + new Vector3(0f, TubSide, 0f)
-                                 - pourTilt * (KettleSpoutTip * 1.4f);
+                                 - pourTilt * (KettleSpoutTip * TeaKettleScale);
             Vector3 kettleReady = kettlePour + new Vector3(-0.04f, -0.06f, 0f);
             Vector3 kettleAway = kettleReady + new Vector3(ChairBackZ, ChairBackZ, 0f);
             float start = Time.time;
@@ -129,8 +129,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
                         // Each sip is a 7 s cycle, and the index stops at 2, so there are three
                         // sips. After the third, withIn keeps growing past 1.8 and the mug stays
                         // at rest until end.
-                        int sip = Mathf.Min(2, Mathf.FloorToInt(d / 7f));
-                        float withIn = d - sip * 7f;
+                        int sip = Mathf.Min(2, Mathf.FloorToInt(d / TeaSipEvery));
+                        float withIn = d - sip * TeaSipEvery;
                         if (withIn < 0.45f) // from rest up to the lips
                         {
                             from = MugRest; to = MugLips; blend = withIn / 0.45f;
@@ -260,7 +260,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 {
                     // The mug is scaled 1.9, so the wrist offset is scaled the same way to stay on
                     // the handle.
-                    target.position = camera.TransformPoint(mug.transform.localPosition + tilt * (MugWrist * 1.9f));
+                    target.position = camera.TransformPoint(mug.transform.localPosition + tilt * (MugWrist * TeaMugScale));
                     target.rotation = camera.rotation * tilt * hand;
                     // The arm weight eases in over the first 0.45 s and out over the 0.5 s after
                     // end, matching the mug's own show and hide.
@@ -320,9 +320,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         NoShadow(lip);
         foreach (float side in new[] { -0.058f, 0.048f })
         {
-            var away = Block(g, "HandlePost", new Vector3(side, 0.18f, 0f), new Vector3(RugThick, DialSpan, 0.014f), cabinIron, layer, false);
-            away.transform.localRotation = Quaternion.Euler(0f, 0f, side < 0f ? 8f : -8f);
-            NoShadow(away);
+            var post = Block(g, "HandlePost", new Vector3(side, 0.18f, 0f), new Vector3(RugThick, DialSpan, 0.014f), cabinIron, layer, false);
+            post.transform.localRotation = Quaternion.Euler(0f, 0f, side < 0f ? 8f : -8f);
+            NoShadow(post);
         }
         var grip = Round(g, "HandleGrip", new Vector3(-0.005f, 0.226f, 0f), new Vector3(0.026f, 0.062f, 0.026f), PrimitiveType.Cylinder, cabinLogDark, layer);
         grip.transform.localRotation = Quaternion.Euler(0f, 0f, HomeArrivalYaw);
@@ -429,15 +429,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
         for (int i = 0; i < n; i++)
         {
             float t = i / 22050f;
-            float blend = t / 1.8f;
+            float blend = t / TeaPour;
             float fc = Mathf.Lerp(650f, 1700f, blend) * (1f + 0.06f * Mathf.Sin(t * 2f * Mathf.PI * ThrowSpeed));
-            float c = 2f * Mathf.Sin(Mathf.PI * fc / 22050f);
+            float c = 2f * Mathf.Sin(Mathf.PI * fc / CabinRate);
             float x = (float)random.NextDouble() * 2f - 1f;
             // A two-pole resonant filter: c sets the centre frequency, and l2 is its band-passed
             // output.
             lp += c * l2; l2 += c * (x - lp - l2 / 6f);
             // The sound fades in at the start and fades out over its last 0.15 s.
-            float env = Mathf.Clamp01(t / TubSide) * Mathf.Clamp01((1.8f - t) / 0.15f);
+            float env = Mathf.Clamp01(t / TubSide) * Mathf.Clamp01((TeaPour - t) / 0.15f);
             float thud = 1f + 0.4f * Mathf.Max(0f, Mathf.Sin(t * 2f * Mathf.PI * 7f));
             data[i] = l2 * env * thud;
             peak = Mathf.Max(peak, Mathf.Abs(data[i]));
@@ -465,7 +465,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             if (t < 0.35f)
             {
                 float fc = Mathf.Lerp(2600f, 1200f, t / 0.35f);
-                float c = 2f * Mathf.Sin(Mathf.PI * fc / 22050f);
+                float c = 2f * Mathf.Sin(Mathf.PI * fc / CabinRate);
                 lp += c * l2; l2 += c * (x - lp - l2 / 4f);
                 v = l2 * Mathf.Sin(Mathf.PI * t / 0.35f);
             }
@@ -500,7 +500,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         // The layers step toward -z (paper, boxes, crosses, text) so each one sits in front of the
         // last without z-fighting.
-        Block(home, "Paper", new Vector3(0f, 0f, -0.002f), new Vector3(0.44f, CalendarTall, FridgeDoorGap), paper, layer, false);
+        Block(home, "Paper", new Vector3(0f, 0f, -0.002f), new Vector3(CalendarWidth, CalendarTall, FridgeDoorGap), paper, layer, false);
         Block(home, "Nail", new Vector3(0f, top + 0.015f, -0.006f), Vector3.one * RugThick, metal, layer, false);
         Block(home, "Header", new Vector3(0f, top - 0.05f, -0.0045f), new Vector3(0.41f, DialSpan, 0.001f), paperHeader, layer, false);
         Text(home, "Heading", new Vector3(0f, top - 0.05f), new Vector2(ShrinkSeconds, ButtonPull), "QUOTA", Color.white, font, layer);
@@ -511,9 +511,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         int slots = QuotaDays();
         // This is the number of rows, two boxes to a row. Five boxes give 3 rows, each min(0.13,
         // (0.32 - 0.04) / 3) ≈ 0.093 tall.
-        int columns = (slots + 1) / 2;
+        int rows = (slots + 1) / 2;
         float width = 0.19f;
-        float height = Mathf.Min(0.13f, (0.32f - 0.02f * (columns - 1)) / columns);
+        float height = Mathf.Min(0.13f, (0.32f - 0.02f * (rows - 1)) / rows);
         var boxes = new Renderer[slots];
         var crosses = new GameObject[slots];
         for (int i = 0; i < slots; i++)
@@ -534,10 +534,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var cross = new GameObject("Cross") { layer = layer };
             cross.transform.SetParent(home.transform, false);
             cross.transform.localPosition = new Vector3(x, y - height * TubSide, -0.0065f);
-            float let = Mathf.Min(width, height) * 0.75f;
+            float strokeLength = Mathf.Min(width, height) * 0.75f;
             foreach (float a in new[] { CellSize, -40f })
             {
-                var stroke = Block(cross, "Stroke", Vector3.zero, new Vector3(RugThick, let, 0.001f), inkRed, layer, false);
+                var stroke = Block(cross, "Stroke", Vector3.zero, new Vector3(RugThick, strokeLength, 0.001f), inkRed, layer, false);
                 stroke.transform.localRotation = Quaternion.Euler(0f, 0f, a);
             }
             cross.SetActive(false);

@@ -49,7 +49,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // An entry from an earlier day counts as zero, so the allowance of two resets each day.
         int had = beersHad.TryGetValue(sender, out var mine) && mine.Item1 == Today ? mine.Item2 : 0;
         NetworkObject? beer = null;
-        if (Enabled && had < 2 && fridges.TryGetValue(cell, out var fridge)
+        if (Enabled && had < BeersPerDay && fridges.TryGetValue(cell, out var fridge)
             && BeerItem.Prefab != null && BeerItem.Properties != null)
         {
             var instance = Object.Instantiate(BeerItem.Prefab, fridge.Spot,
@@ -121,14 +121,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         waitingForBeer = false;
         // A refusal fills today's local count to the cap of two.
-        myBeers = (Today, 2);
+        myBeers = (Today, BeersPerDay);
         ShowTip("That's enough for today.");
     }
 
     /// <summary>
     /// Clears the request after 4 s without a reply, so a lost answer can't block asking again.
     /// </summary>
-    private void UpdateBeerRequest() { if (waitingForBeer && Time.unscaledTime - beerAskedAt > 4f) waitingForBeer = false; }
+    private void UpdateBeerRequest() { if (waitingForBeer && Time.unscaledTime - beerAskedAt > BeerRequestTimeout) waitingForBeer = false; }
 
     internal void CrackBeer(BeerItem beer)
     {
@@ -167,7 +167,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (clip == null) return;
         // Marked as heard on the host before it plays, so it plays only once per save.
         if (commercial) RocketBeerAdSave.Hear();
-        beerAdFreeAt = Time.unscaledTime + Mathf.Max(10f, clip.length);
+        beerAdFreeAt = Time.unscaledTime + Mathf.Max(BeerAdCooldown, clip.length);
         // Bit 8 (256) flags the commercial and the low byte carries the cell. Example: cell 5 with
         // the commercial gives 261.
         ulong payload = (uint)cell | (commercial ? 256ul : 0ul);
@@ -193,7 +193,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         source.dopplerLevel = 0f;
         if (sfxMixer != null) source.outputAudioMixerGroup = sfxMixer;
         source.clip = clip;
-        source.volume = commercial ? 0.75f : JingleVolume;
+        source.volume = commercial ? CommercialVolume : JingleVolume;
         source.Play();
         extraSounds.Add(source);
         Object.Destroy(speaker, clip.length + 0.2f);
@@ -518,7 +518,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var root = new GameObject($"BagSnowGlobeCabin{cell}") { layer = layer };
         root.transform.SetParent(roomRoot.transform, false);
         root.transform.position = CabinCenter(cell);
-        root.transform.localScale = Vector3.one * 1.43f;
+        root.transform.localScale = Vector3.one * CabinScale;
         // Recording the root lets a failed build destroy it.
         BuildingRoot(root);
         var reverb = root.AddComponent<AudioReverbZone>();

@@ -278,8 +278,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         l.color = new Color(1f, 0.72f, 0.45f); // hearth-warm
         l.shadows = LightShadows.None;
         // Range and intensity are scaled together, and the sky lights pass through this as well.
-        range *= 1.43f; // farther through the snow, and brighter to match
-        lumen *= 1.43f;
+        range *= CabinScale; // farther through the snow, and brighter to match
+        lumen *= CabinScale;
         l.range = range;
         var hd = g.AddComponent<HDAdditionalLightData>();
         // In HDRP the intensity is set in lumens on the additional light data, and the range is

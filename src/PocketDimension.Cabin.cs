@@ -341,7 +341,7 @@ internal sealed partial class PocketDimension
             return new Color(PocketDimension.TubHigh, PocketDimension.TubSide, 0.07f);
         }
         var tex = NewCabinTexture("BagCabinPlaid");
-        var px = new Color32[256 * 256];
+        var px = new Color32[CabinTex * CabinTex];
         for (var z = 0; z < 256; z++)
         {
             for (var x = 0; x < 256; x++)
@@ -370,7 +370,7 @@ internal sealed partial class PocketDimension
     private static Texture2D MakeQuiltTexture()
     {
         var tex = NewCabinTexture("BagCabinQuilt");
-        var px = new Color32[256 * 256];
+        var px = new Color32[CabinTex * CabinTex];
         var palette = new[]
         {
             new Color(0.62f, PocketDimension.DroneVolume, 0.14f), new Color(0.8f, 0.7f, 0.48f),
@@ -421,10 +421,10 @@ internal sealed partial class PocketDimension
     private static Mesh MakeFlameMesh()
     {
         const int steps = 14;
-        const int slides = 12;
-        // Each ring holds slides + 1 vertices, repeating the first angle at 2π so the surface
+        const int sides = 12;
+        // Each ring holds sides + 1 vertices, repeating the first angle at 2π so the surface
         // closes: 15 × 13 = 195 vertices.
-        var v = new Vector3[(steps + 1) * (slides + 1)];
+        var v = new Vector3[(steps + 1) * (sides + 1)];
         for (var i = 0; i <= steps; i++)
         {
             var height = i / (float)steps;
@@ -433,22 +433,22 @@ internal sealed partial class PocketDimension
                                              + 0.78f * height))
                          * (1f - 0.35f * height);
             var offset = new Vector3(0.2f * height * height, height, 0f);
-            for (var j = 0; j <= slides; j++)
+            for (var j = 0; j <= sides; j++)
             {
-                var angle = j / (float)slides * Mathf.PI * 2f;
-                v[i * (slides + 1) + j] = offset + new Vector3(
+                var angle = j / (float)sides * Mathf.PI * 2f;
+                v[i * (sides + 1) + j] = offset + new Vector3(
                     Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
             }
         }
         // Two triangles per quad: 14 × 12 × 6 = 1008 indices.
-        var t = new int[steps * slides * 6];
+        var t = new int[steps * sides * 6];
         var n = 0;
         for (var i = 0; i < steps; i++)
         {
-            for (var j = 0; j < slides; j++)
+            for (var j = 0; j < sides; j++)
             {
-                var a = i * (slides + 1) + j;
-                var b = a + slides + 1;
+                var a = i * (sides + 1) + j;
+                var b = a + sides + 1;
                 t[n++] = a; t[n++] = b; t[n++] = a + 1;
                 t[n++] = a + 1; t[n++] = b; t[n++] = b + 1;
             }
@@ -487,7 +487,7 @@ internal sealed partial class PocketDimension
 
         // One factor scales start speed, start size and cone radius together, so the sparks keep
         // their proportions: speed runs from 0.3 × 1.43 = 0.429 to 0.75 × 1.43 = 1.0725.
-        var m = 1.43f;
+        var m = CabinScale;
         var main = ps.main;
         main.loop = true;
         main.duration = 5f;
@@ -713,25 +713,24 @@ internal sealed partial class PocketDimension
         var m = new Material(unlit);
         m.name = name;
         m.hideFlags = HideFlags.HideAndDontSave;
-        var mat = m;
         // Each property is checked before it is set, so a shader without it is skipped instead of
         // failing.
-        if (mat.HasProperty("_UnlitColorMap"))
-            mat.SetTexture("_UnlitColorMap", texture);
-        if (mat.HasProperty("_UnlitColor"))
-            mat.SetColor("_UnlitColor", colour);
+        if (m.HasProperty("_UnlitColorMap"))
+            m.SetTexture("_UnlitColorMap", texture);
+        if (m.HasProperty("_UnlitColor"))
+            m.SetColor("_UnlitColor", colour);
         // If the HDRP setup throws, the failure is only logged and the material is still returned
         // with its colour and texture.
         try
         {
-            HDMaterial.SetSurfaceType(mat, true);
+            HDMaterial.SetSurfaceType(m, true);
             // An additive material gets blend mode 1 and any other gets 0.
-            if (mat.HasProperty("_BlendMode"))
-                mat.SetFloat("_BlendMode", additive ? 1f : 0f);
-            if (mat.HasProperty("_DoubleSidedEnable"))
-                mat.SetFloat("_DoubleSidedEnable", 1f);
+            if (m.HasProperty("_BlendMode"))
+                m.SetFloat("_BlendMode", additive ? 1f : 0f);
+            if (m.HasProperty("_DoubleSidedEnable"))
+                m.SetFloat("_DoubleSidedEnable", 1f);
             // Validation runs last so the shader keywords match the values set above.
-            HDMaterial.ValidateMaterial(mat);
+            HDMaterial.ValidateMaterial(m);
         }
         catch (Exception e)
         {
@@ -746,7 +745,7 @@ internal sealed partial class PocketDimension
     /// </summary>
     private static Texture2D NewCabinTexture(string name)
     {
-        var tex = new Texture2D(256, 256, TextureFormat.RGBA32, true)
+        var tex = new Texture2D(CabinTex, CabinTex, TextureFormat.RGBA32, true)
         {
             name = name,
             wrapMode = TextureWrapMode.Repeat,

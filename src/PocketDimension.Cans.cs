@@ -16,7 +16,7 @@ namespace BagOfHolding
         {
             var can = new GameObject("BeerCan") { layer = layer };
             can.transform.SetParent(parent.transform, false);
-            const float r = 0.033f, h = 0.1150f;
+            const float r = CanRadius, h = 0.1150f;
             // Unity's cylinder primitive is 1 unit wide and 2 tall, so the body scale is r * 2
             // across and h * 0.5 up, which gives a can 0.066 wide and 0.115 tall.
             Round(can, "Body", Vector3.zero, new Vector3(r * 2f, h * 0.5f, r * 2f),
@@ -90,7 +90,7 @@ namespace BagOfHolding
             // HandleFridgeInteract refuses with the same checks in the same order, so keep the two
             // in step. The daily limit is two cans.
             player.cursorTip.text = waitingForBeer ? "" : !roomPowered ? NoPowerTip :
-                MyBeersToday >= 2 ? "That's enough for today" :
+                MyBeersToday >= BeersPerDay ? "That's enough for today" :
                 GameAccess.FirstEmptyItemSlot(player, null) == -1 ? "Your inventory is full" :
                 "Grab a drink : [" + InteractKey() + "]";
             return true;
@@ -104,7 +104,7 @@ namespace BagOfHolding
             if (!lookingAtFridge) return false;
             if (!roomPowered) return true; // dark, cold and unplugged: nothing
             if (waitingForBeer || player.inSpecialInteractAnimation || player.isGrabbingObjectAnimation
-                || player.isPlayerDead || MyBeersToday >= 2
+                || player.isPlayerDead || MyBeersToday >= BeersPerDay
                 || GameAccess.FirstEmptyItemSlot(player, null) == -1) return true;
             int cell = CellAt(player.transform.position);
             if (cell < 0 || !fridges.ContainsKey(cell)) return true;

@@ -125,7 +125,7 @@ namespace BagOfHolding
             // Keep this bound in step with EjectCellShift: the cell number is packed above the id
             // in one ulong, so an id at or over the bound would collide with the cell bits.
             if (item.NetworkObject == null || !item.NetworkObject.IsSpawned
-                || item.NetworkObjectId >= (1UL << 56)) return false;
+                || item.NetworkObjectId >= (1UL << EjectCellShift)) return false;
 
             int cell = CellAt(player.transform.position);
             // The player must be in a pocket cell and the visited bag must have an outside spot.
@@ -251,7 +251,7 @@ namespace BagOfHolding
             // The room is built at double scale, so every offset here is doubled. The first can
             // lands at x = inner + 0.40, z = -0.4 + (-0.12 × 1.6) = -0.592.
             float back = -0.20f * 2f;
-            (float across, float fromLip, float bearing, bool standing, float size)[] spares =
+            (float across, float fromLip, float bearing, bool lying, float size)[] spares =
                 {
                     (0.20f, -0.12f,  20f, false, 1f),
                     (0.29f,  0.04f, 130f, false, 1f),
@@ -266,10 +266,10 @@ namespace BagOfHolding
                 OpenCan(spare);
                 // Height lifts each can to rest on the floor. 0.0615 matches the half-height used
                 // for the fridge cans.
-                float radius = (s.standing ? 0.033f : 0.0615f * s.size) * 2f;
-                spare.transform.localPosition = new Vector3(inner + s.across * 2f, radius, back + s.fromLip * 0.8f * 2f);
+                float lift = (s.lying ? CanRadius : CanHalfHeight * s.size) * 2f;
+                spare.transform.localPosition = new Vector3(inner + s.across * 2f, lift, back + s.fromLip * 0.8f * 2f);
                 // The small crushed can gets a slight tilt on x and z.
-                spare.transform.localRotation = Quaternion.Euler(s.size < 1f ? 5f : 0f, s.bearing, s.standing ? 90f : (s.size < 1f ? -4f : 0f));
+                spare.transform.localRotation = Quaternion.Euler(s.size < 1f ? 5f : 0f, s.bearing, s.lying ? 90f : (s.size < 1f ? -4f : 0f));
                 spare.transform.localScale = (s.size < 1f ? new Vector3(1.12f, s.size, 1.05f) : Vector3.one) * 2f;
             }
         }
@@ -292,12 +292,12 @@ namespace BagOfHolding
                 AudioListener.pause = true;
             }
             CanvasGroup g = FadeCard();
-            for (float t = 0f; t < 0.3f && !cut; t += Time.unscaledDeltaTime)
+            for (float t = 0f; t < FadeOutTime && !cut; t += Time.unscaledDeltaTime)
             {
                 // If the card vanished mid-fade, abort without running middle. DestroyFade still
                 // restores audio.
                 if (g == null) { DestroyFade(); yield break; }
-                g.alpha = Mathf.SmoothStep(0f, 1f, t / 0.3f);
+                g.alpha = Mathf.SmoothStep(0f, 1f, t / FadeOutTime);
                 yield return null;
             }
             if (g == null) { DestroyFade(); yield break; }
@@ -322,11 +322,11 @@ namespace BagOfHolding
                 AudioListener.pause = false;
                 muted = false;
             }
-            for (float t = 0f; t < 0.45f; t += Time.unscaledDeltaTime)
+            for (float t = 0f; t < FadeInTime; t += Time.unscaledDeltaTime)
             {
                 // Break rather than yield break, so DestroyFade still runs.
                 if (g == null) break;
-                float p = Mathf.SmoothStep(0f, 1f, t / 0.45f);
+                float p = Mathf.SmoothStep(0f, 1f, t / FadeInTime);
                 g.alpha = 1f - p;
                 yield return null;
             }
@@ -472,7 +472,7 @@ namespace BagOfHolding
             GameObject box = Group(secret, "MiniFridge", new Vector3(x, 1.02f, z), -90f, layer);
             Fridge fridge = new Fridge();
             fridge.Spot = box.transform.TransformPoint(new Vector3(0f, 0.0455f, 0.285f));
-            float width = 0.48f, height = 0.5f, depth = FridgeDepth, wall = FridgeWall;
+            float width = FridgeWidth, height = FridgeTall, depth = FridgeDepth, wall = FridgeWall;
             BuildFridgeCabinet(box, layer, fridge.Colliders);
             foreach (float sx in new[] { -1f, 1f })
                 foreach (float sz in new[] { -1f, 1f })
@@ -489,7 +489,7 @@ namespace BagOfHolding
                     for (int i = -1; i <= 1; i++)
                     {
                         GameObject can = MakeCan(box, layer);
-                        can.transform.localPosition = new Vector3(i * 0.12f, floorY + 0.0615f, row);
+                        can.transform.localPosition = new Vector3(i * 0.12f, floorY + CanHalfHeight, row);
                         can.transform.localRotation = Quaternion.Euler(0f, i * 40f + row * 300f, 0f);
                         // The middle front can (row +0.07, on the door side) of the upper layer is
                         // the one that gets taken.
@@ -512,7 +512,7 @@ namespace BagOfHolding
             fridge.InsideLight = light;
 
             // Hinge on the -x side. Every offset below mirrors through hingeSide.
-            float hingeSide = -1f;
+            float hingeSide = DoorHingeSide;
             GameObject hinge = new GameObject("DoorHinge") { layer = layer };
             hinge.transform.SetParent(box.transform, false);
             hinge.transform.localPosition = new Vector3(hingeSide * (width / 2f + 0.006f), 0f, depth / 2f + FridgeDoorGap + 0.04f);
@@ -551,7 +551,7 @@ namespace BagOfHolding
             sign.transform.localPosition = new Vector3(-hingeSide * (width / 2f - 0.015f), height * 0.6f, 0.0412f);
             // A Unity quad faces -z; turning it 180° shows it on the door's outer face.
             sign.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
-            sign.transform.localScale = new Vector3(FridgeSignWidth, 0.15f, 1f);
+            sign.transform.localScale = new Vector3(FridgeSignWidth, FridgeSignHeight, 1f);
             GameObject.Destroy(sign.GetComponent<Collider>());
             sign.GetComponent<MeshRenderer>().sharedMaterial = fridgeSign;
             NoShadow(sign);
