@@ -494,15 +494,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
     // anything along that road is missing, an unlit HDRP material of our own will do.
     private Material MakePeekMaterial()
     {
-        var block = StartOfRound.Instance != null ? StartOfRound.Instance.securityCameraScreen : null;
+        var screen = StartOfRound.Instance != null ? StartOfRound.Instance.securityCameraScreen : null;
         Material material = null;
         Texture pictureOnIt = null;
-        if (block != null)
+        if (screen != null)
         {
-            material = block.onScreenMat;
-            if (material == null && block.cameraViews != null && block.cameraViews.Length > 0)
-                material = block.cameraViews[0].cameraMaterial;
-            pictureOnIt = block.cam != null ? block.cam.targetTexture : null;
+            material = screen.onScreenMat;
+            if (material == null && screen.cameraViews != null && screen.cameraViews.Length > 0)
+                material = screen.cameraViews[0].cameraMaterial;
+            pictureOnIt = screen.cam != null ? screen.cam.targetTexture : null;
         }
         Material own;
         var swapped = false;

@@ -95,7 +95,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         yield return LoadEffect(folder, DoorCreakFile, clip => doorCreakClip = clip);
 
         // The tape player's ad tapes.
-        for (var kind = 0; kind < 9; kind++)
+        for (var kind = 0; kind < TapeKinds; kind++)
         {
             var file = TapeFiles[kind];
             if (file == null) continue;

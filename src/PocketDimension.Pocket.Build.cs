@@ -184,24 +184,23 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var tear = Round(root, "Tear", new Vector3(x, ceilH - 0.02f, z), new Vector3(Pr(rng, 0.7f, 1.5f), 0.05f, Pr(rng, 0.25f, 0.6f)), PrimitiveType.Sphere, pocketTear, layer);
             tear.transform.localRotation = Quaternion.Euler(0f, Pr(rng, 0f, 180f), 0f);
             NoShadow(tear);
-            var kitchenPower = new GameObject("TearLight") { layer = layer };
-            kitchenPower.transform.SetParent(root.transform, false);
-            kitchenPower.transform.localPosition = new Vector3(x, ceilH - 0.6f, z);
-            Light power = kitchenPower.AddComponent<Light>();
-            power.type = LightType.Point;
-            power.color = new Color(0.62f, ChairSeatDepth, TubWide);
-            power.shadows = LightShadows.None;
-            power.range = ThrowGravity;
-            HDAdditionalLightData powerHD = kitchenPower.AddComponent<HDAdditionalLightData>();
-            powerHD.SetIntensity(260f, LightUnit.Lumen);
-            powerHD.range = ThrowGravity;
+            var tearLightObject = new GameObject("TearLight") { layer = layer };
+            tearLightObject.transform.SetParent(root.transform, false);
+            tearLightObject.transform.localPosition = new Vector3(x, ceilH - 0.6f, z);
+            Light tearLight = tearLightObject.AddComponent<Light>();
+            tearLight.type = LightType.Point;
+            tearLight.color = new Color(0.62f, ChairSeatDepth, TubWide);
+            tearLight.shadows = LightShadows.None;
+            tearLight.range = ThrowGravity;
+            HDAdditionalLightData tearLightData = tearLightObject.AddComponent<HDAdditionalLightData>();
+            tearLightData.SetIntensity(260f, LightUnit.Lumen);
+            tearLightData.range = ThrowGravity;
         }
 
         // ---- humming drones in the pits.
         if (droneClip == null) droneClip = MakeDrone();
-        foreach (var hole in pits)
+        foreach (var pit in pits)
         {
-            var pit = hole;
             var hum = new GameObject("PitHum") { layer = layer };
             hum.transform.SetParent(root.transform, false);
             hum.transform.localPosition = new Vector3(pit.Centre.x, -2f, pit.Centre.y);
@@ -241,18 +240,18 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var glowHost = new GameObject("StrayLightGlow") { layer = layer };
             glowHost.transform.SetParent(lantern.transform, false);
             glowHost.transform.localPosition = new Vector3(0, 0.12f, 0);
-            Light kitchenPower = glowHost.AddComponent<Light>();
-            kitchenPower.type = LightType.Point;
-            kitchenPower.color = LanternWarm;
-            kitchenPower.shadows = LightShadows.None;
-            kitchenPower.range = 10f;
-            HDAdditionalLightData kitchenPowerHD = glowHost.AddComponent<HDAdditionalLightData>();
-            kitchenPowerHD.SetIntensity(StrayLightLumens, LightUnit.Lumen);
-            kitchenPowerHD.range = 10f;
-            kitchenPowerHD.shapeRadius = 0.04f;
+            Light glow = glowHost.AddComponent<Light>();
+            glow.type = LightType.Point;
+            glow.color = LanternWarm;
+            glow.shadows = LightShadows.None;
+            glow.range = 10f;
+            HDAdditionalLightData glowData = glowHost.AddComponent<HDAdditionalLightData>();
+            glowData.SetIntensity(StrayLightLumens, LightUnit.Lumen);
+            glowData.range = 10f;
+            glowData.shapeRadius = 0.04f;
             strayGlows.Add(glowHost.transform);
             // rng.Next() gives each lamp its own flicker seed.
-            glowHost.AddComponent<LampFlicker>().Init(kitchenPowerHD, StrayLightLumens, rng.Next(), new Renderer[0], lanternLit, lanternDark, smr, lanternLit, lanternDark);
+            glowHost.AddComponent<LampFlicker>().Init(glowData, StrayLightLumens, rng.Next(), new Renderer[0], lanternLit, lanternDark, smr, lanternLit, lanternDark);
 
             placed++;
         }

@@ -35,7 +35,7 @@ sealed partial class PocketDimension : MonoBehaviour
         var site = new SiteScope { root = root, layer = layer, rng = rng, ground = ground };
 
         // ---- thimbles -----------------------------------------------------
-        for (int pile = 0; pile < 2; pile++)
+        for (int i = 0; i < 2; i++)
         {
             if (place(HomeTall, 3.5f, out float x, out float z, 0f))
             {
@@ -55,10 +55,10 @@ sealed partial class PocketDimension : MonoBehaviour
                 GameObject dimples = Group(thimble, "Dimples", Vector3.zero, 0, layer);
                 // Counts dimple rows; its parity picks a 10-degree start, half of the 20-degree
                 // step, which gives the staggered rows.
-                int dountStep = 0;
-                for (float along = -1.55f; along < 1.3f; along += 0.32f, dountStep++)
+                int row = 0;
+                for (float along = -1.55f; along < 1.3f; along += 0.32f, row++)
                 {
-                    for (float around = dountStep % 2 == 0 ? 0f : 10f; around < DoorSpeed; around += 20f)
+                    for (float around = row % 2 == 0 ? 0f : 10f; around < DoorSpeed; around += 20f)
                     {
                         Vector3 normal = Quaternion.Euler(around, 0f, 0f) * Vector3.up;
                         // Skips dimples that would sit below 0.15 above the floor. With the dome
@@ -80,7 +80,7 @@ sealed partial class PocketDimension : MonoBehaviour
         yield return null;
 
         // ---- banknotes ----------------------------------------------------
-        for (int trip = 0; trip < 3; trip++)
+        for (int i = 0; i < 3; i++)
         {
             if (place(HomeTall, 3.5f, out float x, out float z, 0f))
             {
@@ -139,7 +139,7 @@ sealed partial class PocketDimension : MonoBehaviour
         yield return null;
 
         // ---- matchboxes ---------------------------------------------------
-        for (int stripe = 0; stripe < 2; stripe++)
+        for (int i = 0; i < 2; i++)
         {
             if (place(4.6f, 5f, out float x, out float z, 0f))
             {
@@ -201,7 +201,7 @@ sealed partial class PocketDimension : MonoBehaviour
         //
         // Each puff is its own mesh; the puffs also get sphere colliders on a
         // separate object so the lump is solid.
-        for (int pad = 0; pad < 6; pad++)
+        for (int i = 0; i < 6; i++)
         {
             if (place(2.4f, 3f, out float x, out float z, 0.3f))
             {
@@ -267,7 +267,7 @@ sealed partial class PocketDimension : MonoBehaviour
         //
         // A hexagonal barrel made of three rotated boxes, a stepped point, and
         // a metal ferrule holding the eraser at the blunt end.
-        for (int warehouse = 0; warehouse < 2; warehouse++)
+        for (int i = 0; i < 2; i++)
         {
             if (place(4.9f, 5f, out float x, out float z, 0f))
             {

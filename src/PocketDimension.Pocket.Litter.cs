@@ -91,13 +91,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         // A button with four holes, two crossed threads and a loose end.
-        if (dressing.TryPlace(1.6f, 5f, out var uffx, out var uffz))
+        if (dressing.TryPlace(1.6f, 5f, out var buttonX, out var buttonZ))
         {
             var sideLen = GiantBig;
             var thick = 0.36f;
             var slab = new SlabScope { thick = thick };
             var tilt = Quaternion.Euler(0f, dressing.Range(0f, DoorSpeed), 0f) * Quaternion.Euler(dressing.Range(8f, 16f), 0f, 0f);
-            var at = new Vector3(uffx, ground(uffx, uffz) + 0.04f, uffz);
+            var at = new Vector3(buttonX, ground(buttonX, buttonZ) + 0.04f, buttonZ);
             WithMeshCollider(Round(root, "Button", at, new Vector3(sideLen, thick / 2f, sideLen),
                 PrimitiveType.Cylinder, pocketButton, layer)).transform.localRotation = tilt;
             var holes = Group(root, "ButtonBits", at, 0f, layer);
@@ -310,8 +310,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var w2 = dressing.Range(1.5f, 2.5f);
             var x2 = dressing.Range(-half + 4f, half - 4f);
             // The patch's own half height h2 / 2 widens the gap kept around each opening.
-            var wasOverTub = dir < 0f ? Mathf.Abs(x2) <= 3.5f + h2 / 2f : Mathf.Abs(x2 - doorX) <= 4f + h2 / 2f;
-            if (!wasOverTub)
+            var nearOpening = dir < 0f ? Mathf.Abs(x2) <= 3.5f + h2 / 2f : Mathf.Abs(x2 - doorX) <= 4f + h2 / 2f;
+            if (!nearOpening)
             {
                 dressing.Patch(new Vector3(x2, dressing.Range(w2 / 2f + 0.8f, cushionFloor - w2 / 2f - 1f), dir * half),
                     new Vector3(0f, 0f, -dir), h2, w2);

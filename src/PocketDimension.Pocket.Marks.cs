@@ -121,10 +121,10 @@ namespace BagOfHolding
                     Vector3 dir, o;
                     switch (side)
                     {
-                        case 0:  dir = Vector3.right;   o = new Vector3(-36f, 0f, along); break;           // west wall
+                        case 0:  dir = Vector3.right;   o = new Vector3(-PocketHalf, 0f, along); break;    // west wall
                         case 1:  dir = Vector3.left;    o = new Vector3(PocketHalf, 0f, along); break;     // east wall
                         case 2:  dir = Vector3.back;    o = new Vector3(along, 0f, PocketHalf); break;     // north wall
-                        default: dir = Vector3.forward; o = new Vector3(along, 0f, -36f); break;           // south wall
+                        default: dir = Vector3.forward; o = new Vector3(along, 0f, -PocketHalf); break;    // south wall
                     }
                     Vector3 centre = o + dir * 1.5f; // a little into the room, so the hit is that side's own wall and not the one beside it in a corner
                     float top = ground(centre.x, centre.z);

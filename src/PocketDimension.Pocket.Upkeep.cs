@@ -23,7 +23,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var k = Mathf.RoundToInt((p.x - GridOrigin) / LiningSpacing);
         // Example: an x of GridOrigin + 2.4 × LiningSpacing rounds to k = 2. It is then rejected
         // if it lies more than 38 from PocketCenter(2).x.
-        return k is < 0 or >= 8 || Mathf.Abs(p.x - PocketCenter(k).x) > 38f ? -1 : k;
+        return k is < 0 or >= MaxRooms || Mathf.Abs(p.x - PocketCenter(k).x) > 38f ? -1 : k;
     }
 
     private static Vector3 PocketArrival(int cell)
@@ -446,7 +446,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // Adding to the set doubles as the duplicate check, so repeated or relayed messages for an
         // open zip do nothing. The range check keeps cells received over the network within the
         // eight pockets.
-        if (cell is < 0 or >= 8 || !pocketZip.Add(cell))
+        if (cell is < 0 or >= MaxRooms || !pocketZip.Add(cell))
         {
             return;
         }

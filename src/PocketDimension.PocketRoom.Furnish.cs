@@ -213,17 +213,16 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
         // Vertex count is 32·4 + 4·4 + 5·32·4 + 32·4 = 912, well inside 16-bit indices.
         var mesh = new Mesh { name = "BagSlideMouth" };
-        var m = mesh;
-        m.SetVertices(vertices);
-        m.subMeshCount = lists.Length;
+        mesh.SetVertices(vertices);
+        mesh.subMeshCount = lists.Length;
         for (var j = 0; j < lists.Length; j++)
-            m.SetTriangles(lists[j], j);
+            mesh.SetTriangles(lists[j], j);
         // No vertex is shared between quads, so the recalculated normals are flat per face.
-        m.RecalculateNormals();
-        m.RecalculateBounds();
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
         var panel = new GameObject("SlidePanel") { layer = layer };
         panel.transform.SetParent(g.transform, false);
-        panel.AddComponent<MeshFilter>().sharedMesh = m;
+        panel.AddComponent<MeshFilter>().sharedMesh = mesh;
         // Order must match submesh indices 0 to 4.
         panel.AddComponent<MeshRenderer>().sharedMaterials = new Material[]
         {
@@ -233,7 +232,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             tubeFar,
             tubeVoid
         };
-        panel.AddComponent<OwnedMesh>().Mesh = m;
+        panel.AddComponent<OwnedMesh>().Mesh = mesh;
         var doorway = panel.AddComponent<BoxCollider>();
         doorway.center = new Vector3(0f, cy, 0.1f);
         doorway.size = new Vector3(1.3f, 1.3f, 0.2f);
@@ -314,8 +313,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         NoShadow(Round(crate, "Candle", new Vector3(-0.1f, 0.47f, -0.05f), new Vector3(0.05f, 0.03f, 0.05f), PrimitiveType.Cylinder, roomPillow, layer));
         NoShadow(Round(crate, "Wax", new Vector3(-0.1f, 0.442f, -0.05f), new Vector3(0.11f, FridgeDoorInset, CushionThick), PrimitiveType.Cylinder, roomPillow, layer));
         NoShadow(Round(crate, "Wick", new Vector3(-0.1f, 0.505f, -0.05f), new Vector3(PipingRadius, 0.008f, PipingRadius), PrimitiveType.Cylinder, pocketScratch, layer));
-        var bookmark = Block(crate, "Book", new Vector3(-0.02f, 0.455f, 0.1f), new Vector3(0.17f, 0.03f, 0.23f), roomBlanket, layer, false);
-        bookmark.transform.localRotation = Quaternion.Euler(0f, R(15f, 35f), 0f);
+        var book = Block(crate, "Book", new Vector3(-0.02f, 0.455f, 0.1f), new Vector3(0.17f, 0.03f, 0.23f), roomBlanket, layer, false);
+        book.transform.localRotation = Quaternion.Euler(0f, R(15f, 35f), 0f);
         for (var k = 0; k < 4; k++)
         {
             // Papers sit against the wall at x0 and are scattered around the sleeping bag.
@@ -382,7 +381,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             return -1;
         // Rounds to the nearest cell. The 39 check then rejects points in the gap between cells.
         var cell = Mathf.RoundToInt((p.x - GridOrigin) / LiningSpacing);
-        if (cell < 0 || cell >= 8 || Mathf.Abs(p.x - PoolsCenter(cell).x) > 39f)
+        if (cell < 0 || cell >= MaxRooms || Mathf.Abs(p.x - PoolsCenter(cell).x) > 39f)
             return -1;
         return cell;
     }

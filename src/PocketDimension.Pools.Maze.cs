@@ -44,16 +44,16 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
 			// True means p lies within one tile of an earlier pool. Such a pool is rejected, so
 			// pools stay at least one tile apart.
-			var clear = false;
+			var tooClose = false;
 			foreach (var o in pools) {
 				var grown = new RectInt(o.xMin - 1, o.yMin - 1, o.width + 2, o.height + 2);
 				if (grown.Overlaps(p)) {
-					clear = true;
+					tooClose = true;
 					break;
 				}
 			}
 
-			if (clear) {
+			if (tooClose) {
 				continue;
 			}
 
@@ -68,8 +68,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
 		// A true entry opens the side between cell (x,y) and its east or south neighbour. False
 		// leaves a wall there.
-		var eastWall = new bool[N, N];
-		var southWall = new bool[N, N];
+		var eastOpen = new bool[N, N];
+		var southOpen = new bool[N, N];
 		var visited = new bool[N, N];
 		var stack = new Stack<Vector2Int>();
 		Vector2Int[] dirs = { Vector2Int.right, Vector2Int.left, Vector2Int.up, Vector2Int.down };
@@ -95,9 +95,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
 			var pick = open[rng.Next(open.Count)];
 			if (pick.x != c.x) {
-				eastWall[Mathf.Min(c.x, pick.x), c.y] = true;
+				eastOpen[Mathf.Min(c.x, pick.x), c.y] = true;
 			} else {
-				southWall[c.x, Mathf.Min(c.y, pick.y)] = true;
+				southOpen[c.x, Mathf.Min(c.y, pick.y)] = true;
 			}
 
 			visited[pick.x, pick.y] = true;
@@ -108,15 +108,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			for (var y = 0; y < N; y++) {
 				// Cells of one pool are always joined, so a pool has no inner walls. Other closed
 				// sides open 30% of the time, which adds loops.
-				if (x < N - 1 && !eastWall[x, y]) {
+				if (x < N - 1 && !eastOpen[x, y]) {
 					if ((room[x, y] >= 0 && room[x, y] == room[x + 1, y]) || Chance(0.3, ref scope)) {
-						eastWall[x, y] = true;
+						eastOpen[x, y] = true;
 					}
 				}
 
-				if (y < N - 1 && !southWall[x, y]) {
+				if (y < N - 1 && !southOpen[x, y]) {
 					if ((room[x, y] >= 0 && room[x, y] == room[x, y + 1]) || Chance(0.3, ref scope)) {
-						southWall[x, y] = true;
+						southOpen[x, y] = true;
 					}
 				}
 			}
@@ -184,7 +184,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			for (var x = -1; x < N; x++) {
 				var edge = x < 0 || x == N - 1;
 				var c = new Vector3((x + 1) * T - half, 0f, (y + 0.5f) * T - half);
-				if (!edge && eastWall[x, y]) {
+				if (!edge && eastOpen[x, y]) {
 					// Half of the openings between two corridor tiles are left fully open, with no
 					// doorway and no posts.
 					if (room[x, y] < 0 && room[x + 1, y] < 0 && Chance(0.5, ref scope)) {
@@ -213,7 +213,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			for (var y = -1; y < N; y++) {
 				var edge = y < 0 || y == N - 1;
 				var c = new Vector3((x + 0.5f) * T - half, 0f, (y + 1) * T - half);
-				if (!edge && southWall[x, y]) {
+				if (!edge && southOpen[x, y]) {
 					if (room[x, y] < 0 && room[x, y + 1] < 0 && Chance(0.5, ref scope)) {
 						continue;
 					}

@@ -198,11 +198,11 @@ namespace BagOfHolding
                     // Boards 0 to 2 are 0.13 tall, stacked up from -hh. The top board fills what
                     // is left, stopping 0.03 below the pivot.
                     float yc = -hh + y * 0.13f;
-                    float half = y < 3 ? 0.13f : hh - 0.39f - 0.03f;
+                    float boardHeight = y < 3 ? 0.13f : hh - 0.39f - 0.03f;
                     // Widths run from about 0.311 on the bottom board to about 0.259 on the top.
                     float w = Mathf.Lerp(0.32f, 0.25f, (y + 0.5f) / 4f);
                     // Only the bottom board of the +1 panel collides.
-                    Block(inner, "Board", new Vector3(0f, yc + half / 2f, 0f), new Vector3(w, half, RugThick), yellowPlastic, layer, collide: side > 0 && y == 0);
+                    Block(inner, "Board", new Vector3(0f, yc + boardHeight / 2f, 0f), new Vector3(w, boardHeight, RugThick), yellowPlastic, layer, collide: side > 0 && y == 0);
                 }
                 Block(inner, "Shoulder", new Vector3(0f, -0.022f, 0f), new Vector3(0.2f, 0.03f, RugThick), yellowPlastic, layer, collide: false);
                 NoShadow(Block(inner, "Foot", new Vector3(0f, -hh + RugThick, FridgeDoorGap), new Vector3(0.33f, 0.024f, 0.02f), yellowPlastic, layer));
@@ -461,11 +461,11 @@ namespace BagOfHolding
             {
                 // The group's origin is the hinge at the jamb. The cloth is offset by a quarter
                 // width into its half, so rotating the group swings the flap.
-                GameObject halves = Group(d, name, new Vector3(hinge, 0, 0), 0f, layer);
-                GameObject seam = Block(halves, "Cloth", new Vector3(dir * w / 4, tall / 2, 0), new Vector3(w / 2 - FridgeDoorGap, tall - ScreamChance, 0.05f), fabric, layer, collide: true);
+                GameObject flap = Group(d, name, new Vector3(hinge, 0, 0), 0f, layer);
+                GameObject cloth = Block(flap, "Cloth", new Vector3(dir * w / 4, tall / 2, 0), new Vector3(w / 2 - FridgeDoorGap, tall - ScreamChance, 0.05f), fabric, layer, collide: true);
                 // These colliders are what PoolZipLook matches against.
-                parts.Colliders.Add(seam.GetComponent<Collider>());
-                GameObject teeth = Group(halves, "Teeth", Vector3.zero, 0f, layer);
+                parts.Colliders.Add(cloth.GetComponent<Collider>());
+                GameObject teeth = Group(flap, "Teeth", Vector3.zero, 0f, layer);
                 int n = 0;
                 // Tooth rows run every 0.035, with odd rows stepped in by 0.008 so the two halves
                 // interleave. That makes about 67 rows on each of two faces.
@@ -475,7 +475,7 @@ namespace BagOfHolding
                 foreach (float zt in new[] { -1f, 1f })   // tape along the teeth on each face
                     NoShadow(Block(teeth, "Tape", new Vector3(dir * (w / 2 - 0.03f), tall / 2, zt * 0.0262f), new Vector3(0.04f, tall - 0.02f, FridgeDoorInset), redPlastic, layer));
                 Merge(teeth);
-                return halves.transform;
+                return flap.transform;
             }
             parts.FlapLeft = Flap("FlapLeft", -w / 2, 1f);
             parts.FlapRight = Flap("FlapRight", w / 2, -1f);

@@ -433,7 +433,7 @@ namespace BagOfHolding
             var samples = new float[loopLen];
             for (int n = 0; n < loopLen; n++)
             {
-                float t = n / 44100f;
+                float t = n / (float)Rate;
                 float w = 2f * Mathf.PI * t;
                 // The first two seconds crossfade with the tail, so the loop has no seam.
                 float fade = n < 88200 ? n / 88200f : 1f;
@@ -471,7 +471,7 @@ namespace BagOfHolding
             var samples = new float[264600];
             for (int i = 0; i < 264600; i++)
             {
-                float fade = i < Rate ? i / 44100f : 1f;
+                float fade = i < Rate ? i / (float)Rate : 1f;
                 // As with the room loop, sample 0 is rush[264600], so the end wraps straight back
                 // into the start.
                 samples[i] = i < Rate ? rush[i] * fade + rush[264600 + i] * (1f - fade) : rush[i];
@@ -483,22 +483,22 @@ namespace BagOfHolding
         static AudioClip MakeDrip()
         {
             // A 0.9 s clip, with each echo tap lasting 0.1 s (4,410 samples).
-            int len = (int)(0.9f * 44100), tap = (int)(0.1f * 44100);
+            int len = (int)(0.9f * Rate), tap = (int)(0.1f * Rate);
             var wet = new float[tap];
             float phase = 0f;
             for (int i = 0; i < tap; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)Rate;
                 // Sweeps from 1,200 to 2,600 Hz over the first 30 ms.
                 float f = Mathf.Lerp(1200f, 2600f, Mathf.Clamp01(t / 0.03f));
-                phase += 2f * Mathf.PI * f / 44100f;
+                phase += 2f * Mathf.PI * f / Rate;
                 wet[i] = Mathf.Sin(phase) * Mathf.Exp(-t * HomeArrivalYaw) * Mathf.Clamp01(t / 0.002f);
             }
             var samples = new float[len];
             var ticks = new[] { (0f, 1f), (CushionThick, 0.45f), (0.19f, 0.3f), (0.31f, 0.2f), (FridgeDepth, 0.12f), (0.62f, 0.07f) };
             foreach ((float t0, float gain) in ticks)
             {
-                int start = (int)(t0 * 44100);
+                int start = (int)(t0 * Rate);
                 float sent = 0f;
                 for (int i = 0; i < tap && start + i < len; i++)
                 {
@@ -514,14 +514,14 @@ namespace BagOfHolding
         // A step through the water: a short burst of filtered noise with a few bubbles in it.
         static AudioClip MakeWade(int seed)
         {
-            int len = (int)(0.45f * 44100);
+            int len = (int)(0.45f * Rate);
             var samples = new float[len];
             // The seed picks the variant, and the same seed always gives the same step.
             var rng = new System.Random(seed);
             float y = 0f, y2 = 0f;
             for (int i = 0; i < len; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)Rate;
                 float white = (float)rng.NextDouble() * 2f - 1f;
                 y += (white - y) * 0.3f;
                 y2 += (y - y2) * FridgeWall;
@@ -531,7 +531,7 @@ namespace BagOfHolding
             for (int i = 0; i < 8 + rng.Next(6); i++)
             {
                 // Bubbles start between 20 and 300 ms in.
-                AddBubble(samples, Rate, (int)(((float)rng.NextDouble() * 0.28f + 0.02f) * 44100f), 350f + (float)rng.NextDouble() * 1100f,
+                AddBubble(samples, Rate, (int)(((float)rng.NextDouble() * 0.28f + 0.02f) * Rate), 350f + (float)rng.NextDouble() * 1100f,
                     0.25f + (float)rng.NextDouble() * 0.25f, RugThick + (float)rng.NextDouble() * 0.03f);
             }
             return Finish("BagPoolsWade" + seed, samples, Rate, 0.8f);
@@ -541,13 +541,13 @@ namespace BagOfHolding
         // bubbles after it.
         static AudioClip MakeSplash(int seed)
         {
-            int len = (int)(1.1f * 44100);
+            int len = (int)(1.1f * Rate);
             var samples = new float[len];
             var rng = new System.Random(seed);
             float y = 0f, y2 = 0f;
             for (int i = 0; i < len; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)Rate;
                 float white = (float)rng.NextDouble() * 2f - 1f;
                 y += (white - y) * 0.45f;
                 y2 += (y - y2) * 0.02f;
@@ -561,7 +561,7 @@ namespace BagOfHolding
                 float r = (float)rng.NextDouble();
                 // Squaring bunches the starts early: half land before 0.03 + 0.25 × 0.7 = 0.205 s.
                 float t = 0.03f + r * r * 0.7f; // front-loaded
-                AddBubble(samples, Rate, (int)(t * 44100f), 250f + (float)rng.NextDouble() * 1300f,
+                AddBubble(samples, Rate, (int)(t * Rate), 250f + (float)rng.NextDouble() * 1300f,
                     0.2f + (float)rng.NextDouble() * 0.3f, 0.015f + (float)rng.NextDouble() * 0.04f);
             }
             return Finish("BagPoolsSplash" + seed, samples, Rate, 0.85f);

@@ -66,9 +66,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var radio = Group(room, "Radio", new Vector3(OppositeWallX - 0.3f, 0.6f, 0f), -90, layer);
         // Unity's cylinder primitive is 1 wide and 2 tall, so across is the full diameter and
         // thick is halved into the Y scale.
-        GameObject Disc(string name, float hi, float hx, float z, float across, float thick, Material mat)
+        GameObject Disc(string name, float x, float y, float z, float across, float thick, Material mat)
         {
-            var d = Round(radio, name, new Vector3(hi, hx, z), new Vector3(across, thick / 2f, across),
+            var d = Round(radio, name, new Vector3(x, y, z), new Vector3(across, thick / 2f, across),
                 PrimitiveType.Cylinder, mat, layer);
             d.transform.localRotation = Quaternion.Euler(HomeArrivalYaw, 0f, 0f);
             return d;
@@ -281,11 +281,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             Block(chair, "FrontPost", new Vector3(s * hx, 0.57f, front), new Vector3(0.07f, 1.14f, 0.07f), wood, layer);
         }
 
-        var wide = hx;
         var depth = seatFront - back;
         var midz = (seatFront + back) / 2f;
         var seatY = 0.585f;
-        var seat = Block(chair, "Seat", new Vector3(0f, seatY - 0.04f, midz), new Vector3(wide * 2f, TubSide, depth),
+        var seat = Block(chair, "Seat", new Vector3(0f, seatY - 0.04f, midz), new Vector3(hx * 2f, TubSide, depth),
             wood, layer, true);
         // Posts are 0.07 wide at ±0.565, so their inner faces are at ±0.53. The cushion is 1.05
         // wide, leaving 0.005 each side.
@@ -302,10 +301,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 front - ChairBackZ), wood, layer);
         }
 
-        Block(chair, "Stretcher", new Vector3(0f, FridgeSignWidth, midz), new Vector3(wide * 2f, 0.035f, 0.035f), wood, layer);
-        var backRest = Block(chair, "BackRest", new Vector3(0f, 1.25f, ChairBackZ), new Vector3(wide * 2f, 0.3f, 0.04f),
+        Block(chair, "Stretcher", new Vector3(0f, FridgeSignWidth, midz), new Vector3(hx * 2f, 0.035f, 0.035f), wood, layer);
+        var backRest = Block(chair, "BackRest", new Vector3(0f, 1.25f, ChairBackZ), new Vector3(hx * 2f, 0.3f, 0.04f),
             wood, layer, true);
-        Block(chair, "BackRail", new Vector3(0f, 0.925f, ChairBackZ), new Vector3(wide * 2f, 0.06f, 0.035f),
+        Block(chair, "BackRail", new Vector3(0f, 0.925f, ChairBackZ), new Vector3(hx * 2f, 0.06f, 0.035f),
             wood, layer, false);
         var arms = new List<GameObject>();
         var ay0 = back;
