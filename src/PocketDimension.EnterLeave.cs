@@ -40,7 +40,7 @@ namespace BagOfHolding {
             // The cell must be 0 to 7. Add returning false means this cell's bed already moved, so
             // an echoed Bed message or a second press never slides it twice. The cell stays marked
             // even when no closet or bed exists, so it will never slide later.
-            if (cell < 0 || cell >= 8 || !bedMoved.Add(cell)) {
+            if (cell < 0 || cell >= MaxRooms || !bedMoved.Add(cell)) {
                 return;
             }
             if (linings.TryGetValue(cell, out var lining) && lining.Closet != null && lining.Closet.Bed != null) {
@@ -51,14 +51,14 @@ namespace BagOfHolding {
             scrapeClip ??= MakeScrape();
             PlayAt(closet.Bed.position + Vector3.up * 0.3f, scrapeClip, 0.85f, 1f);
             Vector3 from = closet.Bed.localPosition;
-            Vector3 to = closet.BedHome + Vector3.back * 0.8f;
-            for (float time = 0f; time < 1.4f; time += Time.deltaTime) {
+            Vector3 to = closet.BedHome + Vector3.back * BedPush;
+            for (float time = 0f; time < BedSlideTime; time += Time.deltaTime) {
                 // The bed can be destroyed partway through the slide. Stop quietly instead of
                 // touching a missing transform.
                 if (closet.Bed == null) {
                     yield break;
                 }
-                float t = time / 1.4f;
+                float t = time / BedSlideTime;
                 // The wobble adds a ripple that fades out as t goes to 1, and Clamp01 keeps
                 // SmoothStep within 0 to 1. At t = 0 it is exactly 0, and at t = 1 the (1 - t)
                 // factor cancels the ripple.
@@ -89,11 +89,11 @@ namespace BagOfHolding {
                     hud.holdInteractionCanvasGroup.alpha = 1f;
                 }
                 if (hud.holdInteractionFillAmount != null) {
-                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(crawlHeld / 1f);
+                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(crawlHeld / CrawlHoldTime);
                 }
                 crawlFillShown = true;
             }
-            if (crawlHeld < 1f) {
+            if (crawlHeld < CrawlHoldTime) {
                 return;
             }
             // The kind is saved and lookingAtCrawl cleared before crawling. A held key then can't
@@ -133,7 +133,7 @@ namespace BagOfHolding {
             // Kind 3 goes home from a pocket or, failing that, the pools. Kind 1 goes from a
             // lining to a pocket. Any other kind goes to the lining, from a pocket when it is 4
             // and from the pools otherwise.
-            if (kind == 3) {
+            if (kind == CrawlWay.Deeper) {
                 int cell = PocketAt(player.transform.position);
                 if (cell < 0) {
                     cell = PoolsAt(player.transform.position);
@@ -148,7 +148,7 @@ namespace BagOfHolding {
                     homeLastUsed[cell] = Time.unscaledTime;
                     Move(player, HomeArrival(cell), HomeArrivalYaw, true, MoveKind.Snap);
                 }, delay, false, 0f, true);
-            } else if (kind == 1) {
+            } else if (kind == CrawlWay.LinerOut) {
                 int cell = LiningAt(player.transform.position);
                 if (cell < 0) {
                     return;
@@ -161,7 +161,7 @@ namespace BagOfHolding {
                     Rustle(PocketArrival(cell));
                 }, 0f, false, 0f, false);
             } else {
-                int cell = kind == 4 ? PocketAt(player.transform.position) : PoolsAt(player.transform.position);
+                int cell = kind == CrawlWay.Shallower ? PocketAt(player.transform.position) : PoolsAt(player.transform.position);
                 if (cell < 0) {
                     return;
                 }
@@ -212,7 +212,7 @@ namespace BagOfHolding {
             for (int n = 0; n < length; n++) {
                 // Samples are timed at 44100 per second, so 59535 samples span 1.35 s. That is
                 // where the fade-out in the envelope ends.
-                float t = n / 44100f;
+                float t = n / (float)Rate;
                 float white = (float)random.NextDouble() * 2f - 1f;
                 // rough follows the noise fast and smooth follows rough slowly. Their difference
                 // is a band of the noise with both the highest and lowest content removed.
@@ -265,11 +265,11 @@ namespace BagOfHolding {
                     hud.holdInteractionCanvasGroup.alpha = 1f;
                 }
                 if (hud.holdInteractionFillAmount != null) {
-                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(jumpHeld / 2f);
+                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(jumpHeld / JumpHoldTime);
                 }
                 jumpFillShown = true;
             }
-            if (jumpHeld < 2f) {
+            if (jumpHeld < JumpHoldTime) {
                 return;
             }
             BeltBagItem bag = jumpHoldBag;
@@ -289,11 +289,11 @@ namespace BagOfHolding {
                     hud.holdInteractionCanvasGroup.alpha = 1f;
                 }
                 if (hud.holdInteractionFillAmount != null) {
-                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(jumpHeld / 2f);
+                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(jumpHeld / JumpHoldTime);
                 }
                 jumpFillShown = true;
             }
-            if (jumpHeld < 2f) {
+            if (jumpHeld < JumpHoldTime) {
                 return;
             }
             leaveHold = false;
@@ -572,7 +572,7 @@ namespace BagOfHolding {
                 wornBagMask = LayerMask.GetMask("Player", "Room", "Colliders");
             }
             Transform eye = player.gameplayCamera.transform;
-            RaycastHit[] hits = Physics.RaycastAll(eye.position, eye.forward, 2.2f, wornBagMask, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = Physics.RaycastAll(eye.position, eye.forward, WornBagReach, wornBagMask, QueryTriggerInteraction.Ignore);
             // RaycastAll returns hits in no set order. Sorting makes the nearest non-self hit
             // decide, and anything that isn't a player blocks the view.
             Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));

@@ -63,12 +63,12 @@ namespace BagOfHolding
         {
             // n = 44100 * seconds, so 0.6 s gives 26460 samples. The sample function gets the time
             // in seconds and the shared generator, and is called once per sample, in order.
-            int n = (int)(44100f * seconds);
+            int n = (int)(Rate * seconds);
             var samples = new float[n];
             // Each clip is seeded from its own name, so each gets its own noise.
             var rng = new System.Random(name.GetHashCode());
             // Out-of-range samples are clipped to -1..1 rather than rescaled.
-            for (int i = 0; i < n; i++) samples[i] = Mathf.Clamp(sample(i / 44100f, rng), -1f, 1f);
+            for (int i = 0; i < n; i++) samples[i] = Mathf.Clamp(sample(i / (float)Rate, rng), -1f, 1f);
             var clip = AudioClip.Create(name, n, 1, Rate, false);
             clip.SetData(samples, 0);
             return clip;
@@ -109,7 +109,7 @@ namespace BagOfHolding
                 // Phase is accumulated sample by sample so the tone stays continuous while its
                 // frequency changes linearly across the clip. Using sin(2πft) with a moving f
                 // would jump.
-                phase += 2f * Mathf.PI * f / 44100f;
+                phase += 2f * Mathf.PI * f / Rate;
                 // This is a one-pole low-pass of white noise: each sample moves 5% toward a new
                 // random value.
                 smooth += ((float)rng.NextDouble() * 2f - 1f - smooth) * 0.05f;
@@ -209,7 +209,7 @@ namespace BagOfHolding
             {
                 for (int k = 0; k <= FridgeCornerSegments; k++)
                 {
-                    float a = (from + HomeArrivalYaw * k / 10f) * Mathf.Deg2Rad;
+                    float a = (from + HomeArrivalYaw * k / FridgeCornerSegments) * Mathf.Deg2Rad;
                     points.Add(new Vector2(cx + r * Mathf.Cos(a), cy + r * Mathf.Sin(a)));
                 }
             }
@@ -318,13 +318,13 @@ namespace BagOfHolding
         /// panel. The meshes are built once and reused.</summary>
         private void BuildFridgeCabinet(GameObject group, int layer, List<Collider> colliders)
         {
-            float width = 0.48f, height = 0.5f, depth = FridgeDepth, wall = FridgeWall;
-            var outer = FridgeOutline(width, height, 0.13f, 0.03f);
+            float width = FridgeWidth, height = FridgeTall, depth = FridgeDepth, wall = FridgeWall;
+            var outer = FridgeOutline(width, height, FridgeTopRadius, FridgeBottomRadius);
             // The inner outline is inset by wall on every side: narrower by 2 * wall, lifted by
             // wall, and its top sits wall below the outer top. Its bottom radius is kept no
             // smaller than PipingRadius.
             var inner = FridgeOutline(width - 2f * wall, height - 2f * wall,
-                0.13f - wall, Mathf.Max(PipingRadius, 0.03f - wall), wall);
+                FridgeTopRadius - wall, Mathf.Max(PipingRadius, FridgeBottomRadius - wall), wall);
             // These meshes are built once and shared by every fridge. Both are made together here,
             // so checking one is enough.
             if (fridgeCabinet == null)
@@ -350,13 +350,13 @@ namespace BagOfHolding
         private void BuildFridgeDoor(GameObject door, int layer, List<Collider> colliders,
             float thickness)
         {
-            float width = 0.48f, height = 0.5f;
+            float width = FridgeWidth, height = FridgeTall;
             // The door mesh is built from the first call's thickness. Later calls reuse that mesh
             // whatever thickness they pass.
             if (fridgeDoor == null)
             {
                 float inset = FridgeDoorInset; // slim sill into the opening
-                var frame = FridgeOutline(width - 2f * inset, height - 2f * inset, 0.13f - inset, 0.03f - inset, inset);
+                var frame = FridgeOutline(width - 2f * inset, height - 2f * inset, FridgeTopRadius - inset, FridgeBottomRadius - inset, inset);
                 var slab = new MeshBits();
                 Band(slab, frame, 0f, thickness, true);
                 Cap(slab, frame, thickness, true);
@@ -366,7 +366,7 @@ namespace BagOfHolding
                 float sin = 0.008f, pint = Mathf.Max(PipingRadius, 0.022f);
                 // The seal outline is 0.016 narrower and shorter and lifted 0.008, leaving a 0.008
                 // margin all round.
-                var outerSeal = FridgeOutline(width - 0.016f, height - 0.016f, 0.13f - sin, pint, sin);
+                var outerSeal = FridgeOutline(width - 0.016f, height - 0.016f, FridgeTopRadius - sin, pint, sin);
                 var seal = new MeshBits();
                 // The seal spans z from -0.005 to 0, directly behind the slab, which starts at 0.
                 Band(seal, outerSeal, -0.0050000004f, 0f, true);

@@ -409,11 +409,11 @@ namespace BagOfHolding
                 }
                 if (hud.holdInteractionFillAmount != null)
                 {
-                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(globeHeld / 1f);
+                    hud.holdInteractionFillAmount.fillAmount = Mathf.Clamp01(globeHeld / GlobeHoldTime);
                 }
                 globeFillShown = true;
             }
-            if (globeHeld < 1f)
+            if (globeHeld < GlobeHoldTime)
             {
                 return;
             }
@@ -490,7 +490,7 @@ namespace BagOfHolding
             // Inverts HomeCenter by rounding. For example, an x 2.4 spacings past GridOrigin gives
             // cell 2, which must then lie within 22.16 of that centre.
             int cell = Mathf.RoundToInt((p.x - GridOrigin) / LiningSpacing);
-            if (cell < 0 || cell >= 8 || Mathf.Abs(p.x - HomeCenter(cell).x) > 22.16f)
+            if (cell < 0 || cell >= MaxRooms || Mathf.Abs(p.x - HomeCenter(cell).x) > 22.16f)
             {
                 return -1;
             }
@@ -648,7 +648,7 @@ namespace BagOfHolding
             GameObject root = new GameObject(string.Format("BagFabricHome{0}", cell)) { layer = layer };
             root.transform.SetParent(roomRoot.transform, false);
             root.transform.position = HomeCenter(cell);
-            root.transform.localScale = Vector3.one * 1.43f;
+            root.transform.localScale = Vector3.one * HomeScale;
             BuildingRoot(root);
             AudioReverbZone reverb = root.AddComponent<AudioReverbZone>();
             reverb.reverbPreset = AudioReverbPreset.Livingroom;

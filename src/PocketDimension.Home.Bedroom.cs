@@ -27,8 +27,8 @@ namespace BagOfHolding
             // Only colliders gathered here go to HomeWardrobe. The cornice is solid but stays out
             // of this list.
             var solid = new List<Collider>();
-            void Part(string name, Vector3 at, Vector3 size, Material y)
-                => solid.Add(Block(g, name, at, size, y, layer, true).GetComponent<Collider>());
+            void Part(string name, Vector3 at, Vector3 size, Material material)
+                => solid.Add(Block(g, name, at, size, material, layer, true).GetComponent<Collider>());
             // The carcass spans x ±0.55, z -0.3 to 0.3 and y 0.08 to 2.0. The feet top out at
             // 0.075, just beneath it.
             Part("Back", new Vector3(0f, 1.04f, -0.2875f), new Vector3(1.1f, 1.92f, 0.025f), this.homeOakDark);
@@ -179,13 +179,12 @@ namespace BagOfHolding
             var knobCols = new[] { this.homeToyA, this.homeToyB, this.homeToyC };
             for (int i = 0; i < 3; i++)
             {
-                // zz, dTop and dBottom are heights. Drawer i spans y 0.065 + 0.2i to 0.255 + 0.2i
-                // with 0.01 gaps, and the last ends at 0.655, under the top.
-                var zz = 0.065f + i * 0.2f;
-                var dTop = zz;
-                var dBottom = zz + 0.19f;
-                var c = new Vector3(-0.3f, (dTop + dBottom) / 2f, 0.24f);
-                PanelFront(g, c, 0.32f, dBottom - dTop, 1, null, layer);
+                // drawerBottom and drawerTop are heights. Drawer i spans y 0.065 + 0.2i to
+                // 0.255 + 0.2i with 0.01 gaps, and the last ends at 0.655, under the top.
+                var drawerBottom = 0.065f + i * 0.2f;
+                var drawerTop = drawerBottom + 0.19f;
+                var c = new Vector3(-0.3f, (drawerBottom + drawerTop) / 2f, 0.24f);
+                PanelFront(g, c, 0.32f, drawerTop - drawerBottom, 1, null, layer);
                 var z = c.z + 0.018f;
                 Rail(g, new Vector3(c.x, c.y, z), new Vector3(c.x, c.y, c.z + 0.034f), this.homeBrass, layer, 0.006f);
                 NoShadow(Round(g, "Knob", new Vector3(c.x, c.y, c.z + 0.042f), new Vector3(0.034f, 0.034f, 0.026f), PrimitiveType.Sphere, knobCols[i], layer));
@@ -261,12 +260,12 @@ namespace BagOfHolding
             NoShadow(Block(paper, "Door", new Vector3(-0.05f, 0.0004f, 0.04f), new Vector3(0.016f, 0.0006f, 0.03f), this.homeOakDark, layer, false));
             NoShadow(Block(paper, "Grass", new Vector3(0f, 0f, 0.078f), new Vector3(0.27f, 0.0006f, 0.014f), this.homeLeaf, layer, false));
             // The third value in each tuple is a yaw in degrees.
-            foreach (var (dx, dz, dy, mat) in new (float dx, float dz, float dy, Material m)[]
+            foreach (var (dx, dz, yaw, mat) in new (float dx, float dz, float yaw, Material m)[]
             {
                 (0.12f, 0.1f, 12f, this.homeToyA), (0.17f, 0.03f, -30f, this.homeToyB),
                 (0.24f, 0.11f, 75f, this.homeLeaf), (0.06f, -0.05f, 160f, this.homeToyC),
             })
-                Crayon(Group(g, "Crayon", new Vector3(dx, surface, dz), dy, layer), mat, layer);
+                Crayon(Group(g, "Crayon", new Vector3(dx, surface, dz), yaw, layer), mat, layer);
             // The box they came out of, its lid standing open and the crayon ends showing:
             var cbox = Group(g, "CrayonBox", new Vector3(0.27f, surface, -0.06f), -10f, layer);
             NoShadow(Block(cbox, "Box", new Vector3(0f, 0.035f, 0f), new Vector3(0.11f, 0.07f, 0.045f), this.homeToyC, layer, false));

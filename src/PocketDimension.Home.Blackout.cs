@@ -105,7 +105,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         // Only cells 0 to 7 are accepted. Add returns false for a cell already opened, so repeat
         // calls do nothing.
-        if (cell < 0 || cell >= 8 || !homeDoorOpened.Add(cell)) return;
+        if (cell < 0 || cell >= MaxRooms || !homeDoorOpened.Add(cell)) return;
         // A provisional time for the dark. GoDark overwrites it with the real moment.
         homeDarkAt[cell] = Time.time + DoorTakes;
         goingIntoHiding = false;
@@ -338,7 +338,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         int layer = RoomLayer;
         GameObject body = Group(home.Root, "Patchwork", Vector3.zero, 0f, layer);
         // 1 / 1.43 scales the body to about 0.70.
-        body.transform.localScale = Vector3.one / 1.43f;
+        body.transform.localScale = Vector3.one / HomeScale;
         Vector3 facing = inside - outside;
         // Yaw of the outside-to-inside direction, taken from +Z, made relative to the body's own
         // yaw.

@@ -8,7 +8,7 @@ namespace BagOfHolding {
             internal Vector3 RoamSpot() {
                 // The offset reaches 1.43 times past the house footprint: x within ±13.73 (0.8 ×
                 // 12 × 1.43) and z within ±10.30 (0.8 × 9 × 1.43) around the cell's home centre.
-                return PocketDimension.HomeCenter(cell) + new Vector3(UnityEngine.Random.Range(-0.8f, 0.8f) * 12f * 1.43f, 0f, UnityEngine.Random.Range(-0.8f, 0.8f) * 9f * 1.43f);
+                return PocketDimension.HomeCenter(cell) + new Vector3(UnityEngine.Random.Range(-0.8f, 0.8f) * HomeHalfX * HomeScale, 0f, UnityEngine.Random.Range(-0.8f, 0.8f) * HomeHalfZ * HomeScale);
             }
         }
 
@@ -41,7 +41,7 @@ namespace BagOfHolding {
             }
 
             internal Vector3 RingSpot() {
-                float angle = Next01() * 3.1415927f * 2f;
+                float angle = Next01() * Mathf.PI * 2f;
                 // With a radius of at least 11, one of |x| or |z| is always at least 7.78 (11 /
                 // √2), so ring spots always clear the central box.
                 float radius = 11f + Next01() * ScreamAway;
@@ -77,10 +77,10 @@ namespace BagOfHolding {
         private IEnumerator BuildHome(GameObject root, System.Random rng, int layer, int cell) {
             // Drawn before anything else from rng. The same rng continues into the furniture, so
             // moving this draw shifts every later random choice.
-            homeViewNext = rng.Next(6);
+            homeViewNext = rng.Next(OutsideViews);
             float tall = HomeTall;
-            float halfX = 12f;
-            float halfZ = 9f;
+            float halfX = HomeHalfX;
+            float halfZ = HomeHalfZ;
             float trim = 0.15f;
             // Floor and ceiling overhang the wall lines by trim on each side (24.3 by 18.3). The
             // floor top sits at 0 and the ceiling underside at tall.

@@ -70,10 +70,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             homeBrass, layer, false));
         // The door's light panels register as a window, so they switch between homeViewOn[0] and
         // homeViewOff[0] together with the other windows.
-        var gauge = leaf.AddComponent<HomeWindow>();
-        gauge.Views = screens.ToArray();
-        gauge.On = homeViewOn[0];
-        gauge.Off = homeViewOff[0];
+        var window = leaf.AddComponent<HomeWindow>();
+        window.Views = screens.ToArray();
+        window.On = homeViewOn[0];
+        window.Off = homeViewOff[0];
         // The void pieces build a black box behind the door plane, 3 wide and 5 deep, with its
         // back at doorZ - 5.1 and its sides at ±1.4 from the centre.
         const float doorZ = -0.075f;
@@ -104,7 +104,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             homeBuilding.FrontDoor.Add(body.GetComponent<Collider>());
             homeBuilding.FrontHinge = hinge.transform;
-            homeBuilding.Windows.Add(gauge);
+            homeBuilding.Windows.Add(window);
         }
     }
 
@@ -157,11 +157,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     new Vector3(w + 0.2f, 0.04f, TubSide), homeTrim, layer, false));
         }
 
-        var rec = wall.AddComponent<HomeWindow>();
-        rec.Views = screens.ToArray();
-        rec.On = homeViewOn[style];
-        rec.Off = homeViewOff[style];
-        homeBuilding?.Windows.Add(rec);
+        var window = wall.AddComponent<HomeWindow>();
+        window.Views = screens.ToArray();
+        window.On = homeViewOn[style];
+        window.Off = homeViewOff[style];
+        homeBuilding?.Windows.Add(window);
     }
 
     private void HomeCeilingLight(GameObject root, Vector3 at, float lumen, int layer)
@@ -188,8 +188,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         light.shadows = LightShadows.None;
         // Range and lumen are both scaled by 1.43 before use, so the stored lumen is the scaled
         // one. A range of 9 becomes 12.87.
-        range *= 1.43f;
-        lumen *= 1.43f;
+        range *= HomeScale;
+        lumen *= HomeScale;
         light.range = range;
         var hd = go.AddComponent<HDAdditionalLightData>();
         hd.SetIntensity(lumen, LightUnit.Lumen);
@@ -333,10 +333,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
         bulbGlassDim = Dimmed(bulbGlass, "BagHomeBulbDim");
         // Six styles. homeViewOn, homeViewOff and homePicture must keep the same length because
         // FakeWindow indexes all of them with one style.
-        homeViewOn = new Material[6];
-        homeViewOff = new Material[6];
-        homePicture = new Material[6];
-        for (var i = 0; i < 6; i++)
+        homeViewOn = new Material[OutsideViews];
+        homeViewOff = new Material[OutsideViews];
+        homePicture = new Material[OutsideViews];
+        for (var i = 0; i < OutsideViews; i++)
         {
             var tex = MakeOutsideTexture(i);
             var lit = homeViewOn[i] =

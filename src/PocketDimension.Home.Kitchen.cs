@@ -27,32 +27,32 @@ internal sealed partial class PocketDimension : MonoBehaviour
 {
     private void Counters(GameObject g, float length, int layer)
     {
-        float Z = -0.5f;              // where the sink sits along the run
+        float sinkX = -0.5f;          // where the sink sits along the run
         float faceZ = 0.31f;          // the cabinets' depth centre
-        // zEnd and zOut are the x edges of the sink opening, 0.27 either side of Z. With Z = -0.5
-        // they are -0.77 and -0.23, the 0.54 width used for the sink below.
-        float zEnd = Z - 0.27f, zOut = Z + 0.27f;
-        // xEnd and xOut are the z edges of the opening, 0.19 either side of faceZ. With faceZ =
-        // 0.31 they are 0.12 and 0.50, so the worktop strips at 51 and 52 leave a 0.54 by 0.38
-        // hole.
-        float xEnd = faceZ - 0.19f, xOut = faceZ + 0.19f;
+        // holeLeftX and holeRightX are the x edges of the sink opening, 0.27 either side of sinkX.
+        // With sinkX = -0.5 they are -0.77 and -0.23, the 0.54 width used for the sink below.
+        float holeLeftX = sinkX - 0.27f, holeRightX = sinkX + 0.27f;
+        // holeBackZ and holeFrontZ are the z edges of the opening, 0.19 either side of faceZ.
+        // With faceZ = 0.31 they are 0.12 and 0.50, so the worktop strips behind and in front of
+        // the sink leave a 0.54 by 0.38 hole.
+        float holeBackZ = faceZ - 0.19f, holeFrontZ = faceZ + 0.19f;
         float x0 = -length / 2f, x1 = length / 2f, baseH = 0.86f, counterH = 0.68f;
         // Each side base spans from a run end to the opening, so its width goes negative unless
         // length / 2 exceeds 0.77 on this side and 0.23 on the other.
-        Block(g, "Base", new Vector3((x0 + zEnd) / 2f, baseH / 2f, faceZ), new Vector3(zEnd - x0, baseH, 0.6f), homeCabinet, layer);
-        Block(g, "Base", new Vector3((zOut + x1) / 2f, baseH / 2f, faceZ), new Vector3(x1 - zOut, baseH, 0.6f), homeCabinet, layer);
-        Block(g, "Base", new Vector3(Z, counterH / 2f, faceZ), new Vector3(0.54f, counterH, 0.6f), homeCabinet, layer);
+        Block(g, "Base", new Vector3((x0 + holeLeftX) / 2f, baseH / 2f, faceZ), new Vector3(holeLeftX - x0, baseH, 0.6f), homeCabinet, layer);
+        Block(g, "Base", new Vector3((holeRightX + x1) / 2f, baseH / 2f, faceZ), new Vector3(x1 - holeRightX, baseH, 0.6f), homeCabinet, layer);
+        Block(g, "Base", new Vector3(sinkX, counterH / 2f, faceZ), new Vector3(0.54f, counterH, 0.6f), homeCabinet, layer);
         // Under the sink the cabinet is lower, with a front panel above it.
-        Block(g, "BaseFront", new Vector3(Z, (counterH + baseH) / 2f, 0.6f), new Vector3(0.54f, baseH - counterH, 0.02f), homeCabinet, layer);
+        Block(g, "BaseFront", new Vector3(sinkX, (counterH + baseH) / 2f, 0.6f), new Vector3(0.54f, baseH - counterH, 0.02f), homeCabinet, layer);
         // The kick plate along the foot of the cupboards.
         NoShadow(Block(g, "Kick", new Vector3(0f, 0.05f, 0.59f), new Vector3(length, 0.1f, ScreamChance), homeBlack, layer, collide: false));
         float topY = 0.88f;
         float zBackEdge = 0f, zFrontEdge = 0.64f;
         // The worktop: two slabs either side of the sink and two strips behind and in front of it.
-        Block(g, "Top", new Vector3((x0 - 0.01f + zEnd) / 2f, topY, (zBackEdge + zFrontEdge) / 2f), new Vector3(zEnd - x0 + 0.01f, 0.04f, zFrontEdge - zBackEdge), homeCounter, layer);
-        Block(g, "Top", new Vector3((zOut + x1 + 0.01f) / 2f, topY, (zBackEdge + zFrontEdge) / 2f), new Vector3(x1 + 0.01f - zOut, 0.04f, zFrontEdge - zBackEdge), homeCounter, layer);
-        Block(g, "Top", new Vector3(Z, topY, (zBackEdge + xEnd) / 2f), new Vector3(0.54f, 0.04f, xEnd - zBackEdge), homeCounter, layer);
-        Block(g, "Top", new Vector3(Z, topY, (xOut + zFrontEdge) / 2f), new Vector3(0.54f, 0.04f, zFrontEdge - xOut), homeCounter, layer);
+        Block(g, "Top", new Vector3((x0 - 0.01f + holeLeftX) / 2f, topY, (zBackEdge + zFrontEdge) / 2f), new Vector3(holeLeftX - x0 + 0.01f, 0.04f, zFrontEdge - zBackEdge), homeCounter, layer);
+        Block(g, "Top", new Vector3((holeRightX + x1 + 0.01f) / 2f, topY, (zBackEdge + zFrontEdge) / 2f), new Vector3(x1 + 0.01f - holeRightX, 0.04f, zFrontEdge - zBackEdge), homeCounter, layer);
+        Block(g, "Top", new Vector3(sinkX, topY, (zBackEdge + holeBackZ) / 2f), new Vector3(0.54f, 0.04f, holeBackZ - zBackEdge), homeCounter, layer);
+        Block(g, "Top", new Vector3(sinkX, topY, (holeFrontZ + zFrontEdge) / 2f), new Vector3(0.54f, 0.04f, zFrontEdge - holeFrontZ), homeCounter, layer);
 
         // Cupboard fronts: the run is broken into doors of about 60 cm.
         int doors = Mathf.RoundToInt(length / 0.6f);
@@ -67,9 +67,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         // The sink: a stainless basin with a tap behind it.
-        SinkBasin(g, new Vector3(Z, 0.9f, faceZ), 0.54f, ShrinkSeconds, 0.19f, layer);
+        SinkBasin(g, new Vector3(sinkX, 0.9f, faceZ), 0.54f, ShrinkSeconds, 0.19f, layer);
         // The tap foot lands at z 0.085, on the back strip behind the opening, which ends at 0.12.
-        SinkTap(g, new Vector3(Z, 0.9f, xEnd - 0.035f), layer);
+        SinkTap(g, new Vector3(sinkX, 0.9f, holeBackZ - 0.035f), layer);
         // The hob: a plain black top on the counter, with its rings on it.
         float hobX = 2.4f;
         // hobX is fixed at 2.4 and does not follow length. The 0.6-wide hob sits over the worktop
@@ -90,7 +90,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         // Wall cupboards on either side of the sink.
-        foreach ((float a, float b) in new[] { (x0, Z - 0.8f), (Z + 0.8f, x1) })
+        foreach ((float a, float b) in new[] { (x0, sinkX - 0.8f), (sinkX + 0.8f, x1) })
         {
             // This skips a span that is too narrow, or negative when the run ends inside the 1.6 m
             // gap kept clear over the sink.
@@ -154,12 +154,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
             Block(g, "Leg", new Vector3(lx, 0.36f, lz), new Vector3(0.05f, 0.72f, 0.05f), homeOak, layer, collide: false);
         }
         // And the chairs around it, two on each long side, facing the table.
-        foreach (float cz in new[] { -0.4f, 0.4f })
-        foreach (float cz2 in new[] { -1f, 1f })
+        foreach (float chairX in new[] { -0.4f, 0.4f })
+        foreach (float side in new[] { -1f, 1f })
         {
-            // cz is the x position along the table. The chairs stand at z ±0.62, outside the
+            // chairX is the x position along the table. The chairs stand at z ±0.62, outside the
             // table's 0.45 half-depth.
-            HomeChair(Group(g, "Chair", new Vector3(cz, 0f, cz2 * 0.62f), cz2 > 0f ? 180f : 0f, layer), layer);
+            HomeChair(Group(g, "Chair", new Vector3(chairX, 0f, side * 0.62f), side > 0f ? 180f : 0f, layer), layer);
         }
         TableFlowers(Group(g, "Flowers", new Vector3(0.05f, 0.76f, -0.04f), 20f, layer), layer);
     }

@@ -23,30 +23,29 @@ internal sealed partial class PocketDimension : MonoBehaviour
             return have;
         }
         Material copy = new(from) { name = from.name + "SeeThrough", hideFlags = HideFlags.HideAndDontSave };
-        Material material = copy;
         // If any HDRP step throws, the copy is still cached and returned below. A source that
         // fails once is not retried on later calls.
         try
         {
             // Switches the copy to the transparent surface type. The blend and depth settings
             // below only take effect on a transparent surface.
-            HDMaterial.SetSurfaceType(material, true);
-            if (material.HasProperty("_BlendMode"))
+            HDMaterial.SetSurfaceType(copy, true);
+            if (copy.HasProperty("_BlendMode"))
             {
-                material.SetFloat("_BlendMode", 0f);
+                copy.SetFloat("_BlendMode", 0f);
             }
-            if (material.HasProperty("_EnableBlendModePreserveSpecularLighting"))
+            if (copy.HasProperty("_EnableBlendModePreserveSpecularLighting"))
             {
-                material.SetFloat("_EnableBlendModePreserveSpecularLighting", 0f);
+                copy.SetFloat("_EnableBlendModePreserveSpecularLighting", 0f);
             }
             // The translucent pass writes its depth in a prepass.
-            if (material.HasProperty("_TransparentDepthPrepassEnable"))
+            if (copy.HasProperty("_TransparentDepthPrepassEnable"))
             {
-                material.SetFloat("_TransparentDepthPrepassEnable", 1f);
+                copy.SetFloat("_TransparentDepthPrepassEnable", 1f);
             }
             // Runs after every property change so HDRP rebuilds keywords and passes from the final
             // values. Moving it earlier would leave the last settings unapplied.
-            HDMaterial.ValidateMaterial(material);
+            HDMaterial.ValidateMaterial(copy);
         }
         catch (Exception exception)
         {
@@ -54,8 +53,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
         // The copy is stored whether or not the conversion succeeded, so each source maps to
         // exactly one copy.
-        seeThrough[from] = material;
-        return material;
+        seeThrough[from] = copy;
+        return copy;
     }
 
     /// <summary>
@@ -564,6 +563,6 @@ internal sealed partial class PocketDimension : MonoBehaviour
         canvas.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
         canvas.transform.localScale = new Vector3(w, h, 1f);
         // Takes the six picture materials in turn, so the seventh picture repeats the first.
-        canvas.GetComponent<MeshRenderer>().sharedMaterial = homePicture[homePictureNext++ % 6];
+        canvas.GetComponent<MeshRenderer>().sharedMaterial = homePicture[homePictureNext++ % OutsideViews];
     }
 }
