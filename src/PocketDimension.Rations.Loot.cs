@@ -134,7 +134,7 @@ namespace BagOfHolding
             rationInner ??= NewMaterial(surface, "BagClosetRationInner", null, new Color(FridgeSignWidth, 0.17f, 0.1f), 0.35f);
             rationHeater ??= NewMaterial(surface, "BagClosetRationHeater", null, new Color(0.2f, 0.27f, 0.17f), 0.2f);
             rationSpoon ??= NewMaterial(surface, "BagClosetRationSpoon", null, new Color(0.78f, 0.74f, 0.62f), 0.5f);
-            pouchMesh ??= PouchMesh(0.14f, 0.014f, 0.26f);
+            pouchMesh ??= PouchMesh(PouchWidth, PouchThick, PouchLength);
             // The fixed seed gives the same closet layout every time.
             var rng = new System.Random(4711);
             float Range(float a, float r) => a + (float)rng.NextDouble() * (r - a);     // (from, to)
@@ -282,12 +282,12 @@ namespace BagOfHolding
             for (int b = 0; b < 26; b++)
             {
                 float bx = (float)rng.NextDouble() * 128, by = (float)rng.NextDouble() * 256;
-                float run = (float)rng.NextDouble() * Mathf.PI;
+                float angle = (float)rng.NextDouble() * Mathf.PI;
                 float len = 20.0f + (float)rng.NextDouble() * CoreLumens;
                 float dim = 0.84f + (float)rng.NextDouble() * 0.06f;
                 for (float s = 0; s < len; s += 0.5f)
                 {
-                    int x = (int)(bx + Mathf.Cos(run) * s), y = (int)(by + Mathf.Sin(run) * s);
+                    int x = (int)(bx + Mathf.Cos(angle) * s), y = (int)(by + Mathf.Sin(angle) * s);
                     if (x < 0 || y < 0 || x >= 128 || y >= 256) continue;
                     // The crease pixel is darkened and its right neighbour brightened, which makes
                     // a ridge. At x = 127 the clamp brightens the same pixel it just dimmed.
@@ -316,8 +316,8 @@ namespace BagOfHolding
                 // This is the text width in pixels: 3 columns plus a 1 column gap per glyph, times
                 // scale, minus the trailing gap. For "MENU 14" at scale 3 that is 7 * 12 - 3 = 81,
                 // so left = 23.
-                int start = text.Length * 4 * scale - scale;
-                int left = (128 - start) / 2;
+                int textWidth = text.Length * 4 * scale - scale;
+                int left = (128 - textWidth) / 2;
                 for (int k = 0; k < text.Length; k++)
                 {
                     // A character with no glyph draws nothing but still takes up its space.
@@ -341,20 +341,20 @@ namespace BagOfHolding
             Print("MENU 14", 160, 3);
             // a rule under the text, then seven rows of broken lines below it
             for (int x = 22; x < 106; x++) px[138 * 128 + x] = ink;
-            for (int col = 0; col < 7; col++)
+            for (int line = 0; line < 7; line++)
             {
-                // Here x is used as a row index, giving rows 128, 121, … 86. A line may also ink
+                // Here row is used as a row index, giving rows 128, 121, … 86. A line may also ink
                 // the row above it.
-                int x = 128 - col * 7;
+                int row = 128 - line * 7;
                 // The last row stops at 68, shorter than the others, which end between 89 and 108.
-                int x0 = 20, x1 = 108 - (col == 6 ? 40 : rng.Next(0, 20));
+                int x0 = 20, x1 = 108 - (line == 6 ? 40 : rng.Next(0, 20));
                 while (x0 < x1)
                 {
                     int run = 3 + rng.Next(8);
                     for (int r = 0; r < run && x0 + r < x1; r++)
                     {
-                        px[x * 128 + x0 + r] = ink;
-                        if (rng.NextDouble() < 0.6) px[(x + 1) * 128 + x0 + r] = ink;
+                        px[row * 128 + x0 + r] = ink;
+                        if (rng.NextDouble() < 0.6) px[(row + 1) * 128 + x0 + r] = ink;
                     }
                     x0 += run + 2;
                 }
@@ -383,9 +383,9 @@ namespace BagOfHolding
             }
             if (screamed || screamClip == null) return;
             // There is no scream while this lining's tape is playing.
-            if (tapes.TryGetValue(TapeKey(LiningAt(player.transform.position), 2), out var t) && t.PlayingUntil > Time.time) return;
+            if (tapes.TryGetValue(TapeKey(LiningAt(player.transform.position), ClosetTape), out var t) && t.PlayingUntil > Time.time) return;
             foreach (var body in PatchworkBody.All)
-                if (body != null && !body.Dying && Vector3.Distance(body.transform.position, player.transform.position) < 25.0f) return;
+                if (body != null && !body.Dying && Vector3.Distance(body.transform.position, player.transform.position) < ScreamQuietNear) return;
             screamRoll += Time.deltaTime;
             // Frame time builds up and is rolled once per whole second. The loop lets a long frame
             // use up every second it covered.
@@ -399,8 +399,8 @@ namespace BagOfHolding
 
         private void Scream(PlayerControllerB player)
         {
-            float round = UnityEngine.Random.Range(0f, DoorSpeed);
-            var at = player.transform.position + Quaternion.Euler(0, round, 0) * Vector3.forward * ScreamAway
+            float yaw = UnityEngine.Random.Range(0f, DoorSpeed);
+            var at = player.transform.position + Quaternion.Euler(0, yaw, 0) * Vector3.forward * ScreamAway
                      + Vector3.up * 1.5f;
             var g = new GameObject("BagLiningScream") { transform = { position = at } };
             var source = g.AddComponent<AudioSource>();
@@ -527,7 +527,7 @@ namespace BagOfHolding
             foreach (var localAt in spots)
             {
                 // Random.value can reach 1.0, so each spot has at most a 5% chance.
-                if (UnityEngine.Random.value >= 0.05) continue;
+                if (UnityEngine.Random.value >= LootChance) continue;
                 // The item list is searched only on the first hit and reused for later spots.
                 duck ??= Items(item => string.Equals(item.itemName, "Rubber Ducky", StringComparison.OrdinalIgnoreCase));
                 if (duck.Count == 0)

@@ -140,7 +140,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         GameObject carpet = new GameObject("Rug") { layer = layer };
         carpet.transform.SetParent(room.transform, false);
         carpet.transform.localPosition = new Vector3(0.1f, 0f, 0f);
-        carpet.AddComponent<MeshFilter>().sharedMesh = RugMesh(3.6f, RugDepth, RugThick);
+        carpet.AddComponent<MeshFilter>().sharedMesh = RugMesh(RugWidth, RugDepth, RugThick);
         carpet.AddComponent<MeshRenderer>().sharedMaterial = rug;
     }
 
@@ -345,7 +345,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void BuildLightSwitch(GameObject room, int cell, int layer)
     {
         float planeZ = 2.5f;
-        Vector3 w = new Vector3(-0.95f, 1.8f, planeZ - PipingRadius);
+        Vector3 w = new Vector3(SwitchX, SwitchHeight, planeZ - PipingRadius);
         GameObject plate = Block(room, "LightSwitch", w, new Vector3(DialSpan, 0.13f, RugThick), switchPlate, layer, true);
         GameObject lever = new GameObject("Lever") { layer = layer };
         lever.transform.SetParent(room.transform, false);
@@ -391,7 +391,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // HandleSwitchInteract.
         lookingAtSwitch = cell >= 0 && lamps.TryGetValue(cell, out Lamp lamp) && lamp.Switch == looked;
         if (lookingAtSwitch)
-            ((TMP_Text)player.cursorTip).text = !roomPowered ? NoPowerTip :
+            player.cursorTip.text = !roomPowered ? NoPowerTip :
                 LampOn(cell) ? "Turn off light : [" + InteractKey() + "]" : "Turn on light : [" + InteractKey() + "]";
         return lookingAtSwitch;
     }
@@ -505,30 +505,30 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (right - holeR > ScreamChance)
             Block(wall, "Wall", new Vector3((holeR + right) / 2f, height / 2f, 0f),
                 new Vector3(right - holeR, height, thick), mat, layer, true);
-        Block(wall, "Wall", new Vector3(holeAt, (0.75f + height) / 2f, 0f),
-            new Vector3(0.8f, height - 0.75f, thick), mat, layer, true);
+        Block(wall, "Wall", new Vector3(holeAt, (HoleHeight + height) / 2f, 0f),
+            new Vector3(HoleWidth, height - HoleHeight, thick), mat, layer, true);
         // The earth beyond.
         if (holeDark is null)
             holeDark = NewMaterial(fabric.shader, "BagCrawlDark", null, new Color(0.008f, 0.008f, ScreamChance), 0f);
         // Local +Z is the side beyond the wall. The earth box starts at the wall's back face
         // (mouth) and runs 1.1 deep.
-        float mouth = thick / 2f, earthMid = mouth + 0.55f, holeWidth = 0.8f;
+        float mouth = thick / 2f, earthMid = mouth + 0.55f, holeWidth = HoleWidth;
         NoShadow(Block(wall, "HoleFloor", new Vector3(holeAt, -0.05f, earthMid),
-            new Vector3(holeWidth + 0.2f, 0.1f, 1.1f), holeDark, layer, true));
+            new Vector3(holeWidth + 0.2f, 0.1f, HoleDepth), holeDark, layer, true));
         NoShadow(Block(wall, "HoleTop", new Vector3(holeAt, 0.8f, earthMid),
-            new Vector3(holeWidth + 0.2f, 0.1f, 1.1f), holeDark, layer, true));
+            new Vector3(holeWidth + 0.2f, 0.1f, HoleDepth), holeDark, layer, true));
         // Sides centred 0.45 out with 0.1 thickness leave an inner gap of exactly 0.8, matching
         // the opening. Floor top is 0 and roof underside 0.75.
         foreach (float side in new float[] { -1f, 1f })
             NoShadow(Block(wall, "HoleSide", new Vector3(holeAt + side * (holeWidth / 2f + 0.05f), 0.375f, earthMid),
-                new Vector3(0.1f, 0.75f, 1.1f), holeDark, layer, true));
-        NoShadow(Block(wall, "HoleEnd", new Vector3(holeAt, 0.375f, mouth + 1.1f + 0.05f),
+                new Vector3(0.1f, HoleHeight, HoleDepth), holeDark, layer, true));
+        NoShadow(Block(wall, "HoleEnd", new Vector3(holeAt, 0.375f, mouth + HoleDepth + 0.05f),
             new Vector3(holeWidth + 0.2f, 0.95f, 0.1f), holeDark, layer, true));
         GameObject area = new GameObject("HoleMouth") { layer = layer };
         area.transform.SetParent(wall.transform, false);
         area.transform.localPosition = new Vector3(holeAt, 0.375f, 0f);
         BoxCollider collider = area.AddComponent<BoxCollider>();
-        collider.size = new Vector3(holeWidth, 0.75f, thick);
+        collider.size = new Vector3(holeWidth, HoleHeight, thick);
         return collider;
     }
 
@@ -548,13 +548,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 // Looking at the bed is claimed even after it has moved, with an empty tip, so the
                 // hole test below doesn't run for bed colliders.
                 lookingAtBed = !bedMoved.Contains(slot);   // Only offered while the bed is still there.
-                ((TMP_Text)player.cursorTip).text = lookingAtBed ? "Move the bed : [" + InteractKey() + "]" : "";
+                player.cursorTip.text = lookingAtBed ? "Move the bed : [" + InteractKey() + "]" : "";
                 return true;
             }
             // The hole is offered only once the bed has been moved.
             if (looked != closet.Hole || !bedMoved.Contains(slot)) return false;
             lookingAtCrawl = CrawlWay.LinerOut;
-            ((TMP_Text)player.cursorTip).text = "Crawl in : [Hold " + InteractKey() + "]";
+            player.cursorTip.text = "Crawl in : [Hold " + InteractKey() + "]";
             return true;
         }
         slot = PocketAt(player.transform.position);
@@ -565,12 +565,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
             if (pocket.Slide != null && looked == pocket.Slide && !NoProgression)
             {
                 lookingAtCrawl = CrawlWay.Deeper;
-                ((TMP_Text)player.cursorTip).text = "Go down the slide : [Hold " + InteractKey() + "]";
+                player.cursorTip.text = "Go down the slide : [Hold " + InteractKey() + "]";
                 return true;
             }
             if (looked != pocket.Hole) return false;
             lookingAtCrawl = CrawlWay.Shallower;
-            ((TMP_Text)player.cursorTip).text = "Crawl back up : [Hold " + InteractKey() + "]";
+            player.cursorTip.text = "Crawl back up : [Hold " + InteractKey() + "]";
             return true;
         }
         // Pool spaces: back out through the hole, or down the slide to the next one.
@@ -579,12 +579,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (place.Slide != null && looked == place.Slide && !NoProgression)
         {
             lookingAtCrawl = CrawlWay.Deeper;
-            ((TMP_Text)player.cursorTip).text = "Go down the slide : [Hold " + InteractKey() + "]";
+            player.cursorTip.text = "Go down the slide : [Hold " + InteractKey() + "]";
             return true;
         }
         if (looked != place.Hole) return false;
         lookingAtCrawl = CrawlWay.Back;
-        ((TMP_Text)player.cursorTip).text = "Crawl back : [Hold " + InteractKey() + "]";
+        player.cursorTip.text = "Crawl back : [Hold " + InteractKey() + "]";
         return true;
     }
 }

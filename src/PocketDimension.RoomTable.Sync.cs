@@ -25,7 +25,7 @@ namespace BagOfHolding {
             globeStandValue = 0;
             globeLoadedFor = null;
             globeComing = 0ul;
-            for (int slot = 0; slot < 8; slot++) {
+            for (int slot = 0; slot < MaxRooms; slot++) {
                 slotUsed[slot] = false;
                 bagInSlot[slot] = 0ul;
                 radioOff[slot] = false;
@@ -91,7 +91,7 @@ namespace BagOfHolding {
                 writer.WriteValueSafe(OffMask(lampOff));
                 writer.WriteValueSafe(OffMask(secretOpen));
                 writer.WriteValueSafe(OffMask(tunnelOpen));
-                for (int slot = 0; slot < 8; slot++) {
+                for (int slot = 0; slot < MaxRooms; slot++) {
                     writer.WriteValueSafe(radioStation[slot]);
                 }
                 writer.WriteValueSafe(layoutSeed);
@@ -142,24 +142,24 @@ namespace BagOfHolding {
                     case RoomMessage.Radio:
                         // Only slots that hold a bag can be toggled; the low byte can be up to
                         // 255, so the range is checked first.
-                        if (Enabled && slot < 8 && slotUsed[slot]) {
+                        if (Enabled && slot < MaxRooms && slotUsed[slot]) {
                             SetRadio(slot, flag);
                         }
                         break;
                     case RoomMessage.Light:
-                        if (Enabled && slot < 8 && slotUsed[slot]) {
+                        if (Enabled && slot < MaxRooms && slotUsed[slot]) {
                             SetLamp(slot, flag);
                         }
                         break;
                     case RoomMessage.Tape:
-                        if (!Enabled || slot >= 8) {
+                        if (!Enabled || slot >= MaxRooms) {
                             return;
                         }
                         PlayTape(payload);
                         RelayEvent(RoomMessage.Tape, payload, sender);
                         break;
                     case RoomMessage.Bed:
-                        if (!Enabled || slot >= 8) {
+                        if (!Enabled || slot >= MaxRooms) {
                             return;
                         }
                         MoveBed(slot);
@@ -180,14 +180,14 @@ namespace BagOfHolding {
                         RelayEvent(RoomMessage.PatchworkStab, payload, sender);
                         break;
                     case RoomMessage.PoolZip:
-                        if (!Enabled || slot >= 8) {
+                        if (!Enabled || slot >= MaxRooms) {
                             return;
                         }
                         OpenPoolZip(slot);
                         RelayEvent(RoomMessage.PoolZip, payload, sender);
                         break;
                     case RoomMessage.PocketZip:
-                        if (!Enabled || slot >= 8) {
+                        if (!Enabled || slot >= MaxRooms) {
                             return;
                         }
                         OpenPocketZip(slot);
@@ -215,7 +215,7 @@ namespace BagOfHolding {
                         RelayEvent(RoomMessage.Curtain, payload, sender);
                         break;
                     case RoomMessage.HomeDoor:
-                        if (!Enabled || slot >= 8) {
+                        if (!Enabled || slot >= MaxRooms) {
                             return;
                         }
                         OpenFrontDoor(slot);
@@ -241,17 +241,17 @@ namespace BagOfHolding {
                         break;
                     }
                     case RoomMessage.Station:
-                        if (Enabled && slot < 8 && slotUsed[slot]) {
+                        if (Enabled && slot < MaxRooms && slotUsed[slot]) {
                             SetStation(slot, (int)(payload >> 8 & 0xFFul));
                         }
                         break;
                     case RoomMessage.Secret:
-                        if (Enabled && slot < 8 && slotUsed[slot]) {
+                        if (Enabled && slot < MaxRooms && slotUsed[slot]) {
                             SetSecret(slot, flag);
                         }
                         break;
                     case RoomMessage.Tunnel:
-                        if (Enabled && slot < 8 && slotUsed[slot]) {
+                        if (Enabled && slot < MaxRooms && slotUsed[slot]) {
                             SetTunnel(slot, flag);
                         }
                         break;
@@ -291,20 +291,20 @@ namespace BagOfHolding {
                 // 8-byte bag id plus a 1-byte slot, then come four mask bytes, eight station bytes
                 // and a 4-byte seed. For example, 3 entries need 27 + 4 + 8 + 4 = 43 bytes. More
                 // than 8 entries cannot fit the slots.
-                if (count > 8 || !reader.TryBeginRead(count * 9 + 4 + 8 + 4)) {
+                if (count > MaxRooms || !reader.TryBeginRead(count * 9 + 4 + 8 + 4)) {
                     return;
                 }
                 // The slot table is rebuilt from scratch, while bagInSlot entries are only
                 // overwritten for slots that are listed. Entries naming a slot of 8 or more are
                 // skipped.
                 slotOfBag.Clear();
-                for (int slot = 0; slot < 8; slot++) {
+                for (int slot = 0; slot < MaxRooms; slot++) {
                     slotUsed[slot] = false;
                 }
                 for (int entry = 0; entry < count; entry++) {
                     reader.ReadValueSafe(out ulong bagId);
                     reader.ReadValueSafe(out byte slot);
-                    if (slot < 8) {
+                    if (slot < MaxRooms) {
                         slotOfBag[bagId] = slot;
                         slotUsed[slot] = true;
                         bagInSlot[slot] = bagId;
@@ -321,7 +321,7 @@ namespace BagOfHolding {
                     secretOpen[slot] = (secretMask & 1 << slot) != 0;
                     tunnelOpen[slot] = (tunnelMask & 1 << slot) != 0;
                 }
-                for (int slot = 0; slot < 8; slot++) {
+                for (int slot = 0; slot < MaxRooms; slot++) {
                     reader.ReadValueSafe(out byte station);
                     radioStation[slot] = station;
                 }
@@ -429,7 +429,7 @@ namespace BagOfHolding {
         }
 
         private bool RadioOn(int slot) {
-            return slot >= 0 && slot < 8 && !radioOff[slot];
+            return slot >= 0 && slot < MaxRooms && !radioOff[slot];
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace BagOfHolding {
         /// copy.
         /// </summary>
         private void SetRadio(int slot, bool on) {
-            if (slot < 0 || slot >= 8) {
+            if (slot < 0 || slot >= MaxRooms) {
                 return;
             }
             radioOff[slot] = !on;
@@ -450,11 +450,11 @@ namespace BagOfHolding {
         }
 
         private bool LampOn(int slot) {
-            return slot >= 0 && slot < 8 && !lampOff[slot];
+            return slot >= 0 && slot < MaxRooms && !lampOff[slot];
         }
 
         private void SetLamp(int slot, bool on) {
-            if (slot < 0 || slot >= 8) {
+            if (slot < 0 || slot >= MaxRooms) {
                 return;
             }
             lampOff[slot] = !on;
@@ -467,14 +467,14 @@ namespace BagOfHolding {
 
         private int RadioStation(int slot) {
             // A stored station outside the current station list reads as station 0.
-            if (slot < 0 || slot >= 8 || radioStation[slot] >= Stations.Length) {
+            if (slot < 0 || slot >= MaxRooms || radioStation[slot] >= Stations.Length) {
                 return 0;
             }
             return radioStation[slot];
         }
 
         private void SetStation(int slot, int station) {
-            if (slot < 0 || slot >= 8 || station < 0 || station >= Stations.Length) {
+            if (slot < 0 || slot >= MaxRooms || station < 0 || station >= Stations.Length) {
                 return;
             }
             radioStation[slot] = (byte)station;
@@ -487,11 +487,11 @@ namespace BagOfHolding {
         }
 
         private bool SecretOpen(int slot) {
-            return slot >= 0 && slot < 8 && secretOpen[slot];
+            return slot >= 0 && slot < MaxRooms && secretOpen[slot];
         }
 
         private void SetSecret(int slot, bool open) {
-            if (slot < 0 || slot >= 8) {
+            if (slot < 0 || slot >= MaxRooms) {
                 return;
             }
             secretOpen[slot] = open;
@@ -499,7 +499,7 @@ namespace BagOfHolding {
             // only touches the given slot.
             if (IsRoomHost && open) {
                 SecretSave.CutSecret();
-                for (int k = 0; k < 8; k++) {
+                for (int k = 0; k < MaxRooms; k++) {
                     if (slotUsed[k]) {
                         secretOpen[k] = true;
                     }
@@ -518,17 +518,17 @@ namespace BagOfHolding {
 
         private bool TunnelOpen(int slot) {
             // Always reads closed while progression is disabled, whatever the stored flag says.
-            return slot >= 0 && slot < 8 && tunnelOpen[slot] && !NoProgression;
+            return slot >= 0 && slot < MaxRooms && tunnelOpen[slot] && !NoProgression;
         }
 
         private void SetTunnel(int slot, bool open) {
-            if (slot < 0 || slot >= 8) {
+            if (slot < 0 || slot >= MaxRooms) {
                 return;
             }
             tunnelOpen[slot] = open;
             if (IsRoomHost && open) {
                 SecretSave.CutTunnel();
-                for (int k = 0; k < 8; k++) {
+                for (int k = 0; k < MaxRooms; k++) {
                     if (slotUsed[k]) {
                         tunnelOpen[k] = true;
                     }

@@ -74,7 +74,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // The room can be torn down mid-coroutine; Unity's null check catches destroyed
             // objects.
             if (zip.Slider == null) yield break;
-            zip.Slider.localPosition = new Vector3(0f, Mathf.Lerp(0.15f, ZipSliderHigh,
+            zip.Slider.localPosition = new Vector3(0f, Mathf.Lerp(ZipSliderLow, ZipSliderHigh,
                 Mathf.SmoothStep(0f, 1f, time / rise)), start);
             yield return null;
             // Time is added after the yield, so the first frame shows the start and the slider may
@@ -187,8 +187,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
             grimeBlue, layer, false));
 
         // Red trim round the pool's edge.
-        foreach (float cy in new[] { wz, wz2 })
-            NoShadow(Block(g, "Trim", new Vector3(cx, RugThick, cy), new Vector3(spanX + FridgeSignWidth, 0.024f, FridgeSignWidth),
+        foreach (float ez in new[] { wz, wz2 })
+            NoShadow(Block(g, "Trim", new Vector3(cx, RugThick, ez), new Vector3(spanX + FridgeSignWidth, 0.024f, FridgeSignWidth),
                 redPlastic, layer, false));
         foreach (float ex in new[] { wl, wr })
             NoShadow(Block(g, "Trim", new Vector3(ex, RugThick, (wz + wz2) / 2f), new Vector3(FridgeSignWidth, 0.024f, spanZ),
@@ -342,16 +342,16 @@ internal sealed partial class PocketDimension : MonoBehaviour
             tapeMaterial = NewMaterial(fabric.shader, "BagRoomPosterTape", null, new Color(0.78f, PocketDronePitch, 0.55f), 0.3f);
         }
 
-        var wall = new GameObject("Poster") { layer = layer };
-        wall.transform.SetParent(room.transform, false);
-        wall.transform.localPosition = new Vector3(-2.494f, PosterCenterHeight, 0f);
-        wall.transform.localRotation = Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(0f, 0f, 1.2f);
+        var poster = new GameObject("Poster") { layer = layer };
+        poster.transform.SetParent(room.transform, false);
+        poster.transform.localPosition = new Vector3(-2.494f, PosterCenterHeight, 0f);
+        poster.transform.localRotation = Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(0f, 0f, 1.2f);
 
         var sheet = GameObject.CreatePrimitive(PrimitiveType.Quad);
         sheet.name = "Sheet";
         sheet.layer = layer;
-        sheet.transform.SetParent(wall.transform, false);
-        sheet.transform.localScale = new Vector3(0.8f, 0.8f, 1f);
+        sheet.transform.SetParent(poster.transform, false);
+        sheet.transform.localScale = new Vector3(PosterMeters, PosterMeters, 1f);
         // No collider, so the poster doesn't block the player or interaction rays.
         Destroy(sheet.GetComponent<Collider>());
         sheet.GetComponent<MeshRenderer>().sharedMaterial = posterMaterial;
@@ -361,7 +361,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         foreach (float bx in new[] { -1f, 1f })
             foreach (float by in new[] { -1f, 1f })
             {
-                var tape = Block(wall, "Tape", new Vector3(bx * corner, by * corner, -0.003f), new Vector3(0.13f, 0.04f, 0.002f), tapeMaterial, layer, false);
+                var tape = Block(poster, "Tape", new Vector3(bx * corner, by * corner, -0.003f), new Vector3(0.13f, 0.04f, 0.002f), tapeMaterial, layer, false);
                 // bx * by gives +45 on two opposite corners and -45 on the other two.
                 tape.transform.localRotation = Quaternion.Euler(0f, 0f, bx * by * 45f);
             }
@@ -374,11 +374,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
         Texture2D src = LoadEmbeddedImage(PosterResource);
         if (src == null) return null;
 
-        const int size = 256;
+        const int size = PosterSize;
         var px = new Color[size * size];
 
         var paper = new Color(0.84f, 0.8f, 0.69f);
-        var heads = new Vector3[] { new Vector3(0.78f, PocketDroneVolume, 0.13f), new Vector3(0.18f, 0.83f, CushionThick), new Vector3(0.6f, 0.62f, 0.07f) };
+        var stains = new Vector3[] { new Vector3(0.78f, PocketDroneVolume, 0.13f), new Vector3(0.18f, 0.83f, CushionThick), new Vector3(0.6f, 0.62f, 0.07f) };
 
         for (int y = 0; y < size; y++)
             for (int x = 0; x < size; x++)
@@ -403,7 +403,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 float grain = (Hash(x, y) - 0.5f) * 0.07f + (Hash(x / 4, y / 4 + 999) - 0.5f) * 0.05f;
                 float fold = Crease(u, 0.5f) + Crease(v, 0.52f) * 0.8f;
                 float dots = 0f;
-                foreach (Vector3 h in heads)
+                foreach (Vector3 h in stains)
                 {
                     float dr = Vector2.Distance(new Vector2(u, v), new Vector2(h.x, h.y)) / h.z;
                     // Each stain falls off as 1 - dr² inside radius h.z, and blue is taken off
@@ -475,7 +475,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         // d is in pixels on a 256 texture. A darkening dip of 0.12 at the fold minus a fainter
         // lobe 2 px over; at the fold itself this gives about 0.104.
-        float d = (t - at) * 256f;
+        float d = (t - at) * PosterSize;
         return Mathf.Exp(-(d * d) / 2f) * 0.12f - Mathf.Exp(-((d - 2f) * (d - 2f)) / 3f) * 0.06f;
     }
 
@@ -547,7 +547,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if ((bag.isHeld || bag.isPocketed || bag.playerHeldBy != null) && !WornByOther(bag, player)) return false;
         if (bag.insideAnotherBeltBag != null || bag.NetworkObject == null || !bag.NetworkObject.IsSpawned) return false;
         // Within 5 m of the bag, or of whoever holds it.
-        return Vector3.Distance(player.transform.position, BagWorldPosition(bag)) <= 5f;
+        return Vector3.Distance(player.transform.position, BagWorldPosition(bag)) <= PendingEnterReach;
     }
 
     private static Vector3 BagWorldPosition(BeltBagItem bag) =>
@@ -557,7 +557,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void UpdateRooms()
     {
         // Unscaled time, so a changed time scale doesn't stretch the 4-second wait.
-        if (pendingEnter != null && Time.unscaledTime - pendingSince > 4f)
+        if (pendingEnter != null && Time.unscaledTime - pendingSince > RoomRequestTimeout)
         {
             pendingEnter = null;
             ShowTip("The bag wouldn't open. Try again.");
@@ -573,7 +573,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // Retried every 2 s until the table arrives.
         if (!haveTable && Enabled && net.IsConnectedClient && Time.unscaledTime >= nextTableRequest)
         {
-            nextTableRequest = Time.unscaledTime + 2f;
+            nextTableRequest = Time.unscaledTime + TableRequestInterval;
             SendToHost(RoomMessage.WantTable, 0UL);
         }
     }
@@ -595,7 +595,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             }
 
             bool collected = !net.SpawnManager.SpawnedObjects.ContainsKey(bagInSlot[s]);
-            bool tooLong = Time.unscaledTime - slotLastUsed[s] > 10f;
+            bool tooLong = Time.unscaledTime - slotLastUsed[s] > IdleRoomRelease;
             // A despawned bag frees its room with nothing saved. Disabling the mod frees every
             // unoccupied room.
             if (collected || !Enabled || tooLong)

@@ -33,7 +33,7 @@ namespace BagOfHolding {
             float roomX0 = inner + 2f;
             float wallX = roomX0 + wallM / 2f;
             float halfWall = 1.1f + wallM;
-            GameObject doorFrame = Block(secret, "WallBack",
+            GameObject backWall = Block(secret, "WallBack",
                 new Vector3(wallX, wallH / 2f, cz), new Vector3(wallM, wallH, 2f * halfWall), fabric, layer, true);
             // Set 1.5 mm into the room so the outline doesn't share a plane with the wall face.
             var doorOutline = BuildDoorOutline(secret, roomX0 - 0.0015f, cz, MouthWidth, doorHeight, layer);
@@ -81,7 +81,7 @@ namespace BagOfHolding {
             int fridgeCell = Mathf.FloorToInt(fridgeX - tunnelStart);
             // The unrotated inner face, which stays in use only if fridgeCell falls outside the
             // rooms.
-            float standY = cz + tunnelWidth / 2f;
+            float standZ = cz + tunnelWidth / 2f;
             float standLean = 0f;
             float standTilt = 0f;
             int roomCount = Mathf.CeilToInt(tunnelLength);
@@ -118,7 +118,7 @@ namespace BagOfHolding {
                         // cos(pitch) and swings the foot by half the wall's height times
                         // sin(pitch). Yaw moves the face by the distance from the room centre
                         // times sin(yaw).
-                        standY = cz + tunnelWidth / 2f + slabT / 2f + jitter
+                        standZ = cz + tunnelWidth / 2f + slabT / 2f + jitter
                             - slabT / 2f * Mathf.Cos(k) - topY / 2f * standLean
                             - (fridgeX - cx) * Mathf.Sin(yaw * Mathf.Deg2Rad);
                         standTilt = yaw;
@@ -165,12 +165,12 @@ namespace BagOfHolding {
                 new Vector3(tunnelEnd, 0f, cz), 0f, layer);
 
             if (!NoLore) {
-                BuildTunnelTape(tunnel, cell, fridgeX, standY - FridgeDoorInset, standLean, standTilt, layer);
+                BuildTunnelTape(tunnel, cell, fridgeX, standZ - FridgeDoorInset, standLean, standTilt, layer);
             }
             // Not on a switch, so this bulb glows regardless of the cell's lamp.
             TunnelBulb(tunnel, cell, new Vector3(tunnelEnd - 0.9f, 3.15f, cz),
                 new Color(0.7f, 0.82f, 1f), 260f, 4.5f, false, layer);
-            return (doorFrame, doorOutline, tunnelWay);
+            return (backWall, doorOutline, tunnelWay);
         }
 
         // A curtain of overlapping strips on a rod, hemmed and stitched at
@@ -519,8 +519,8 @@ namespace BagOfHolding {
             }
             var clip = zipClips[UnityEngine.Random.Range(0, zipClips.Length)];
             if (clip == null) return;
-            var gameObject = new GameObject("BagZip") { transform = { position = at } };
-            var source = gameObject.AddComponent<AudioSource>();
+            var zipSound = new GameObject("BagZip") { transform = { position = at } };
+            var source = zipSound.AddComponent<AudioSource>();
             source.spatialBlend = 1f;
             // Linear rolloff falls to silence at maxDistance, 12 units.
             source.rolloffMode = AudioRolloffMode.Linear;
@@ -532,7 +532,7 @@ namespace BagOfHolding {
             source.PlayOneShot(clip, 0.9f);
             // Outlives the clip as stretched by pitch: a 1 s clip at pitch 0.94 lasts about 1.06
             // s, plus 0.2 s spare.
-            UnityEngine.Object.Destroy(gameObject, clip.length / source.pitch + 0.2f);
+            UnityEngine.Object.Destroy(zipSound, clip.length / source.pitch + 0.2f);
         }
     }
 }

@@ -140,17 +140,17 @@ namespace BagOfHolding
         /// <summary>
         /// Slot arrays hold 8 entries. slotOfBag values index into them, so they must stay below 8.
         /// </summary>
-        private readonly ulong[] bagInSlot = new ulong[8];
-        private readonly bool[] slotUsed = new bool[8];
-        private readonly float[] slotLastUsed = new float[8];
-        private readonly bool[] radioOff = new bool[8];
-        private readonly bool[] lampOff = new bool[8];
+        private readonly ulong[] bagInSlot = new ulong[MaxRooms];
+        private readonly bool[] slotUsed = new bool[MaxRooms];
+        private readonly float[] slotLastUsed = new float[MaxRooms];
+        private readonly bool[] radioOff = new bool[MaxRooms];
+        private readonly bool[] lampOff = new bool[MaxRooms];
 
-        private readonly bool[] secretOpen = new bool[8];
+        private readonly bool[] secretOpen = new bool[MaxRooms];
 
-        private readonly bool[] tunnelOpen = new bool[8];
+        private readonly bool[] tunnelOpen = new bool[MaxRooms];
 
-        private readonly byte[] radioStation = new byte[8];
+        private readonly byte[] radioStation = new byte[MaxRooms];
 
         private static readonly UnityEngine.Mesh[] pineMeshes = new UnityEngine.Mesh[3];
 

@@ -61,7 +61,7 @@ namespace BagOfHolding
 			Transform camera = player.gameplayCamera.transform;
 			// Reach is 3.5 m and trigger colliders are skipped, so only solid parts of an item or
 			// the wall stop the ray.
-			if (!Physics.Raycast(camera.position, camera.forward, out RaycastHit hit, 3.5f, GrabMask, QueryTriggerInteraction.Ignore))
+			if (!Physics.Raycast(camera.position, camera.forward, out RaycastHit hit, ShelfReach, GrabMask, QueryTriggerInteraction.Ignore))
 				return;
 			GrabbableObject item = hit.collider.GetComponentInParent<GrabbableObject>();
 			// An item must be both on show and still in this bag, so a shown item that has left
@@ -288,7 +288,7 @@ namespace BagOfHolding
 				foreach (int cell in occupied)
 				{
 					BeltBagItem b = BagForCell(cell);
-					if (b != null && Vector3.Distance(ear, b.transform.position) <= 8f)
+					if (b != null && Vector3.Distance(ear, b.transform.position) <= HearingRadius)
 						nearbyBags.Add((cell, b));
 				}
 			}
@@ -346,7 +346,7 @@ namespace BagOfHolding
 			if (surroundingBag != null)
 			{
 				// You in the bag: a sound near it outside is heard from past the room's walls.
-				if (soundCell < 0 && Vector3.Distance(soundAt, surroundingBag.transform.position) <= 8f)
+				if (soundCell < 0 && Vector3.Distance(soundAt, surroundingBag.transform.position) <= HearingRadius)
 					heard = OutsideTheWalls(earCell, surroundingBag.transform.position, soundAt);
 			}
 			else if (soundCell >= 0)
@@ -471,7 +471,7 @@ namespace BagOfHolding
 				r.Lowpass.lowpassResonanceQ = 1f;
 			}
 			if (r.Voice != null && r.Voice.voicePlayerState != null)
-				r.Voice.voicePlayerState.Volume = 0.6f;
+				r.Voice.voicePlayerState.Volume = MuffledVoiceVolume;
 		}
 
 		private void Restore(AudioSource source)
@@ -545,7 +545,7 @@ namespace BagOfHolding
 		// sources.
 		private void ScanSounds(StartOfRound round)
 		{
-			nextSoundScan = Time.unscaledTime + 0.5f;
+			nextSoundScan = Time.unscaledTime + SoundScanInterval;
 			voiceOwners.Clear();
 			if (round.allPlayerScripts != null)
 			{

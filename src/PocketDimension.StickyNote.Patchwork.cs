@@ -333,7 +333,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             }
         }
         if (bag == null || bag.beltBagAnimator == null) return;
-        bagOpenUntil[bag] = Time.time + 1.3f;
+        bagOpenUntil[bag] = Time.time + BagOpenFor;
         bag.beltBagAnimator.SetBool("Opened", true);
         StartCoroutine(CloseBagLater(bag));
     }
@@ -371,15 +371,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
         peep.Open.SetActive(true);
         if (peep.ClosedTeeth != null) peep.ClosedTeeth.SetActive(false);
         if (peep.View != null) peep.View.sharedMaterial = zipperDark;
-        for (var t = 0f; t < 0.3f; t += Time.deltaTime)
+        for (var t = 0f; t < ZipperParting; t += Time.deltaTime)
         {
             if (peep.PullPiece == null || peekCell == cell) break;
             peep.PullPiece.localPosition = Vector3.Lerp(peep.PullClosed, peep.PullOpen,
-                Mathf.SmoothStep(0f, 1f, t / 0.3f));
+                Mathf.SmoothStep(0f, 1f, t / ZipperParting));
             yield return null;
         }
         if (peep.PullPiece != null && peekCell != cell) peep.PullPiece.localPosition = peep.PullOpen;
-        yield return new WaitForSeconds(1.1f);
+        yield return new WaitForSeconds(ZipperOpenFor);
         zipperOpening.Remove(cell);
         // While this room is being peeked into, the door is left open.
         if (peekCell == cell) yield break;
@@ -423,7 +423,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         if (body == null || body.Dying || body.Zone < 0 || body.Cell < 0 || damage <= 0) return;
         // The facility one has no cell to speak of — its health's tracked by its own network id.
-        if (body.Zone == 2)
+        if (body.Zone == FacilityZone)
         {
             if (PatchworkNet.IsHost) HostNetHurt(body, damage, body.transform.position);
             else PatchworkNet.Ask(body, PatchworkNet.Asks.Hurt, null, damage, body.transform.position);
@@ -450,7 +450,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var key = (int)(payload & 0xFF);
         var cell = key & 127;
         var zone = key >> 7;
-        if (cell >= 8 || zone > 1) return;
+        if (cell >= MaxRooms || zone > 1) return;
         // Hits on one that already died today are dropped, so a late shot can't kill it twice.
         if (PatchworkAway(zone, cell)) return;
         // The pocket's one always starts at 12 whatever the setting, while the lining's one uses
@@ -485,7 +485,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     /// <summary>The host's count of the hurt on the facility's one; only the host ends it.</summary>
     internal void HostNetHurt(PatchworkBody body, int damage, Vector3 at)
     {
-        if (body == null || body.Dying || body.Zone != 2 || damage <= 0) return;
+        if (body == null || body.Dying || body.Zone != FacilityZone || damage <= 0) return;
         // Capped at 15 per hit, the same as the packed path. Health is tracked per network id
         // because this one has no cell.
         var left = (facilityHealth.TryGetValue(body.NetId, out var h) ? h : PatchworkHealth) - Mathf.Min(damage, 15);
@@ -493,7 +493,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         facilityHealth.Remove(body.NetId);
         Plugin.Log.LogInfo($"Patchwork-facility has been killed.");
         HostKillFacilityPatchwork(body);
-        HostPatchworkEye(2, at);
+        HostPatchworkEye(FacilityZone, at);
     }
 
     /// <summary>Ends it, here and on everyone's screen.</summary>
@@ -516,7 +516,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     internal FacilityPatchworkWalk SpawnFacilityPatchwork(PatchworkEnemy enemy)
     {
         // Falls back to layer 19 when no layer is named Enemies.
-        var ghost = LayerMask.NameToLayer("Enemies"); var layer = ghost >= 0 ? ghost : 19;
+        var enemiesLayer = LayerMask.NameToLayer("Enemies"); var layer = enemiesLayer >= 0 ? enemiesLayer : 19;
         var go = new GameObject("BagOfHolding Patchwork-facility");
         var walk = BuildStalker<FacilityPatchworkWalk>(go, enemy.transform.position,
             enemy.transform.eulerAngles.y, layer, 1.2f, true, 1f);
@@ -539,7 +539,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var node = nodes != null && nodes.Length > 0 ? nodes[UnityEngine.Random.Range(0, nodes.Length)] : null;
             return node != null ? node.transform.position : walk.transform.position;
         };
-        walk.Zone = 2;
+        walk.Zone = FacilityZone;
         walk.Cell = 0;
         walk.Share(PatchworkNet.FacilityId(enemy.NetworkObjectId));
         return walk;
@@ -552,11 +552,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var cell = key & 127;
         var zone = key >> 7;
         // Zone 2 matches neither branch below and is ignored.
-        if (cell >= 8 || PatchworkAway(zone, cell)) return;
+        if (cell >= MaxRooms || PatchworkAway(zone, cell)) return;
         PatchworkBody body = null;
-        if (zone == 0 && linings.TryGetValue(cell, out var lining) && lining.Root != null)
+        if (zone == LiningZone && linings.TryGetValue(cell, out var lining) && lining.Root != null)
             body = SpawnLiningPatchwork(lining.Root, RoomLayer, cell, lining.Root.transform.InverseTransformPoint(at));
-        else if (zone == 1 && pockets.TryGetValue(cell, out var pocket) && pocket.Root != null)
+        else if (zone == PocketZone && pockets.TryGetValue(cell, out var pocket) && pocket.Root != null)
             body = SpawnPocketPatchwork(cell, pocket.Root.transform.InverseTransformPoint(at));
         if (body != null) body.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
     }

@@ -83,14 +83,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
         way = way.sqrMagnitude > 0.0001f ? way.normalized : Vector3.forward;
         // The horizontal speed grows with the square root of size: Bigness 4 throws twice as fast
         // as Bigness 1, plus 7 m/s upward either way.
-        Vector3 velocity = way * ThrowSpeed * Mathf.Sqrt(walk.Bigness) + Vector3.up * 7f;
+        Vector3 velocity = way * ThrowSpeed * Mathf.Sqrt(walk.Bigness) + Vector3.up * ThrowLift;
         if (HUDManager.Instance != null) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
         int mask = HoldMask(walk);
         Vector3 pos = player.transform.position;
         Vector3 thrownFrom = pos;
         float flown = 0f;
         string stopped = "time";
-        for (float t = 0f; t < 2f && player != null && !player.isPlayerDead; t += Time.deltaTime)
+        for (float t = 0f; t < ThrowFor && player != null && !player.isPlayerDead; t += Time.deltaTime)
         {
             flown = t;
             // Each step is capped at 0.05 s so one long frame can't carry the player through a
@@ -160,7 +160,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         bool near = swallowing;
         foreach (var body in PatchworkBody.All)
         {
-            if (body != null && body.isActiveAndEnabled && !body.Dying && Vector3.Distance(body.transform.position, player.transform.position) < 25f)
+            if (body != null && body.isActiveAndEnabled && !body.Dying && Vector3.Distance(body.transform.position, player.transform.position) < NoLeavingWithin)
                 near = true;
         }
         // The tip is limited to once every 3 seconds; the result is returned regardless.
@@ -237,19 +237,19 @@ internal sealed partial class PocketDimension : MonoBehaviour
     }
 
     // Whether this kind's recording has been found.
-    internal bool TapeFound(int kind) => kind >= 0 && kind < 9 && tapeFound[kind];
+    internal bool TapeFound(int kind) => kind >= 0 && kind < TapeKinds && tapeFound[kind];
 
     /// <summary>
     /// Unique per pair while kind stays in 0-8: cell 2, kind 4 gives 22.
     /// </summary>
-    private static int TapeKey(int cell, int kind) => cell * 9 + kind;
+    private static int TapeKey(int cell, int kind) => cell * TapeKinds + kind;
 
     private void BuildTape(GameObject secret, int cell, float inner, int layer)
     {
         var mesh = RecorderMesh();
         if (mesh == null) return;
         var where = Group(secret, "TapeRecorder", new Vector3(inner + SmallChairWidth, 0f, -2.05f + RecorderFoot(mesh)), 0f, layer);
-        BuildRecorder(where, cell, 0, layer);
+        BuildRecorder(where, cell, SecretTape, layer);
     }
 
     private void BuildChairTape(GameObject chair, int cell, float postOuter, int layer)
@@ -257,14 +257,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var mesh = RecorderMesh();
         if (mesh == null) return;
         var where = Group(chair, "TapeRecorder", new Vector3(-postOuter - RecorderFoot(mesh), 0f, 0.03f), -90f, layer);
-        BuildRecorder(where, cell, 1, layer);
+        BuildRecorder(where, cell, ChairTape, layer);
     }
 
     private void BuildClosetTape(GameObject chair, int cell, int layer)
     {
         if (RecorderMesh() == null) return;
         var where = Group(chair, "TapeRecorder", new Vector3(0f, 0.4725f, 0.03f), 200f, layer);
-        BuildRecorder(where, cell, 2, layer, flat: true);
+        BuildRecorder(where, cell, ClosetTape, layer, flat: true);
     }
 
     // On the pool lounger, with a glowstick lying beside it.
@@ -273,9 +273,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (RecorderMesh() == null) return;
         // Only fills the slot when no recording is assigned, so the pool recorder always has
         // something to play.
-        tapeClips[3] ??= MakeTapeStatic();
+        tapeClips[PoolTape] ??= MakeTapeStatic();
         var where = Group(lounger, "TapeRecorder", new Vector3(0.02f, 0.39f, 0.28f), 12f, layer);
-        BuildRecorder(where, cell, 3, layer, flat: true);
+        BuildRecorder(where, cell, PoolTape, layer, flat: true);
         var glowstick = Group(lounger, "Glowstick", new Vector3(-0.1f, 0.39f, 0.62f), 35f, layer);
         glowstick.transform.localScale = Vector3.one * 1.43f;
         Glowstick(glowstick, layer);
@@ -289,7 +289,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // recorder brought back to real size.
         var where = Group(wardrobe, "TapeRecorder", new Vector3(0.12f, 0f, front + 0.02f + RecorderFoot(mesh) / 1.43f), 7f, layer);
         where.transform.localScale = Vector3.one / 1.43f;   // back to its real scale - the room group it's in is scaled up 1.43
-        BuildRecorder(where, cell, 4, layer);
+        BuildRecorder(where, cell, HomeTape, layer);
     }
 
     // Leaning against the tunnel's sloped face, moved out along the slope by its leaning height.
@@ -302,21 +302,21 @@ internal sealed partial class PocketDimension : MonoBehaviour
         float rest = mesh.bounds.size.y * Mathf.Cos(slant);   // the leaning recorder's height
         // The foot is subtracted because it lies the other way from the slope's outward lean.
         var where = Group(tunnel, "TapeRecorder", new Vector3(x, 0f, face + slope * rest - RecorderFoot(mesh)), 180f + yaw, layer);
-        BuildRecorder(where, cell, 5, layer);
+        BuildRecorder(where, cell, TunnelTape, layer);
     }
 
     private void BuildPocketFloorTape(GameObject pocket, int cell, Vector3 at, int layer)
     {
         if (RecorderMesh() == null) return;
         var where = Group(pocket, "TapeRecorder", at, 200f, layer);
-        BuildRecorder(where, cell, 6, layer, flat: true);
+        BuildRecorder(where, cell, PocketFloorTape, layer, flat: true);
     }
 
     private void BuildPocketRoomTape(GameObject sleepingBag, int cell, int layer)
     {
         if (RecorderMesh() == null) return;
         var where = Group(sleepingBag, "TapeRecorder", new Vector3(0.06f, 0.152f, -0.32f), 155f, layer);
-        BuildRecorder(where, cell, 7, layer, flat: true);
+        BuildRecorder(where, cell, PocketRoomTape, layer, flat: true);
     }
 
     private void BuildDiningTape(GameObject table, int cell, int layer)
@@ -324,7 +324,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         if (RecorderMesh() == null) return;
         var where = Group(table, "TapeRecorder", new Vector3(-0.5f, TubWide, 0.14f), 165f, layer);
         where.transform.localScale = Vector3.one / 1.43f;   // back to its real scale - the room group it's in is scaled up 1.43
-        BuildRecorder(where, cell, 8, layer, flat: true);
+        BuildRecorder(where, cell, DiningTape, layer, flat: true);
     }
 
     // 10 s of generated tape hiss with a low wobbling rumble and the odd crackle, faded in and out.
@@ -334,7 +334,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var data = new float[count];
         // A fixed seed makes the same static on every player's machine.
         var rng = new System.Random(303);
-        float level = 0f, tone = 0f, wobble = 0f;
+        float level = 0f, tone = 0f, crackleLevel = 0f;
         for (int i = 0; i < count; i++)
         {
             float t = i / (float)Rate;
@@ -343,10 +343,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             tone += (level - tone) * 0.01f;                 // a steady low rumble for the hiss to ride on
             float bed = (level - tone) * (0.8f + 0.2f * Mathf.Sin(1.4f * Mathf.PI * t));   // the rumble wobbles up and down a little
             // A chance of 0.0004 per sample means a crackle about every 2,500 samples on average.
-            if (rng.NextDouble() < 0.0004) wobble = 0.8f + (float)rng.NextDouble() * 0.6f; // a sudden crackle every few thousand samples
-            float crackle = wobble * hiss;
+            if (rng.NextDouble() < 0.0004) crackleLevel = 0.8f + (float)rng.NextDouble() * 0.6f; // a sudden crackle every few thousand samples
+            float crackle = crackleLevel * hiss;
             // Decays by 3% a sample, falling to about 5% after 100 samples.
-            wobble *= 0.97f;
+            crackleLevel *= 0.97f;
             // Fades in over the first 0.15 s and out over the last 0.3 s.
             float fade = Mathf.Clamp01(t / 0.15f) * Mathf.Clamp01((10f - t) / 0.3f);
             data[i] = (bed * 0.5f + crackle) * fade;
@@ -422,20 +422,20 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 tapeLedOn.SetColor("_EmissionColor", new Color(0.3f, 1f, 0.4f) * 1.5f);
             }
         }
-        var strip = Round(body, "TapeLight", new Vector3(b.max.x - FlipFlopTop, b.max.y - 0.014f, b.max.z + 0.001f), new Vector3(0.009f, 0.009f, PipingRadius), PrimitiveType.Sphere, tapeLedOff, layer);
-        NoShadow(strip);
+        var led = Round(body, "TapeLight", new Vector3(b.max.x - FlipFlopTop, b.max.y - 0.014f, b.max.z + 0.001f), new Vector3(0.009f, 0.009f, PipingRadius), PrimitiveType.Sphere, tapeLedOff, layer);
+        NoShadow(led);
         var glow = new GameObject("TapeGlow") { layer = layer };
         // Parented beside the sphere, not under it, so the sphere's tiny scale doesn't shrink the
         // light.
-        glow.transform.SetParent(strip.transform.parent, false);
-        glow.transform.localPosition = strip.transform.localPosition + new Vector3(0f, 0f, 0.03f);   // just out in front of the light
+        glow.transform.SetParent(led.transform.parent, false);
+        glow.transform.localPosition = led.transform.localPosition + new Vector3(0f, 0f, 0.03f);   // just out in front of the light
         var light = glow.AddComponent<Light>();
         light.type = LightType.Point; light.color = new Color(0.3f, 1f, 0.4f); light.range = 0.5f; light.shadows = LightShadows.None;
         var hd = glow.AddComponent<HDAdditionalLightData>();
         hd.SetIntensity(2.5f, LightUnit.Lumen);
         hd.range = 0.5f;
         light.enabled = false;
-        root.AddComponent<TapeBlink>().Init(this, kind, strip.GetComponent<MeshRenderer>(), light, tapeLedOn, tapeLedOff);
+        root.AddComponent<TapeBlink>().Init(this, kind, led.GetComponent<MeshRenderer>(), light, tapeLedOn, tapeLedOff);
     }
 
     // A cassette in the recorder's window: shell, label with a line, dark window and two spools with hubs.
@@ -512,7 +512,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         lookingAtTape = -1;
         int cell = CellAt(player.transform.position);
         if (cell < 0) return false;
-        for (int kind = 0; kind < 9; kind++)
+        for (int kind = 0; kind < TapeKinds; kind++)
         {
             if (tapes.TryGetValue(TapeKey(cell, kind), out var tape) && tape.Colliders.Contains(looked))
             {
@@ -552,7 +552,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void PlayTape(int cell, int kind)
     {
         // Kinds come over the network too, so anything outside 0-8 is ignored before indexing.
-        if (kind < 0 || kind >= 9) return;
+        if (kind < 0 || kind >= TapeKinds) return;
         // Marked found even when there is no clip or no recorder in this cell; only the sound
         // needs those.
         tapeFound[kind] = true;
