@@ -169,7 +169,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         Transform eye = player.gameplayCamera.transform;
-        if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 1.6f, 1 << RoomLayer, QueryTriggerInteraction.Ignore))
+        if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, CutReach, 1 << RoomLayer, QueryTriggerInteraction.Ignore))
         {
             return;
         }
@@ -186,7 +186,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
             // Hit point relative to the cell centre: the door sits at z = -0.95, and hits within
             // 0.5 of it and below DoorTall count.
-            if (Mathf.Abs(local.z - -0.95f) > 0.5f || local.y > DoorTall)
+            if (Mathf.Abs(local.z - DoorZ) > 0.5f || local.y > DoorTall)
             {
                 return;
             }
@@ -202,7 +202,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             }
 
             // The tunnel opening takes a slightly wider band (0.575) and a taller one (2.6).
-            if (Mathf.Abs(local.z - -0.95f) > 0.575f || local.y > 2.6f)
+            if (Mathf.Abs(local.z - DoorZ) > 0.575f || local.y > 2.6f)
             {
                 return;
             }
@@ -256,7 +256,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // A collider on an inactive object reports empty bounds, so an inactive wall falls back to
         // its transform position.
         float x = box != null && wall.activeInHierarchy ? box.bounds.center.x : wall.transform.position.x;
-        PlayAt(new Vector3(x, center.y + 1.1f, center.z + -0.95f), rippingClip, 1f, 1f);
+        PlayAt(new Vector3(x, center.y + 1.1f, center.z + DoorZ), rippingClip, 1f, 1f);
     }
 
     private void UpdateSecretRooms(HashSet<int> occupiedCells)
@@ -270,7 +270,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             }
 
             // Forget what was shown when another bag takes this cell
-            ulong theirs = kv.Key is >= 0 and < 8 && slotUsed[kv.Key] ? bagInSlot[kv.Key] : 0;
+            ulong theirs = kv.Key is >= 0 and < MaxRooms && slotUsed[kv.Key] ? bagInSlot[kv.Key] : 0;
             if (theirs != state.ShownFor)
             {
                 state.ShownFor = theirs;
@@ -386,7 +386,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     /// </summary>
     private BeltBagItem BagForCell(int cell)
     {
-        if (cell < 0 || cell >= 8 || !slotUsed[cell])
+        if (cell < 0 || cell >= MaxRooms || !slotUsed[cell])
         {
             return null;
         }
@@ -443,8 +443,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
             Vector3 velocity = (pos - state.LastPosition) / dt;
             // This is the change in speed between two frames, in m/s. It is not divided by dt and
             // is compared directly against the jolt thresholds.
-            Vector3 simSpeed = velocity - state.Velocity;
-            float simVelocity = simSpeed.magnitude;
+            Vector3 velocityChange = velocity - state.Velocity;
+            float simVelocity = velocityChange.magnitude;
 
             // Acceleration, clamped and smoothed over a few frames.
             Vector3 measureAccel = Vector3.ClampMagnitude((velocity - state.Velocity) / dt, 150f);
@@ -459,10 +459,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // A damped pendulum with a 0.5 m arm: restoring g/0.5 times angle, damping 1.4 times
             // speed, driven against the horizontal acceleration. With g = 9.81 it swings at about
             // sqrt(19.6) ≈ 4.4 rad/s.
-            state.SwingSpeed += (-(Physics.gravity.magnitude / 0.5f * state.Swing) - 1.4f * state.SwingSpeed - downForce / 0.5f) * dt;
+            state.SwingSpeed += (-(Physics.gravity.magnitude / SwingLength * state.Swing) - SwingDamping * state.SwingSpeed - downForce / SwingLength) * dt;
             state.Swing += state.SwingSpeed * dt;
             // 0.6 rad is about 34 degrees, the most the swing can reach.
-            state.Swing = Vector2.ClampMagnitude(state.Swing, 0.6f);
+            state.Swing = Vector2.ClampMagnitude(state.Swing, MaxSwing);
 
             if (bulbPivots.TryGetValue(cell, out Transform pivot) && pivot != null)
             {
@@ -481,12 +481,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
             // A sudden change of speed while the bag isn't held is a jolt: full shake, a thud, and the
             // camera shakes for whoever is in this cell.
-            if (!grabbed && simVelocity >= 2.5f && Time.time >= state.NextJolt)
+            if (!grabbed && simVelocity >= SmallJolt && Time.time >= state.NextJolt)
             {
                 // A 0.35 s cooldown stops one bump from thudding on several frames in a row.
-                state.NextJolt = Time.time + 0.35f;
+                state.NextJolt = Time.time + JoltCooldown;
                 state.Shake = 1f;
-                bool hard = simVelocity >= 6f;
+                bool hard = simVelocity >= BigJolt;
                 if (cell == mine && HUDManager.Instance != null)
                 {
                     HUDManager.Instance.ShakeCamera(hard ? ScreenShakeType.Big : ScreenShakeType.Small);
@@ -546,10 +546,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             for (int i = 0; i < n; i++)
             {
                 // A low sine under a fast attack and an exponential decay.
-                float t = (float)i / 44100f;
+                float t = (float)i / Rate;
                 // The phase accumulates instead of using sin(2πft), so the pitch glide has no
                 // jumps. t * 4 reaches 1 at the last sample.
-                phase += 2f * Mathf.PI * Mathf.Lerp(65f, CellSize, t * 4f) / 44100f;
+                phase += 2f * Mathf.PI * Mathf.Lerp(65f, CellSize, t * 4f) / Rate;
 
                 // The decay at the end is exp(-3.5), about 0.03, so the clip ends near silence.
                 float a = Mathf.Clamp01(t / PipingRadius) * Mathf.Exp(-t * 14f);
@@ -598,16 +598,16 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         float cx = ShelfCenterX;
         float top = BoardTops[^1];
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < ShelfBoards; i++)
         {
             GameObject board = Block(room, $"ShelfBoard{i}", new Vector3(cx, BoardTops[i] - FridgeWall, 0f),
-                new Vector3(0.45f, 0.05f, 4.2f), wood, layer, true);
+                new Vector3(ShelfDepth, 0.05f, ShelfLength), wood, layer, true);
             colliders.Add(board.GetComponent<Collider>());
         }
 
         foreach (float z in new[] { -2.1f, DoorTall })
         {
-            GameObject side = Block(room, "ShelfSide", new Vector3(cx, top / 2f, z), new Vector3(0.45f, top, 0.05f), wood, layer,
+            GameObject side = Block(room, "ShelfSide", new Vector3(cx, top / 2f, z), new Vector3(ShelfDepth, top, 0.05f), wood, layer,
                 true);
             colliders.Add(side.GetComponent<Collider>());
         }
@@ -623,7 +623,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private void ShelfDetail(GameObject room, float top, int layer)
     {
         void Quiet(GameObject shadow) { shadow.GetComponent<MeshRenderer>().shadowCastingMode = ShadowCastingMode.Off; }
-        float x0 = -2.5f, x1 = x0 + 0.45f;
+        float x0 = -2.5f, x1 = x0 + ShelfDepth;
         float topZ = top, deep = 4.15f;
 
         // A back panel of the pale pine, with seams between its planks.
@@ -643,7 +643,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             Block(room, "ShelfEdge", new Vector3(x1 + 0.011f - FridgeDoorGap, topBoard - 0.04f, 0f),
                 new Vector3(0.022f, TubSide, deep), wood, layer);
-            for (int slot = 0; slot < 5; slot++)
+            for (int slot = 0; slot < SlotsPerBoard; slot++)
             {
                 // Five slots of 0.84 span the 4.2 board exactly. These centres must match
                 // SlotPosition.
@@ -654,7 +654,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
             float below = topBoard - 0.05f;
             // Cleats go only under boards above the lowest, on the four borders between slots.
-            for (int slot = 1; slot < 5 && topBoard > BoardTops[0]; slot++)
+            for (int slot = 1; slot < SlotsPerBoard && topBoard > BoardTops[0]; slot++)
             {
                 float z = -2.1f + (pitch * slot);
                 Block(room, "ShelfCleat", new Vector3(x0 + 0.02f + 0.015f, below - CushionThick, z), new Vector3(0.03f, 0.18f, 0.035f), wood, layer);
@@ -689,8 +689,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         // Example: slot 7 is board 1, across 2, so z = -2.1 + 0.84 * 2.5 = 0.0 at that board's top
         // height.
-        int board = slot / 5;
-        int across = slot - (board * 5);
+        int board = slot / SlotsPerBoard;
+        int across = slot - (board * SlotsPerBoard);
         float pitch = 0.84f; // 5 across along z
         float across0 = -2.1f + (pitch * (across + 0.5f));
         return CellCenter(cell) + new Vector3(ShelfCenterX, BoardTops[board], across0);

@@ -20,8 +20,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var stack = new Stack<(int x, int z)>();
         // Depth-first carve from the entrance tile (7,0). It visits every tile, so every tile can
         // be reached from the entrance before rooms and loops add more openings.
-        stack.Push((7, 0));
-        visited[7, 0] = true;
+        stack.Push((LiningEntranceTile, 0));
+        visited[LiningEntranceTile, 0] = true;
         var dirs = new List<(int dx, int dz)>(4);
         while (stack.Count > 0)
         {
@@ -116,8 +116,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 if (wall && start < 0) start = x;
                 if (!wall && start >= 0)
                 {
-                    float zPos = row * 4f - 30f;
-                    Run(new Vector3(start * 4f - 30f, 0f, zPos), new Vector3(x * 4f - 30f, 0f, zPos));
+                    float zPos = row * LiningTile - LiningHalf;
+                    Run(new Vector3(start * LiningTile - LiningHalf, 0f, zPos), new Vector3(x * LiningTile - LiningHalf, 0f, zPos));
                     start = -1;
                 }
             }
@@ -134,8 +134,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 if (wall && start < 0) start = z;
                 if (!wall && start >= 0)
                 {
-                    float xPos = col * 4f - 30f;
-                    Run(new Vector3(xPos, 0f, start * 4f - 30f), new Vector3(xPos, 0f, z * 4f - 30f));
+                    float xPos = col * LiningTile - LiningHalf;
+                    Run(new Vector3(xPos, 0f, start * LiningTile - LiningHalf), new Vector3(xPos, 0f, z * LiningTile - LiningHalf));
                     start = -1;
                 }
             }
@@ -162,7 +162,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     && openX[x - 1, z - 1] && openX[x - 1, z] && openZ[x - 1, z - 1] && openZ[x, z - 1]
                     && Chance(0.45f))
                 {
-                    var pos = new Vector3(x * 4f - 30f, h3 / 2f, z * 4f - 30f);
+                    var pos = new Vector3(x * LiningTile - LiningHalf, h3 / 2f, z * LiningTile - LiningHalf);
                     Block(root, "Pillar", pos, new Vector3(0.4f, h3, 0.4f), redPlastic, layer, true);
                     Reserve(pos, new Vector2(0.4f, 0.4f));
                 }
@@ -170,11 +170,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
         yield return null;
 
-        Vector3 entrance = LiningTileCenter(7, 0);
+        Vector3 entrance = LiningTileCenter(LiningEntranceTile, 0);
         // The door is centred t/2 in from z = -30, the inner face of the near wall.
-        Collider door = BuildFabricDoor(root, new Vector3(entrance.x, 0f, -30f + t / 2f), HomeArrivalYaw, layer);
+        Collider door = BuildFabricDoor(root, new Vector3(entrance.x, 0f, -LiningHalf + t / 2f), HomeArrivalYaw, layer);
         // Reserves the whole entrance tile so no furniture or prop lands in front of the door.
-        Reserve(entrance, new Vector2(4f, 4f));
+        Reserve(entrance, new Vector2(LiningTile, LiningTile));
 
         // Room lights on every other tile, never next to another light.
         var lit = new bool[LiningTiles, LiningTiles];
@@ -200,7 +200,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             for (int z = 0; z < LiningTiles; z++)
             {
-                if (!inRoom[x, z] && !lit[x, z] && ((x == 7 && z == 0) || Chance(0.3f)))
+                if (!inRoom[x, z] && !lit[x, z] && ((x == LiningEntranceTile && z == 0) || Chance(0.3f)))
                 {
                     lit[x, z] = true;
                     LiningLight(root, LiningTileCenter(x, z), false, rng, layer);
@@ -237,7 +237,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             for (int z = 0; z < LiningTiles; z++)
             {
-                if (inRoom[x, z] || (x == 7 && z == 0)) continue;
+                if (inRoom[x, z] || (x == LiningEntranceTile && z == 0)) continue;
                 int exits = 0;
                 float facing = 0f;
                 // facing ends up as the last open side. It is used only when that side is the
@@ -306,7 +306,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             {
                 int x = rng.Next(LiningTiles);
                 int z = rng.Next(LiningTiles);
-                if (x == 7 && z == 0) continue;
+                if (x == LiningEntranceTile && z == 0) continue;
                 for (int attempt = 0; attempt < 5; attempt++)
                 {
                     Vector3 pos = LiningTileCenter(x, z) + new Vector3(Range(CalendarX, 1.4f), 0f, Range(CalendarX, 1.4f));
@@ -316,7 +316,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     {
                         // A prop that turns real is recorded with its spot and its placed copy is
                         // destroyed, but its footprint stays in taken.
-                        if (lootRng.NextDouble() < 0.05)
+                        if (lootRng.NextDouble() < LiningRealChance)
                         {
                             // pick also indexes propItems, so the two lists must stay in the same
                             // order.

@@ -82,7 +82,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // locus to have a value.
         var wanted = underwater ? PocketDroneVolume
             : lining < 0 ? 0f
-            : locus!.Value.z > 2430f ? 0.05f
+            : locus!.Value.z > 2430f ? ClosetDroneVolume
             : DroneVolume;
         // The drone object is made only once something wants it. It outlives scene loads and goes
         // only through DestroyLiningAmbience.
@@ -479,19 +479,19 @@ internal sealed partial class PocketDimension : MonoBehaviour
         }
 
         // a blot: a disc with a soft rim, only ever darkening what's already there
-        void Blot(float cx, float cy, float z, float strength)
+        void Blot(float cx, float cy, float radius, float strength)
         {
-            var x0 = Mathf.Max(0, (int)((cx - z * 1.3f) * 128f));
-            var x1 = Mathf.Min(127, (int)((cx + z * 1.3f) * 128f));
-            var y0 = Mathf.Max(0, (int)((cy - z * 1.3f) * 128f));
-            var y1 = Mathf.Min(127, (int)((cy + z * 1.3f) * 128f));
+            var x0 = Mathf.Max(0, (int)((cx - radius * 1.3f) * 128f));
+            var x1 = Mathf.Min(127, (int)((cx + radius * 1.3f) * 128f));
+            var y0 = Mathf.Max(0, (int)((cy - radius * 1.3f) * 128f));
+            var y1 = Mathf.Min(127, (int)((cy + radius * 1.3f) * 128f));
             for (var y = y0; y <= y1; y++)
             {
                 for (var x = x0; x <= x1; x++)
                 {
                     var dx = (x + 0.5f) / 128f - cx;
                     var dy = (y + 0.5f) / 128f - cy;
-                    var d = Mathf.Sqrt(dx * dx + dy * dy) / z;
+                    var d = Mathf.Sqrt(dx * dx + dy * dy) / radius;
                     var v = (1f - Edge(0.8f, 1.05f, d)) * strength;
                     // Overlaps keep the strongest blot rather than adding up.
                     alpha[y * 128 + x] = Mathf.Max(alpha[y * 128 + x], v);
@@ -585,8 +585,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
             new Color(0.16f, 0.015f, 0.012f, 1f),
             new Color(0.09f, 0.008f, 0.008f, 1f)
         };
-        var dark = new List<Material>();
-        var paint = new List<Material>();
+        var floorMaterials = new List<Material>();
+        var wallMaterials = new List<Material>();
         // Three shapes times two tints make six materials each for floor and wall, with each
         // texture shared by its two tints.
         for (var variant = 0; variant < 3; variant++)
@@ -599,21 +599,21 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 var wallMat = DecalMaterial("BagLiningBloodWall", wall, tint, true);
                 if (floorMat != null)
                 {
-                    dark.Add(floorMat);
+                    floorMaterials.Add(floorMat);
                 }
 
                 if (wallMat != null)
                 {
-                    paint.Add(wallMat);
+                    wallMaterials.Add(wallMat);
                 }
             }
         }
 
-        bloodFloor = dark.ToArray();
-        bloodWall = paint.ToArray();
-        if (dark.Count > 0)
+        bloodFloor = floorMaterials.ToArray();
+        bloodWall = wallMaterials.ToArray();
+        if (floorMaterials.Count > 0)
         {
-            var mark = dark[0];
+            var mark = floorMaterials[0];
             Plugin.Log.LogDebug(
                 $"Lining marks: blood is {(mark.HasProperty("_BaseColor") ? mark.GetColor("_BaseColor").ToString() : "?")}, texture {(mark.HasProperty("_BaseColorMap") && mark.GetTexture("_BaseColorMap") != null ? mark.GetTexture("_BaseColorMap").name : "none")}, keywords [{string.Join(" ", mark.shaderKeywords)}].");
         }
@@ -651,7 +651,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var group = Group(root, "Blood", Vector3.zero, 0f, layer);
         // Marks land within 29.1 of root's origin along x and z.
         const float reach = 29.1f;
-        for (var n = 0; n < 80; n++)
+        for (var n = 0; n < BloodOnFloor; n++)
         {
             var x = (R() * 2f - 1f) * reach;
             var z = (R() * 2f - 1f) * reach;
@@ -675,7 +675,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         Physics.SyncTransforms();
         var placed = 0;
         // At most 80 wall marks, with 800 tries to find them.
-        for (var tries = 0; placed < 80 && tries < 800; tries++)
+        for (var tries = 0; placed < BloodOnWalls && tries < 800; tries++)
         {
             var x = (R() * 2f - 1f) * reach;
             var z = (R() * 2f - 1f) * reach;
@@ -847,7 +847,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var i = rng.Next(LiningTiles);
             var j = rng.Next(LiningTiles);
             // Tiles 6 to 8 in the first two rows stay whole for the entrance.
-            if (j <= 1 && Mathf.Abs(i - 7) <= 1)
+            if (j <= 1 && Mathf.Abs(i - LiningEntranceTile) <= 1)
             {
                 continue;
             }

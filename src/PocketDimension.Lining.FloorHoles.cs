@@ -24,14 +24,14 @@ namespace BagOfHolding
                 Block(root, "Floor", new Vector3((x0 + x1) / 2f, -thick / 2f, (z0 + z1) / 2f), new Vector3(x1 - x0, thick, z1 - z0), cutEdge, layer, true);
             }
 
-            float tile = 4f;
+            float tile = LiningTile;
             var holeAt = new Dictionary<(int, int), Rect>();
             foreach (Rect hole in holes)
-                holeAt[(Mathf.FloorToInt((hole.center.x + 30f) / tile), Mathf.FloorToInt((hole.center.y + 30f) / tile))] = hole;
+                holeAt[(Mathf.FloorToInt((hole.center.x + LiningHalf) / tile), Mathf.FloorToInt((hole.center.y + LiningHalf) / tile))] = hole;
 
             for (int row = 0; row < LiningTiles; row++)
             {
-                float z0 = row * tile - 30f;
+                float z0 = row * tile - LiningHalf;
                 float z1 = z0 + tile;
                 int runStart = -1;
                 // Runs one column past the last, so a solid run reaching the far edge is still
@@ -50,13 +50,13 @@ namespace BagOfHolding
                         {
                             // Consecutive solid tiles in a row merge into one slab, e.g. columns 2
                             // to 5 make a single 16-unit block from x -22 to -6.
-                            Slab(runStart * tile - 30f, col * tile - 30f, z0, z1);
+                            Slab(runStart * tile - LiningHalf, col * tile - LiningHalf, z0, z1);
                             runStart = -1;
                         }
                         if (isHole)
                         {
                             Rect cut = holeAt[(col, row)];
-                            float x0 = col * tile - 30f;
+                            float x0 = col * tile - LiningHalf;
                             float x1 = x0 + tile;
                             // A hole tile becomes four pieces: full-depth strips left and right of
                             // the cut, and strips above and below it spanning only the cut's
@@ -71,10 +71,10 @@ namespace BagOfHolding
             }
 
             // the rim around the whole floor
-            Slab(-30f - thick, 30f + thick, -30f - thick, -30f);
-            Slab(-30f - thick, 30f + thick, 30f, 30f + thick);
-            Slab(-30f - thick, -30f, -30f, 30f);
-            Slab(30f, 30f + thick, -30f, 30f);
+            Slab(-LiningHalf - thick, LiningHalf + thick, -LiningHalf - thick, -LiningHalf);
+            Slab(-LiningHalf - thick, LiningHalf + thick, LiningHalf, LiningHalf + thick);
+            Slab(-LiningHalf - thick, -LiningHalf, -LiningHalf, LiningHalf);
+            Slab(LiningHalf, LiningHalf + thick, -LiningHalf, LiningHalf);
         }
 
         // ---------- stains, scratches and small frayed holes on the lining's floor ----------
@@ -132,7 +132,7 @@ namespace BagOfHolding
 
             Vector2 Anywhere()
             {
-                return new Vector2((R() * 2f - 1f) * 30f, (R() * 2f - 1f) * 30f);
+                return new Vector2((R() * 2f - 1f) * LiningHalf, (R() * 2f - 1f) * LiningHalf);
             }
 
             void Flat(string name, Vector3 position, float width, float length, float yaw, Material material)
@@ -234,7 +234,7 @@ namespace BagOfHolding
         {
             EnsureLiningClutterMaterials();
             float floorThick = 0.3f;
-            float depth = 4f;
+            float depth = LiningHoleDepth;
             // The group origin is the hole centre on the floor top, and the walls hang 4 below it.
             Vector3 center = new Vector3(hole.center.x, 0f, hole.center.y);
             GameObject group = Group(root, "FloorHole", center, 0f, layer);
@@ -502,7 +502,7 @@ namespace BagOfHolding
                 darkFog.albedo.Override(colour);
                 if (mode == 3)
                     pocketFogNow = PocketFogFor(camera.transform.position);
-                float meanFreePath = mode == 2 ? 16f : mode == 1 ? 12f : pocketFogNow;
+                float meanFreePath = mode == 2 ? PoolsHazePath : mode == 1 ? DarkFogPath : pocketFogNow;
                 darkFog.meanFreePath.Override(meanFreePath);
                 darkMode = mode;
             }

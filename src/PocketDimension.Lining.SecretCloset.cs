@@ -30,7 +30,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         fog.colorMode.Override(FogColorMode.ConstantColor);
         fog.color.Override(Color.black);
         fog.tint.Override(Color.black);
-        fog.meanFreePath.Override(12f);
+        fog.meanFreePath.Override(DarkFogPath);
         fog.baseHeight.Override(1520f);
         fog.maximumHeight.Override(1560f);
         fog.maxFogDistance.Override(120f);
@@ -450,14 +450,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
         ClosetRations(closet, w, layer);
     }
 
-    void ClosetLamp(GameObject closet, Vector3 at, float yaw, int layer)
+    void ClosetLamp(GameObject parent, Vector3 at, float yaw, int layer)
     {
         EnsureLampMaterials();
         if (lampBody is null)
             lampBody = NewMaterial(fabric.shader, "BagClosetLampBody", null, new Color(0.17f, 0.24f, 0.15f), 0.35f);
         const float height = 0.33f;
         const float shadeRadius = 0.055f;
-        GameObject rig = Group(closet, "HandLamp", at, yaw, layer);
+        GameObject rig = Group(parent, "HandLamp", at, yaw, layer);
         Round(rig, "Base", new Vector3(0f, 0.05f, 0f), new Vector3(0.15f, 0.05f, 0.15f),
               PrimitiveType.Cylinder, lampBody, layer);
         Round(rig, "Rim", new Vector3(0f, 0.105f, 0f), new Vector3(0.13f, 0.006f, 0.13f),
@@ -497,19 +497,19 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     static void FlapSpill(GameObject root, Vector3 wallFace, int layer)
     {
-        GameObject call = new("FlapSpill") { layer = layer };
-        call.transform.SetParent(root.transform, false);
-        call.transform.localPosition = wallFace + new Vector3(0f, 0.036f, 0.02f);
+        GameObject spillObject = new("FlapSpill") { layer = layer };
+        spillObject.transform.SetParent(root.transform, false);
+        spillObject.transform.localPosition = wallFace + new Vector3(0f, 0.036f, 0.02f);
         // Aims back into the room (toward -z) and 0.28 downward, from a point just above the
         // floor.
-        call.transform.localRotation = Quaternion.LookRotation(new Vector3(0f, -0.28f, -1f));
-        Light spill = call.AddComponent<Light>();
+        spillObject.transform.localRotation = Quaternion.LookRotation(new Vector3(0f, -0.28f, -1f));
+        Light spill = spillObject.AddComponent<Light>();
         spill.type = LightType.Spot;
         spill.spotAngle = 150f;
         spill.color = new Color(1f, 0.86f, 0.66f);
         spill.range = 2.4f;
         spill.shadows = LightShadows.None;
-        HDAdditionalLightData lit = call.AddComponent<HDAdditionalLightData>();
+        HDAdditionalLightData lit = spillObject.AddComponent<HDAdditionalLightData>();
         lit.SetIntensity(CoreLumens, LightUnit.Lumen);
         lit.range = 2.4f;
     }
@@ -532,7 +532,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             OpenCan(tin);
             // Standing cans rest on 0.0615 times their squash, and lying cans on CanRadius. Both
             // are doubled below to match the ×2 scale.
-            float rest = down ? CanRadius : 0.0615f * scale;
+            float rest = down ? CanRadius : CanHalfHeight * scale;
             tin.transform.localPosition = new Vector3(x, rest * 2f, z);
             tin.transform.localRotation = Quaternion.Euler(scale < 1f ? 5f : 0f, yaw,
                                                            down ? 90f : (scale < 1f ? -4f : 0f));

@@ -148,7 +148,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		// A lining is dropped once no living, controlled player has stood in it for 10 s of
 		// unscaled time, or if it was never stamped.
 		foreach (KeyValuePair<int, Lining> e in linings)
-			if (!liningLastUsed.TryGetValue(e.Key, out float t) || Time.unscaledTime - t > 10f)
+			if (!liningLastUsed.TryGetValue(e.Key, out float t) || Time.unscaledTime - t > LiningUnload)
 				(stale ??= new List<int>()).Add(e.Key);
 		if (stale != null)
 			foreach (int k in stale)
@@ -230,10 +230,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
 	private void LiningLight(GameObject root, Vector3 at, bool bright, System.Random rng, int layer)
 	{
 		EnsureLampMaterials();
-		float h = LiningTall;
 		// This rng is the lining's shared layout sequence. Adding, removing or reordering a draw
 		// here shifts every later pick in that lining.
-		GameObject panel = Group(root, "CeilingPanel", new Vector3(at.x, h, at.z), rng.Next(2) * HomeArrivalYaw, layer);
+		GameObject panel = Group(root, "CeilingPanel", new Vector3(at.x, LiningTall, at.z), rng.Next(2) * HomeArrivalYaw, layer);
 		NoShadow(Block(panel, "Housing", new Vector3(0, -0.035f, 0), new Vector3(1.2f, 0.07f, 0.5f), redPlastic, layer, false));
 		GameObject glow = Block(panel, "Panel", new Vector3(0, -0.075f, 0), new Vector3(1.05f, RugThick, 0.36f), bulbGlass, layer, false);
 		NoShadow(glow);
@@ -264,7 +263,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			hum.minDistance = 1f;
 			// With linear rolloff, the hum is silent beyond 9 m.
 			hum.maxDistance = 9f;
-			hum.volume = 0.11f;
+			hum.volume = HumVolume;
 			// The pitch lands between 0.97 and 1.03.
 			hum.pitch = 0.97f + (float)rng.NextDouble() * 0.06f;
 			hum.dopplerLevel = 0f;
@@ -290,7 +289,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		System.Random rng = new(5);
 		for (int i = 0; i < 88200; i++)
 		{
-			float t = i / 44100f;
+			float t = (float)i / Rate;
 			float w = 2f * Mathf.PI * t;
 			// 60 Hz, its 2nd, 3rd and 5th harmonics, and a breath of noise.
 			s[i] = SmallChairWidth * Mathf.Sin(w * 60f) + 0.26f * Mathf.Sin(w * 120f + 0.4f)
@@ -338,7 +337,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		BeltBagItem bag = Object.FindObjectOfType<BeltBagItem>();
 		if (bag == null) return null;
 		Material best = null;
-		float cue = 0f;
+		float bestRedness = 0f;
 		foreach (Renderer r in bag.GetComponentsInChildren<Renderer>(true))
 			foreach (Material m in r.sharedMaterials)
 			{
@@ -354,8 +353,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				Color c = m.HasProperty("_BaseColor") ? m.GetColor("_BaseColor") : m.HasProperty("_Color") ? m.color : Color.white;
 				// Redness is red minus the stronger of green and blue. For example, (0.6, 0.1,
 				// 0.05) scores 0.5 and needs to beat 0.25 and the best so far.
-				float r8 = c.r - Mathf.Max(c.g, c.b);
-				if (c.r > 0.35f && r8 > 0.25f && r8 > cue) { best = m; cue = r8; }
+				float redness = c.r - Mathf.Max(c.g, c.b);
+				if (c.r > 0.35f && redness > 0.25f && redness > bestRedness) { best = m; bestRedness = redness; }
 			}
 		if (best != null) Plugin.Log.LogInfo($"Lining: using the belt bag's \"{best.name}\" for the red plastic.");
 		return best;

@@ -798,7 +798,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // gives cell 2.
         int cell = Mathf.RoundToInt((p.x - GridOrigin - 13.2f) / CellSize);
         // Only cells 0 to 7 exist. Anything outside that range counts as not inside a room.
-        if (cell < 0 || cell >= 8)
+        if (cell < 0 || cell >= MaxRooms)
         {
             return -1;
         }
@@ -838,18 +838,18 @@ internal sealed partial class PocketDimension : MonoBehaviour
         room.transform.SetParent(roomRoot.transform, worldPositionStays: false);
         room.transform.position = CellCenter(cell);
         int layer = RoomLayer;
-        float floor = 0.3f;
-        float length = 5f;
-        float width = 5f;
-        float height = 3.6f;
+        float thick = WallThickness;
+        float length = RoomWidth;
+        float width = RoomDepth;
+        float height = RoomTall;
         // The floor is 0.3 thick and 5.6 wide each way, reaching under the walls. The walls are
         // centred at ±2.65, so their inner faces sit at ±2.5.
-        Block(room, "Floor", new Vector3(0f, -floor / 2f, 0f), new Vector3(length + 2f * floor, floor, width + 2f * floor), fabric, layer);
+        Block(room, "Floor", new Vector3(0f, -thick / 2f, 0f), new Vector3(length + 2f * thick, thick, width + 2f * thick), fabric, layer);
         BuildVault(room, layer);
-        Block(room, "WallLeft", new Vector3(-(length + floor) / 2f, height / 2f, 0f), new Vector3(floor, height, width), fabric, layer);
-        Block(room, "WallRight", new Vector3((length + floor) / 2f, height / 2f, 0f), new Vector3(floor, height, width), fabric, layer);
-        Block(room, "WallBack", new Vector3(0f, height / 2f, -(width + floor) / 2f), new Vector3(length, height, floor), fabric, layer);
-        Block(room, "WallFront", new Vector3(0f, height / 2f, (width + floor) / 2f), new Vector3(length, height, floor), fabric, layer);
+        Block(room, "WallLeft", new Vector3(-(length + thick) / 2f, height / 2f, 0f), new Vector3(thick, height, width), fabric, layer);
+        Block(room, "WallRight", new Vector3((length + thick) / 2f, height / 2f, 0f), new Vector3(thick, height, width), fabric, layer);
+        Block(room, "WallBack", new Vector3(0f, height / 2f, -(width + thick) / 2f), new Vector3(length, height, thick), fabric, layer);
+        Block(room, "WallFront", new Vector3(0f, height / 2f, (width + thick) / 2f), new Vector3(length, height, thick), fabric, layer);
         float crown = CrownHeight;
         var zipperBlock = Block(room, "Zipper", new Vector3(0f, crown / 2f, width / 2f - 0.04f),
             new Vector3(1.3f, crown, TubSide), zipper, layer);

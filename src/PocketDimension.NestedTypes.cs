@@ -83,15 +83,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
 		public void Thread(Vector3 p, Vector3 q, float sag)
 		{
-			float num = Vector3.Distance(p, q);
+			float length = Vector3.Distance(p, q);
 			// The sag bows down and slightly behind the facing; 4*t*(1-t) peaks at 1 at the
 			// midpoint, so a 2 m thread with sag 0.1 dips 0.2 at its centre.
-			Vector3 vector = (Vector3.down * 0.6f - facing * 0.4f).normalized * (sag * num);
+			Vector3 vector = (Vector3.down * 0.6f - facing * 0.4f).normalized * (sag * length);
 			Vector3[] array = new Vector3[7];
 			for (int i = 0; i <= 6; i++)
 			{
-				float num2 = (float)i / 6f;
-				array[i] = Vector3.Lerp(p, q, num2) + vector * (4f * num2 * (1f - num2));
+				float t = (float)i / 6f;
+				array[i] = Vector3.Lerp(p, q, t) + vector * (4f * t * (1f - t));
 			}
 			// Two copies of the ribbon are built, one facing each way, so the thread shows from
 			// both sides of single-sided geometry.
@@ -134,8 +134,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		public Mesh Build()
 		{
 			Mesh mesh = new Mesh();
-			((Object)mesh).name = "BagRoomCobweb";
-			((Object)mesh).hideFlags = HideFlags.HideAndDontSave;
+			mesh.name = "BagRoomCobweb";
+			mesh.hideFlags = HideFlags.HideAndDontSave;
 			mesh.SetVertices(vertices);
 			mesh.SetNormals(normals);
 			mesh.SetTriangles(triangles, 0);
@@ -580,8 +580,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		public Mesh Build(string name)
 		{
 			Mesh mesh = new Mesh();
-			((Object)mesh).name = name;
-			((Object)mesh).hideFlags = HideFlags.HideAndDontSave;
+			mesh.name = name;
+			mesh.hideFlags = HideFlags.HideAndDontSave;
 			mesh.SetVertices(vertices);
 			mesh.SetNormals(normals);
 			mesh.SetUVs(0, uvs);
@@ -650,22 +650,22 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			Vector3 val = (from + to) / 2f;
 			// Axis is picked by the larger extent, so a diagonal run is still built as an
 			// axis-aligned box.
-			bool num = Mathf.Abs(to.x - from.x) > Mathf.Abs(to.z - from.z);
+			bool alongX = Mathf.Abs(to.x - from.x) > Mathf.Abs(to.z - from.z);
 			// Length is extended by one thickness so that runs meeting at a corner overlap instead
 			// of leaving a gap.
-			float num2 = Vector3.Distance(from, to) + t;
+			float length = Vector3.Distance(from, to) + t;
 			// The footprint is 0.06 thicker than the wall, which keeps placed pieces off its
 			// faces.
-			Take(val, num ? new Vector2(num2, t + 0.06f) : new Vector2(t + 0.06f, num2));
-			runs.Add((val, num, num2));
-			PocketDimension.Block(root, "Wall", val + Vector3.up * h3 / 2f, num ? new Vector3(num2, h3, t) : new Vector3(t, h3, num2), owner.fabric, layer, true);
-			foreach (float num3 in new float[2] { -1f, 1f })
+			Take(val, alongX ? new Vector2(length, t + 0.06f) : new Vector2(t + 0.06f, length));
+			runs.Add((val, alongX, length));
+			PocketDimension.Block(root, "Wall", val + Vector3.up * h3 / 2f, alongX ? new Vector3(length, h3, t) : new Vector3(t, h3, length), owner.fabric, layer, true);
+			foreach (float side in new float[2] { -1f, 1f })
 			{
-				Vector3 val2 = (num ? new Vector3(0f, 0f, num3 * (t / 2f + PocketDimension.RugThick)) : new Vector3(num3 * (t / 2f + PocketDimension.RugThick), 0f, 0f));
+				Vector3 val2 = (alongX ? new Vector3(0f, 0f, side * (t / 2f + PocketDimension.RugThick)) : new Vector3(side * (t / 2f + PocketDimension.RugThick), 0f, 0f));
 				// Trim on both faces is shortened by t so it stops at the wall ends instead of
 				// poking past the corners.
-				PocketDimension.NoShadow(PocketDimension.Block(root, "Skirting", val + val2 + Vector3.up * PocketDimension.TubSide, num ? new Vector3(num2 - t, PocketDimension.DroneVolume, 0.024f) : new Vector3(0.024f, PocketDimension.DroneVolume, num2 - t), owner.redPlastic, layer, false));
-				PocketDimension.NoShadow(PocketDimension.Block(root, "Rail", val + val2 * 0.9f + Vector3.up * 1.05f, num ? new Vector3(num2 - t, 0.05f, PocketDimension.FlipFlopTop) : new Vector3(PocketDimension.FlipFlopTop, 0.05f, num2 - t), owner.redPlastic, layer, false));
+				PocketDimension.NoShadow(PocketDimension.Block(root, "Skirting", val + val2 + Vector3.up * PocketDimension.TubSide, alongX ? new Vector3(length - t, PocketDimension.DroneVolume, 0.024f) : new Vector3(0.024f, PocketDimension.DroneVolume, length - t), owner.redPlastic, layer, false));
+				PocketDimension.NoShadow(PocketDimension.Block(root, "Rail", val + val2 * 0.9f + Vector3.up * 1.05f, alongX ? new Vector3(length - t, 0.05f, PocketDimension.FlipFlopTop) : new Vector3(PocketDimension.FlipFlopTop, 0.05f, length - t), owner.redPlastic, layer, false));
 			}
 		}
 	}
@@ -743,52 +743,52 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		{
 			// Grid point i sits at -half + i*0.8, the same spacing TryGround divides by; the two
 			// must change together.
-			float num = (0f - half) + (float)i * 0.8f;
-			float num2 = (0f - half) + (float)j * 0.8f;
-			float num3 = Height(num, num2);
+			float x = (0f - half) + (float)i * 0.8f;
+			float z = (0f - half) + (float)j * 0.8f;
+			float height = Height(x, z);
 			foreach (Pit pit in pits)
 			{
-				float num4 = PocketDimension.PitEdge(pit, num, num2);
+				float edge = PocketDimension.PitEdge(pit, x, z);
 				// A point inside a pit skips the other pits and returns the fixed pit height.
-				if (num4 < 0f)
+				if (edge < 0f)
 				{
 					return PocketDimension.KettleTip;
 				}
-				if (num4 < 0.8f)
+				if (edge < 0.8f)
 				{
 					// Within 0.8 of a pit edge the ground drops quadratically by up to 0.4; at 0.4
 					// from the edge it drops (0.5)^2*0.4 = 0.1, and the drops add up when pits are
 					// close together.
-					num3 -= (1f - num4 / 0.8f) * (1f - num4 / 0.8f) * 0.4f;
+					height -= (1f - edge / 0.8f) * (1f - edge / 0.8f) * 0.4f;
 				}
 			}
-			return num3;
+			return height;
 		}
 
 		internal bool TryGround(float x, float z, out float height)
 		{
-			float num = (x + half) / 0.8f;
-			float num2 = (z + half) / 0.8f;
+			float gx = (x + half) / 0.8f;
+			float gz = (z + half) / 0.8f;
 			// Cell indices are clamped to 0..n-1 and corners are read at index+1, so the grid
 			// needs n+1 points per side; outside the grid the edge cell's plane is extended rather
 			// than clamped.
-			int num3 = Mathf.Clamp(Mathf.FloorToInt(num), 0, n - 1);
-			int num4 = Mathf.Clamp(Mathf.FloorToInt(num2), 0, n - 1);
-			float num5 = num - (float)num3;
-			float num6 = num2 - (float)num4;
-			float num7 = GridHeight(num3, num4);
-			float num8 = GridHeight(num3 + 1, num4);
-			float num9 = GridHeight(num3, num4 + 1);
-			float num10 = GridHeight(num3 + 1, num4 + 1);
-			bool num11 = num5 + num6 <= 1f;
+			int cx = Mathf.Clamp(Mathf.FloorToInt(gx), 0, n - 1);
+			int cz = Mathf.Clamp(Mathf.FloorToInt(gz), 0, n - 1);
+			float fx = gx - (float)cx;
+			float fz = gz - (float)cz;
+			float h00 = GridHeight(cx, cz);
+			float h10 = GridHeight(cx + 1, cz);
+			float h01 = GridHeight(cx, cz + 1);
+			float h11 = GridHeight(cx + 1, cz + 1);
+			bool lowerTriangle = fx + fz <= 1f;
 			// Each 0.8 grid cell is split along its diagonal into two triangles; the height is
 			// interpolated on whichever triangle holds the point, so the surface matches a mesh
 			// built from the same grid.
-			height = (num11 ? (num7 + (num8 - num7) * num5 + (num9 - num7) * num6) : (num10 + (num9 - num10) * (1f - num5) + (num8 - num10) * (1f - num6)));
-			float num12 = (num11 ? Mathf.Min(num7, Mathf.Min(num8, num9)) : Mathf.Min(num8, Mathf.Min(num9, num10)));
+			height = (lowerTriangle ? (h00 + (h10 - h00) * fx + (h01 - h00) * fz) : (h11 + (h01 - h11) * (1f - fx) + (h10 - h11) * (1f - fz)));
+			float lowest = (lowerTriangle ? Mathf.Min(h00, Mathf.Min(h10, h01)) : Mathf.Min(h10, Mathf.Min(h01, h11)));
 			// Ground exists only if every corner of the chosen triangle is above -49, so a
 			// triangle touching any sunk pit corner reports no ground.
-			return num12 > -49f;
+			return lowest > -49f;
 		}
 
 		internal float SurfaceY(float x, float z)

@@ -21,7 +21,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         /// </summary>
         private IEnumerator SpawnPatchworkLater(int zone, int cell, GameObject root, List<Vector3> spots, Action<Vector3> spawn)
         {
-            yield return new WaitForSeconds(5f);
+            yield return new WaitForSeconds(PatchworkComesAfter);
             if (root == null || spots.Count == 0 || PatchworkAway(zone, cell)) {
                 yield break;
             }
@@ -41,7 +41,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 float nearest = NearestPlayer(spot, ref voice);
                 // Any spot at least 30 m from the nearest player can be picked at random. If none
                 // qualifies, the spot farthest from everyone is used instead.
-                if (nearest >= 30f) {
+                if (nearest >= PatchworkSpawnsAway) {
                     away.Add(spot);
                 }
                 if (nearest > farthest) {
@@ -87,12 +87,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
             Vector3 toEye = eyes.position - player.transform.position;
             float gap = 2.5f * walk.Bigness;
             (Vector3 inward, float stride) = RoomToHold(walk, player, gap);
-            Vector3 inwardNow = inward;
-            float strideNow = stride;
             Vector3 standFrom = walk.transform.position;
-            Vector3 standTo = standFrom - inwardNow * strideNow;
-            Vector3 mark = walk.ChestPoint - inwardNow * strideNow;
-            if (strideNow > ScreamChance && !walk.Leads) {
+            Vector3 standTo = standFrom - inward * stride;
+            Vector3 mark = walk.ChestPoint - inward * stride;
+            if (stride > ScreamChance && !walk.Leads) {
                 PatchworkNet.Ask(walk, PatchworkNet.Asks.Slide, player, 0f, standTo);
             }
             // Stops the hold short of whatever the throw cast hits, keeping 0.1 m clearance and
@@ -101,15 +99,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 gap = Mathf.Max(0.9f, hit.distance - 0.1f);
             }
             Vector3 hold = mark + inward * gap - toEye + Vector3.up * TubSide;
-            if (strideNow > ScreamChance) {
-                Plugin.Log.LogDebug($"Patchwork steps back {strideNow:0.0} m off the wall to hold you.");
+            if (stride > ScreamChance) {
+                Plugin.Log.LogDebug($"Patchwork steps back {stride:0.0} m off the wall to hold you.");
             }
             float bodyFrom = player.transform.eulerAngles.y;
             float eyeFrom = eyes.localEulerAngles.x;
             StartOfRound round = StartOfRound.Instance;
             // Only strangles where death is allowed and the player has more than 5 health.
             // Otherwise a strangler goes straight to eating.
-            bool strangling = walk.Strangles && round != null && !round.inShipPhase && round.allowLocalPlayerDeath && player.health > 5;
+            bool strangling = walk.Strangles && round != null && !round.inShipPhase && round.allowLocalPlayerDeath && player.health > StrangleTo;
             bool choke = strangling;
             bool breaking = false;
             float torn = 0f;
@@ -119,7 +117,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             float tug = 0f;
             // Integer division before widening. At 100 health this gives 19 s, and at 12 health
             // 7/5 = 1 gives the 1 s floor.
-            float veto = Mathf.Max(1f, (player.health - 5) / 5f);
+            float veto = Mathf.Max(1f, (player.health - StrangleTo) / 5f);
             float forcedDrop = 0f;
             Vector3 breakFrom = hold;
             walk.ChokingHere = strangling;
@@ -152,7 +150,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                         tug -= 1f;
                         // Takes up to 5 health each second but never goes below 5. The strangle
                         // itself cannot kill, and 12 health loses 5, then 2, then nothing.
-                        int taken = Mathf.Min(5, player.health - 5);
+                        int taken = Mathf.Min(StrangleDamage, player.health - StrangleTo);
                         if (taken > 0) {
                             player.DamagePlayer(taken, false, true, CauseOfDeath.Strangulation);
                         }
@@ -164,11 +162,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
                         }
                     }
                     if (strangleDark != null) {
-                        strangleDark.alpha = 0.85f * Mathf.Clamp01(fight / veto);
+                        strangleDark.alpha = StrangleDarkest * Mathf.Clamp01(fight / veto);
                     }
                     // The choke breaks at 5 health, after two such seconds, or 3 s past veto,
                     // whichever comes first.
-                    if (player.health <= 5 || loses >= 2 || fight > veto + 3f) {
+                    if (player.health <= StrangleTo || loses >= 2 || fight > veto + 3f) {
                         choke = false;
                         breaking = true;
                         walk.ChokingHere = false;
@@ -192,7 +190,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 Vector3 flat = new Vector2(toward.x, toward.z);
                 float pitchTo = -Mathf.Atan2(toward.y, flat.magnitude) * Mathf.Rad2Deg;
                 float swing = EaseOut(at / 0.5f);
-                if (strideNow > ScreamChance && at <= 0.6f) {
+                if (stride > ScreamChance && at <= 0.6f) {
                     Vector3 ground = Vector3.Lerp(standFrom, standTo, swing);
                     walk.transform.position = new Vector3(ground.x, walk.transform.position.y, ground.z);
                 }
@@ -203,8 +201,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 Vector3 front = throatAim + inward * (gap * 0.45f) - toEye + Vector3.up * 0.04f;
                 // Draw runs from at 1.05 to 2.1, and tuck from 2.1 to 2.85, which is where the
                 // loop ends.
-                float draw = EaseOut((at - 0.5f - 0.55f) / 1.05f);
-                float tuck = EaseOut((at - 0.5f - 1.6f) / 0.75f);
+                float draw = EaseOut((at - GrabTurn - FangsOut) / 1.05f);
+                float tuck = EaseOut((at - GrabTurn - GrabStare) / GrabSwallow);
                 walk.MawWanted = !choke && !breaking && at >= 0.3f ? 1f : 0f;
                 player.transform.position = tuck > 0f ? Vector3.Lerp(front, deep, tuck * tuck * tuck)
                     : at < 0.5f ? Vector3.Lerp(feet, hold, swing)
@@ -386,13 +384,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
             float since = DarkStartsAt(cell);
             float end = since + DarkLasts();
             home.Hunted = true;
-            TMP_FontAsset mothers = null;
+            TMP_FontAsset lastFont = null;
             bool engagedOnce = false;
             while (home.Root != null && home.Hunter != null) {
                 PlayerControllerB player2 = WheelController.LocalPlayer;
                 if (player2 != null && player2.cursorTip != null) {
                     // Keeps the last font seen on the cursor tip for the closing message.
-                    mothers = player2.cursorTip.font;
+                    lastFont = player2.cursorTip.font;
                 }
                 if (home.Hunter.Engaged) {
                     engagedOnce = true;
@@ -423,7 +421,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // The message shows only to a player hiding in this cell.
             if (Hiding && hideCell == cell) {
                 Plugin.Log.LogInfo("Patchwork's gone from the fabric home: safe to come out.");
-                ShowHomeMessage("The presence fades...", PassedColour, mothers, 3.2f, 2.4f);
+                ShowHomeMessage("The presence fades...", PassedColour, lastFont, 3.2f, 2.4f);
             }
             LetTheDarkPass(home);
         }
