@@ -167,7 +167,7 @@ internal sealed partial class PocketDimension
         if (player == null) yield break;
         SetSize(player, full, ShrunkTo); // at their doll size now
         // Keep them that size for a bit, then grow them back where they are.
-        yield return new WaitForSeconds(1.5f);
+        yield return new WaitForSeconds(StrandedAfter);
         // Removes this coroutine's own entry first, so the StopResize inside StartResize doesn't
         // stop the coroutine that is still running this line.
         resizing.Remove(player);
@@ -265,7 +265,7 @@ internal sealed partial class PocketDimension
         stalkerBlood = NewMaterial(lit, "BagStalkerBlood", null, Clr(StalkerShape.BloodColour), 0.62f);
         stalkerBloodDry = NewMaterial(lit, "BagStalkerBloodDry", null, Clr(StalkerShape.BloodDryColour), 0.15f);
         // The Facility's copy: the same pieces, tinted.
-        var unshaded = new Color(0.62f, 0.62f, 0.62f, 1f);
+        var unshaded = new Color(StalkerShape.FacilityDim, StalkerShape.FacilityDim, StalkerShape.FacilityDim, 1f);
         facilityCanvas = Tinted(stalkerCanvas, Clr(StalkerShape.FacilityFelt), "BagFacilityPatchworkFelt");
         // Made from the already-tinted Facility felt, so it is the darker version of that tint.
         facilityCanvasDark = Tinted(facilityCanvas, new Color(0.6f, 0.6f, 0.6f, 1f), "BagFacilityPatchworkFeltDark");
@@ -560,12 +560,12 @@ internal sealed partial class PocketDimension
     {
         while (fading) yield return null;
         var told = false;
-        for (var t = 0f; t < 5f; t += Time.deltaTime)
+        for (var t = 0f; t < ShakenFor; t += Time.deltaTime)
         {
             // Stops if the player dies or is no longer the local player.
             if (player == null || player.isPlayerDead || WheelController.LocalPlayer != player) yield break;
             player.JumpToFearLevel(0.9f, true); // pounding heart and blurring lenses while you read that
-            if (!told && t >= 1.5f) // only after a moment
+            if (!told && t >= BadDreamAfter) // only after a moment
             {
                 told = true;
                 ShowHomeMessage("It was just a bad dream...right?", PassedColour, player.cursorTip != null ? player.cursorTip.font : null, 3.2f, 2.4f);

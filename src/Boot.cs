@@ -333,7 +333,7 @@ namespace BagOfHolding;
                 layer = gameObject.layer
             };
             flame.transform.SetParent(transform, false);
-            flame.transform.localPosition = new Vector3(0f, 0.12f, 0f);
+            flame.transform.localPosition = new Vector3(0f, PocketDimension.LanternFlameY, 0f);
             glow = flame.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = PocketDimension.LanternWarm;

@@ -1010,7 +1010,7 @@ internal sealed class FacilityPatchworkWalk : PatchworkBody
             // ahead. The body ducks for the lowest of the three.
             float here = DuckNeed(at);
             float near = DuckNeed(at + ahead * (DuckNear * Bigness));
-            float far = DuckNeed(at + ahead * (2f * Bigness));
+            float far = DuckNeed(at + ahead * (DuckLook * Bigness));
             float need = Mathf.Max(here, Mathf.Max(near, far));
             if (Mathf.Max(here, near) < 0.01f) squeezed = false;
             else if (chasing && !squeezed)

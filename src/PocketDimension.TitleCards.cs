@@ -357,13 +357,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     // Blends the arm in over 0.15 s instead of snapping it.
                     rightArm.weight = Mathf.Clamp01(t / 0.15f);
                 }
-                if (!opened && t >= 0.4f)
+                if (!opened && t >= CrackAt)
                 {
                     opened = true;
                     PlayAt(model.transform.position, OpenClip, 0.8f, 1f);
                     OpenCan(model);
                 }
-                if (!drinking && t >= Knot(3))
+                if (!drinking && t >= Knot(DrinkKey))
                 {
                     drinking = true;
                     PlayDrinking(model.transform);
