@@ -95,7 +95,7 @@ sealed partial class PocketDimension : MonoBehaviour
         Vector3 local = home.Tub.InverseTransformPoint(player.transform.position);
         // The box is in the tub's local units: within 0.77 along its length, 0.30 across, and not
         // above 0.48. It has no floor.
-        if (Mathf.Abs(local.x) > 0.8f - 0.03f || Mathf.Abs(local.z) > 0.30f || local.y > 0.48f) return;
+        if (Mathf.Abs(local.x) > 0.8f - 0.03f || Mathf.Abs(local.z) > 0.30f || local.y > TubInBelow) return;
         // StartCoroutine runs the sink up to its first yield before returning, so tubSinking is
         // already set and a second check in the same frame stops at the first guard.
         StartCoroutine(SinkThroughTub(player, cell, home.Tub));
@@ -138,7 +138,7 @@ sealed partial class PocketDimension : MonoBehaviour
             // Easing down into the water beats dropping straight under it.
             float c = Mathf.Clamp01(t / 2f);
             // Smoothstep over two seconds, 1.6 down in all: 0.8 at one second.
-            player.transform.position = start + Vector3.down * (1.6f * c * c * (3f - 2f * c));
+            player.transform.position = start + Vector3.down * (TubSinkDepth * c * c * (3f - 2f * c));
             // Reset every frame so the easing down never builds up fall damage.
             player.fallValue = player.fallValueUncapped = 0f;
             player.takingFallDamage = false;
@@ -237,7 +237,7 @@ sealed partial class PocketDimension : MonoBehaviour
     void HangTubOverArrival(GameObject root, int layer) {
         EnsureHomeFurnitureMaterials();
         // The tub hangs over the arrival tile; it's only for show.
-        Vector3 center = PoolTileCenter(6, 0) + new Vector3(0f, 4.2f, CalendarX);
+        Vector3 center = PoolTileCenter(PoolEntranceTile, 0) + new Vector3(0f, PoolTall, CalendarX);
         GameObject overhead = Group(root, "BathOverhead", center, 0f, layer);
         // Flipped upside down.
         overhead.transform.localRotation = Quaternion.Euler(0f, 0f, 180f);
@@ -423,11 +423,11 @@ sealed partial class PocketDimension : MonoBehaviour
             if (t == null) { strayGlows.RemoveAt(i); continue; }
             // Stray glows count fully within 4m, not at all past 10m, and never above 0.7. At 7m
             // that gives 0.5 × 0.7 = 0.35.
-            float near = (1f - Mathf.InverseLerp(4f, 10f, Vector3.Distance(eye, t.position))) * 0.7f;
+            float near = (1f - Mathf.InverseLerp(4f, StrayLightReach, Vector3.Distance(eye, t.position))) * StrayFogShare;
             if (near > glow) glow = near;
         }
         // Only the strongest single source counts; several nearby lights don't add up.
-        return Mathf.Lerp(8f, LanternFogPath, glow);   // 8m where nothing can light it, long and gentle next to anything lit
+        return Mathf.Lerp(PocketFogPath, LanternFogPath, glow);   // 8m where nothing can light it, long and gentle next to anything lit
     }
 
     /// <summary>Mixes the layout seed into a fixed seed.</summary>

@@ -223,8 +223,8 @@ namespace BagOfHolding
             // 0.25 forward and SitRight sideways. The forward and sideways offsets use flattened
             // axes, so a tilted chair does not push the player into the floor.
             Vector3 seat = chair.Root.TransformPoint(new Vector3(0f, chair.SeatTop, chair.BackFront))
-                + Vector3.up * 0.11f
-                + Flat(chair.Root.forward) * 0.25f
+                + Vector3.up * SitAboveSeat
+                + Flat(chair.Root.forward) * SitInFrontOfBack
                 + Flat(chair.Root.right) * chair.SitRight;
             // Only the chair's yaw is copied, so the body stays upright even if the chair is
             // tilted.
@@ -344,7 +344,7 @@ namespace BagOfHolding
             }
 
             // The bottom and top rails, laid flat between the posts.
-            foreach (float ry in new[] { 0.05f, 0.44f })
+            foreach (float ry in new[] { 0.05f, GenFrame })
             {
                 foreach (float pz in new[] { -hz, hz })
                 {
@@ -367,7 +367,7 @@ namespace BagOfHolding
             // The handles on the top rail, which is what makes the thing look carryable.
             foreach (float pz in new[] { -hz, hz })
             {
-                Round(root, "Grip", new Vector3(0f, 0.44f, pz),
+                Round(root, "Grip", new Vector3(0f, GenFrame, pz),
                     new Vector3(0.0459f, CushionThick, 0.0459f), PrimitiveType.Cylinder, this.chargeCord, layer)
                     .transform.localRotation = Quaternion.Euler(0f, 0f, HomeArrivalYaw);
             }
