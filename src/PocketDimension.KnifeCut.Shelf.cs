@@ -129,7 +129,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             for (int i = 0; i < dashes; i++)
             {
                 Vector3 at = from + (step * (i + 0.5f));
-                Vector3 shape = vertical ? new Vector3(0.002f, 0.05f, SeamWidth) : new Vector3(0.002f, SeamWidth, 0.05f);
+                Vector3 shape = vertical ? new Vector3(0.002f, SeamDash, SeamWidth) : new Vector3(0.002f, SeamWidth, SeamDash);
                 NoShadow(Block(outline, "Dash", at, shape, seam, layer));
             }
         }
@@ -349,12 +349,12 @@ internal sealed partial class PocketDimension : MonoBehaviour
         EnsureWood();
 
         // A small wooden chair, turned into the corner.
-        Vector3 at = new (inner + 2.0f - 0.36f, 0f, -1.69f);
+        Vector3 at = new (inner + SecretDepth - 0.36f, 0f, -1.69f);
         GameObject chair = Group(secret, "SmallChair", at, -45f, layer);
 
         float sx = 0.1925f;
         float sz = 0.1825f;
-        Block(chair, "Seat", new Vector3(0f, 0.4325f, 0f), new Vector3(SmallChairWidth, 0.035f, 0.4f), wood, layer);
+        Block(chair, "Seat", new Vector3(0f, 0.4325f, 0f), new Vector3(SmallChairWidth, 0.035f, SmallChairDepth), wood, layer);
 
         foreach (float side in new[] { -sx, sx })
         {
@@ -378,7 +378,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         BoxCollider fit = chair.AddComponent<BoxCollider>();
         fit.center = new Vector3(0f, FridgeDepth, 0f);
-        fit.size = new Vector3(SmallChairWidth, SmallChairBackTop, 0.4f);
+        fit.size = new Vector3(SmallChairWidth, SmallChairBackTop, SmallChairDepth);
     }
 
     /// <summary>
@@ -601,7 +601,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         for (int i = 0; i < ShelfBoards; i++)
         {
             GameObject board = Block(room, $"ShelfBoard{i}", new Vector3(cx, BoardTops[i] - FridgeWall, 0f),
-                new Vector3(ShelfDepth, 0.05f, ShelfLength), wood, layer, true);
+                new Vector3(ShelfDepth, BoardThickness, ShelfLength), wood, layer, true);
             colliders.Add(board.GetComponent<Collider>());
         }
 
@@ -652,7 +652,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     shelfBrass, layer));
             }
 
-            float below = topBoard - 0.05f;
+            float below = topBoard - BoardThickness;
             // Cleats go only under boards above the lowest, on the four borders between slots.
             for (int slot = 1; slot < SlotsPerBoard && topBoard > BoardTops[0]; slot++)
             {
@@ -677,7 +677,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         Block(room, "ShelfBackRail", new Vector3(x0 + 0.02f + 0.015f, topZ + 0.02f, 0f), new Vector3(0.03f, 0.04f, deep), wood, layer);
 
         // ---- A base filling the space under the bottom board. ----
-        float bottom = BoardTops[0] - 0.05f;
+        float bottom = BoardTops[0] - BoardThickness;
         Block(room, "ShelfBase", new Vector3((x0 + 0.02f + x1) / 2f, bottom / 2f, 0f), new Vector3(x1 - x0 - 0.02f, bottom, deep), wood,
             layer);
     }

@@ -81,7 +81,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         yield return null;
 
         liningMaze = (openX, openZ);
-        float t = 0.3f;
+        float t = LiningWall;
         float h3 = LiningTall;
         float span = 60f;
         var taken = new List<Rect>();

@@ -525,7 +525,7 @@ namespace BagOfHolding
                 darkShell.transform.position = camera.transform.position;
                 // The shell radius grows from 30 to 50 as the pocket fog runs from 8 to
                 // LanternFogPath. InverseLerp clamps outside that range.
-                float radius = mode == 3 ? Mathf.Lerp(30f, 50f, Mathf.InverseLerp(8f, LanternFogPath, pocketFogNow)) : 30f;
+                float radius = mode == 3 ? Mathf.Lerp(DarkReach, LanternShell, Mathf.InverseLerp(PocketFogPath, LanternFogPath, pocketFogNow)) : DarkReach;
                 if (mode == 3)
                     radius = Mathf.Max(radius, GiantHaloReach(camera.transform.position));
                 // The scale is the diameter.

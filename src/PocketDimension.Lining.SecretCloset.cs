@@ -103,7 +103,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         // Walls are 0.3 thick. Each face lies half that from mid, and run leaves out one
         // thickness.
-        float panel = 0.3f;
+        float panel = LiningWall;
         float height = LiningTall;
         float run = length - panel;
         foreach (float side in new[] { -1f, 1f })
@@ -305,7 +305,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         Action<Vector3, Vector3> wall, Action<Vector3, Vector2> keep,
         List<Rect> marks, int layer)
     {
-        const float panel = 0.3f;
+        const float panel = LiningWall;
         const float height = LiningTall;
         const float wallZ = 30f;
         const float door = 2f;
@@ -320,9 +320,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
         // The panel's origin is its top edge at full height, and every child hangs below it.
         GameObject panel_ = Group(root, "LoosePanel", new Vector3(tile.x, height, wallZ), 0f, layer);
-        Block(panel_, "Fabric", new Vector3(0f, -(height - 0.06f) / 2f, 0f),
-              new Vector3(1.12f, height - 0.06f, panel), fabric, layer, false);
-        NoShadow(Block(panel_, "Skirting", new Vector3(0f, -height + 0.06f + 0.08f, -panel / 2f - RugThick),
+        Block(panel_, "Fabric", new Vector3(0f, -(height - FlapGap) / 2f, 0f),
+              new Vector3(1.12f, height - FlapGap, panel), fabric, layer, false);
+        NoShadow(Block(panel_, "Skirting", new Vector3(0f, -height + FlapGap + 0.08f, -panel / 2f - RugThick),
                        new Vector3(1.12f, 0.16f, 0.024f), redPlastic, layer, false));
         NoShadow(Block(panel_, "Rail", new Vector3(0f, -height + 1.05f, -panel / 2f - 0.011f),
                        new Vector3(1.12f, 0.05f, 0.018f), redPlastic, layer, false));
@@ -345,8 +345,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         SprayArrow(root, new Vector3(tile.x - 0.55f - panel - 0.45f, 1.35f, wallZ - panel / 2f), marks, layer);
 
         GameObject closet = Group(root, "Closet", new Vector3(tile.x, 0f, cz), 0f, layer);
-        const float w = 3f;
-        const float d = 3f;
+        const float w = ClosetWidth;
+        const float d = ClosetDepth;
         // Floor and ceiling are widened by two panel thicknesses so they run under and over the
         // side walls.
         Block(closet, "Floor", new Vector3(0f, -panel / 2f, d / 2f), new Vector3(w + 2f * panel, panel, d + panel), cutEdge, layer);

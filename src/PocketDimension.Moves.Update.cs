@@ -499,7 +499,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var origin = player.gameplayCamera.transform;
             // 3 units, room layer only, triggers ignored. The checks below run in order and the
             // first match takes the prompt.
-            if (Physics.Raycast(origin.position, origin.forward, out RaycastHit hit, 3f,
+            if (Physics.Raycast(origin.position, origin.forward, out RaycastHit hit, ExitReach,
                     1 << RoomLayer, QueryTriggerInteraction.Ignore))
             {
                 if (exits.ContainsValue(hit.collider) || IsPeekPull(player, hit.collider))
@@ -916,7 +916,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     ? new Vector2(world.x, world.z)
                     : new Vector2(world.x, world.y);
             // One texture repeat every 0.5 world units. A 5.6 floor shows 11.2 repeats.
-            uvs[k] /= 0.5f;
+            uvs[k] /= FabricTileMeters;
         }
         mesh.uv = uvs;
         mesh.name = "BagRoomCube";

@@ -29,11 +29,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
 	{
 		public readonly List<Collider> Colliders = new List<Collider>();
 
-		public float SeatTop = 0.675f;
+		public float SeatTop = ChairSeatTop;
 
 		public float BackFront = -0.28f;
 
-		public float StandOut = 0.75f;
+		public float StandOut = StandForward;
 	}
 
 	private sealed class BatteryBank
@@ -540,7 +540,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 			vertices.Add(p);
 			normals.Add(n);
 			// Dividing UVs by 0.5 makes the texture repeat every half unit of world distance.
-			uvs.Add(uv / 0.5f);
+			uvs.Add(uv / FabricTileMeters);
 		}
 
 		public void Quad(int a, int b, int c, int d, Vector3 facing)
@@ -743,8 +743,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 		{
 			// Grid point i sits at -half + i*0.8, the same spacing TryGround divides by; the two
 			// must change together.
-			float x = (0f - half) + (float)i * 0.8f;
-			float z = (0f - half) + (float)j * 0.8f;
+			float x = (0f - half) + (float)i * PocketDimension.PocketGrid;
+			float z = (0f - half) + (float)j * PocketDimension.PocketGrid;
 			float height = Height(x, z);
 			foreach (Pit pit in pits)
 			{
@@ -767,8 +767,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
 		internal bool TryGround(float x, float z, out float height)
 		{
-			float gx = (x + half) / 0.8f;
-			float gz = (z + half) / 0.8f;
+			float gx = (x + half) / PocketDimension.PocketGrid;
+			float gz = (z + half) / PocketDimension.PocketGrid;
 			// Cell indices are clamped to 0..n-1 and corners are read at index+1, so the grid
 			// needs n+1 points per side; outside the grid the edge cell's plane is extended rather
 			// than clamped.

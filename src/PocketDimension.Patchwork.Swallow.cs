@@ -85,7 +85,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             Transform eyes = player.gameplayCamera.transform;
             Vector3 feet = player.transform.position;
             Vector3 toEye = eyes.position - player.transform.position;
-            float gap = 2.5f * walk.Bigness;
+            float gap = HeldOut * walk.Bigness;
             (Vector3 inward, float stride) = RoomToHold(walk, player, gap);
             Vector3 standFrom = walk.transform.position;
             Vector3 standTo = standFrom - inward * stride;
@@ -211,7 +211,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                     // Ease-out of fight/veto. The player is pulled toward the face quickly at
                     // first, then slowly.
                     float clutch = 1f - (1f - Mathf.Clamp01(fight / veto)) * (1f - Mathf.Clamp01(fight / veto));
-                    Vector3 pinch = walk.FacePoint + inward * (0.75f * walk.Bigness) + Vector3.down * 0.05f - toEye;
+                    Vector3 pinch = walk.FacePoint + inward * (StrangleClose * walk.Bigness) + Vector3.down * 0.05f - toEye;
                     breakFrom = Vector3.Lerp(hold, pinch, clutch);
                     float sx = Time.time;
                     player.transform.position = breakFrom + new Vector3(Mathf.Sin(sx * 23f), Mathf.Sin(sx * 19f + 1f), Mathf.Sin(sx * 17f + 2f)) * RugThick;
