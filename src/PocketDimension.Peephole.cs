@@ -58,7 +58,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             if (body == null) break;
             // Nothing sinks for the first 0.7 s; then felt runs 0 to 1 over RugDepth, and the
             // shake fades as it rises.
-            var felt = Mathf.Clamp01((e - 0.7f) / RugDepth);
+            var felt = Mathf.Clamp01((e - PatchworkSinkFrom) / RugDepth);
             var shake = Mathf.Sin(e * 41f) * 2.2f * (1f - felt);
             // Smoothstep: felt 0.5 gives half the depth, easing in and out at the ends.
             t.position = start + Vector3.down * (felt * felt * (3f - 2f * felt) * depth);
@@ -102,7 +102,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // must check.
         if (!pockets.TryGetValue(cell, out var pocket) || pocket.Root == null || PatchworkAway(1, cell)) return null;
         var layer = RoomLayer;
-        var stalker = BuildStalker<GiantPatchworkWalk>(pocket.Root, at, 180f, layer, GiantBig, false, 1.4f);
+        var stalker = BuildStalker<GiantPatchworkWalk>(pocket.Root, at, 180f, layer, GiantBig, false, StalkerShape.GiantThick);
         stalker.Stalks = true;
         stalker.WallMask = 1 << layer;
         // These lambdas read the clip fields when called, so clips set later are still picked up.
@@ -202,7 +202,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         Block(open, "ZipperTeeth", new Vector3(0f, (vBase + CrownHeight) / 2f, setBack), new Vector3(0.06f, CrownHeight - vBase, 0.02f), metal, layer, false);
         var eyeView = new GameObject("PeekView") { layer = layer };
         eyeView.transform.SetParent(open.transform, false);
-        eyeView.transform.localPosition = new Vector3(0f, 1.9f, inner - FridgeDoorInset);
+        eyeView.transform.localPosition = new Vector3(0f, PeekCentreY, inner - FridgeDoorInset);
         eyeView.AddComponent<MeshFilter>().sharedMesh = Lens(0.45f, 0.9f, 0f, true);
         var screen = eyeView.AddComponent<MeshRenderer>();
         screen.shadowCastingMode = ShadowCastingMode.Off;
@@ -210,7 +210,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // The lip of the seam around it.
         var lip = new GameObject("PeekLip") { layer = layer };
         lip.transform.SetParent(open.transform, false);
-        lip.transform.localPosition = new Vector3(0f, 1.9f, inner - SeamWidth);
+        lip.transform.localPosition = new Vector3(0f, PeekCentreY, inner - SeamWidth);
         lip.AddComponent<MeshFilter>().sharedMesh = Lens(0.45f + 0.03f, 0.9f + 0.03f, 0.03f, false);
         lip.AddComponent<MeshRenderer>().sharedMaterial = zipper;
         NoShadow(lip);
@@ -225,7 +225,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
                 // outside it.
                 var rx = 0.47f;
                 var ry = 0.91999996f;
-                var at = new Vector3(side * rx * Mathf.Cos(phi), 1.9f + ry * Mathf.Sin(phi), setBack - FridgeDoorGap);
+                var at = new Vector3(side * rx * Mathf.Cos(phi), PeekCentreY + ry * Mathf.Sin(phi), setBack - FridgeDoorGap);
                 // The ellipse's tangent at phi; its angle turns each tooth along the edge.
                 var along = new Vector2(-side * rx * Mathf.Sin(phi), ry * Mathf.Cos(phi));
                 var tooth = Block(open, "Tooth", at, new Vector3(0.03f, RugThick, RugThick), metal, layer, false);
@@ -429,7 +429,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // another bag all close the peek.
         if (player == null || visit == null || bag == null || bag.insideAnotherBeltBag != null || player.isPlayerDead
             || CellAt(player.transform.position) != peekCell || !peepholes.TryGetValue(peekCell, out var peep)
-            || peep.Open == null || Vector3.Distance(player.transform.position, ZipperPoint(peekCell)) > 3.5f
+            || peep.Open == null || Vector3.Distance(player.transform.position, ZipperPoint(peekCell)) > PeekReach
             || peekCamera == null)
         {
             // The Zip is skipped only when the player or the visit is gone.

@@ -19,7 +19,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // adding, removing or reordering any draw below changes the whole layout of that cell.
         var rng = new System.Random(LayoutRandom(52711 + (cell * 6007)));
         float half = PocketHalf;
-        float wallT = 0.6f, ceilH = 10f;
+        float wallT = PocketWall, ceilH = PocketTall;
         // Keeps the door at least 5.5 in from each side wall so the gap and both wall pieces
         // beside it fit. It is rounded to a whole unit.
         float doorX = Mathf.Round(Pr(rng, -half + 3.5f + 2f, half - 3.5f - 2f));
@@ -45,7 +45,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         float ox = cell * 37.1f + 11.3f, oz = cell * 19.7f + 5.1f;
 
         // ---- ground plane: a grid of vertices so the whole floor is one surface.
-        const float step = 0.8f;
+        const float step = PocketGrid;
         // For example, half = 20 gives n = 50 and 51 × 51 = 2601 vertices. The mesh uses the
         // default 16-bit index format, so across must stay at or below 255. If 2 * half is not a
         // multiple of step, the last row misses the wall line.
@@ -96,7 +96,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             Block(root, "Wall", new Vector3(s * (half + wallT / 2f), wallCy, 0f), new Vector3(wallT, wallH, 2 * half + 2 * wallT), pocketDirt, layer, true);
 
         // ---- far wall, with a narrow gap for the door back.
-        float doorW = 1.2f;
+        float doorW = ZipDoorWidth;
         // The door gap is 1.2 wide and 2.4 tall. The four pieces below tile the far wall around
         // it.
         float doorL = doorX - doorW / 2f, doorR = doorX + doorW / 2f;
@@ -226,7 +226,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         yield return null;
 
         // ---- stray lanterns set down on the floor, each with a flickering glow.
-        for (int attempts = 0, placed = 0; attempts < 80 && placed < 6; attempts++)
+        for (int attempts = 0, placed = 0; attempts < 80 && placed < StrayLights; attempts++)
         {
             float x = Pr(rng, -half + 3f, half - 3f), z = Pr(rng, -half + 3f, half - 3f);
             if (terrain.NearPit(x, z, 2.5f) || Vector2.Distance(new Vector2(x, z), arrival) < 7f || Vector2.Distance(new Vector2(x, z), door) < 6f) continue;
@@ -239,15 +239,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
             var glowHost = new GameObject("StrayLightGlow") { layer = layer };
             glowHost.transform.SetParent(lantern.transform, false);
-            glowHost.transform.localPosition = new Vector3(0, 0.12f, 0);
+            glowHost.transform.localPosition = new Vector3(0, LanternFlameY, 0);
             Light glow = glowHost.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = LanternWarm;
             glow.shadows = LightShadows.None;
-            glow.range = 10f;
+            glow.range = StrayLightReach;
             HDAdditionalLightData glowData = glowHost.AddComponent<HDAdditionalLightData>();
             glowData.SetIntensity(StrayLightLumens, LightUnit.Lumen);
-            glowData.range = 10f;
+            glowData.range = StrayLightReach;
             glowData.shapeRadius = 0.04f;
             strayGlows.Add(glowHost.transform);
             // rng.Next() gives each lamp its own flicker seed.

@@ -69,7 +69,7 @@ namespace BagOfHolding
             }
 
             // Small holes in the lining, each with its frayed fibres.
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < PocketSmallHoles; i++)
             {
                 if (!RoomyFlat(out Vector3 o, out Vector3 n, ref scatter)) continue;
                 float w = 0.04f + (float)rng.NextDouble() * 0.12f;
@@ -99,7 +99,7 @@ namespace BagOfHolding
             // The blood splashes on the floor and the smears on the walls.
             if (bloodFloor != null && bloodFloor.Length > 0)
             {
-                for (int i = 0; i < 100; i++)
+                for (int i = 0; i < PocketBloodOnGround; i++)
                 {
                     if (!RoomyFlat(out Vector3 o, out Vector3 n, ref scatter)) continue;
                     float sz = 0.6f + (float)rng.NextDouble() * 0.9f;

@@ -293,9 +293,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
     // flap carrying its zip tape, and a slider at the bottom.
     private PoolZipParts PocketZipDoor(GameObject root, Vector3 mid, int layer)
     {
-        const float gap = 1.2f;
+        const float gap = ZipDoorWidth;
         const float height = 2.4f;
-        const float depth = 0.6f;
+        const float depth = PocketWall;
         var door = Group(root, "ZipSeam", mid, 0f, layer);
         var z = -(depth / 2f + 0.015f);
         foreach (var side in new[] { -1f, 1f })
@@ -473,7 +473,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         const float t = 0.6f;
         const float width = 7f;
         const float depth = 6f;
-        const float height = 3.2f;
+        const float height = PocketRoomTall;
         var minX = door.x - (width / 2f);
         var maxX = door.x + (width / 2f);
         var near = door.z;

@@ -94,7 +94,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     private Collider SlideMouth(GameObject g, float bottom, int layer, bool climbs = false)
     {
         EnsurePocketRoomMaterials();
-        var half = 1.3f / 2f;
+        var half = SlideSize / 2f;
         var r = 0.475f;
         var cy = bottom + half;
         var vertices = new List<Vector3>();
@@ -153,7 +153,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var b1 = (j + 1) * 2f * Mathf.PI / seg;
             // Ring and Edge use the same angles, so these 32 quads fill the front face between the
             // hole and the square at z 0.2.
-            Quad(0, Ring(a1, 0.2f, 0f), Edge(a1, 0.2f), Edge(b1, 0.2f), Ring(b1, 0.2f, 0f), Vector3.forward);
+            Quad(0, Ring(a1, SlideDeep, 0f), Edge(a1, SlideDeep), Edge(b1, SlideDeep), Ring(b1, SlideDeep, 0f), Vector3.forward);
         }
         var corners = new[]
         {
@@ -169,11 +169,11 @@ internal sealed partial class PocketDimension : MonoBehaviour
             var p = corners[j];
             var q = corners[(j + 1) % 4];
             var n = new Vector3((p.x + q.x) / 2f, (p.y + q.y) / 2f, 0f).normalized;
-            Quad(0, new Vector3(p.x, cy + p.y, 0f), new Vector3(q.x, cy + q.y, 0f), new Vector3(q.x, cy + q.y, 0.2f), new Vector3(p.x, cy + p.y, 0.2f), n);
+            Quad(0, new Vector3(p.x, cy + p.y, 0f), new Vector3(q.x, cy + q.y, 0f), new Vector3(q.x, cy + q.y, SlideDeep), new Vector3(p.x, cy + p.y, SlideDeep), n);
         }
         (float pull, float drop, int sub)[] steps =
         {
-            (0.2f, 0f, 0),
+            (SlideDeep, 0f, 0),
             (0f, 0f, 1),
             (-0.45f, 0.03f, 2),
             (-1f, 0.14f, 3),
@@ -235,7 +235,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         panel.AddComponent<OwnedMesh>().Mesh = mesh;
         var doorway = panel.AddComponent<BoxCollider>();
         doorway.center = new Vector3(0f, cy, 0.1f);
-        doorway.size = new Vector3(1.3f, 1.3f, 0.2f);
+        doorway.size = new Vector3(SlideSize, SlideSize, SlideDeep);
         foreach (var side in new[] { -1f, 1f })
         {
             // Trim sits at z 0.202, just in front of the face at 0.2, to avoid z-fighting.
@@ -269,7 +269,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         var mouthL = cx - TubFadeAt;
         var mouthR = cx + TubFadeAt;
-        var top = slideBottom + 1.3f;
+        var top = slideBottom + SlideSize;
         var x0 = cx - W / 2f - t;
         var x1 = cx + W / 2f + t;
         var z = ChairBackZ;
@@ -277,8 +277,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var cz = z1 + t / 2f;
         Block(room, "Wall", new Vector3((x0 + mouthL) / 2f, H / 2f, cz), new Vector3(mouthL - x0, hi - z, t), pocketDirt, layer);
         Block(room, "Wall", new Vector3((mouthR + x1) / 2f, H / 2f, cz), new Vector3(x1 - mouthR, hi - z, t), pocketDirt, layer);
-        Block(room, "Wall", new Vector3(cx, (top + hi) / 2f, cz), new Vector3(1.3f, hi - top, t), pocketDirt, layer);
-        Block(room, "Wall", new Vector3(cx, (z + slideBottom) / 2f, cz), new Vector3(1.3f, slideBottom - z, t), pocketDirt, layer);
+        Block(room, "Wall", new Vector3(cx, (top + hi) / 2f, cz), new Vector3(SlideSize, hi - top, t), pocketDirt, layer);
+        Block(room, "Wall", new Vector3(cx, (z + slideBottom) / 2f, cz), new Vector3(SlideSize, slideBottom - z, t), pocketDirt, layer);
     }
 
     private void FurnishPocketRoom(GameObject room, int cell, Random rng, float x0, float x1, float z0, float z1, float H, int layer)
@@ -352,7 +352,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         lantern.transform.localRotation = Quaternion.Euler(0f, R(0f, DoorSpeed), 0f);
         var lightGo = new GameObject("SeamRoomLight") { layer = layer };
         lightGo.transform.SetParent(lantern.transform, false);
-        lightGo.transform.localPosition = new Vector3(0f, 0.12f, 0f);
+        lightGo.transform.localPosition = new Vector3(0f, LanternFlameY, 0f);
         var lamp = lightGo.AddComponent<Light>();
         lamp.type = LightType.Point;
         lamp.color = LanternWarm;
@@ -390,14 +390,14 @@ internal sealed partial class PocketDimension : MonoBehaviour
     /// Tiles are 5 across, starting at -30: i = 0 gives -27.5, i = 6 gives 2.5.
     /// </summary>
     private static Vector3 PoolTileCenter(int i, int j) =>
-        new((i + 0.5f) * 5f - 30f, 0f, (j + 0.5f) * 5f - 30f);
+        new((i + 0.5f) * PoolTile - 30f, 0f, (j + 0.5f) * PoolTile - 30f);
 
     /// <summary>
     /// Offset from the centre is (2.5, 0.1, -28.7): tile (6, 0), raised 0.1 and moved 1.2 further
     /// toward -z.
     /// </summary>
     private static Vector3 PoolsArrival(int cell) =>
-        PoolsCenter(cell) + PoolTileCenter(6, 0) + new Vector3(0f, 0.1f, -1.2f);
+        PoolsCenter(cell) + PoolTileCenter(PoolEntranceTile, 0) + new Vector3(0f, 0.1f, -1.2f);
 
     private void UpdatePools()
     {
@@ -533,9 +533,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     private void PoolWallPiece(GameObject g, float c, float length, int layer, bool lower = true)
     {
-        var thick = 0.3f;
-        var total = 4.2f;
-        var tile = 1.4f;
+        var thick = PoolWall;
+        var total = PoolTall;
+        var tile = PoolBand;
         // Tile band is 1.7 tall, centred at 0.55, so it runs from 0.3 below the floor to 1.4.
         if (lower)
             Block(g, "Tiles", new Vector3(c, (tile - thick) / 2f, 0f), new Vector3(length, tile + thick, thick), poolTile, layer);
@@ -552,7 +552,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         foreach (var s in new[] { -1f, 1f })
             PoolWallPiece(doorway, s * (1.1f + gap / 2f), gap, layer);
         // Lintel fills from the 3.2 opening height to the 4.2 ceiling.
-        Block(doorway, "Lintel", new Vector3(0f, 3.7f, 0f), new Vector3(2.2f, 4.2f - 3.2f, 0.3f), fabric, layer);
+        Block(doorway, "Lintel", new Vector3(0f, 3.7f, 0f), new Vector3(2.2f, PoolTall - 3.2f, PoolWall), fabric, layer);
         foreach (var z in new[] { -1f, 1f })
         {
             // Trim at ±0.165 sits just outside the 0.15 wall faces.
@@ -565,7 +565,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     private void PoolLight(GameObject root, Vector3 at, int layer)
     {
-        var total = 4.2f;
+        var total = PoolTall;
         // Placed just under the 4.2 ceiling; the light hangs 0.5 below it.
         NoShadow(Block(root, "Skylight", new Vector3(at.x, total - PipingRadius, at.z), new Vector3(1.6f, RugThick, 1.6f), skylight, layer, false));
         NoShadow(Block(root, "SkylightFrame", new Vector3(at.x, total - 0.0045f, at.z), new Vector3(1.76f, 0.009f, 1.76f), whitePlastic, layer, false));

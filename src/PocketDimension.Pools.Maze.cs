@@ -13,13 +13,13 @@ internal sealed partial class PocketDimension : MonoBehaviour
 	/// </summary>
 	private IEnumerator BuildPools(GameObject root, System.Random rng, int layer, List<(Rect, float)> waters, int cell)
 	{
-		const float T = 5f;
-		const float t = 0.3f;
-		const float H = 4.2f;
+		const float T = PoolTile;
+		const float t = PoolWall;
+		const float H = PoolTall;
 		const float half = 30f;
-		const float D = 1.1f;
-		const int N = 12;
-		const int lobby = 6;
+		const float D = PoolDepth;
+		const int N = PoolTiles;
+		const int lobby = PoolEntranceTile;
 
 		var taken = new List<Rect>();
 		var scope = new PoolScope { root = root, layer = layer, rng = rng, taken = taken, waters = waters, T = T, t = t, half = half, D = D, H = H };
@@ -166,8 +166,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
 				// A flooded tile drops its floor top to -0.2, and the water surface sits at -0.04.
 				Block(root, "Floor", c + Vector3.down * 0.35000002f, new Vector3(T, 0.3f, T), poolTile, layer, true);
-				NoShadow(Block(root, "Flood", c + Vector3.down * 0.05f, new Vector3(T, 0.02f, T), water, layer, false));
-				AddWater(new Rect(c.x - T / 2, c.z - T / 2, T, T), -0.05f, ref scope);
+				NoShadow(Block(root, "Flood", c + Vector3.down * FloodWater, new Vector3(T, 0.02f, T), water, layer, false));
+				AddWater(new Rect(c.x - T / 2, c.z - T / 2, T, T), -FloodWater, ref scope);
 			}
 		}
 
@@ -229,7 +229,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 					BuildSecretPool(root, c, cell, layer);
 					Reserve(c + Vector3.back * 1.2f, new Vector2(2.6f, 2.4f), ref scope);
 				} else if (y < 0 && x == lobby) {
-					hole = CrawlHole(root, c, SpawnFacing, T, 0f, 1.4f, t, poolTile, layer);
+					hole = CrawlHole(root, c, SpawnFacing, T, 0f, PoolBand, t, poolTile, layer);
 					BrokenTiles(root, c, layer);
 					PoolWallPiece(Group(root, "Wall", c, SpawnFacing, layer), 0f, T, layer, false);
 				} else {
@@ -252,7 +252,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				var c = new Vector3(x * T - half, 0f, y * T - half);
 				Block(root, "Post", c + Vector3.up * 0.54999995f, new Vector3(t + 0.04f, TubLength, t + 0.04f), poolTile, layer, true);
 				// The upper part spans 1.4 to 4.2, with centre 2.8 and height 2.8.
-				Block(root, "Post", c + Vector3.up * ((1.4f + H) / 2), new Vector3(t + 0.04f, H - 1.4f, t + 0.04f), fabric, layer, true);
+				Block(root, "Post", c + Vector3.up * ((PoolBand + H) / 2), new Vector3(t + 0.04f, H - PoolBand, t + 0.04f), fabric, layer, true);
 			}
 		}
 
@@ -293,7 +293,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 				}
 
 				// -0.2 is the top of a flooded floor, so props stand on it.
-				var bump = waterBase[x, y] ? -0.2f : 0f;
+				var bump = waterBase[x, y] ? -FloodDepth : 0f;
 				if (Chance(0.25, ref scope)) {
 					NoShadow(Block(root, "Drain", c + new Vector3(Range(-1f, 1f, ref scope), bump + FridgeDoorGap, Range(-1f, 1f, ref scope)), new Vector3(0.3f, 0.008f, 0.3f), radioGrille, layer, false));
 				}

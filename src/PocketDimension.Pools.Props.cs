@@ -262,10 +262,10 @@ namespace BagOfHolding
                     shoe.transform.localPosition += Vector3.up * FlipFlopTop;
                     shoe.transform.localRotation *= Quaternion.Euler(0f, 0f, 180f);
                 }
-                Piece(shoe, "Sole", FlipFlopSole(inner, 0f, 0.008f, 0f), whitePlastic, layer);
+                Piece(shoe, "Sole", FlipFlopSole(inner, 0f, FlipFlopUnder, 0f), whitePlastic, layer);
                 // The footbed sits on top of the 0.008 sole and is inset, so the white rim shows
                 // around it.
-                Piece(shoe, "Footbed", FlipFlopSole(inner, 0.008f, FlipFlopTop, FridgeDoorInset), bed, layer);
+                Piece(shoe, "Footbed", FlipFlopSole(inner, FlipFlopUnder, FlipFlopTop, FridgeDoorInset), bed, layer);
                 Vector3 post = new Vector3(inner * RugThick, FlipFlopTop, 0.072f);
                 NoShadow(Round(shoe, "ToePost", post + Vector3.up * 0.011f, new Vector3(ScreamChance, 0.011f, ScreamChance), PrimitiveType.Cylinder, strap, layer));
                 Vector3 knot = post + new Vector3(0f, 0.024f, -0.003f);
@@ -322,7 +322,7 @@ namespace BagOfHolding
                 float u = k / CabinReach;
                 // z runs heel to toe over 0.26, centred on 0 and shortened by the inset at each
                 // end.
-                float z = (u - 0.5f) * (0.26f - 2f * inset);
+                float z = (u - 0.5f) * (FlipFlopLength - 2f * inset);
                 // Max(0, …) stops an inset from pushing an edge past the centre line.
                 opens[k] = new Vector3(inner * Mathf.Max(0f, FlipFlopHalfWidth(u, 1f) - inset), 0f, z);
                 close[k] = new Vector3(-inner * Mathf.Max(0f, FlipFlopHalfWidth(u, -1f) - inset), 0f, z);
@@ -414,7 +414,7 @@ namespace BagOfHolding
         /// with no room and no flooding, or among all inner rows if none is clear.</summary>
         private static int PoolZipTile(int cell, int[,] roomOf, bool[,] flooded)
         {
-            int n = 12;
+            int n = PoolTiles;
             // The seed comes from the cell, so a given cell always gets the same door row.
             System.Random st = new System.Random(LayoutRandom(4242 + cell * 131));
             List<int> clear = new List<int>();
@@ -435,16 +435,16 @@ namespace BagOfHolding
         /// on both faces, two cloth flaps with zipper teeth hinged at the jambs, and a slider.</summary>
         private PoolZipParts PoolZipDoor(GameObject root, Vector3 mid, int layer)
         {
-            const float tall = 2.4f, w = 1.2f;
-            const float wallDepth = 0.3f;
+            const float tall = 2.4f, w = ZipDoorWidth;
+            const float wallDepth = PoolWall;
             GameObject d = Group(root, "ZipDoor", mid, 0f, layer);
             // Wall strips each side of the opening.
-            float sideW = (5f - w) / 2;
+            float sideW = (PoolTile - w) / 2;
             foreach (float side in new[] { -1f, 1f })
                 PoolWallPiece(d, side * (w / 2 + sideW / 2), sideW, layer, true);
             // The lintel fills from the 2.4 m opening to 4.2 m, giving a centre of 3.3 and a
             // height of 1.8.
-            Block(d, "Lintel", new Vector3(0, (tall + 4.2f) / 2, 0f), new Vector3(w, 4.2f - tall, wallDepth), fabric, layer, collide: true);
+            Block(d, "Lintel", new Vector3(0, (tall + PoolTall) / 2, 0f), new Vector3(w, PoolTall - tall, wallDepth), fabric, layer, collide: true);
             foreach (float side in new[] { -1f, 1f })   // reveals at the sides of the opening
                 NoShadow(Block(d, "Reveal", new Vector3(side * (w / 2 - SeamWidth), tall / 2, 0f), new Vector3(ScreamChance, tall, wallDepth), cutEdge, layer));
             foreach (float marked in new[] { -1f, 1f })   // red jambs and head on both faces

@@ -82,7 +82,7 @@ namespace BagOfHolding
                 ? StartOfRound.Instance.audioListener.transform.position : (Vector3?)null;
             bool under = listener.HasValue && Enabled && PoolsAt(listener.Value) >= 0;
 
-            float want = under ? 0.07f : 0f;
+            float want = under ? PoolsLoopVolume : 0f;
             // Built the first time it is needed. With no bubbles file clip, bubbles are
             // synthesised into the loop instead.
             if (want > 0f && poolsLoopClip == null)
@@ -91,8 +91,8 @@ namespace BagOfHolding
             }
             // Speeds are volume per second: at 0.06 the room tone takes about 1.2 s to reach 0.07.
             FadeLoop(ref poolsLoop, "BagPoolsAmbience", poolsLoopClip, want, 0.06f);
-            FadeLoop(ref poolsBubbles, "BagPoolsBubbles", bubblesClip, under ? 0.12f : 0f, 0.1f);
-            FadeLoop(ref homeBirds, "BagHomeBirds", birdsClip, listener.HasValue && Enabled && HomeAt(listener.Value) >= 0 && !HomeIsDark(HomeAt(listener.Value)) ? 0.35f : 0f, 0.3f);
+            FadeLoop(ref poolsBubbles, "BagPoolsBubbles", bubblesClip, under ? BubblesVolume : 0f, 0.1f);
+            FadeLoop(ref homeBirds, "BagHomeBirds", birdsClip, listener.HasValue && Enabled && HomeAt(listener.Value) >= 0 && !HomeIsDark(HomeAt(listener.Value)) ? BirdsVolume : 0f, 0.3f);
 
             // Dripping from the ceiling and a splash from the deep end, played around the listener,
             // never on top of them.
@@ -118,7 +118,7 @@ namespace BagOfHolding
                 nextDrip = Time.time + UnityEngine.Random.Range(2.5f, 8f);
                 // Between 4 and 15 m off, audible out to 30 m. The clip is built on first use.
                 OneShotOff(listener.Value, dripClip ?? (dripClip = MakeDrip()),
-                    UnityEngine.Random.Range(4f, 15f), 0.35f, UnityEngine.Random.Range(0.85f, 1.2f), 30f);
+                    UnityEngine.Random.Range(4f, 15f), DripVolume, UnityEngine.Random.Range(0.85f, 1.2f), 30f);
             }
             if (Time.time >= nextSplash)
             {
@@ -235,7 +235,7 @@ namespace BagOfHolding
             stream.minDistance = 1.5f;
             stream.maxDistance = 16f;
             stream.dopplerLevel = 0f;
-            stream.volume = 0.3f;
+            stream.volume = InletVolume;
             // Each inlet gets a slightly different pitch and start point, so several within
             // earshot don't play in step.
             stream.pitch = UnityEngine.Random.Range(0.94f, 1.06f);

@@ -23,13 +23,13 @@ internal sealed partial class PocketDimension
         var t = Time.time - powerOnAt;
         // Flicker only between 0.7 s and 3.5 s after start; powerOnAt of -99 makes a room fully
         // lit at once.
-        if (t >= 3.5f) return true;
-        if (t < 0.7f) return false;
+        if (t >= PowerFlicker) return true;
+        if (t < PowerSpinUp) return false;
         // The threshold climbs from 0 at 0.7 s to MouthWidth at 3.5 s (at 2.1 s it is half of
         // MouthWidth), so lit moments grow commoner. The cell term gives each room its own noise
         // row.
         return Mathf.PerlinNoise(t * 9f, cell * 3.7f + 0.5f) <
-               Mathf.InverseLerp(0.7f, 3.5f, t) * MouthWidth;
+               Mathf.InverseLerp(PowerSpinUp, PowerFlicker, t) * MouthWidth;
     }
 
     /// <summary>Starts every bag cold.</summary>
@@ -272,7 +272,7 @@ internal sealed partial class PocketDimension
 
     private IEnumerator PowerHintLater(PlayerControllerB player)
     {
-        yield return new WaitForSeconds(1.2f);
+        yield return new WaitForSeconds(PowerHintAfter);
         // Rechecked after the wait, since power or the visit may have changed.
         if (roomPowered || visit == null || player == null) yield break;
         ShowHomeMessage("This room needs power...", PowerColour,

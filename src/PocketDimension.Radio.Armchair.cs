@@ -228,9 +228,9 @@ internal sealed partial class PocketDimension : MonoBehaviour
         src.spatialBlend = 1f;
         src.rolloffMode = AudioRolloffMode.Linear;
         src.minDistance = 1.5f;
-        src.maxDistance = 9f;
+        src.maxDistance = RadioHearing;
         src.dopplerLevel = 0f;
-        src.volume = 0.55f;
+        src.volume = RadioVolume;
         // Without a mixer group the source plays straight to the listener.
         if (sfxMixer != null)
         {
@@ -312,7 +312,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         foreach (var ax in new[] { -1f, 1f })
         {
             arms.Add(Block(chair, "ArmRest", new Vector3(ax * hx, 1.17f, (ay0 + ay1) / 2f),
-                new Vector3(0.13f, 0.06f, ay1 - ay0), wood, layer, true));
+                new Vector3(ChairArmWidth, 0.06f, ay1 - ay0), wood, layer, true));
         }
 
         // The seat, cushion, back rest and both arms are registered together as the chair's parts
@@ -367,7 +367,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         void Side(Func<int, int> index, Vector3 outward)
         {
             var first = vertices.Count;
-            const float band = 0.014f;
+            const float band = SideBulge;
             // PocketHalf is used as the subdivision count, truncated to int in the loops but
             // divided as a float for u and v.
             for (var k = 0; k <= (int)PocketHalf; k++)
