@@ -625,8 +625,8 @@ namespace BagOfHolding {
             Block(openWall, "WallSouth", new Vector3(wallX, height / 2f, -depth / 2f + southLen / 2f), new Vector3(thick, height, southLen), fabric, layer, true);
             Block(openWall, "WallNorth", new Vector3(wallX, height / 2f, depth / 2f - northLen / 2f), new Vector3(thick, height, northLen), fabric, layer, true);
             // The lintel fills from the door top up to the 3.6 m ceiling above the doorway.
-            Block(openWall, "Lintel", new Vector3(wallX, (DoorTall + height) / 2f, -0.95f), new Vector3(thick, height - DoorTall, 1f), fabric, layer, true);
-            BuildCutEdges(openWall, layer, 2.5f, 2.5f + thick, -0.95f, 1f, DoorTall, 7, null);
+            Block(openWall, "Lintel", new Vector3(wallX, (DoorTall + height) / 2f, -0.95f), new Vector3(thick, height - DoorTall, DoorWidth), fabric, layer, true);
+            BuildCutEdges(openWall, layer, 2.5f, 2.5f + thick, -0.95f, DoorWidth, DoorTall, 7, null);
             openWall.SetActive(false);
 
             GameObject secret = new("SecretRoom"){layer=layer};
@@ -637,14 +637,14 @@ namespace BagOfHolding {
             float centerX = innerX + 1f;
             // The floor is centred at -thick/2, so its top sits at y = 0, level with the main
             // room.
-            Block(secret, "Floor", new Vector3(centerX, -thick / 2f, -0.95f), new Vector3(2f + thick, thick, 2.2f + 2f * thick), fabric, layer, true);
-            Block(secret, "Ceiling", new Vector3(centerX, 3.6f + thick / 2f, -0.95f), new Vector3(2f + 2f * thick, thick, 2.2f + 2f * thick), fabric, layer, true);
+            Block(secret, "Floor", new Vector3(centerX, -thick / 2f, -0.95f), new Vector3(SecretDepth + thick, thick, SecretWidth + 2f * thick), fabric, layer, true);
+            Block(secret, "Ceiling", new Vector3(centerX, SecretTall + thick / 2f, -0.95f), new Vector3(SecretDepth + 2f * thick, thick, SecretWidth + 2f * thick), fabric, layer, true);
             (GameObject tunnelWall, GameObject tunnelOutline, GameObject tunnelWay) = BuildTunnel(secret, cell, innerX, layer);
             foreach (float side in new[] { -1f, 1f }) {
                 // Side walls sit at z = -0.95 ± 1.25, just outside the 2.2 m wide interior.
-                Block(secret, "WallSide", new Vector3(centerX, 1.8f, -0.95f + side * (2.2f + thick) / 2f), new Vector3(2f, 3.6f, thick), fabric, layer, true);
+                Block(secret, "WallSide", new Vector3(centerX, 1.8f, -0.95f + side * (SecretWidth + thick) / 2f), new Vector3(SecretDepth, SecretTall, thick), fabric, layer, true);
             }
-            BuildSecretBulb(secret, cell, new Vector3(centerX, 3.6f, -0.95f), layer);
+            BuildSecretBulb(secret, cell, new Vector3(centerX, SecretTall, -0.95f), layer);
             BuildFridgeCorner(secret, cell, innerX, layer);
             BuildTape(secret, cell, innerX, layer);
             BuildSecretChair(secret, innerX, layer);
@@ -654,7 +654,7 @@ namespace BagOfHolding {
             secret.SetActive(false);
 
             // At x = 2.4985 the outline sits 1.5 mm in front of the wall's inner face at 2.5.
-            GameObject outline = BuildDoorOutline(room, 2.4985f, -0.95f, 1f, DoorTall, layer);
+            GameObject outline = BuildDoorOutline(room, 2.4985f, -0.95f, DoorWidth, DoorTall, layer);
             secrets[cell] = new Secret {
                 Wall = wallRight.gameObject,
                 OpenWall = openWall,

@@ -107,7 +107,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
    {
     return false;
    }
-   if (Mathf.Abs(Vector3.Dot(under.point - hit.point, normal)) > 0.035f)
+   if (Mathf.Abs(Vector3.Dot(under.point - hit.point, normal)) > GroundFlat)
    {
     return false;
    }
@@ -295,10 +295,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
   float x1 = r.xMax * scope.T - scope.half;
   float z0 = r.yMin * scope.T - scope.half;
   float z1 = r.yMax * scope.T - scope.half;
-  float poolX0 = x0 + scope.t / 2f + 1.6f;
-  float poolX1 = x1 - scope.t / 2f - 1.6f;
-  float poolZ0 = z0 + scope.t / 2f + 1.6f;
-  float poolZ1 = z1 - scope.t / 2f - 1.6f;
+  float poolX0 = x0 + scope.t / 2f + PoolInset;
+  float poolX1 = x1 - scope.t / 2f - PoolInset;
+  float poolZ0 = z0 + scope.t / 2f + PoolInset;
+  float poolZ1 = z1 - scope.t / 2f - PoolInset;
   float midX = (poolX0 + poolX1) / 2f;
   float midZ = (poolZ0 + poolZ1) / 2f;
   float sizeX = poolX1 - poolX0;
@@ -335,20 +335,20 @@ internal sealed partial class PocketDimension : MonoBehaviour
   // The ramp drops D over a run of 3. The slab is the hypotenuse plus 0.04 overlap, shifted 0.1
   // (half its thickness) down its normal. Its top then runs from the rim to the floor. For D = 1.5
   // the angle is 26.6° and the length is 3.39.
-  float slope = Mathf.Atan2(scope.D, 3f);
+  float slope = Mathf.Atan2(scope.D, RampLength);
   Block(ramp, "Slope", new Vector3(0f, -scope.D / 2f - 0.1f * Mathf.Cos(slope), 1.5f - 0.1f * Mathf.Sin(slope)), new Vector3(shortSide, 0.2f, Mathf.Sqrt(9f + scope.D * scope.D) + 0.04f), poolBlue, scope.layer, true).transform.localRotation = Quaternion.Euler(slope * Mathf.Rad2Deg, 0f, 0f);
   float railX = (Chance(0.5, ref scope) ? 1f : -1f) * (shortSide / 2f - 0.35f);
   // Post on the deck, a short bend, a run parallel to the ramp 0.9 above it, then a drop to the
   // floor.
   Rail(ramp, new Vector3(railX, 0f, -0.25f), new Vector3(railX, 0.9f, -0.25f), metal, scope.layer, 0.025f);
   Rail(ramp, new Vector3(railX, 0.9f, -0.25f), new Vector3(railX, 0.9f - scope.D * 0.1f / 3f, 0.1f), metal, scope.layer, 0.025f);
-  Rail(ramp, new Vector3(railX, 0.9f - scope.D * 0.1f / 3f, 0.1f), new Vector3(railX, 0.9f - scope.D, 3f), metal, scope.layer, 0.025f);
-  Rail(ramp, new Vector3(railX, 0.9f - scope.D, 3f), new Vector3(railX, -scope.D, 3f), metal, scope.layer, 0.025f);
+  Rail(ramp, new Vector3(railX, 0.9f - scope.D * 0.1f / 3f, 0.1f), new Vector3(railX, 0.9f - scope.D, RampLength), metal, scope.layer, 0.025f);
+  Rail(ramp, new Vector3(railX, 0.9f - scope.D, RampLength), new Vector3(railX, -scope.D, RampLength), metal, scope.layer, 0.025f);
   // The 3-unit ramp run across the whole short side. Lamps, columns and floats keep off it.
-  Rect rampArea = alongX ? new Rect(rampAtStart ? poolX0 : poolX1 - 3f, poolZ0, 3f, sizeZ) : new Rect(poolX0, rampAtStart ? poolZ0 : poolZ1 - 3f, sizeX, 3f);
+  Rect rampArea = alongX ? new Rect(rampAtStart ? poolX0 : poolX1 - RampLength, poolZ0, RampLength, sizeZ) : new Rect(poolX0, rampAtStart ? poolZ0 : poolZ1 - RampLength, sizeX, RampLength);
 
-  NoShadow(Block(scope.root, "Water", new Vector3(midX, -0.14f, midZ), new Vector3(sizeX, 0.02f, sizeZ), water, scope.layer, false));
-  AddWater(new Rect(poolX0, poolZ0, sizeX, sizeZ), -0.14f, ref scope);
+  NoShadow(Block(scope.root, "Water", new Vector3(midX, -WaterDrop, midZ), new Vector3(sizeX, 0.02f, sizeZ), water, scope.layer, false));
+  AddWater(new Rect(poolX0, poolZ0, sizeX, sizeZ), -WaterDrop, ref scope);
   Coping(poolX0 - 0.2f, poolX1 + 0.2f, poolZ0 - 0.2f, poolZ0 + 0.03f, ref scope);
   Coping(poolX0 - 0.2f, poolX1 + 0.2f, poolZ1 - 0.03f, poolZ1 + 0.2f, ref scope);
   Coping(poolX0 - 0.2f, poolX0 + 0.03f, poolZ0 + 0.03f, poolZ1 - 0.03f, ref scope);
@@ -415,8 +415,8 @@ internal sealed partial class PocketDimension : MonoBehaviour
    bool near = Chance(0.5, ref scope);
    // Ladders avoid the ramp's 3 units plus 1.2 at each end. If longSide ≤ 5.4 no range is left and
    // no ladder is placed.
-   float from = -longSide / 2f + 1.2f + (rampAtStart ? 3f : 0f);
-   float to = longSide / 2f - 1.2f - (rampAtStart ? 0f : 3f);
+   float from = -longSide / 2f + 1.2f + (rampAtStart ? RampLength : 0f);
+   float to = longSide / 2f - 1.2f - (rampAtStart ? 0f : RampLength);
    if (to <= from)
    {
     break;

@@ -138,7 +138,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // call shifts everything drawn after it.
         var rng = new System.Random(LayoutRandom(9001 + cell * 37));   // same pool each time
 
-        const float wall = 0.3f, height = 4.2f, width = 9f, floorD = 1.6f;
+        const float wall = 0.3f, height = 4.2f, width = SecretPoolWidth, floorD = DrainedDepth;
         float depth = SecretPoolDepth;
         float left = door.x - width / 2f, right = door.x + width / 2f;
         float outer = door.z + wall / 2f, innerFace = outer + depth;

@@ -30,7 +30,7 @@ namespace BagOfHolding {
             var wallH = 2f * 1.8f;
             const float cz = -0.95f;
             const float doorHeight = 2.6f;
-            float roomX0 = inner + 2f;
+            float roomX0 = inner + SecretDepth;
             float wallX = roomX0 + wallM / 2f;
             float halfWall = 1.1f + wallM;
             GameObject backWall = Block(secret, "WallBack",
@@ -60,7 +60,7 @@ namespace BagOfHolding {
                     new Color(0.16f, 0.2f, 0.3f), 0.1f);
             var tunnel = new GameObject("Tunnel") { layer = layer };
             tunnel.transform.SetParent(tunnelWay.transform, false);
-            const float tunnelLength = 25f;
+            const float tunnelLength = TunnelLength;
             float tunnelStart = roomX0 + wallM;
             float tunnelEnd = tunnelStart + tunnelLength;
             const float tunnelWidth = 1.4f;
@@ -195,8 +195,8 @@ namespace BagOfHolding {
                     tunnelDoor.color = tint;
             }
             const float face = -0.004f;
-            const float width = 0.95f;
-            const float height = 2.4f;
+            const float width = EndDoorWidth;
+            const float height = EndDoorTall;
             float half = width / 2f;
             var door = Group(parent, "FabricDoor", at, yaw, layer);
             // Four strips per side, each 0.11875 wide plus 0.012 of overlap.
@@ -409,7 +409,7 @@ namespace BagOfHolding {
             if (wood != null) return;
             // Old warm wood.
             wood = NewMaterial(fabric.shader, "BagRoomOldWood",
-                MakeOldWoodTexture(256), Color.white, 0.06f);
+                MakeOldWoodTexture(256), Color.white, OldWoodSmoothness);
         }
 
         private void EnsurePaleWood() {
@@ -420,7 +420,7 @@ namespace BagOfHolding {
                 MakeOldWoodTexture(256,
                     new Color(0.74f, 0.6f, 0.42f), new Color(0.55f, 0.41f, 0.27f),
                     new Color(0.42f, 0.34f, 0.25f), "BagRoomPaleWood"),
-                Color.white, 0.06f);
+                Color.white, OldWoodSmoothness);
         }
         private static Texture2D MakeOldWoodTexture(int size) {
             return MakeOldWoodTexture(size,
@@ -525,11 +525,11 @@ namespace BagOfHolding {
             // Linear rolloff falls to silence at maxDistance, 12 units.
             source.rolloffMode = AudioRolloffMode.Linear;
             source.minDistance = 1.5f;
-            source.maxDistance = 12f;
+            source.maxDistance = ZipHearing;
             source.dopplerLevel = 0f;
             source.pitch = UnityEngine.Random.Range(0.94f, 1.06f);
             if (sfxMixer != null) source.outputAudioMixerGroup = sfxMixer;
-            source.PlayOneShot(clip, 0.9f);
+            source.PlayOneShot(clip, ZipVolume);
             // Outlives the clip as stretched by pitch: a 1 s clip at pitch 0.94 lasts about 1.06
             // s, plus 0.2 s spare.
             UnityEngine.Object.Destroy(zipSound, clip.length / source.pitch + 0.2f);

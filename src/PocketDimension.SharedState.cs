@@ -107,7 +107,7 @@ namespace BagOfHolding
         private readonly List<GameObject> propTemplates = new();
         private readonly List<Item> propItems = new();
         private readonly List<(Item item, Vector3 local)> realPropsBuilding = new();
-        private float pocketFogNow = 8f;
+        private float pocketFogNow = PocketFogPath;
         private readonly Dictionary<int, int> liningLootDay = new();
         private readonly Dictionary<int, int> poolsLootDay = new();
         private readonly List<Vector3> lootSpotsBuilding = new();

@@ -462,7 +462,7 @@ namespace BagOfHolding
 				r.Occlude.lowPassOverride = MuffledCutoff;
 				r.Occlude.useReverb = false;
 				if (r.Reverb != null && r.Reverb.enabled)
-					r.Reverb.dryLevel = -1f;
+					r.Reverb.dryLevel = NearDryLevel;
 			}
 			if (r.Lowpass != null)
 			{

@@ -456,7 +456,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // The pocket's one always starts at 12 whatever the setting, while the lining's one uses
         // the configured health. With a health of 5, a hit of 3 stores 2, and a following hit of 2
         // reaches 0 and kills it.
-        var left = (patchworkHealth.TryGetValue(key, out var h) ? h : zone == 1 ? 12 : PatchworkHealth) - (int)((payload >> 8) & 0x0F);
+        var left = (patchworkHealth.TryGetValue(key, out var h) ? h : zone == 1 ? GiantHealth : PatchworkHealth) - (int)((payload >> 8) & 0x0F);
         if (left > 0) { patchworkHealth[key] = left; return; }
         patchworkHealth.Remove(key);
         Plugin.Log.LogInfo($"Patchwork's been killed ({(zone == 1 ? "the pocket's" : "the lining's")}, room {cell}).");

@@ -378,7 +378,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         var b = mesh.bounds;
         var lean = new GameObject("Lean") { layer = layer };
         lean.transform.SetParent(root.transform, false);
-        lean.transform.localRotation = Quaternion.Euler(flat ? -90f : -16f, 0f, 0f);
+        lean.transform.localRotation = Quaternion.Euler(flat ? -90f : -RecorderLean, 0f, 0f);
         if (flat) lean.transform.localPosition = new Vector3(0f, 0f, b.size.y / 2f);
         var inner = new GameObject("Recorder") { layer = layer };
         inner.transform.SetParent(lean.transform, false);
@@ -430,10 +430,10 @@ internal sealed partial class PocketDimension : MonoBehaviour
         glow.transform.SetParent(led.transform.parent, false);
         glow.transform.localPosition = led.transform.localPosition + new Vector3(0f, 0f, 0.03f);   // just out in front of the light
         var light = glow.AddComponent<Light>();
-        light.type = LightType.Point; light.color = new Color(0.3f, 1f, 0.4f); light.range = 0.5f; light.shadows = LightShadows.None;
+        light.type = LightType.Point; light.color = new Color(0.3f, 1f, 0.4f); light.range = TapeGlowReach; light.shadows = LightShadows.None;
         var hd = glow.AddComponent<HDAdditionalLightData>();
-        hd.SetIntensity(2.5f, LightUnit.Lumen);
-        hd.range = 0.5f;
+        hd.SetIntensity(TapeGlowLumens, LightUnit.Lumen);
+        hd.range = TapeGlowReach;
         light.enabled = false;
         root.AddComponent<TapeBlink>().Init(this, kind, led.GetComponent<MeshRenderer>(), light, tapeLedOn, tapeLedOff);
     }
