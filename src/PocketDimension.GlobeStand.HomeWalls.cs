@@ -14,7 +14,7 @@ namespace BagOfHolding
             EnsureGlobeMaterials();
             GameObject stand = Group(room, "GlobeStand", new Vector3(StandX, StandTop, StandZ), -90f, layer);
             List<Collider> colliders = new List<Collider>();
-            GameObject board = Block(stand, "Board", new Vector3(0f, -0.02f, 0f), new Vector3(0.3f, 0.04f, 0.44f), wood, layer, true);
+            GameObject board = Block(stand, "Board", new Vector3(0f, -0.02f, 0f), new Vector3(StandDepth, StandThick, StandLength), wood, layer, true);
             colliders.Add(board.GetComponent<Collider>());
             foreach (float z in new float[] { -0.17f, 0.17f })
             {
@@ -203,7 +203,7 @@ namespace BagOfHolding
             }
             // Marked found so the starting globe is granted only once per save.
             SnowGlobeSave.Found();
-            SetGlobeOnStand(true, -1);
+            SetGlobeOnStand(true, Worthless);
             Plugin.Log.LogInfo("The snow globe's on its stand from the start (worth nothing).");
         }
 
@@ -217,7 +217,7 @@ namespace BagOfHolding
             // instead of rolling a random value.
             if (value <= 0)
             {
-                value = -1;
+                value = Worthless;
             }
             PlayGlobeSet();
             SnowGlobeSave.Found();
@@ -233,7 +233,7 @@ namespace BagOfHolding
             // Positive values are kept and -1 means worth nothing, so it spawns at 0. Any other
             // value, such as a 0 from the save, rolls 150 to 200, since the int Random.Range
             // excludes its maximum.
-            int value = globeStandValue > 0 ? globeStandValue : globeStandValue == -1 ? 0 : Random.Range(150, 201);
+            int value = globeStandValue > 0 ? globeStandValue : globeStandValue == Worthless ? 0 : Random.Range(150, 201);
             // Clearing the stand before spawning makes a repeated take request fail the check
             // above instead of spawning a second globe.
             SetGlobeOnStand(false, 0);
@@ -702,7 +702,7 @@ namespace BagOfHolding
 
         private static Gap SlideGap(float at, float bottom)
         {
-            return new Gap(GapKind.Slide, at, 1.3f, bottom, bottom + 1.3f, 1f);
+            return new Gap(GapKind.Slide, at, SlideSize, bottom, bottom + SlideSize, 1f);
         }
 
         // A straight wall from a to b, cut around its gaps, with skirting and casings.

@@ -282,7 +282,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         home.Passed = true;
         goingIntoHiding = false;
         // Lights come back at 3% of full.
-        SetHomeLights(home, 0.03f);
+        SetHomeLights(home, DarkLights);
         SetGlowstick(home, true);
         foreach ((Renderer renderer, Material lit) in home.Glows)
             if (renderer != null) renderer.sharedMaterial = lit;
@@ -344,7 +344,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // yaw.
         float heading = Mathf.Atan2(facing.x, facing.z) * Mathf.Rad2Deg - body.transform.eulerAngles.y;
         StalkerWalk stalker = BuildStalker(body, body.transform.InverseTransformPoint(outside), heading, layer);
-        StartCoroutine(FadeIntoView(body, 3f));
+        StartCoroutine(FadeIntoView(body, PatchworkFadeIn));
         stalker.Stalks = true;
         // Only the room layer counts as walls.
         stalker.WallMask = 1 << layer;

@@ -95,7 +95,7 @@ namespace BagOfHolding {
             yield return null;
             // SlideGap at halfZ is the midpoint of this 18-long run, at z = 0, the same z as the
             // SlideOut group.
-            HomeWallRun(root, new Vector3(-halfX, 0f, -halfZ), new Vector3(-halfX, 0f, halfZ), layer, new Gap[] { Window(3.5f, 1.2f, 0.9f, DoorTall), SlideGap(halfZ, 0.95f), Window(14.5f, 1.2f, 0.9f, DoorTall) });
+            HomeWallRun(root, new Vector3(-halfX, 0f, -halfZ), new Vector3(-halfX, 0f, halfZ), layer, new Gap[] { Window(3.5f, 1.2f, 0.9f, DoorTall), SlideGap(halfZ, SlideOutBottom), Window(14.5f, 1.2f, 0.9f, DoorTall) });
             yield return null;
             HomeWallRun(root, new Vector3(halfX, 0f, -halfZ), new Vector3(halfX, 0f, halfZ), layer, new Gap[] { Window(4f, 1.2f, 0.9f, DoorTall), FrontDoor(9f), Window(16.6f, 1.2f, 0.9f, DoorTall) });
             yield return null;

@@ -204,15 +204,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         // 0.65 is half the 1.3 panel height, so the panel's lower edge rests at bottom.
         var y = bottom + 0.65f;
-        var panel = Block(g, "SlidePanel", new Vector3(0f, y, 0.1f), new Vector3(1.3f, 1.3f, 0.2f), redPlastic, layer,
+        var panel = Block(g, "SlidePanel", new Vector3(0f, y, 0.1f), new Vector3(SlideSize, SlideSize, SlideDeep), redPlastic, layer,
             true);
         foreach (var side in new[] { -1f, 1f })
         {
             // The edges sit at ±0.63, which is half of 1.3 less half of 0.04. They are shortened
             // by 0.08 so the strips don't overlap at the corners.
-            NoShadow(Block(g, "Edge", new Vector3(side * 0.63f, y, 0.202f), new Vector3(0.04f, 1.3f - 0.08f, 0.004f),
+            NoShadow(Block(g, "Edge", new Vector3(side * 0.63f, y, 0.202f), new Vector3(0.04f, SlideSize - 0.08f, 0.004f),
                 slideEdge, layer, false));
-            NoShadow(Block(g, "Edge", new Vector3(0f, y + side * 0.63f, 0.202f), new Vector3(1.3f - 0.08f, 0.04f, 0.004f),
+            NoShadow(Block(g, "Edge", new Vector3(0f, y + side * 0.63f, 0.202f), new Vector3(SlideSize - 0.08f, 0.04f, 0.004f),
                 slideEdge, layer, false));
         }
 
@@ -222,15 +222,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             var angle = i * 2f * Mathf.PI / 24f;
             var rim = Block(g, "Rim",
-                new Vector3(Mathf.Cos(angle) * 0.95f / 2f, y + Mathf.Sin(angle) * 0.95f / 2f, 0.212f),
-                new Vector3(0.06f, Mathf.PI * 0.95f / 24f + 0.01f, 0.025f), slideEdge, layer, false);
+                new Vector3(Mathf.Cos(angle) * SlideHole / 2f, y + Mathf.Sin(angle) * SlideHole / 2f, 0.212f),
+                new Vector3(0.06f, Mathf.PI * SlideHole / 24f + 0.01f, 0.025f), slideEdge, layer, false);
             rim.transform.localRotation = Quaternion.Euler(0f, 0f, angle * Mathf.Rad2Deg);
             NoShadow(rim);
         }
 
         // The dark inner disc is 72% of the rim size. The two lifts of 0.004 and 0.007 keep the
         // discs off each other and off the panel face.
-        foreach (var (size, lift, mat) in new[] { (0.95f, 0.004f, slideInside), (0.684f, 0.007f, holeDarkHome) })
+        foreach (var (size, lift, mat) in new[] { (SlideHole, 0.004f, slideInside), (0.684f, 0.007f, holeDarkHome) })
         {
             var disc = Round(g, "Inside", new Vector3(0f, y, 0.2f + lift), new Vector3(size, 0.002f, size),
                 PrimitiveType.Cylinder, mat, layer);
@@ -247,7 +247,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     private void SlideBottom(GameObject g, int layer)
     {
-        SlideMouth(g, 0.95f, layer, true);
+        SlideMouth(g, SlideOutBottom, layer, true);
         var run = 2.5f;
         var drop = 0.76f;
         // With a run of 2.5 and a drop of 0.76, the pitch is about 16.9° and the length about
