@@ -13,7 +13,7 @@ internal sealed partial class PocketDimension: MonoBehaviour
 {
     private void BuildBankCables(GameObject room, Transform bank, float seat, float w, float h, float d, int layer)
     {
-        float r = 0.008f;
+        float r = WallCableRadius;
         // The bank's local points are turned into room space, because the cables are children of
         // the room.
         Vector3 Bank(float x, float y, float z) => room.transform.InverseTransformPoint(bank.TransformPoint(new(x, y, z)));
@@ -74,11 +74,11 @@ internal sealed partial class PocketDimension: MonoBehaviour
         cable.transform.SetParent(room.transform, false);
         // This is the cable radius plus 2 mm, so the tube surface stays just clear of the walls,
         // floor and ceiling.
-        float edge = 0.008f + 0.002f;
+        float edge = WallCableRadius + 0.002f;
         cable.AddComponent<MeshFilter>().sharedMesh =
             Tube(
                 points,
-                radius: 0.008f,
+                radius: WallCableRadius,
                 keepIn: p =>
                 {
                     // The ceiling is looked up at the clamped x, so x has to be clamped before y.
@@ -499,7 +499,7 @@ internal sealed partial class PocketDimension: MonoBehaviour
             if (bank.Hum != null)
             {
                 // The hum starts 0.7 s after the power comes on.
-                bool wanted = roomPowered && Time.time - powerOnAt > 0.7f;
+                bool wanted = roomPowered && Time.time - powerOnAt > PowerSpinUp;
                 if (wanted && !bank.Hum.isPlaying)
                 {
                     bank.Hum.Play();

@@ -265,7 +265,7 @@ namespace BagOfHolding
             // clip exists; the snow clip is preferred.
             if (inCabin && !snowClip && !cabinWindClip) cabinWindClip = MakeCabinWind();
 
-            FadeLoop(ref cabinWind, "BagCabinWind", snowClip ? snowClip : cabinWindClip, inCabin ? 0.35f : 0f, 0.5f);
+            FadeLoop(ref cabinWind, "BagCabinWind", snowClip ? snowClip : cabinWindClip, inCabin ? CabinWindVolume : 0f, 0.5f);
         }
 
         void DestroyCabinAmbience()
@@ -446,7 +446,7 @@ namespace BagOfHolding
             src.maxDistance = 11f;
             // Moving players hear no pitch shift.
             src.dopplerLevel = 0f;
-            src.volume = 0.85f;
+            src.volume = CabinFireVolume;
             if (sfxMixer) src.outputAudioMixerGroup = sfxMixer;
 
             // A random start within the first 90% keeps fires started together out of phase.

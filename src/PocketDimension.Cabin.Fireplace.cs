@@ -536,7 +536,7 @@ namespace BagOfHolding
         private static Texture2D MakeCabinPhoto()
         {
             byte[] data = Convert.FromBase64String(CabinPhotoPixels);
-            const int W = 40, H = 40;
+            const int W = CabinPhotoSize, H = CabinPhotoSize;
             Texture2D tex = new Texture2D(W, H, TextureFormat.RGBA32, false);
             tex.name = "BagCabinPhoto";
             tex.wrapMode = TextureWrapMode.Clamp;

@@ -221,7 +221,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         // spot.
         if (cell < 0) cell = MyRoom(-1);
         if (cell < 0) return null;
-        return SpawnPoint(cell) + new Vector3(0f, 0.6f, -1.2f);
+        return SpawnPoint(cell) + new Vector3(0f, BodyDrop, -BodyIn);
     }
 
     internal static void PlaceBody(PlayerControllerB dead, ref Vector3 positionOffset)
@@ -291,7 +291,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
     {
         if (builds.Count == 0 || buildingNow != null) return;
         // Only the front build advances, for at most about 3 ms a frame.
-        if (Advance(builds[0], 3d)) builds.RemoveAt(0);
+        if (Advance(builds[0], BuildSliceMs)) builds.RemoveAt(0);
     }
 
     /// <summary>Runs a build's steps until they are done or the budget is spent; true once it is finished.</summary>
@@ -409,7 +409,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
             // Stamped at once so that upkeep doesn't expire the cabin before the arriving player
             // is counted in it.
             cabinLastUsed[cell] = Time.unscaledTime;
-            Move(player, CabinArrival(cell), 180f, true, MoveKind.Snap);
+            Move(player, CabinArrival(cell), CabinArrivalYaw, true, MoveKind.Snap);
         }, 0.35f);
     }
 
@@ -438,7 +438,7 @@ internal sealed partial class PocketDimension : MonoBehaviour
         {
             int back = MyRoom(cell);
             EnsureRoom(back);
-            Move(player, GlobeStandFront(back), 180f, true, MoveKind.Snap);
+            Move(player, GlobeStandFront(back), GlobeStandFrontYaw, true, MoveKind.Snap);
         });
         return true;
     }
@@ -543,15 +543,15 @@ internal sealed partial class PocketDimension : MonoBehaviour
 
     private IEnumerator BuildCabin(GameObject root, int layer, Cabin cabin)
     {
-        Block(root, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(6f, 0.2f, 5f), cabinFloor, layer, true);
-        Block(root, "Ceiling", new Vector3(0f, 2.6f + 0.1f, 0f), new Vector3(6.5f, 0.2f, 5.5f), cabinLog, layer, true);
+        Block(root, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(CabinW, 0.2f, CabinD), cabinFloor, layer, true);
+        Block(root, "Ceiling", new Vector3(0f, CabinTall + 0.1f, 0f), new Vector3(6.5f, 0.2f, 5.5f), cabinLog, layer, true);
         foreach (float x in new[] { -1.8f, 0f, 1.8f })
-            NoShadow(Block(root, "Beam", new Vector3(x, 2.51f, 0f), new Vector3(0.18f, 0.18f, 5f), cabinLogDark, layer, false));
+            NoShadow(Block(root, "Beam", new Vector3(x, 2.51f, 0f), new Vector3(0.18f, 0.18f, CabinD), cabinLogDark, layer, false));
 
         // 2.625 is half the 5 m depth plus half the 0.25 m wall, and 3.125 is the same for the 6 m
         // width. Walls of 6.5 m cover the corners.
         var back = Group(root, "WallBack", new Vector3(0f, 0f, -2.625f), 0f, layer);
-        LogWall(back, 6.5f, 2.6f, 0.25f, Array.Empty<(float, float, float, float)>(), layer);
+        LogWall(back, 6.5f, CabinTall, CabinWall, Array.Empty<(float, float, float, float)>(), layer);
         var front = Group(root, "WallFront", new Vector3(0f, 0f, 2.625f), 180f, layer);
         // Each opening must match its window or door below: the door is 0.95 wide and 2.02 high,
         // and the windows are 0.9 wide centred at ±1.9 from 0.95 to 1.75.
@@ -561,17 +561,17 @@ internal sealed partial class PocketDimension : MonoBehaviour
             (-2.35f, -1.45f, 0.95f, 1.75f),
             (1.45f, 2.35f, 0.95f, 1.75f),
         };
-        LogWall(front, 6.5f, 2.6f, 0.25f, frontOpenings, layer);
+        LogWall(front, 6.5f, CabinTall, CabinWall, frontOpenings, layer);
         var left = Group(root, "WallLeft", new Vector3(-3.125f, 0f, 0f), 90f, layer);
         var right = Group(root, "WallRight", new Vector3(3.125f, 0f, 0f), -90f, layer);
         var sideOpenings = new[] { (-0.55f, 0.55f, 0.95f, 1.75f) };
-        LogWall(left, 5f, 2.6f, 0.25f, sideOpenings, layer);
-        LogWall(right, 5f, 2.6f, 0.25f, sideOpenings, layer);
-        CabinWindow(front, -1.9f, 0.9f, 0.95f, 1.75f, 0.25f, layer);
-        CabinWindow(front, 1.9f, 0.9f, 0.95f, 1.75f, 0.25f, layer);
-        CabinWindow(left, 0f, 1.1f, 0.95f, 1.75f, 0.25f, layer);
-        CabinWindow(right, 0f, 1.1f, 0.95f, 1.75f, 0.25f, layer);
-        cabin.Door = CabinDoor(front, 0.95f, 2.02f, 0.25f, layer);
+        LogWall(left, CabinD, CabinTall, CabinWall, sideOpenings, layer);
+        LogWall(right, CabinD, CabinTall, CabinWall, sideOpenings, layer);
+        CabinWindow(front, -1.9f, 0.9f, 0.95f, 1.75f, CabinWall, layer);
+        CabinWindow(front, 1.9f, 0.9f, 0.95f, 1.75f, CabinWall, layer);
+        CabinWindow(left, 0f, 1.1f, 0.95f, 1.75f, CabinWall, layer);
+        CabinWindow(right, 0f, 1.1f, 0.95f, 1.75f, CabinWall, layer);
+        cabin.Door = CabinDoor(front, 0.95f, 2.02f, CabinWall, layer);
         // Each yield null ends this frame's slice of the build.
         yield return null;
 

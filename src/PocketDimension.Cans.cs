@@ -24,7 +24,7 @@ namespace BagOfHolding
             // The label is slightly wider than the body (0.067 against 0.066), so it shows over it
             // instead of competing for depth. A height scale of 0.040 makes it 0.08 tall.
             Round(can, "Label", new Vector3(0f, -0.004f, 0f),
-                new Vector3(0.067f, 0.040f, 0.067f), PrimitiveType.Cylinder, canLabel, layer);
+                new Vector3(0.067f, LabelHalfHeight, 0.067f), PrimitiveType.Cylinder, canLabel, layer);
             Round(can, "Lid", new Vector3(0f, h * 0.5f + 0.001f, 0f),
                 new Vector3(r * 1.8f, FridgeDoorInset, r * 1.8f), PrimitiveType.Cylinder, metal, layer);
             Round(can, "Base", new Vector3(0f, -h * 0.5f - 0.001f, 0f),

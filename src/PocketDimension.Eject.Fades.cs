@@ -156,7 +156,7 @@ namespace BagOfHolding
             if (HUDManager.Instance != null)
                 HUDManager.Instance.DisplayTip("Scrap ejected",
                     "It's on the ground outside, by the bag.", false, false, "LC_Tip1");
-            yield return new WaitForSeconds(0.25f);   // let the drop settle before it leaves
+            yield return new WaitForSeconds(EjectAfter);   // let the drop settle before it leaves
             // The host applies the eject and relays it. A client sends it to the host instead.
             if (IsRoomHost) { ReceiveEject(payload); RelayEvent(RoomMessage.Eject, payload, ulong.MaxValue); }
             else SendToHost(RoomMessage.Eject, payload);
@@ -456,7 +456,7 @@ namespace BagOfHolding
             GameObject table = Group(secret, "TallTable", new Vector3(x, 0f, z), 0f, layer);
             // Top centred at 0.98 and 0.04 thick, so its surface is at 1.00 and its underside at
             // 0.96, where the 0.96-tall legs end.
-            Block(table, "Top", new Vector3(0f, 0.98f, 0f), new Vector3(0.62f, 0.04f, 0.62f), wood, layer, true);
+            Block(table, "Top", new Vector3(0f, 0.98f, 0f), new Vector3(TableSize, 0.04f, TableSize), wood, layer, true);
             float leg = 0.26f;
             foreach (float sx in new[] { -1f, 1f })
                 foreach (float sz in new[] { -1f, 1f })
